@@ -1,0 +1,111 @@
+using System;
+using System.Collections.Generic;
+using Braribex.Vita.Core.Runtime;
+using Braribex.Vita.Core.Util;
+using Microsoft.Win32;
+
+namespace Braribex.Tellemex.Platform.Diagnostics
+{
+    /// <summary>
+    /// Reads installed software from the machine-wide Uninstall key.
+    /// </summary>
+    internal class PackageManager
+    {
+        public class Package
+        {
+            public string Name { get; set; }
+
+            public string Version { get; set; }
+        }
+
+        public static bool IsInstalled(string packageName)
+        {
+            return IsInstalledOnWindows(packageName);
+        }
+
+        private static bool IsInstalledOnWindows(string packageName)
+        {
+            // Both registry views are checked so that 32-bit and 64-bit installs are both found.
+            return IsInstalledOnWindows(packageName, RegistryView.Registry32) || IsInstalledOnWindows(packageName, RegistryView.Registry64);
+        }
+
+        /// <summary>
+        /// Matches DisplayName exactly, ignoring case under the current culture; a blank name is
+        /// never installed.
+        /// </summary>
+        private static bool IsInstalledOnWindows(string packageName, RegistryView view)
+        {
+            if (string.IsNullOrWhiteSpace(packageName))
+            {
+                return false;
+            }
+            using (var registryKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view))
+            {
+                {
+                    using (var registryKey2 = registryKey.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall", RegistryKeyPermissionCheck.ReadSubTree))
+                    {
+                        if (registryKey2 == null)
+                        {
+                            return false;
+                        }
+                        // Subkey names are opaque ids; only their DisplayName is compared.
+                        foreach (string path in registryKey2.GetSubKeyNames())
+                        {
+                            string stringValue = Braribex.Vita.Core.Util.Registry.GetStringValue(Braribex.Vita.Core.Util.Registry.Hive.LocalMachine, "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" + path, "DisplayName");
+                            if (packageName.Equals(stringValue, StringComparison.CurrentCultureIgnoreCase))
+                            {
+                                return true;
+                            }
+                        }
+                    }
+                }
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// Results from the two views are concatenated without merging, so one product can appear
+        /// twice.
+        /// </summary>
+        public static List<Package> ListInstalled()
+        {
+            List<Package> list = ListInstalledOnWindows(RegistryView.Registry32);
+            list.AddRange(ListInstalledOnWindows(RegistryView.Registry64));
+            return list;
+        }
+
+        private static List<Package> ListInstalledOnWindows(RegistryView view)
+        {
+            var list = new List<Package>();
+            using (var registryKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view))
+            {
+                {
+                    using (var registryKey2 = registryKey.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall", RegistryKeyPermissionCheck.ReadSubTree))
+                    {
+                        if (registryKey2 == null)
+                        {
+                            return list;
+                        }
+                        foreach (string name in registryKey2.GetSubKeyNames())
+                        {
+                            string stringValue = Braribex.Vita.Core.Util.Registry.GetStringValue(Braribex.Vita.Core.Util.Registry.Hive.LocalMachine, "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" + name, "DisplayName");
+                            // Entries without a DisplayName are skipped; Version may be null when
+                            // DisplayVersion is absent.
+                            if (!string.IsNullOrWhiteSpace(stringValue))
+                            {
+                                string stringValue2 = Braribex.Vita.Core.Util.Registry.GetStringValue(Braribex.Vita.Core.Util.Registry.Hive.LocalMachine, "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" + name, "DisplayVersion");
+                                var item = new Package
+                                {
+                                    Name = stringValue,
+                                    Version = stringValue2
+                                };
+                                list.Add(item);
+                            }
+                        }
+                    }
+                }
+            }
+            return list;
+        }
+    }
+}

@@ -1,0 +1,91 @@
+using System;
+using System.Collections.Generic;
+using System.Management;
+using Braribex.Vita.Core.Log;
+using Braribex.Vita.Core.Runtime;
+
+namespace Braribex.Tellemex.Platform.Diagnostics
+{
+    /// <summary>
+    /// Lists security products registered with the Windows Security Center through WMI.
+    /// </summary>
+    internal class SecurityProviderManager
+    {
+        public class SecurityProviderInfo
+        {
+            public string Id { get; set; }
+
+            public string Name { get; set; }
+        }
+
+        public static List<SecurityProviderInfo> GetProviderList()
+        {
+            List<SecurityProviderInfo> list = null;
+            if (Braribex.Vita.Core.Runtime.Platform.IsWindows)
+            {
+                list = Windows.GetProviderListInPlatform();
+            }
+            return list ?? new List<SecurityProviderInfo>();
+        }
+
+        internal class Windows
+        {
+            internal static List<SecurityProviderInfo> GetProviderListInPlatform()
+            {
+                var list = new List<SecurityProviderInfo>();
+                // Each class is queried separately, so a failure in one is logged and the others
+                // still run.
+                string[] array =
+                {
+                    "AntivirusProduct",
+                    "AntiSpywareProduct",
+                    "FirewallProduct"
+                };
+                // A product registered in several classes shares one instanceGuid and is listed
+                // once, under the first class that returned it.
+                var hashSet = new HashSet<string>();
+                foreach (string job in array)
+                {
+                    try
+                    {
+                        using (var managementObjectSearcher = new ManagementObjectSearcher("root\\SecurityCenter2", "SELECT * FROM " + job))
+                        {
+                            using (var managementObjectCollection = managementObjectSearcher.Get())
+                            {
+                                foreach (var managementBaseObject in managementObjectCollection)
+                                {
+                                    var managementObject = managementBaseObject as ManagementObject;
+                                    if (managementObject != null)
+                                    {
+                                        string text = (string)managementObject.GetPropertyValue("instanceGuid");
+                                        string text2 = (string)managementObject.GetPropertyValue("displayName");
+                                        managementObject.Dispose();
+                                        // An entry needs both an id and a display name to be
+                                        // listed.
+                                        if (!string.IsNullOrWhiteSpace(text) && !string.IsNullOrWhiteSpace(text2) && !hashSet.Contains(text))
+                                        {
+                                            var item = new SecurityProviderInfo
+                                            {
+                                                Id = text,
+                                                Name = text2
+                                            };
+                                            list.Add(item);
+                                            hashSet.Add(text);
+                                        }
+                                    }
+                                }
+                            }
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        // An exception here drops the remaining results of this class only; the
+                        // list built so far is kept.
+                        Logger.GetInstance(typeof(SecurityProviderManager)).Error("Can not detect security provider via management object. ", ex, "GetProviderListInPlatform");
+                    }
+                }
+                return list;
+            }
+        }
+    }
+}

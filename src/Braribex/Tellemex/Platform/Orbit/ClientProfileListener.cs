@@ -1,0 +1,49 @@
+using Braribex.Vita.Core.Util;
+using Braribex.Tellemex.Platform.Identity;
+using System.Collections.Generic;
+using System.IO.Compression;
+
+namespace Braribex.Tellemex.Platform.Orbit
+{
+    /// <summary>
+    /// Dispatches the runtime-mode request to OnReceiveGetRuntimeModeMessage.
+    /// </summary>
+    internal abstract class ClientProfileListener : Server.IMessageListener
+    {
+        public enum MessageId
+        {
+            GetRuntimeMode = 9033,
+        }
+        /// <summary>
+        /// GetMessageIDs returns this array, so it must list exactly the ids the switch below
+        /// handles.
+        /// </summary>
+        public static readonly int[] MessageIds = {(int)MessageId.GetRuntimeMode};
+        protected abstract bool OnReceiveGetRuntimeModeMessage(Server.ITransfer transfer);
+
+        #region Implementation of IMessageListener
+
+        public IEnumerable<int> GetMessageIDs()
+        {
+            return MessageIds;
+        }
+
+        public bool OnMessageReceive(int messageId, Server.ITransfer transfer)
+        {
+            var result = true;
+            // Returns true for GetRuntimeMode whatever the handler returns; any other id returns
+            // false without reading transfer.
+            switch (messageId)
+            {
+                case (int) MessageId.GetRuntimeMode:
+                    OnReceiveGetRuntimeModeMessage(transfer);
+                    break;
+                default:
+                    result = false;
+                    break;
+            }
+            return result;
+        }
+        #endregion
+    }
+}
