@@ -87,7 +87,7 @@ namespace Braribex.Tellemex.Platform.Store
                 // A null account also reaches this point, so the default factory is then built
                 // with a null account.
                 return new DefaultContentLicensingManagerFactory(
-                    account: account
+                    accountIdentity: account
                 );
             }
         }
@@ -206,7 +206,7 @@ namespace Braribex.Tellemex.Platform.Store
                     method: "GetInstance"
                 );
                 return new DefaultContentLicensingManagerFactory(
-                    account: account
+                    accountIdentity: account
                 );
             }
         }
@@ -386,7 +386,7 @@ namespace Braribex.Tellemex.Platform.Store
             // For a type Foo the key is "Foo_account_" followed by the masked id. The masked form
             // keeps the raw id out of the "Initializing" log line below.
             var key = type.FullName + "_account_" + StringExtension.Mask( // prevent to print sensitive data into log
-                value: account.GetId()
+                data: account.GetId()
             );
             ContentLicensingManagerFactory instance = null;
             if (Instances.ContainsKey(key: key))
@@ -429,7 +429,7 @@ namespace Braribex.Tellemex.Platform.Store
                     method: "DoGetInstance"
                 );
                 instance = new DefaultContentLicensingManagerFactory(
-                    account: account
+                    accountIdentity: account
                 );
             }
 
@@ -460,7 +460,7 @@ namespace Braribex.Tellemex.Platform.Store
             }
 
             var key = type.FullName + "_id_" + StringExtension.Mask( // prevent to print sensitive data into log
-                    value: accountId
+                    data: accountId
                 );
             ContentLicensingManagerFactory instance = null;
             if (Instances.ContainsKey(key: key))

@@ -1011,7 +1011,7 @@ namespace Braribex.Tellemex.Platform.Store
         }
 
         /// <summary>
-        /// With SyncType.Cache, returns only what is stored locally. Any other sync type fetches
+        /// With SyncType.UseCache, returns only what is stored locally. Any other sync type fetches
         /// every page from the server and then replaces the stored entry.
         /// </summary>
         protected override async Task<GetFriendListResult> OnGetFriendListAsync(
@@ -1035,7 +1035,7 @@ namespace Braribex.Tellemex.Platform.Store
                 .ConfigureAwait(false);
             // A cache read never contacts the server. A missing or unreadable entry still yields
             // Ok with an empty list, because the reader starts from an Ok result.
-            if (syncType == ServiceManagerFactory.SyncType.Cache)
+            if (syncType == ServiceManagerFactory.SyncType.UseCache)
             {
                 return result;
             }
@@ -1109,7 +1109,7 @@ namespace Braribex.Tellemex.Platform.Store
         }
 
         /// <summary>
-        /// Same shape as the friend list: a cache read for SyncType.Cache, otherwise all pages from
+        /// Same shape as the friend list: a cache read for SyncType.UseCache, otherwise all pages from
         /// the server followed by a replacement of the stored entry.
         /// </summary>
         protected override async Task<GetSocialEventListResult> OnGetSocialEventListAsync(
@@ -1133,7 +1133,7 @@ namespace Braribex.Tellemex.Platform.Store
 
             var result = await GetSocialEventListFromPreferencesAsync(_accountProxy, serviceUriForCache)
                 .ConfigureAwait(false);
-            if (syncType == ServiceManagerFactory.SyncType.Cache)
+            if (syncType == ServiceManagerFactory.SyncType.UseCache)
             {
                 return result;
             }
@@ -1206,7 +1206,7 @@ namespace Braribex.Tellemex.Platform.Store
         }
 
         /// <summary>
-        /// Reads one profile without paging. With SyncType.Cache, only the stored entry is
+        /// Reads one profile without paging. With SyncType.UseCache, only the stored entry is
         /// returned.
         /// </summary>
         protected override async Task<GetUserProfileResult> OnGetUserProfileAsync(
@@ -1226,7 +1226,7 @@ namespace Braribex.Tellemex.Platform.Store
             }
 
             var result = await GetUserProfileFromPreferencesAsync(_accountProxy, serviceUri).ConfigureAwait(false);
-            if (syncType == ServiceManagerFactory.SyncType.Cache)
+            if (syncType == ServiceManagerFactory.SyncType.UseCache)
             {
                 return result;
             }
@@ -2359,7 +2359,7 @@ namespace Braribex.Tellemex.Platform.Store
             {
                 foreach (var socialEventStatus in statusList)
                 {
-                    if (socialEventStatus != SocialEventStatus.Unknown)
+                    if (socialEventStatus != SocialEventStatus.All)
                     {
                         statusDescriptionList.Add(socialEventStatus.GetDescription());
                     }
@@ -2373,12 +2373,12 @@ namespace Braribex.Tellemex.Platform.Store
                 queryList.Add("status=" + string.Join(",", statusDescriptionList.ToArray()));
             }
 
-            if (type != SocialEventType.Unknown)
+            if (type != SocialEventType.All)
             {
                 queryList.Add("type=" + type.GetDescription());
             }
 
-            if (expiration != SocialEventExpiration.Unknown)
+            if (expiration != SocialEventExpiration.All)
             {
                 queryList.Add("expired=" + expiration.GetDescription());
             }
@@ -2443,7 +2443,7 @@ namespace Braribex.Tellemex.Platform.Store
                 var statusDescriptionList = new List<string>();
                 foreach (var socialEventStatus in statusList)
                 {
-                    if (socialEventStatus != SocialEventStatus.Unknown)
+                    if (socialEventStatus != SocialEventStatus.All)
                     {
                         statusDescriptionList.Add(socialEventStatus.GetDescription());
                     }
@@ -2459,7 +2459,7 @@ namespace Braribex.Tellemex.Platform.Store
             }
 
             var typeQuery = string.Empty;
-            if (type != SocialEventType.Unknown)
+            if (type != SocialEventType.All)
             {
                 typeQuery = "type=" + type.GetDescription();
             }
@@ -2592,7 +2592,7 @@ namespace Braribex.Tellemex.Platform.Store
                 // rows holding the old text.
                 var type = Enum.GetValues(typeof(SocialEventType)).Cast<SocialEventType>()
                     .Where(t => t.GetDescription() == typeStr).FirstOrDefault();
-                if (type == SocialEventType.Unknown)
+                if (type == SocialEventType.All)
                 {
                     continue;
                 }
@@ -2605,7 +2605,7 @@ namespace Braribex.Tellemex.Platform.Store
 
                 var status = Enum.GetValues(typeof(SocialEventStatus)).Cast<SocialEventStatus>()
                     .Where(s => s.GetDescription() == statusStr).FirstOrDefault();
-                if (status == SocialEventStatus.Unknown)
+                if (status == SocialEventStatus.All)
                 {
                     continue;
                 }
@@ -2808,13 +2808,13 @@ namespace Braribex.Tellemex.Platform.Store
                 }
 
                 var avatar = socialEvent.Sender.Avatar;
-                if (string.IsNullOrWhiteSpace(avatar) || socialEvent.Type == SocialEventType.Unknown)
+                if (string.IsNullOrWhiteSpace(avatar) || socialEvent.Type == SocialEventType.All)
                 {
                     continue;
                 }
 
                 var type = socialEvent.Type.GetDescription();
-                if (socialEvent.Status == SocialEventStatus.Unknown)
+                if (socialEvent.Status == SocialEventStatus.All)
                 {
                     continue;
                 }
@@ -3403,7 +3403,7 @@ namespace Braribex.Tellemex.Platform.Store
             }
 
             var result = GetFriendListFromPreferences(_accountProxy, serviceUriForCache);
-            if (syncType == ServiceManagerFactory.SyncType.Cache)
+            if (syncType == ServiceManagerFactory.SyncType.UseCache)
             {
                 return result;
             }
@@ -3484,7 +3484,7 @@ namespace Braribex.Tellemex.Platform.Store
             }
 
             var result = GetSocialEventListFromPreferences(_accountProxy, serviceUriForCache);
-            if (syncType == ServiceManagerFactory.SyncType.Cache)
+            if (syncType == ServiceManagerFactory.SyncType.UseCache)
             {
                 return result;
             }
@@ -3568,7 +3568,7 @@ namespace Braribex.Tellemex.Platform.Store
             }
 
             var result = GetUserProfileFromPreferences(_accountProxy, serviceUri);
-            if (syncType == ServiceManagerFactory.SyncType.Cache)
+            if (syncType == ServiceManagerFactory.SyncType.UseCache)
             {
                 return result;
             }
@@ -3808,7 +3808,7 @@ namespace Braribex.Tellemex.Platform.Store
 
                 var type = Enum.GetValues(typeof(SocialEventType)).Cast<SocialEventType>()
                     .FirstOrDefault(e => e.GetDescription() == typeStr);
-                if (type == SocialEventType.Unknown)
+                if (type == SocialEventType.All)
                 {
                     continue;
                 }
@@ -3818,7 +3818,7 @@ namespace Braribex.Tellemex.Platform.Store
                 // dropped by the Unknown test below; there is no separate blank check.
                 var status = Enum.GetValues(typeof(SocialEventStatus)).Cast<SocialEventStatus>()
                     .FirstOrDefault(e => e.GetDescription() == statusStr);
-                if (status == SocialEventStatus.Unknown)
+                if (status == SocialEventStatus.All)
                 {
                     continue;
                 }

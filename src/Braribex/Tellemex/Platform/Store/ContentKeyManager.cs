@@ -217,7 +217,7 @@ namespace Braribex.Tellemex.Platform.Store
 
         public string GetBindingId()
         {
-            return GetBindingId(Platform.GetMachineId());
+            return GetBindingId(Braribex.Vita.Core.Runtime.Platform.GetMachineId());
         }
 
         /// <summary>

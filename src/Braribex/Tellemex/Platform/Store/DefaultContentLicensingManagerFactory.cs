@@ -169,7 +169,7 @@ namespace Braribex.Tellemex.Platform.Store
 					}
 					list.Add(contentLicensingInfo);
 				}
-				if (syncType == SyncType.CacheOnly)
+				if (syncType == SyncType.UseCache)
 				{
 					return list;
 				}
@@ -259,7 +259,7 @@ namespace Braribex.Tellemex.Platform.Store
 					}
 					list.Add(contentLicensingInfo);
 				}
-				if (syncType == SyncType.CacheOnly)
+				if (syncType == SyncType.UseCache)
 				{
 					return list;
 				}
@@ -612,7 +612,7 @@ namespace Braribex.Tellemex.Platform.Store
 					}
 					list.Add(contentLicensingInfo);
 				}
-				if (syncType == SyncType.CacheOnly)
+				if (syncType == SyncType.UseCache)
 				{
 					return list;
 				}
@@ -702,7 +702,7 @@ namespace Braribex.Tellemex.Platform.Store
 					}
 					list.Add(contentLicensingInfo);
 				}
-				if (syncType == SyncType.CacheOnly)
+				if (syncType == SyncType.UseCache)
 				{
 					return list;
 				}

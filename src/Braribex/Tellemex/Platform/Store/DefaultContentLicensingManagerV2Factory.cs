@@ -210,7 +210,7 @@ namespace Braribex.Tellemex.Platform.Store
                     result.Add(contentLicensingInfo);
                 }
 
-                if (syncType == SyncType.LocalOnly)
+                if (syncType == SyncType.UseCache)
                 {
                     return result;
                 }
@@ -318,7 +318,7 @@ namespace Braribex.Tellemex.Platform.Store
                     result.Add(contentLicensingInfo);
                 }
 
-                if (syncType == SyncType.LocalOnly)
+                if (syncType == SyncType.UseCache)
                 {
                     return result;
                 }
@@ -513,7 +513,7 @@ namespace Braribex.Tellemex.Platform.Store
                 }
 
                 var pathTemplate = UserAppsHideAppIdUriPathTemplate;
-                if (Visibility.Unhide == visibility)
+                if (Visibility.Visible == visibility)
                 {
                     pathTemplate = UserAppsUnhideAppIdUriPathTemplate;
                 }
@@ -793,7 +793,7 @@ namespace Braribex.Tellemex.Platform.Store
                     result.Add(contentLicensingInfo);
                 }
 
-                if (syncType == SyncType.LocalOnly)
+                if (syncType == SyncType.UseCache)
                 {
                     return result;
                 }
@@ -900,7 +900,7 @@ namespace Braribex.Tellemex.Platform.Store
                     result.Add(contentLicensingInfo);
                 }
 
-                if (syncType == SyncType.LocalOnly)
+                if (syncType == SyncType.UseCache)
                 {
                     return result;
                 }

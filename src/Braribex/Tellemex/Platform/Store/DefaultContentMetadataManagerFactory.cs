@@ -631,7 +631,7 @@ namespace Braribex.Tellemex.Platform.Store
 
                 // With syncing off, the result comes from the cache alone, stale entries included,
                 // and nothing is written back.
-                if (syncType == SyncType.Off)
+                if (syncType == SyncType.UseCache)
                 {
                     return new List<ContentMetadataInfo>(result);
                 }
@@ -876,7 +876,7 @@ namespace Braribex.Tellemex.Platform.Store
                     });
                 }
 
-                if (syncType == SyncType.Off)
+                if (syncType == SyncType.UseCache)
                 {
                     return new List<ContentMetadataInfo>(result);
                 }

@@ -13,7 +13,7 @@ using Braribex.Vita.Core.Log;
 using Braribex.Vita.Core.Runtime;
 using Braribex.Vita.Core.Util;
 using Braribex.Tellemex.Platform.Identity;
-using Braribex.Tellemex.Platform.Util.FeatureFactory;
+using static Braribex.Tellemex.Platform.Util.FeatureFactory;
 using Account = Braribex.Tellemex.Platform.Identity.Account;
 using Convert = Braribex.Vita.Core.Util.Convert;
 

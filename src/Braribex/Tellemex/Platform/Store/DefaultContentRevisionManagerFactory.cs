@@ -216,7 +216,7 @@ namespace Braribex.Tellemex.Platform.Store
                 }
 
                 // OnDemand answers from the cache alone and makes no request.
-                if (syncType == SyncType.OnDemand)
+                if (syncType == SyncType.UseCache)
                 {
                     return contentRevisions;
                 }
@@ -880,7 +880,7 @@ namespace Braribex.Tellemex.Platform.Store
                     });
                 }
 
-                if (syncType == SyncType.OnDemand)
+                if (syncType == SyncType.UseCache)
                 {
                     return contentRevisions;
                 }

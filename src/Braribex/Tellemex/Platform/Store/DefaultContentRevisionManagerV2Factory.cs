@@ -241,7 +241,7 @@ namespace Braribex.Tellemex.Platform.Store
                 }
 
                 // AllCache returns only what the cache holds, with no network call and no save.
-                if (syncType == SyncType.AllCache)
+                if (syncType == SyncType.UseCache)
                 {
                     return result;
                 }
@@ -817,7 +817,7 @@ namespace Braribex.Tellemex.Platform.Store
                     result.Add(info);
                 }
 
-                if (syncType == SyncType.AllCache)
+                if (syncType == SyncType.UseCache)
                 {
                     return result;
                 }
