@@ -6,13 +6,9 @@ using System.Threading.Tasks;
 
 namespace Braribex.Vita.Core.Crypto
 {
-    public class Md5
+    public class Md5 : FileHash
     {
         private static readonly Md5 Instance = new Md5();
-
-        private Md5()
-        {
-        }
 
         public static Md5 GetInstance()
         {
@@ -27,22 +23,9 @@ namespace Braribex.Vita.Core.Crypto
             return Util.Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes(s)));
         }
 
-        public async Task<string> GenerateInHexAsync(FileInfo file, CancellationToken ct)
+        protected override ValueTask<byte[]> OnHashAsync(Stream stream, CancellationToken ct)
         {
-            return Util.Convert.ToHexString(await HashAsync(file, ct).ConfigureAwait(false));
-        }
-
-        public async Task<string> GenerateInBase64Async(FileInfo file, CancellationToken ct)
-        {
-            return Util.Convert.ToBase64String(await HashAsync(file, ct).ConfigureAwait(false));
-        }
-
-        private static async Task<byte[]> HashAsync(FileInfo file, CancellationToken ct)
-        {
-            using (var stream = file.OpenRead())
-            {
-                return await MD5.HashDataAsync(stream, ct).ConfigureAwait(false);
-            }
+            return MD5.HashDataAsync(stream, ct);
         }
     }
 }

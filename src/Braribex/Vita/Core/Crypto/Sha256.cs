@@ -5,35 +5,18 @@ using System.Threading.Tasks;
 
 namespace Braribex.Vita.Core.Crypto
 {
-    public class Sha256
+    public class Sha256 : FileHash
     {
         private static readonly Sha256 Instance = new Sha256();
-
-        private Sha256()
-        {
-        }
 
         public static Sha256 GetInstance()
         {
             return Instance;
         }
 
-        public async Task<string> GenerateInHexAsync(FileInfo file, CancellationToken ct)
+        protected override ValueTask<byte[]> OnHashAsync(Stream stream, CancellationToken ct)
         {
-            return Util.Convert.ToHexString(await HashAsync(file, ct).ConfigureAwait(false));
-        }
-
-        public async Task<string> GenerateInBase64Async(FileInfo file, CancellationToken ct)
-        {
-            return Util.Convert.ToBase64String(await HashAsync(file, ct).ConfigureAwait(false));
-        }
-
-        private static async Task<byte[]> HashAsync(FileInfo file, CancellationToken ct)
-        {
-            using (var stream = file.OpenRead())
-            {
-                return await SHA256.HashDataAsync(stream, ct).ConfigureAwait(false);
-            }
+            return SHA256.HashDataAsync(stream, ct);
         }
     }
 }
