@@ -837,7 +837,7 @@ namespace Braribex.Identity
         {
             try
             {
-                Interop.Windows.DnsFlushResolverCache();
+                Common.Interop.Windows.DnsFlushResolverCache();
             }
             catch (Exception e)
             {
@@ -955,11 +955,11 @@ namespace Braribex.Identity
                         {
                             clientApi.ExecuteAsync(message).ContinueWith(innerTask =>
                             {
-                                if (r.IsCompleted)
+                                if (innerTask.IsCompletedSuccessfully)
                                 {
                                     newTaskSource.SetResult(innerTask.Result);
                                 }
-                                else if (r.IsCanceled)
+                                else if (innerTask.IsCanceled)
                                 {
                                     newTaskSource.SetCanceled();
                                 }

@@ -79,7 +79,7 @@ namespace Braribex.Identity
             bool createdNew = false;
             // Built-in Users get Modify and Synchronize so the agent process can set this event.
             // If an event with this name already exists, that event is opened instead.
-            EventWaitHandle agentReadyEvent = new EventWaitHandle(false, EventResetMode.AutoReset, _eventName, out createdNew, eventSecurity);
+            EventWaitHandle agentReadyEvent = EventWaitHandleAcl.Create(false, EventResetMode.AutoReset, _eventName, out createdNew, eventSecurity);
 
             Process authenticatorProcess;
             ManualResetEvent watcher;

@@ -1,5 +1,5 @@
 using System.Text;
-using Braribex.Identity.Common.Json.LitJson;
+using LitJson;
 
 namespace Braribex.Identity.Common
 {
