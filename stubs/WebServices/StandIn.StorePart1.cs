@@ -64,11 +64,11 @@ namespace Braribex.Stubs.WebServices
             return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         }
 
-        /// <summary>Decrypts a playtime body with the AES key behind an ironhide session token.</summary>
+        /// <summary>Decrypts a playtime body with the AES key behind an ironhide session token (part 2 issues it).</summary>
         private static JsonObject OpenSession(HttpContext context, JsonObject body)
         {
             string token = context.Request.Headers["X-BRARIBEX-OP-Token"].ToString();
-            if (string.IsNullOrEmpty(token) || !Kind("sessiontoken").TryGetValue(token, out JsonObject session))
+            if (string.IsNullOrEmpty(token) || !Kind("store2-session").TryGetValue(token, out JsonObject session))
             {
                 return null;
             }
@@ -99,6 +99,8 @@ namespace Braribex.Stubs.WebServices
                 }
                 string token = NewToken();
                 Kind("authkey")[token] = new JsonObject { ["accountId"] = accountId };
+                // Part 2's services (e.g. the ironhide session token) know callers by this kind.
+                Kind("store2-token")[token] = new JsonObject { ["accountId"] = accountId };
                 return Json(new JsonObject { ["authKey"] = token });
             });
 
@@ -322,21 +324,22 @@ namespace Braribex.Stubs.WebServices
                 return Json(new JsonObject { ["contents"] = new JsonArray(contents.ToArray()) });
             });
 
-            // Updates: v2 notices compare the caller's versions with the seed; v3 pages the owned apps.
+            // Updates: v2 notices for the caller's owned apps, at the versions the caller names (else 0).
             app.MapPost("/api/update/v2/u/notices/full", async (HttpContext context) =>
             {
-                IResult refused = Caller(context, out _);
+                IResult refused = Caller(context, out string accountId);
                 if (refused != null)
                 {
                     return refused;
                 }
                 JsonObject body = await ReadJsonAsync(context.Request);
+                var named = (body?["appVersions"] as JsonArray ?? new JsonArray())
+                    .ToDictionary(v => (string)v["appId"], v => long.Parse(v["versionId"]?.ToString() ?? "0"));
                 var infos = new JsonArray();
-                foreach (JsonNode version in body?["appVersions"] as JsonArray ?? new JsonArray())
+                foreach (string appId in Records("owned", accountId).Select(r => (string)r["appId"]).Distinct())
                 {
-                    string appId = (string)version["appId"];
                     JsonObject seed = SeedApp(appId);
-                    if (seed != null && (long)seed["versionId"] > long.Parse(version["versionId"]?.ToString() ?? "0"))
+                    if (seed != null && (long)seed["versionId"] > named.GetValueOrDefault(appId))
                     {
                         infos.Add(new JsonObject
                         {
@@ -626,7 +629,7 @@ namespace Braribex.Stubs.WebServices
             app.MapGet(api + "profile/{publicId}", (HttpContext context, string publicId) =>
             {
                 IResult refused = Caller(context, out _);
-                return refused ?? (Users().Contains(publicId) ? Json(Profile(publicId)) : Results.NotFound());
+                return refused ?? (Users().Contains(publicId) ? Json(Profile(publicId)) : Results.NoContent());
             });
 
             app.MapGet(api + "requests", (HttpContext context, string status, string type) =>
@@ -746,7 +749,7 @@ namespace Braribex.Stubs.WebServices
             {
                 ["publicId"] = publicId,
                 ["username"] = (string)seed?["username"] ?? publicId,
-                ["avatar"] = (string)seed?["avatar"] ?? "",
+                ["avatar"] = (string)seed?["avatar"] ?? "https://images.invalid/avatar/" + publicId + ".png",
                 ["friendCount"] = FriendsOf(publicId).Count()
             };
         }
