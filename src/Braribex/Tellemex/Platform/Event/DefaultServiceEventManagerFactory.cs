@@ -294,7 +294,7 @@ namespace Braribex.Tellemex.Platform.Event
             /// </summary>
             private static int GetConnectionRetryCount()
             {
-                var defaultValue = FeatureFactory.Internal.StoreUserConnectionRetryCount;
+                var defaultValue = FeatureFactory.Internal.EventServiceEventRetryCount;
 
                 var retryCount =
                     Config.GetInstance().GetInt("BraribexTellemexPlatformEventServiceEventConnectionRetryCount",
@@ -314,7 +314,7 @@ namespace Braribex.Tellemex.Platform.Event
             /// </summary>
             private static int GetConnectionRetryIntervalInSec()
             {
-                var defaultValue = FeatureFactory.Internal.StoreUserConnectionRetryIntervalInSec;
+                var defaultValue = FeatureFactory.Internal.EventServiceEventConnectionRetryIntervalInSec;
 
                 var retryIntervalInSec =
                     Config.GetInstance().GetInt("BraribexTellemexPlatformEventServiceEventConnectionRetryIntervalInSec",

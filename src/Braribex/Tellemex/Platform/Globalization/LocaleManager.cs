@@ -238,7 +238,7 @@ namespace Braribex.Tellemex.Platform.Globalization
         /// </summary>
         public static string GetLocaleFromConfig(string defaultLocale)
         {
-            var language = string.Empty;
+            var language = defaultLocale;
 
             if (Vita.Core.Runtime.Platform.IsWindows)
             {

@@ -1957,8 +1957,7 @@ namespace Braribex.Tellemex.Platform.Util
 
             public static System.Uri GetPartnerUtomikContentServiceUri()
             {
-                // Fixed address with no config key and no setter behind it.
-                return new System.Uri("https://api.utomik.com/v1/applications");
+                return new System.Uri(Braribex.Vita.Core.Config.Config.GetInstance().Get("BraribexTellemexPlatformPartnerUtomikContentServiceUri", "https://api.utomik.com/v1/applications"));
             }
 
             public static int GetPartnerUtomikContentValidTimeInMilli()
