@@ -11,12 +11,12 @@ namespace Braribex.Tests.StorePart1
         public void TokenTheServiceRejectsOrBlankTokenGivesInvalidToken()
         {
             var (id, _) = Store1.NewAccount();
-            var unknown = ServiceManagerFactory.GetInstance(id, "not-issued-by-the-service");
+            var content = new BundledContentManager.BundledContentInfo { AppId = "app-skyline", OfferId = "offer-skyline-bundle", ProductId = "app-skyline" };
 
-            Assert.Equal(ContentConsentManager.GetContentTitleStatus.InvalidToken,
-                unknown.GetServiceManager<ContentConsentManager>().GetContentTitle(ServiceManagerFactory.SyncType.FullSync, "app-orchard", "ck-orchard").Status);
-            Assert.Equal(ContentConsentManager.GetContentTitleStatus.InvalidToken,
-                ServiceManagerFactory.GetInstance(id, " ").GetServiceManager<ContentConsentManager>().GetContentTitle(ServiceManagerFactory.SyncType.FullSync, "app-orchard", "ck-orchard").Status);
+            Assert.Equal(BundledContentManager.RegisterStatus.InvalidToken,
+                BundledContentManagerFactory.GetInstance(id, "not-issued-by-the-service").GetBundledContentManager().RegisterBundledContentToUser(content));
+            Assert.Equal(ContentKeyManager.WrapperKeyStatus.InvalidToken,
+                ContentKeyManagerFactory.GetInstance(id, " ").GetContentKeyManager().GetWrapperKey("app-orchard").Status);
         }
 
         [Fact]
@@ -42,10 +42,13 @@ namespace Braribex.Tests.StorePart1
         }
 
         [Fact]
-        public void MissingOrBlankAccountGivesEmptyResults()
+        public void BlankAccountGivesInvalidDataAndNoLicences()
         {
-            Assert.Empty(ContentSeatManagerFactory.GetInstance("", "token").GetContentSeatManager().GetContentSeatList("app-orchard"));
-            Assert.Empty(ContentLicensingManagerV2Factory.GetInstance(" ", "token").GetContentLicensingManager().LoadContentLicensingList());
+            var (id, token) = Store1.NewAccount();
+            Store1.Own(id, "app-orchard");
+
+            Assert.Equal(ContentKeyManager.LicenseStatus.InvalidData, ContentKeyManagerFactory.GetInstance(" ", token).GetContentKeyManager().GetLicense("app-orchard").Status);
+            Assert.Empty(ContentLicensingManagerV2Factory.GetInstance(" ", token).GetContentLicensingManager().LoadContentLicensingList());
         }
     }
 }
