@@ -107,7 +107,7 @@ namespace Braribex.Tellemex.Platform.Store
                     }
 
                     // Get Update V3 JSON.
-                    var updateV3 = await WebService.GetDownloadEssentialsV3Async(accountProxy, ClientProfileFactory.GetInstance().GetClientProfile().GetTags().ToArray(), downloadInfo.AppId, downloadInfo.Branch, _cancellationTokenSource.Token).ConfigureAwait(false);
+                    var updateV3 = await WebService.GetDownloadEssentialsV3Async(accountProxy, downloadInfo.AppId, downloadInfo.Branch, ClientProfileFactory.GetInstance().GetClientProfile().GetTags().ToArray(), _cancellationTokenSource.Token).ConfigureAwait(false);
                     // OnErrorHandled returns true on failure, and the job then stops without going
                     // on to later apps.
                     if (OnErrorHandled(updateV3))

@@ -141,7 +141,7 @@ namespace Braribex.Tellemex.Platform.Store
             }
 
             /// <summary>
-            /// The cache is read first and is the answer only for OnlyLocal. Otherwise the network
+            /// The cache is read first and is the answer only for UseCache. Otherwise the network
             /// result replaces it, whether the fetch succeeded or not.
             /// </summary>
             protected override async Task<GetNotificationListResult> OnGetNotificationListAsync
@@ -161,7 +161,7 @@ namespace Braribex.Tellemex.Platform.Store
                     await
                         GetNotificationListFromPreferencesAsync(accountId, serviceUri.ToString(), timestampInMilli)
                             .ConfigureAwait(false);
-                if (syncType == SyncType.OnlyLocal)
+                if (syncType == SyncType.UseCache)
                 {
                     return result;
                 }
@@ -392,7 +392,7 @@ namespace Braribex.Tellemex.Platform.Store
                 var timestampInMilli = Convert.ToTimestampInMilli(DateTime.UtcNow);
                 var result =
                     GetNotificationListFromPreferences(accountId, serviceUri.ToString(), timestampInMilli);
-                if (syncType == SyncType.OnlyLocal)
+                if (syncType == SyncType.UseCache)
                 {
                     return result;
                 }

@@ -399,10 +399,10 @@ namespace Braribex.Tellemex.Platform.Store
                 // Taken before the fetch, so the stored timestamp is the time of the request, not
                 // of its completion.
                 var checkedTimeInMilli = Braribex.Vita.Core.Util.Convert.ToTimestampInMilli(DateTime.UtcNow);
-                // In AsyncFromCache mode the cached result is returned even when the read failed,
+                // In UseCache mode the cached result is returned even when the read failed,
                 // so a missing or unreadable entry reaches the caller with InvalidData. Any other
                 // sync type always goes to the server and saves what it gets.
-                if (SyncType.AsyncFromCache == syncType)
+                if (SyncType.UseCache == syncType)
                 {
                     // Refresh when the entry is older than the valid time, or when it is stamped
                     // in the future after the clock was set back. With a valid time of 60000 ms
@@ -473,7 +473,7 @@ namespace Braribex.Tellemex.Platform.Store
 
                 var result = await GetGroupAppListFromPreferencesAsync(accountId, serviceUri.ToString()).ConfigureAwait(false);
                 var checkedTime = Braribex.Vita.Core.Util.Convert.ToTimestampInMilli(DateTime.UtcNow);
-                if (SyncType.AsyncFromCache == syncType)
+                if (SyncType.UseCache == syncType)
                 {
                     // Same staleness test as OnGetAppInfoAsync, comparing milliseconds.
                     if ((result.CheckedTime + GetValidTimeInMilli() < checkedTime) || (checkedTime < result.CheckedTime))
@@ -531,7 +531,7 @@ namespace Braribex.Tellemex.Platform.Store
 
                 var result = await GetSubscriberListFromPreferencesAsync(accountId, serviceUri.ToString()).ConfigureAwait(false);
                 var checkedTime = Braribex.Vita.Core.Util.Convert.ToTimestampInMilli(DateTime.UtcNow);
-                if (SyncType.AsyncFromCache == syncType)
+                if (SyncType.UseCache == syncType)
                 {
                     // Same staleness test as OnGetAppInfoAsync.
                     if ((result.CheckedTime + GetValidTimeInMilli() < checkedTime) || (checkedTime < result.CheckedTime))
@@ -1451,7 +1451,7 @@ namespace Braribex.Tellemex.Platform.Store
 
                 var result = GetAppInfoFromPreferences(accountId, serviceUri.ToString());
                 var checkedTimeInMilli = Braribex.Vita.Core.Util.Convert.ToTimestampInMilli(DateTime.UtcNow);
-                if (SyncType.AsyncFromCache == syncType)
+                if (SyncType.UseCache == syncType)
                 {
                     if ((result.CheckedTimeInMilli + GetValidTimeInMilli() < checkedTimeInMilli) || (checkedTimeInMilli < result.CheckedTimeInMilli))
                     {
@@ -1514,7 +1514,7 @@ namespace Braribex.Tellemex.Platform.Store
 
                 var result = GetGroupAppListFromPreferences(accountId, serviceUri.ToString());
                 var checkedTime = Braribex.Vita.Core.Util.Convert.ToTimestampInMilli(DateTime.UtcNow);
-                if (SyncType.AsyncFromCache == syncType)
+                if (SyncType.UseCache == syncType)
                 {
                     if ((result.CheckedTime + GetValidTimeInMilli() < checkedTime) || (checkedTime < result.CheckedTime))
                     {
@@ -1574,7 +1574,7 @@ namespace Braribex.Tellemex.Platform.Store
 
                 var result = GetSubscriberListFromPreferences(accountId, serviceUri.ToString());
                 var checkedTime = Braribex.Vita.Core.Util.Convert.ToTimestampInMilli(DateTime.UtcNow);
-                if (SyncType.AsyncFromCache == syncType)
+                if (SyncType.UseCache == syncType)
                 {
                     if ((result.CheckedTime + GetValidTimeInMilli() < checkedTime) || (checkedTime < result.CheckedTime))
                     {

@@ -166,7 +166,7 @@ namespace Braribex.Tellemex.Platform.Store
             /// Same retry, auth and cancel rules as the v2 call, but against the v3 URL. It sends a
             /// flat body and returns the first entry of "downloadInfo".
             /// </summary>
-            private static async Task<OperationResult<JsonObject>> GetDownloadEssentialsV3Async(
+            internal static async Task<OperationResult<JsonObject>> GetDownloadEssentialsV3Async(
                 AccountProxy accountProxy, string appId, AppBranch branch, string[] ecTags, CancellationToken cancellationToken)
             {
                 var url = DownloadConfig.GetUpdateV3DownloadUriWith(accountProxy);

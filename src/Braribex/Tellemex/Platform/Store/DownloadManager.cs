@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using Braribex.Vita.Core.Log;
 using Braribex.Tellemex.Platform.Identity;
 using Braribex.Tellemex.Platform.Util;
-using Braribex.Tellemex.Platform.Setting;
 #endregion
 
 namespace Braribex.Tellemex.Platform.Store
@@ -39,7 +38,7 @@ namespace Braribex.Tellemex.Platform.Store
 
         public class EventInfo
         {
-            public EventInfo(string downloadId, DownloadIdentity downloadIdentity, DownloadEvent downloadEvent, OperationResult eventOperationResult, string extra = null)
+            public EventInfo(string downloadId, DownloadIdentity downloadIdentity, DownloadEvent downloadEvent, OperationResult eventOperationResult = null, string extra = null)
             {
                 DownloadId = downloadId;
                 DownloadIdentity = downloadIdentity;
@@ -374,12 +373,12 @@ namespace Braribex.Tellemex.Platform.Store
             }
 
             /// <summary>
-            /// AppBranch.Normal reads the plain key; every other branch reads the Beta key.
+            /// AppBranch.Production reads the plain key; every other branch reads the Beta key.
             /// </summary>
             internal static string GetNetMethodServiceUrlWith(AppBranch branch)
             {
                 string netMethodServiceUrl;
-                if (branch == AppBranch.Normal)
+                if (branch == AppBranch.Production)
                 {
                     netMethodServiceUrl = Braribex.Vita.Core.Config.Config.GetInstance().Get(
                     "BraribexTellemexPlatformStoreDownloadNetMethodUri", FeatureFactory.Internal.StoreDownloadNetMethodUri);
@@ -399,7 +398,7 @@ namespace Braribex.Tellemex.Platform.Store
             internal static string GetNetMethodServiceV2UrlWith(AppBranch branch)
             {
                 string netMethodServiceUrl;
-                if (branch == AppBranch.Normal)
+                if (branch == AppBranch.Production)
                 {
                     netMethodServiceUrl = Braribex.Vita.Core.Config.Config.GetInstance().Get(
                     "BraribexTellemexPlatformStoreDownloadNetMethodV2Uri", FeatureFactory.Internal.StoreDownloadNetMethodV2Uri);

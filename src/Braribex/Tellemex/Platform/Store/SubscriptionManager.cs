@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Threading.Tasks;
 using Braribex.Tellemex.Platform.Identity;
-using Braribex.Tellemex.Platform.Identity.ServiceManagerFactory;
+using static Braribex.Tellemex.Platform.Identity.ServiceManagerFactory;
 using Braribex.Tellemex.Platform.Store;
 using Braribex.Tellemex.Platform.Util;
 using Braribex.Vita.Core.Log;

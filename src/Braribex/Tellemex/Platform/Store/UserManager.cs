@@ -108,6 +108,7 @@ namespace Braribex.Tellemex.Platform.Store
         public enum SocialEventExpiration
         {
             All = 0,
+            Unknown = All,
             [System.ComponentModel.Description("true")]
             Expired,
             [System.ComponentModel.Description("false")]
@@ -194,6 +195,7 @@ namespace Braribex.Tellemex.Platform.Store
         public enum SocialEventStatus
         {
             All = 0,
+            Unknown = All,
             [System.ComponentModel.Description("read")]
             Read,
             [System.ComponentModel.Description("unread")]
@@ -210,6 +212,7 @@ namespace Braribex.Tellemex.Platform.Store
         public enum SocialEventType
         {
             All = 0,
+            Unknown = All,
             [System.ComponentModel.Description("friendRequest")]
             FriendRequest,
             [System.ComponentModel.Description("gameRequest")]
