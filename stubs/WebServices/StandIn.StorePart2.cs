@@ -290,6 +290,13 @@ namespace Braribex.Stubs.WebServices
 
             app.MapPost(Base + "/requestsubscription", (HttpContext context) => Store2Quickpay(context, (accountId, body) =>
             {
+                // A plan's price comes from the seed; without a plan the order names its price.
+                string planPrice = (string)seed["quickpayPlans"]?[(string)body["plan_id"] ?? ""];
+                string price = planPrice ?? (string)body["price"];
+                if (price == null || (body["plan_id"] != null && planPrice == null))
+                {
+                    return Json(new JsonObject { ["code"] = "400.101", ["message"] = "unknown plan or price" }, 400);
+                }
                 string subscriptionId = NewToken();
                 JsonObject order = new JsonObject
                 {
@@ -297,7 +304,7 @@ namespace Braribex.Stubs.WebServices
                     ["charge_period"] = body["charge_period"]?.DeepClone() ?? new JsonObject { ["time_type"] = "month", ["value"] = 1 },
                     ["free_trial_period"] = body["free_trial_period"]?.DeepClone() ?? new JsonObject { ["time_type"] = "day", ["value"] = 0 },
                     ["number_of_charge_period"] = (int?)body["number_of_charge_period"] ?? 1, ["order_id"] = NewToken(),
-                    ["plan_id"] = (string)body["plan_id"] ?? "", ["plan_name"] = (string)body["plan_id"] ?? "", ["price"] = (string)body["price"] ?? "0",
+                    ["plan_id"] = (string)body["plan_id"] ?? "", ["plan_name"] = (string)body["plan_id"] ?? "", ["price"] = price,
                     ["subscribed_timestamp"] = 0, ["subscription_id"] = subscriptionId, ["status"] = "created"
                 };
                 Kind("store2-qp-subscription")[subscriptionId] = order;
