@@ -61,13 +61,12 @@ namespace Braribex.Tests.StorePart2
             StandIn.Kind("store2-owned")[id] = new JsonObject { [appId] = true };
             beforeDownload?.Invoke(source);
 
-            var listener = new Listener();
+            var infos = new List<DownloadManager.DownloadInfo> { new DownloadManager.DownloadInfo(appId, "1.0", DownloadManager.AppBranch.Production, dest, null, 0, true) };
+            var listener = new Listener { DownloadId = DownloadManager.Utils.CreateDownloadId(infos).RetValue };
             var manager = DownloadManager.GetInstance();
             manager.AddEventListener(listener);
             manager.AddProgressListener(listener);
-            var infos = new List<DownloadManager.DownloadInfo> { new DownloadManager.DownloadInfo(appId, "1.0", DownloadManager.AppBranch.Production, dest, null, 0, true) };
-            listener.DownloadId = manager.StartDownload(id, token, infos).RetValue;
-            Assert.NotNull(listener.DownloadId);
+            Assert.Equal(listener.DownloadId, manager.StartDownload(id, token, infos).RetValue);
             Assert.True(listener.End.Task.Wait(TimeSpan.FromSeconds(60)));
             return (listener, source, dest);
         }
