@@ -201,7 +201,8 @@ namespace Braribex.Tellemex.Platform.Identity
         public enum SyncType
         {
             UseCache,
-            FullSync
+            FullSync,
+            Local = UseCache
         }
 
         /// <summary>
@@ -467,7 +468,7 @@ namespace Braribex.Tellemex.Platform.Identity
         private static Dictionary<string, AccountProfileManagerFactory> Instances { get; } = new Dictionary<string, AccountProfileManagerFactory>();
 
         private static readonly object InstancesLock = new object();
-        private static Type _defaultType = typeof(AccountMetadataManagerFactory);
+        private static Type _defaultType = typeof(AccountProfileManagerFactory);
 
         public static void Register<T>() where T : AccountProfileManagerFactory
         {

@@ -7,6 +7,8 @@ using Braribex.Vita.Core.Preference;
 using Braribex.Vita.Core.Util;
 using Braribex.Tellemex.Platform.Preference;
 using Braribex.Tellemex.Platform.Util;
+using Convert = Braribex.Vita.Core.Util.Convert;
+using Crypto = Braribex.Vita.Core.Crypto;
 
 
 namespace Braribex.Tellemex.Platform.Identity

@@ -312,7 +312,12 @@ namespace Braribex.Tellemex.Platform.Identity
 
             FullSync = 1,
 
-            DiffSync = 2
+            DiffSync = 2,
+            Async = UseCache,
+            Cache = UseCache,
+            FromCache = UseCache,
+            PrefOnly = UseCache,
+            AsAvailable = UseCache
         }
     }
 }
