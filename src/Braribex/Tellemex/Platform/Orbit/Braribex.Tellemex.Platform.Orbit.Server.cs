@@ -49,13 +49,40 @@ namespace Braribex.Tellemex.Platform.Orbit
 
         public static void SetHostId(string hostId)
         {
-            if (!Platform.IsWindows)
+            if (!Vita.Core.Runtime.Platform.IsWindows)
             {
                 Logger.GetInstance(typeof(Server)).Error("Called on non-supported platform");
                 return;
             }
 
             Windows.MessageProxySetHostIdInPlatform(hostId);
+        }
+
+        /// <summary>
+        /// Adds one listener of each kind, made by its factory for the signed-in account, to the
+        /// message proxy. The legacy listeners take the same ids, so they are left out.
+        /// </summary>
+        public static void Start(Identity.Account account)
+        {
+            if (!Vita.Core.Runtime.Platform.IsWindows)
+            {
+                Logger.GetInstance(typeof(Server)).Error("Called on non-supported platform");
+                return;
+            }
+
+            foreach (var listener in new IMessageListener[]
+                     {
+                         ContentKeyListenerFactory.GetInstance(account).GetContentKeyListener(),
+                         UserProfileListenerFactory.GetInstance(account).GetUserProfileListener(),
+                         UserDlcListenerFactory.GetInstance(account).GetUserDlcListener(),
+                         PartnerListenerFactory.GetInstance(account).GetPartnerListener(),
+                         EventListenerFactory.GetInstance().GetEventListener(),
+                         ContentInstallListenerFactory.GetInstance().GetContentInstallListener(),
+                         ClientProfileListenerFactory.GetInstance().GetClientProfileListener()
+                     })
+            {
+                MessageProxy.AddMessageListener(listener);
+            }
         }
 
         public static void SendResponseTo(ITransfer transfer, byte[] response)
@@ -449,7 +476,7 @@ namespace Braribex.Tellemex.Platform.Orbit
                 OnMessageReceiveHandler = OnMyMessageReceive;
 
                 //load API dll
-                Platform.LoadNativeLib(IntPtr.Size == 8 ? "x64/tellemex_platform_api64.dll" : "x86/tellemex_platform_api.dll");
+                Vita.Core.Runtime.Platform.LoadNativeLib(IntPtr.Size == 8 ? "x64/tellemex_platform_api64.dll" : "x86/tellemex_platform_api.dll");
 
                 var provider = new Provider
                 {

@@ -27,15 +27,15 @@ namespace Braribex.Tellemex.Platform.Orbit
             switch (messageId)
             {
                 // The version 1 and 2 license ids share one handler, as do both wrap key ids.
-                case (int)ContentKeyListener.MessageId.LicenseMessage:
-                case (int)ContentKeyListener.MessageId.LicenseMessageV2:
+                case (int)ContentKeyListener.MessageId.License:
+                case (int)ContentKeyListener.MessageId.License2:
                     OnReceiveLicenseMessage(transfer);
                     break;
-                case (int)ContentKeyListener.MessageId.PublicKeyMessage:
+                case (int)ContentKeyListener.MessageId.PublicKey:
                     OnReceivePublicKeyMessage(transfer);
                     break;
-                case (int)ContentKeyListener.MessageId.WrapKeyMessage:
-                case (int)ContentKeyListener.MessageId.WrapKeyMessageV2:
+                case (int)ContentKeyListener.MessageId.WrapKey:
+                case (int)ContentKeyListener.MessageId.WrapKeyForce:
                     OnReceiveWrapKeyMessage(transfer);
                     break;
                 // Unknown ids are reported as not handled.

@@ -18,7 +18,7 @@ namespace Braribex.Tellemex.Platform.Orbit
         public bool OnMessageReceive(int messageId, Server.ITransfer transfer)
         {
             var ret = true;
-            if (messageId == (int) UserDlcListener.MessageId.GetDlcIsReadyMessage)
+            if (messageId == (int) UserDlcListener.MessageId.GetDlcIsReady)
             {
                 OnReceiveGetDlcIsReadyMessage(transfer);
             }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Braribex.Tellemex.Platform.Identity;
 using Braribex.Tellemex.Platform.Net;
 using Braribex.Vita.Core.Log;
-using Server = Braribex.Tellemex.Platform.Net.Server;
 
 namespace Braribex.Tellemex.Platform.Orbit {
 	/// <summary>

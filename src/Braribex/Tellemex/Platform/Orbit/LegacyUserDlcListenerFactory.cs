@@ -1,0 +1,7 @@
+namespace Braribex.Tellemex.Platform.Orbit
+{
+    internal abstract class LegacyUserDlcListenerFactory
+    {
+        protected abstract LegacyUserDlcListener OnGetLegacyUserDlcListener();
+    }
+}
