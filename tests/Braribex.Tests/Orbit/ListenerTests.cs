@@ -6,6 +6,7 @@ using System.Text.Json.Nodes;
 using Braribex.Stubs.WebServices;
 using Braribex.Tellemex.Platform.Identity;
 using Braribex.Tellemex.Platform.Orbit;
+using Braribex.Tellemex.Platform.Store;
 using Xunit;
 
 namespace Braribex.Tests.Orbit
@@ -84,6 +85,8 @@ namespace Braribex.Tests.Orbit
         [Fact]
         public void Licence_request_is_refused_with_the_mapped_code()
         {
+            WebStandIn.Point("BraribexTellemexPlatformStoreClientProfileUri", "api/dmvr/v1/profile-tag");
+            ClientProfileFactory.GetInstance().GetClientProfile().Initialize();
             var listener = ContentKeyListenerFactory.GetInstance(_id, _token).GetContentKeyListener();
 
             var reply = Send(listener, (int)ContentKeyListener.MessageId.License2, "{\"appId\":\"app-orchard\"}");
@@ -130,7 +133,7 @@ namespace Braribex.Tests.Orbit
         {
             var listener = PartnerListenerFactory.GetInstance(_id, _token).GetPartnerListener();
 
-            var reply = Send(listener, (int)PartnerListener.MessageId.GetUserTokenMessage, "{\"appId\":\"app-orchard\",\"tokenType\":\"user\"}");
+            var reply = Send(listener, (int)PartnerListener.MessageId.GetUserTokenMessage, "{\"appId\":\"app-orchard\",\"tokenType\":\"userToken\"}");
 
             Assert.Equal(0, (int)reply.Json(0)["statusCode"]);
             var token = (string)JsonNode.Parse((string)reply.Json(0)["message"])["token"];
@@ -157,8 +160,7 @@ namespace Braribex.Tests.Orbit
                 "{\"session_id\":\"s1\",\"api_name\":\"License.Get\",\"app_id\":\"" + appId + "\",\"api_result\":\"43200\"}");
 
             Assert.Equal(0, BitConverter.ToInt32(reply.Responses[0], 0));
-            var sent = StandIn.Kind("event").Values.Single(e => (string)e["params"]?["a0"] == appId);
-            Assert.Equal("com.braribex.tellemex.sdk", (string)sent["client_id"]);
+            var sent = StandIn.Kind("event").Values.Single(e => (string)e["client_id"] == "com.braribex.tellemex.sdk" && (string)e["params"]["a0"] == appId);
             Assert.Equal("License.Get", (string)sent["params"]["ev"]);
             Assert.Equal("43200", (string)sent["params"]["a2"]);
         }
