@@ -101,7 +101,7 @@ namespace Braribex.Tellemex.Platform.Diagnostics
                         return runtimePath;
                     }
                 }
-                catch (System.Exception)
+                catch (global::System.Exception)
                 {
                     Logger.GetInstance(typeof(Windows)).Error(
                         "Can not get runtime path. original path string: " + path,

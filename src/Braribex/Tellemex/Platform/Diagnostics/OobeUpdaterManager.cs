@@ -1,7 +1,7 @@
 namespace Braribex.Tellemex.Platform.Diagnostics
 {
-    using System.Collections.Generic;
-    using System.IO;
+    using global::System.Collections.Generic;
+    using global::System.IO;
     using Braribex.Vita.Core.Crypto;
     using Braribex.Vita.Core.Diagnostics;
     using Braribex.Vita.Core.Json;
@@ -389,7 +389,7 @@ namespace Braribex.Tellemex.Platform.Diagnostics
                         return fetchedRuntimePath;
                     }
                 }
-                catch (System.Exception)
+                catch (global::System.Exception)
                 {
                     Logger.GetInstance(typeof(Windows)).Error("Can not get runtime path. original path string: " + outdatedOobeUpdaterPath, "GetRuntimePath");
                 }
@@ -443,7 +443,7 @@ namespace Braribex.Tellemex.Platform.Diagnostics
                     oobeUpdaterProcessName = oobeUpdaterProcessName.Substring(0, oobeUpdaterProcessName.Length - ".exe".Length);
                 }
                 
-                var oobeUpdaterProcessList = System.Diagnostics.Process.GetProcessesByName(oobeUpdaterProcessName);
+                var oobeUpdaterProcessList = global::System.Diagnostics.Process.GetProcessesByName(oobeUpdaterProcessName);
                 if (oobeUpdaterProcessList.Length == 0)
                 {
                     return false;
@@ -514,17 +514,17 @@ namespace Braribex.Tellemex.Platform.Diagnostics
                     return false;
                 }
 
-                var startInfo = new System.Diagnostics.ProcessStartInfo
+                var startInfo = new global::System.Diagnostics.ProcessStartInfo
                 {
                     Arguments = param,
                     CreateNoWindow = true,
                     FileName = oobeUpdaterInfo.UpdaterPath.FullName,
-                    WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden
+                    WindowStyle = global::System.Diagnostics.ProcessWindowStyle.Hidden
                 };
 
                 try
                 {
-                    using (var process = System.Diagnostics.Process.Start(startInfo))
+                    using (var process = global::System.Diagnostics.Process.Start(startInfo))
                     {
                         if (process != null)
                         {
@@ -535,7 +535,7 @@ namespace Braribex.Tellemex.Platform.Diagnostics
                         }
                     }
                 }
-                catch (System.Exception e)
+                catch (global::System.Exception e)
                 {
                     Logger.GetInstance(typeof(Windows)).Warn("Can not launch OOBE Updater successfully: " + e.Message, "LaunchUpdaterForResult");
                     return false;

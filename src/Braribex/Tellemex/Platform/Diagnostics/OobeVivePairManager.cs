@@ -1,7 +1,7 @@
 namespace Braribex.Tellemex.Platform.Diagnostics
 {
-    using System.Collections.Generic;
-    using System.IO;
+    using global::System.Collections.Generic;
+    using global::System.IO;
     using Braribex.Vita.Core.Diagnostics;
     using Braribex.Vita.Core.Log;
     using Braribex.Vita.Core.Runtime;
@@ -97,14 +97,14 @@ namespace Braribex.Tellemex.Platform.Diagnostics
                 return false;
             }
 
-            System.Diagnostics.Process process = null;
+            global::System.Diagnostics.Process process = null;
             try
             {
                 var executablePath = executableFileInfo.FullName;
 
                 Logger.GetInstance(typeof(OobeVivePairManager)).Info("Try to launch VivePair via executable: \"" + executablePath + "\"", "LaunchRuntimeViaExecutable");
 
-                process = new System.Diagnostics.Process
+                process = new global::System.Diagnostics.Process
                 {
                     StartInfo =
                     {
@@ -116,7 +116,7 @@ namespace Braribex.Tellemex.Platform.Diagnostics
 
                 return process.Start();
             }
-            catch (System.Exception e)
+            catch (global::System.Exception e)
             {
                 Logger.GetInstance(typeof(OobeVivePairManager)).Error("Can not launch VivePair: " + e.Message, "LaunchRuntimeViaExecutable");
             }
@@ -211,7 +211,7 @@ namespace Braribex.Tellemex.Platform.Diagnostics
                         return fetchedRuntimePath;
                     }
                 }
-                catch (System.Exception)
+                catch (global::System.Exception)
                 {
                     Logger.GetInstance(typeof(Windows)).Error("Can not get runtime path. original path string: " + outdatedOobeVivePairPath, "GetRuntimePath");
                 }
@@ -236,7 +236,7 @@ namespace Braribex.Tellemex.Platform.Diagnostics
                     oobeVivePairProcessName = oobeVivePairProcessName.Substring(0, oobeVivePairProcessName.Length - ".exe".Length);
                 }
 
-                var oobeVivePairProcessList = System.Diagnostics.Process.GetProcessesByName(oobeVivePairProcessName);
+                var oobeVivePairProcessList = global::System.Diagnostics.Process.GetProcessesByName(oobeVivePairProcessName);
                 if (oobeVivePairProcessList.Length == 0)
                 {
                     return false;
@@ -262,7 +262,7 @@ namespace Braribex.Tellemex.Platform.Diagnostics
                 }
 
                 var isAllKilled = true;
-                var oobeVivePairProcessList = System.Diagnostics.Process.GetProcessesByName(oobeVivePairProcessName);
+                var oobeVivePairProcessList = global::System.Diagnostics.Process.GetProcessesByName(oobeVivePairProcessName);
                 foreach (var oobeVivePairProcess in oobeVivePairProcessList)
                 {
                     try
@@ -274,7 +274,7 @@ namespace Braribex.Tellemex.Platform.Diagnostics
                         oobeVivePairProcess.Kill();
                         oobeVivePairProcess.WaitForExit(5000);
                     }
-                    catch (System.Exception e)
+                    catch (global::System.Exception e)
                     {
                         isAllKilled = false;
                         Logger.GetInstance(typeof(Windows)).Error("Can not kill TellemexVR process: " + e.Message, "KillRuntimeInPlatform");

@@ -18,6 +18,17 @@ namespace Braribex.Tellemex.Platform.Diagnostics
             public string Version { get; set; }
         }
 
+        /// <summary>
+        /// Reads a value of an Uninstall entry in the registry view its parent key was opened in.
+        /// </summary>
+        private static string GetStringValue(RegistryKey uninstallKey, string name, string valueName)
+        {
+            using (var entryKey = uninstallKey.OpenSubKey(name))
+            {
+                return entryKey?.GetValue(valueName) as string;
+            }
+        }
+
         public static bool IsInstalled(string packageName)
         {
             return IsInstalledOnWindows(packageName);
@@ -51,7 +62,7 @@ namespace Braribex.Tellemex.Platform.Diagnostics
                         // Subkey names are opaque ids; only their DisplayName is compared.
                         foreach (string path in registryKey2.GetSubKeyNames())
                         {
-                            string stringValue = Braribex.Vita.Core.Util.Registry.GetStringValue(Braribex.Vita.Core.Util.Registry.Hive.LocalMachine, "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" + path, "DisplayName");
+                            string stringValue = GetStringValue(registryKey2, path, "DisplayName");
                             if (packageName.Equals(stringValue, StringComparison.CurrentCultureIgnoreCase))
                             {
                                 return true;
@@ -88,12 +99,12 @@ namespace Braribex.Tellemex.Platform.Diagnostics
                         }
                         foreach (string name in registryKey2.GetSubKeyNames())
                         {
-                            string stringValue = Braribex.Vita.Core.Util.Registry.GetStringValue(Braribex.Vita.Core.Util.Registry.Hive.LocalMachine, "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" + name, "DisplayName");
+                            string stringValue = GetStringValue(registryKey2, name, "DisplayName");
                             // Entries without a DisplayName are skipped; Version may be null when
                             // DisplayVersion is absent.
                             if (!string.IsNullOrWhiteSpace(stringValue))
                             {
-                                string stringValue2 = Braribex.Vita.Core.Util.Registry.GetStringValue(Braribex.Vita.Core.Util.Registry.Hive.LocalMachine, "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\" + name, "DisplayVersion");
+                                string stringValue2 = GetStringValue(registryKey2, name, "DisplayVersion");
                                 var item = new Package
                                 {
                                     Name = stringValue,

@@ -264,7 +264,7 @@ namespace Braribex.Tellemex.Platform.Diagnostics
 
             try
             {
-                return new Uri("http://store.steampowered.com/api/appdetails/?appids=" + targetAppId);
+                return new Uri(Config.GetInstance().Get("BraribexTellemexPlatformDiagnosticsSteamAppDetailsUri", "http://store.steampowered.com/api/appdetails/") + "?appids=" + targetAppId);
             }
             catch (Exception ex)
             {

@@ -18,7 +18,7 @@ namespace Braribex.Tellemex.Platform.Diagnostics
         public static List<TellemexClientInfo> GetRuntimeList()
         {
             List<TellemexClientInfo> result = null;
-            if (Platform.IsWindows)
+            if (Braribex.Vita.Core.Runtime.Platform.IsWindows)
             {
                 result = Windows.GetRuntimeListInPlatform();
             }

@@ -24,7 +24,7 @@ namespace Braribex.Tellemex.Platform.Diagnostics
         public static List<TellemexDesktopInfo> GetRuntimeList()
         {
             List<TellemexDesktopInfo> result = null;
-            if (Platform.IsWindows)
+            if (Braribex.Vita.Core.Runtime.Platform.IsWindows)
             {
                 result = Windows.GetRuntimeListInPlatform();
             }
@@ -49,7 +49,7 @@ namespace Braribex.Tellemex.Platform.Diagnostics
 
         private static bool IsRuntimeRunning(TellemexDesktopInfo tellemexDesktopInfo)
         {
-            return Platform.IsWindows && Windows.IsRuntimeRunningInPlatform(tellemexDesktopInfo);
+            return Braribex.Vita.Core.Runtime.Platform.IsWindows && Windows.IsRuntimeRunningInPlatform(tellemexDesktopInfo);
         }
 
         /// <summary>
@@ -107,7 +107,7 @@ namespace Braribex.Tellemex.Platform.Diagnostics
 
         private static bool KillRuntime(TellemexDesktopInfo tellemexDesktopInfo)
         {
-            return Platform.IsWindows && Windows.KillRuntimeInPlatform(tellemexDesktopInfo);
+            return Braribex.Vita.Core.Runtime.Platform.IsWindows && Windows.KillRuntimeInPlatform(tellemexDesktopInfo);
         }
 
         /// <summary>
@@ -201,7 +201,7 @@ namespace Braribex.Tellemex.Platform.Diagnostics
             /// </summary>
             public static bool IsActive()
             {
-                string machineId = Platform.GetMachineId();
+                string machineId = Braribex.Vita.Core.Runtime.Platform.GetMachineId();
                 Uri uri = new Uri("http://localhost:35447/BRARIBEX.VR.Marketplace.StoreServices/StoreManagerWebServer/Echo?message=" + machineId);
                 var request = WebRequestFactory.GetInstance().GetHttpWebRequest(uri);
                 if (request == null)
@@ -448,13 +448,13 @@ namespace Braribex.Tellemex.Platform.Diagnostics
             }
 
             /// <summary>
-            /// Stops in order: launcher, then desktop, then helper. The &amp;&amp; chain skips the
-            /// later ones after the first failure. The service executable is never stopped here.
+            /// Stops in order: launcher, then service, then helper. The &amp;&amp; chain skips the
+            /// later ones after the first failure.
             /// </summary>
             internal static bool KillRuntimeInPlatform(TellemexDesktopInfo tellemexDesktopInfo)
             {
                 bool tellemexLauncherKilled = KillRuntimeProcessFrom(tellemexDesktopInfo?.LaunchPath);
-                bool tellemexDesktopKilled = tellemexLauncherKilled && KillRuntimeProcessFrom(tellemexDesktopInfo?.TellemexDesktopPath);
+                bool tellemexDesktopKilled = tellemexLauncherKilled && KillRuntimeProcessFrom(tellemexDesktopInfo?.TellemexDesktopServicePath);
                 return tellemexDesktopKilled && KillRuntimeProcessFrom(tellemexDesktopInfo?.TellemexDesktopHelperPath);
             }
 

@@ -17,7 +17,7 @@ namespace Braribex.Tellemex.Platform.Diagnostics
         public static List<TellemexDiagnosticsInfo> GetRuntimeList()
         {
             List<TellemexDiagnosticsInfo> result = null;
-            if (Platform.IsWindows)
+            if (Braribex.Vita.Core.Runtime.Platform.IsWindows)
             {
                 result = Windows.GetRuntimeListInPlatform();
             }

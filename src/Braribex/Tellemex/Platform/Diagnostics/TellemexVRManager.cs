@@ -19,7 +19,7 @@ namespace Braribex.Tellemex.Platform.Diagnostics
         /// </summary>
         public static async Task<bool> StartPreviewAsync(string appId)
         {
-            return Platform.IsWindows && await OobeTellemexVRManager.Windows.StartPreviewInPlatformAsync(appId).ConfigureAwait(false);
+            return Braribex.Vita.Core.Runtime.Platform.IsWindows && await OobeTellemexVRManager.Windows.StartPreviewInPlatformAsync(appId).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -28,7 +28,7 @@ namespace Braribex.Tellemex.Platform.Diagnostics
         public static List<TellemexVRInfo> GetRuntimeList()
         {
             List<TellemexVRInfo> result = null;
-            if (Platform.IsWindows)
+            if (Braribex.Vita.Core.Runtime.Platform.IsWindows)
             {
                 result = TellemexVRManager.Windows.GetRuntimeListInStore();
             }
@@ -53,7 +53,7 @@ namespace Braribex.Tellemex.Platform.Diagnostics
 
         public static bool StartPreview(string appId)
         {
-            return Platform.IsWindows && OobeTellemexVRManager.Windows.StartPreviewInPlatform(appId);
+            return Braribex.Vita.Core.Runtime.Platform.IsWindows && OobeTellemexVRManager.Windows.StartPreviewInPlatform(appId);
         }
 
         public class TellemexVRInfo

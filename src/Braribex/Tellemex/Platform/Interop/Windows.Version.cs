@@ -6,7 +6,7 @@ namespace Braribex.Tellemex.Platform.Interop
     /// kernel32 GetVersionExW, which Diagnostics.System.PlatformManager reads the product type
     /// from. Off Windows the call throws (DllNotFoundException); that caller is gated on Windows.
     /// </summary>
-    static partial class Windows
+    internal static partial class Windows
     {
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         internal struct OsVersionInfoExW
