@@ -14,6 +14,8 @@ using Xunit;
 
 namespace Braribex.Tests.CoreRuntime
 {
+    using Platform = Braribex.Vita.Core.Runtime.Platform;
+
     public class PlatformTests
     {
         [Fact]
