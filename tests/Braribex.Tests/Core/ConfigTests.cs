@@ -4,6 +4,13 @@ using Xunit;
 
 namespace Braribex.Tests.Core
 {
+    /// <summary>Tests that change a setting for a while run alone, as settings are the process's environment.</summary>
+    [CollectionDefinition(nameof(SettingsCollection), DisableParallelization = true)]
+    public class SettingsCollection
+    {
+    }
+
+    [Collection(nameof(SettingsCollection))]
     public class ConfigTests
     {
         [Fact]
