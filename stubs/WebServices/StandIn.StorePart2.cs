@@ -233,7 +233,7 @@ namespace Braribex.Stubs.WebServices
                 return Json(new JsonObject { ["apiKey"] = (string)Kind("store2-apikey").GetOrAdd(appId, _ => new JsonObject { ["apiKey"] = NewToken() })["apiKey"] });
             });
 
-            app.MapPost(Base + "/request", (HttpContext context) => Store2Quickpay(context, (accountId, body) =>
+            app.MapPost(Base + "/request", async (HttpContext context) => { return await Store2Quickpay(context, (accountId, body) =>
             {
                 string purchaseId = NewToken();
                 JsonObject order = new JsonObject
@@ -244,9 +244,9 @@ namespace Braribex.Stubs.WebServices
                 };
                 Kind("store2-purchase")[purchaseId] = order;
                 return Json(new JsonObject { ["order_id"] = (string)order["order_id"], ["purchase_id"] = purchaseId });
-            }));
+            }); });
 
-            app.MapPost(Base + "/purchase", (HttpContext context) => Store2Quickpay(context, (accountId, body) =>
+            app.MapPost(Base + "/purchase", async (HttpContext context) => { return await Store2Quickpay(context, (accountId, body) =>
             {
                 JsonObject order = Store2Own("store2-purchase", (string)body["purchase_id"], accountId);
                 if (order == null)
@@ -262,13 +262,13 @@ namespace Braribex.Stubs.WebServices
                     }
                     return Json(Store2Public(order));
                 }
-            }));
+            }); });
 
-            app.MapPost(Base + "/query", (HttpContext context) => Store2Quickpay(context, (accountId, body) =>
+            app.MapPost(Base + "/query", async (HttpContext context) => { return await Store2Quickpay(context, (accountId, body) =>
             {
                 JsonObject order = Store2Own("store2-purchase", (string)body["purchase_id"], accountId);
                 return order == null ? Json(new JsonObject { ["code"] = "404.002", ["message"] = "purchase not found" }, 404) : Json(Store2Public(order));
-            }));
+            }); });
 
             app.MapGet(Base + "/purchase/list", (HttpContext context, string app_id, string status, int from, int size) =>
             {
@@ -288,7 +288,7 @@ namespace Braribex.Stubs.WebServices
                 });
             });
 
-            app.MapPost(Base + "/requestsubscription", (HttpContext context) => Store2Quickpay(context, (accountId, body) =>
+            app.MapPost(Base + "/requestsubscription", async (HttpContext context) => { return await Store2Quickpay(context, (accountId, body) =>
             {
                 // A plan's price comes from the seed; without a plan the order names its price.
                 string planPrice = (string)seed["quickpayPlans"]?[(string)body["plan_id"] ?? ""];
@@ -309,9 +309,9 @@ namespace Braribex.Stubs.WebServices
                 };
                 Kind("store2-qp-subscription")[subscriptionId] = order;
                 return Json(new JsonObject { ["order_id"] = (string)order["order_id"], ["subscription_id"] = subscriptionId });
-            }));
+            }); });
 
-            app.MapPost(Base + "/subscribe", (HttpContext context) => Store2Quickpay(context, (accountId, body) =>
+            app.MapPost(Base + "/subscribe", async (HttpContext context) => { return await Store2Quickpay(context, (accountId, body) =>
             {
                 JsonObject order = Store2Own("store2-qp-subscription", (string)body["subscription_id"], accountId);
                 if (order == null)
@@ -327,17 +327,17 @@ namespace Braribex.Stubs.WebServices
                     }
                     return Json(Store2Public(order));
                 }
-            }));
+            }); });
 
-            app.MapPost(Base + "/querysubscription", (HttpContext context) => Store2Quickpay(context, (accountId, body) =>
+            app.MapPost(Base + "/querysubscription", async (HttpContext context) => { return await Store2Quickpay(context, (accountId, body) =>
             {
                 string subscriptionId = (string)body["subscription_id"];
                 IEnumerable<JsonObject> orders = Kind("store2-qp-subscription").Values
                     .Where(o => (string)o["account"] == accountId && (string)o["app_id"] == (string)body["app_id"] && (subscriptionId == null || (string)o["subscription_id"] == subscriptionId));
                 return Json(new JsonArray(orders.Select(o => (JsonNode)Store2Public(o)).ToArray()));
-            }));
+            }); });
 
-            app.MapPost(Base + "/cancelsubscription", (HttpContext context) => Store2Quickpay(context, (accountId, body) =>
+            app.MapPost(Base + "/cancelsubscription", async (HttpContext context) => { return await Store2Quickpay(context, (accountId, body) =>
             {
                 JsonObject order = Store2Own("store2-qp-subscription", (string)body["subscription_id"], accountId);
                 if (order == null)
@@ -349,7 +349,7 @@ namespace Braribex.Stubs.WebServices
                     order["status"] = (string)order["status"] == "success" ? "non-renewing" : "expired";
                 }
                 return Json(new JsonObject());
-            }));
+            }); });
         }
 
         private static void MapStore2Redeem(WebApplication app, JsonObject seed)
