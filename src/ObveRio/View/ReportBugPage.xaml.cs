@@ -27,7 +27,7 @@ namespace ObveRio.View
         {
             // Opens the link in the default browser and marks the event handled, so the hosting
             // frame does not navigate to it.
-            Process.Start(e.Uri.AbsoluteUri);
+            Process.Start(new ProcessStartInfo(e.Uri.AbsoluteUri) { UseShellExecute = true });
             e.Handled = true;
         }
     }

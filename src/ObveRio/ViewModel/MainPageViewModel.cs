@@ -15,6 +15,10 @@ namespace ObveRio.ViewModel
     /// </summary>
     public class MainPageViewModel : ViewModelBase
     {
+        private ReadOnlyCollection<MainCategoryBase> _issueList;
+        private ICommand _moveToReportBugCommand;
+        private ICommand _createTaskCommand;
+
         public ReadOnlyCollection<MainCategoryBase> Issuelists
         {
             get

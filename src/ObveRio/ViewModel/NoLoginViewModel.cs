@@ -8,6 +8,8 @@ namespace ObveRio.ViewModel
     /// </summary>
     public class NoLoginViewModel : ViewModelBase
     {
+        private ICommand _reportIssueCommand;
+
         public NoLoginViewModel()
         {
         }

@@ -15,6 +15,9 @@ namespace ObveRio.ViewModel
     /// </summary>
     public class SubIssueViewModel : ViewModelBase
     {
+        private ReadOnlyCollection<SubCategoryBase> _subIssueList;
+        private ICommand _setSubTaskCommand;
+
         public ReadOnlyCollection<Model.IssuesTask.SubCategoryBase> SubIssuelists
         {
             get

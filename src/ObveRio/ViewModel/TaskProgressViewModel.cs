@@ -18,6 +18,21 @@ namespace ObveRio.ViewModel
     /// </summary>
     public class TaskProgressViewModel : ViewModelBase
     {
+        private SubCategoryBase _currentTask;
+        private bool _showDownloadButton;
+        private bool _enableDownloadButton;
+        private bool _showAppInfoStatus;
+        private ICommand _launchBrowserCommand;
+        private ICommand _checkIfLaunchBrowserCommand;
+        private ICommand _downloadCommand;
+
+        public System.Collections.ObjectModel.ReadOnlyCollection<string> ConfirmLists { get; set; }
+        public TaskProgressMode TaskProgressMode { get; set; }
+        public RelayCommand<double?> SkipTaskCommand { get; set; }
+        public RelayCommand<ApplicationInfo> GoCheckStateCommand { get; set; }
+        public RelayCommand ReportIssueCommand { get; set; }
+        public RelayCommand ReCheckCommand { get; set; }
+
         public TaskProgressViewModel()
         {           
             _enableDownloadButton = true;
@@ -217,6 +232,12 @@ namespace ObveRio.ViewModel
         /// </summary>
         public ApplicationInfo SelectedApplication => TaskProgressMode.SelectedApp;
 
+        /// <summary>
+        /// The signed-in account's applications for the content list; read off the UI thread by
+        /// the view (the web service call blocks).
+        /// </summary>
+        public List<ApplicationInfo> ApplicationList => Model.Download.DownloadMode.Instance.GetApplicationList();
+
         public int FileSize
         {
             get
@@ -300,7 +321,7 @@ namespace ObveRio.ViewModel
 
         private void LaunchBrowser(string url)
         {
-            Process.Start(url);
+            Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
         }
 
         public ICommand CheckIfLaunchBrowserCommand
@@ -338,7 +359,7 @@ namespace ObveRio.ViewModel
                 str = str.Substring(0, idxWS);
             }
 
-            Process.Start(str);
+            Process.Start(new ProcessStartInfo(str) { UseShellExecute = true });
         }
 
         public ICommand DownloadCommand

@@ -26,7 +26,7 @@ namespace ObveRio.Model.TaskProgressPage
 				if (_selectedApp != value)
 				{
 					_selectedApp = value;
-					OnPropertyChanged("SelectedApp");
+					OnPropertyChanged("SelectedApplication");
 				}
 			}
 		}
@@ -205,6 +205,7 @@ namespace ObveRio.Model.TaskProgressPage
 				SelectedApp = app;
 				if (CurrentTask.GetType() == typeof(IssuesTask.Download.DownloadFailedTask))
 				{
+					UpdateSelectedAppInfo(app);
 				}
 				else
 				{
