@@ -30,7 +30,6 @@ namespace ObveRio.ViewModel
 
         private static ViewModelControl s_instance;
 
-        private UserControl _currentPage;
         private ICommand _signInCommand;
         private ICommand _closeCommand;
         private ICommand _homeCommand;
@@ -46,17 +45,8 @@ namespace ObveRio.ViewModel
         {
             s_instance = this;
             AccountHelper.GetInstance().GetAccountInfoFromLocalStorage();
-            ShowHome();
-        }
-
-        public UserControl CurrentPage
-        {
-            get { return _currentPage; }
-            private set
-            {
-                _currentPage = value;
-                OnPropertyChanged("CurrentPage");
-            }
+            // MainWindow's frame exists once the window's XAML has loaded.
+            Application.Current.Dispatcher.BeginInvoke(new Action(ShowHome));
         }
 
         public string AccountName
@@ -95,7 +85,7 @@ namespace ObveRio.ViewModel
                     page = new NotifyUserCommunityPage { DataContext = s_instance };
                     break;
             }
-            s_instance.CurrentPage = page;
+            ((MainWindow)Application.Current.MainWindow).PageContent.Navigate(page);
         }
 
         private static void ShowHome()
