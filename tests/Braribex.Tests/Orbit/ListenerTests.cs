@@ -3,10 +3,12 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Text.Json.Nodes;
+using System.Threading.Tasks;
 using Braribex.Stubs.WebServices;
 using Braribex.Tellemex.Platform.Identity;
 using Braribex.Tellemex.Platform.Orbit;
 using Braribex.Tellemex.Platform.Store;
+using Braribex.Tests.PlatformIdentity;
 using Xunit;
 
 namespace Braribex.Tests.Orbit
@@ -103,6 +105,35 @@ namespace Braribex.Tests.Orbit
             var reply = Send(listener, (int)ContentKeyListener.MessageId.PublicKey, "{\"id\":\"app-orchard\"}");
 
             Assert.Equal((string)StandIn.Kind("store1-appkey")["app-orchard"]["publicKey"], (string)reply.Json(0)["publicKey"]);
+        }
+
+        [Fact]
+        public async Task Name_request_answers_the_public_name_of_the_cached_profile()
+        {
+            var accountId = IdentityStandIn.NewAccountId();
+            var token = (await IdentityStandIn.SignInAsync(accountId)).ParseString("access_token");
+            var profile = (JsonObject)StandIn.Seed("identity")["accounts"]["seed-account-1"]["profile"].DeepClone();
+            profile["publicName"] = "Iris O.";
+            StandIn.Kind("profile")[accountId] = profile;
+            // The listener answers from the cached profile; a full sync fills it.
+            AccountProfileManagerFactory.GetInstance(accountId, token).GetAccountProfileManager().GetAccountProfile(AccountProfileManager.SyncType.FullSync);
+            var listener = UserProfileListenerFactory.GetInstance(accountId, token).GetUserProfileListener();
+
+            var reply = Send(listener, (int)UserProfileListener.MessageId.GetName, "");
+
+            Assert.Equal("Iris O.", reply.Text(0));
+        }
+
+        [Fact]
+        public async Task Legacy_public_id_request_answers_the_account_public_id()
+        {
+            var accountId = IdentityStandIn.NewAccountId();
+            var token = (await IdentityStandIn.SignInAsync(accountId)).ParseString("access_token");
+            var listener = new DefaultLegacyUserProfileListenerFactory.DefaultLegacyUserProfileListener().SetDataProvider(new Provider(accountId, token));
+
+            var reply = Send(listener, (int)UserProfileListener.MessageId.GetPublicId, "");
+
+            Assert.Equal((string)StandIn.Kind("account")[accountId]["userId"], reply.Text(0));
         }
 
         [Fact]
