@@ -247,22 +247,7 @@ namespace Braribex.Stubs.WebServices
             }); });
 
             app.MapPost(Base + "/purchase", async (HttpContext context) => { return await Store2Quickpay(context, (accountId, body) =>
-            {
-                JsonObject order = Store2Own("store2-purchase", (string)body["purchase_id"], accountId);
-                if (order == null)
-                {
-                    return Json(new JsonObject { ["code"] = "404.002", ["message"] = "purchase not found" }, 404);
-                }
-                lock (order)
-                {
-                    if ((string)order["status"] == "created")
-                    {
-                        order["status"] = Store2Charge(accountId, (string)order["price"], (string)body["pincode"]) ? "success" : "failure";
-                        order["paid_timestamp"] = (string)order["status"] == "success" ? DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() : 0;
-                    }
-                    return Json(Store2Public(order));
-                }
-            }); });
+                Store2Pay(accountId, body, "store2-purchase", "purchase_id", "paid_timestamp")); });
 
             app.MapPost(Base + "/query", async (HttpContext context) => { return await Store2Quickpay(context, (accountId, body) =>
             {
@@ -312,22 +297,7 @@ namespace Braribex.Stubs.WebServices
             }); });
 
             app.MapPost(Base + "/subscribe", async (HttpContext context) => { return await Store2Quickpay(context, (accountId, body) =>
-            {
-                JsonObject order = Store2Own("store2-qp-subscription", (string)body["subscription_id"], accountId);
-                if (order == null)
-                {
-                    return Json(new JsonObject { ["code"] = "404.003", ["message"] = "subscription not found" }, 404);
-                }
-                lock (order)
-                {
-                    if ((string)order["status"] == "created")
-                    {
-                        order["status"] = Store2Charge(accountId, (string)order["price"], (string)body["pincode"]) ? "success" : "failure";
-                        order["subscribed_timestamp"] = (string)order["status"] == "success" ? DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() : 0;
-                    }
-                    return Json(Store2Public(order));
-                }
-            }); });
+                Store2Pay(accountId, body, "store2-qp-subscription", "subscription_id", "subscribed_timestamp")); });
 
             app.MapPost(Base + "/querysubscription", async (HttpContext context) => { return await Store2Quickpay(context, (accountId, body) =>
             {
@@ -643,6 +613,28 @@ namespace Braribex.Stubs.WebServices
         private static JsonObject Store2Wallet(string accountId)
         {
             return Kind("store2-wallet").TryGetValue(accountId, out JsonObject wallet) ? wallet : new JsonObject();
+        }
+
+        /// <summary>
+        /// Pays a created order (purchase or subscription) from the wallet: success or failure,
+        /// stamped with the time on success. A settled order is answered as it stands.
+        /// </summary>
+        private static IResult Store2Pay(string accountId, JsonObject body, string kind, string idKey, string stampKey)
+        {
+            JsonObject order = Store2Own(kind, (string)body[idKey], accountId);
+            if (order == null)
+            {
+                return Json(new JsonObject { ["code"] = "404.002", ["message"] = "order not found" }, 404);
+            }
+            lock (order)
+            {
+                if ((string)order["status"] == "created")
+                {
+                    order["status"] = Store2Charge(accountId, (string)order["price"], (string)body["pincode"]) ? "success" : "failure";
+                    order[stampKey] = (string)order["status"] == "success" ? DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() : 0;
+                }
+                return Json(Store2Public(order));
+            }
         }
 
         /// <summary>

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Braribex.Tests.StorePart2
 {
-    public class DownloadTests
+    public class DownloadTests : IDisposable
     {
         private readonly string _root = Path.Combine(Path.GetTempPath(), "store2-download-" + Guid.NewGuid().ToString("N"));
 
@@ -21,6 +21,11 @@ namespace Braribex.Tests.StorePart2
             // Files above 4 KB are fetched in range requests; read once when the source type loads.
             Environment.SetEnvironmentVariable("BraribexTellemexPlatformStoreDownloadPlainHttpChunkSizeInBytes", "4096");
             DownloadManager.DownloadConfig.DownloadCacheFolder = Path.Combine(_root, "cache");
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(_root, true);
         }
 
         private sealed class Listener : IProgress<DownloadManager.EventInfo>, IProgress<DownloadManager.ProgressInfo>
