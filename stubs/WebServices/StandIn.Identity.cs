@@ -44,6 +44,8 @@ namespace Braribex.Stubs.WebServices
                 string accountId = (string)grantRecord["account_id"];
                 string accessToken = NewToken(), refreshToken = NewToken();
                 Kind("token")[accessToken] = new JsonObject { ["account_id"] = accountId, ["expires"] = Now() + expiresIn * 1000 };
+                // The store's services know the caller by the same auth key.
+                Kind("authkey")[accessToken] = new JsonObject { ["accountId"] = accountId };
                 Kind("refresh")[refreshToken] = new JsonObject { ["account_id"] = accountId };
                 return Json(new JsonObject
                 {

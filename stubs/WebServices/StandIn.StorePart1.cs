@@ -99,8 +99,6 @@ namespace Braribex.Stubs.WebServices
                 }
                 string token = NewToken();
                 Kind("authkey")[token] = new JsonObject { ["accountId"] = accountId };
-                // Part 2's services (e.g. the ironhide session token) know callers by this kind.
-                Kind("store2-token")[token] = new JsonObject { ["accountId"] = accountId };
                 return Json(new JsonObject { ["authKey"] = token });
             });
 

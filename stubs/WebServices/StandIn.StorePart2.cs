@@ -3,7 +3,7 @@
 // subscription, concurrent seats) and for the update / net method / file list / CDN services of
 // the download engine. Billing answers unpaid: no balance, no purchase, no subscription, unless a
 // test tells the stand-in otherwise through the Kind("store2-...") dictionaries. Callers are known
-// by their AuthKey, which must be a token put into Kind("store2-token") ({"accountId"}).
+// by their AuthKey, which must be a token put into Kind("authkey") ({"accountId"}).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -597,7 +597,7 @@ namespace Braribex.Stubs.WebServices
         private static string Store2Account(HttpContext context)
         {
             string token = context.Request.Headers["AuthKey"];
-            return !string.IsNullOrEmpty(token) && Kind("store2-token").TryGetValue(token, out JsonObject entry) ? (string)entry["accountId"] : null;
+            return !string.IsNullOrEmpty(token) && Kind("authkey").TryGetValue(token, out JsonObject entry) ? (string)entry["accountId"] : null;
         }
 
         private static IResult Store2InvalidAuthKey()

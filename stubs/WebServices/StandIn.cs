@@ -22,7 +22,8 @@ namespace Braribex.Stubs.WebServices
         /// <summary>The service names that the country-settings lookup hands out.</summary>
         private static readonly string[] CountryServiceNames =
         {
-            "cms", "drm", "policy", "installs", "userapps", "update", "gamification", "friend", "payment", "consent"
+            "cms", "drm", "policy", "installs", "userapps", "update", "gamification", "friend", "payment", "consent",
+            "subscription", "notification", "file", "thirdparty", "quickpay"
         };
 
         /// <summary>What the stand-in was told, by kind (e.g. "account", "profile"), then by id.</summary>

@@ -28,7 +28,6 @@ namespace Braribex.Tests.Orbit
             WebStandIn.Point("BraribexTellemexPlatformStoreSubscriptionDispatcherBaseUri", "");
             WebStandIn.Point("BraribexTellemexPlatformEventBaseUri", "");
             StandIn.Kind("authkey")[_token] = new JsonObject { ["accountId"] = _id };
-            StandIn.Kind("store2-token")[_token] = new JsonObject { ["accountId"] = _id };
         }
 
         private class Transfer : Server.ITransfer

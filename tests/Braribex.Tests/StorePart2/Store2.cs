@@ -31,7 +31,7 @@ namespace Braribex.Tests.StorePart2
             _ = s_pointed.Value;
             string id = "store2-" + Guid.NewGuid().ToString("N");
             string token = StandIn.NewToken();
-            StandIn.Kind("store2-token")[token] = new JsonObject { ["accountId"] = id };
+            StandIn.Kind("authkey")[token] = new JsonObject { ["accountId"] = id };
             return (id, token);
         }
     }
