@@ -1,6 +1,7 @@
 // Stand-in for the platform's small services: events upload, notification channels, GeoIP,
 // country by address, network time, ad clicks and the partner (Utomik) application catalogue.
-// It keeps what it is told (events, ad clicks) and answers from that and from seed-platform.json.
+// It keeps what it is told (events, ad clicks) and answers from that and from seed-platform.json;
+// the channel list takes a token of the sign-in stand-in (StandIn.Identity.cs) as AuthKey.
 using System;
 using System.Globalization;
 using System.Linq;
@@ -32,18 +33,15 @@ namespace Braribex.Stubs.WebServices
 
             app.MapPost("/api/notification-push/v1/channels", async (HttpContext context) =>
             {
-                if (string.IsNullOrWhiteSpace(context.Request.Headers["AuthKey"]))
-                {
-                    return Json(new JsonObject { ["message"] = "Invalid auth key" }, 400);
-                }
                 JsonObject received = await ReadJsonAsync(context.Request);
                 string clientType = (string) received?["client_type"] ?? "";
-                Kind("notification-request")[NewToken()] = new JsonObject { ["client_type"] = clientType };
-                if (seed["channels"]?[clientType] is not JsonArray channels)
+                return WithAccount(context.Request, accountId =>
                 {
-                    return Json(new JsonObject { ["message"] = "Unknown client type: " + clientType }, 400);
-                }
-                return Json(new JsonObject { ["channels"] = channels.DeepClone() });
+                    Kind("notification-request")[NewToken()] = new JsonObject { ["account_id"] = accountId, ["client_type"] = clientType };
+                    return seed["channels"]?[clientType] is JsonArray channels
+                        ? Json(new JsonObject { ["channels"] = channels.DeepClone() })
+                        : Json(new JsonObject { ["message"] = "Unknown client type: " + clientType }, 400);
+                });
             });
 
             app.MapGet("/api/whoami/v1/ip", (HttpContext context) =>

@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Text.Json.Nodes;
 using Braribex.Stubs.WebServices;
@@ -12,6 +13,10 @@ namespace Braribex.Tests.Platform
         public EventTests()
         {
             WebStandIn.Point("BraribexTellemexPlatformEventBaseUri", "");
+            StandIn.Kind("token")["token-events"] = new JsonObject
+            {
+                ["account_id"] = "account-events", ["expires"] = DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeMilliseconds()
+            };
         }
 
         [Fact]
@@ -19,18 +24,20 @@ namespace Braribex.Tests.Platform
         {
             var factory = EventFactory.GetInstance("com.test.events", "1.2");
 
-            Assert.True(factory.GetEvent("sdk_api").Put("ev", "launch").Put("a0", 7).Put("session_id", "forged").Commit());
+            Assert.True(factory.GetEvent("sdk_api").Put("ev", "launch").Put("a0", 7).Put("timestamp", 1).Commit());
             Assert.True(factory.GetEvent("").Put("ev", "quit").Commit());
+            Assert.True(factory.GetEvent("sdk_api").Put("session_id", "sdk-session-1").Commit());
 
             var sent = StandIn.Kind("event").Values.Where(e => (string) e["client_id"] == "com.test.events")
-                .OrderBy(e => (long) e["timestamp"]).ToList();
-            Assert.Equal(2, sent.Count);
-            Assert.Equal("sdk_api", (string) sent[0]["category"]);
-            Assert.Equal("unknown_category", (string) sent[1]["category"]);
-            Assert.Equal(7, (int) sent[0]["params"]["a0"]);
-            Assert.Null(sent[0]["params"]["session_id"]);
-            Assert.NotEqual("forged", (string) sent[0]["session_id"]);
-            Assert.Equal((string) sent[0]["session_id"], (string) sent[1]["session_id"]);
+                .ToDictionary(e => (string) e["params"]["ev"] ?? "sdk");
+            Assert.Equal(3, sent.Count);
+            Assert.Equal("sdk_api", (string) sent["launch"]["category"]);
+            Assert.Equal("unknown_category", (string) sent["quit"]["category"]);
+            Assert.Equal(7, (int) sent["launch"]["params"]["a0"]);
+            Assert.Null(sent["launch"]["params"]["timestamp"]);
+            Assert.Equal((string) sent["launch"]["session_id"], (string) sent["quit"]["session_id"]);
+            Assert.Equal("sdk-session-1", (string) sent["sdk"]["session_id"]);
+            Assert.Null(sent["sdk"]["params"]["session_id"]);
         }
 
         [Fact]

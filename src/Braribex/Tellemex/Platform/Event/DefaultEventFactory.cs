@@ -15,8 +15,9 @@ namespace Braribex.Tellemex.Platform.Event
     /// <summary>
     /// Makes events that upload themselves to the events service on Commit: one POST of
     /// {category, client_id, client_version, session_id, timestamp, params} to
-    /// "{base}/api/event/v1/events". The session id comes from the EventSessionFactory of the
-    /// client and is renewed once it has been idle longer than the session valid time.
+    /// "{base}/api/event/v1/events". The session id goes through the EventSessionFactory of the
+    /// client: the one put on the event (e.g. the SDK's) is adopted, else the factory's own is
+    /// used; either is renewed once it has been idle longer than the session valid time.
     /// </summary>
     internal class DefaultEventFactory : EventFactory
     {
@@ -35,8 +36,13 @@ namespace Braribex.Tellemex.Platform.Event
             return new DefaultEvent(this, category);
         }
 
-        private string GetSessionId()
+        private string GetSessionId(string eventSessionId)
         {
+            if (!string.IsNullOrWhiteSpace(eventSessionId))
+            {
+                return EventSessionFactory.GetInstance(ClientId).GetEventSessionId(eventSessionId);
+            }
+
             lock (_sessionIdLock)
             {
                 _sessionId = EventSessionFactory.GetInstance(ClientId).GetEventSessionId(_sessionId);
@@ -48,14 +54,18 @@ namespace Braribex.Tellemex.Platform.Event
         {
             private const string EventUriPath = "/api/event/v1/events";
 
+            private const string KeySessionId = "session_id";
+
             private static readonly HashSet<string> ReservedKeys = new HashSet<string>
             {
-                "category", "client_id", "client_version", "session_id", "timestamp"
+                "category", "client_id", "client_version", "timestamp"
             };
 
             private readonly DefaultEventFactory _factory;
 
             private readonly JsonObject _parameters = JsonFactory.GetInstance().CreateJsonObject();
+
+            private string _sessionId;
 
             public DefaultEvent(DefaultEventFactory factory, string category)
                 : base(category)
@@ -111,6 +121,12 @@ namespace Braribex.Tellemex.Platform.Event
 
             protected override Event OnPutString(string key, string value)
             {
+                if (key == KeySessionId)
+                {
+                    _sessionId = value;
+                    return this;
+                }
+
                 return DoPut(key, parameters => parameters.Put(key, value));
             }
 
@@ -140,7 +156,7 @@ namespace Braribex.Tellemex.Platform.Event
                         .Put("category", Category)
                         .Put("client_id", _factory.ClientId)
                         .Put("client_version", _factory.ClientVersion)
-                        .Put("session_id", _factory.GetSessionId())
+                        .Put(KeySessionId, _factory.GetSessionId(_sessionId))
                         .Put("timestamp", Convert.ToTimestampInMilli(DateTime.UtcNow))
                         .Put("params", _parameters)
                         .ToString();
