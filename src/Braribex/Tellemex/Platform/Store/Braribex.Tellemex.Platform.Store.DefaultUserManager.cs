@@ -1011,7 +1011,7 @@ namespace Braribex.Tellemex.Platform.Store
         }
 
         /// <summary>
-        /// With SyncType.UseCache, returns only what is stored locally. Any other sync type fetches
+        /// With SyncType.Cache, returns only what is stored locally. Any other sync type fetches
         /// every page from the server and then replaces the stored entry.
         /// </summary>
         protected override async Task<GetFriendListResult> OnGetFriendListAsync(
@@ -1035,7 +1035,7 @@ namespace Braribex.Tellemex.Platform.Store
                 .ConfigureAwait(false);
             // A cache read never contacts the server. A missing or unreadable entry still yields
             // Ok with an empty list, because the reader starts from an Ok result.
-            if (syncType == ServiceManagerFactory.SyncType.UseCache)
+            if (syncType == ServiceManagerFactory.SyncType.Cache)
             {
                 return result;
             }
@@ -1109,7 +1109,7 @@ namespace Braribex.Tellemex.Platform.Store
         }
 
         /// <summary>
-        /// Same shape as the friend list: a cache read for SyncType.UseCache, otherwise all pages from
+        /// Same shape as the friend list: a cache read for SyncType.Cache, otherwise all pages from
         /// the server followed by a replacement of the stored entry.
         /// </summary>
         protected override async Task<GetSocialEventListResult> OnGetSocialEventListAsync(
@@ -1133,7 +1133,7 @@ namespace Braribex.Tellemex.Platform.Store
 
             var result = await GetSocialEventListFromPreferencesAsync(_accountProxy, serviceUriForCache)
                 .ConfigureAwait(false);
-            if (syncType == ServiceManagerFactory.SyncType.UseCache)
+            if (syncType == ServiceManagerFactory.SyncType.Cache)
             {
                 return result;
             }
@@ -1206,7 +1206,7 @@ namespace Braribex.Tellemex.Platform.Store
         }
 
         /// <summary>
-        /// Reads one profile without paging. With SyncType.UseCache, only the stored entry is
+        /// Reads one profile without paging. With SyncType.Cache, only the stored entry is
         /// returned.
         /// </summary>
         protected override async Task<GetUserProfileResult> OnGetUserProfileAsync(
@@ -1226,7 +1226,7 @@ namespace Braribex.Tellemex.Platform.Store
             }
 
             var result = await GetUserProfileFromPreferencesAsync(_accountProxy, serviceUri).ConfigureAwait(false);
-            if (syncType == ServiceManagerFactory.SyncType.UseCache)
+            if (syncType == ServiceManagerFactory.SyncType.Cache)
             {
                 return result;
             }
@@ -3403,7 +3403,7 @@ namespace Braribex.Tellemex.Platform.Store
             }
 
             var result = GetFriendListFromPreferences(_accountProxy, serviceUriForCache);
-            if (syncType == ServiceManagerFactory.SyncType.UseCache)
+            if (syncType == ServiceManagerFactory.SyncType.Cache)
             {
                 return result;
             }
@@ -3484,7 +3484,7 @@ namespace Braribex.Tellemex.Platform.Store
             }
 
             var result = GetSocialEventListFromPreferences(_accountProxy, serviceUriForCache);
-            if (syncType == ServiceManagerFactory.SyncType.UseCache)
+            if (syncType == ServiceManagerFactory.SyncType.Cache)
             {
                 return result;
             }
@@ -3568,7 +3568,7 @@ namespace Braribex.Tellemex.Platform.Store
             }
 
             var result = GetUserProfileFromPreferences(_accountProxy, serviceUri);
-            if (syncType == ServiceManagerFactory.SyncType.UseCache)
+            if (syncType == ServiceManagerFactory.SyncType.Cache)
             {
                 return result;
             }

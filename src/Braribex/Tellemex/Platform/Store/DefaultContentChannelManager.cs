@@ -200,7 +200,7 @@ namespace Braribex.Tellemex.Platform.Store
 
             var currentTimeInMilli = Convert.ToTimestampInMilli(DateTime.UtcNow);
 
-            if (syncType == ServiceManagerFactory.SyncType.UseCache)
+            if (syncType == ServiceManagerFactory.SyncType.FromCache)
             {
                 // The cache is stale once its checked time is older than the valid time. For
                 // example, checked at 1,000,000 ms with a valid time of 3,600,000 ms, it goes
@@ -261,7 +261,7 @@ namespace Braribex.Tellemex.Platform.Store
 
             var currentTimeInMilli = Convert.ToTimestampInMilli(DateTime.UtcNow);
 
-            if (syncType == ServiceManagerFactory.SyncType.UseCache)
+            if (syncType == ServiceManagerFactory.SyncType.FromCache)
             {
                 if (result.CheckedTimeUtcInMilli + GetValidTimeInMilli() < currentTimeInMilli || currentTimeInMilli < result.CheckedTimeUtcInMilli)
                 {
@@ -837,7 +837,7 @@ namespace Braribex.Tellemex.Platform.Store
 
             var currentTimeInMilli = Convert.ToTimestampInMilli(DateTime.UtcNow);
 
-            if (syncType == ServiceManagerFactory.SyncType.UseCache)
+            if (syncType == ServiceManagerFactory.SyncType.FromCache)
             {
                 if (result.CheckedTimeUtcInMilli + GetValidTimeInMilli() < currentTimeInMilli || currentTimeInMilli < result.CheckedTimeUtcInMilli)
                 {
@@ -888,7 +888,7 @@ namespace Braribex.Tellemex.Platform.Store
             }
 
             var result = GetContentChannelListFromPreferences(_accountProxy, serviceUri, appIdList);
-            if (syncType == ServiceManagerFactory.SyncType.UseCache)
+            if (syncType == ServiceManagerFactory.SyncType.FromCache)
             {
                 var currentTimeInMilli = Convert.ToTimestampInMilli(DateTime.UtcNow);
                 if (result.CheckedTimeUtcInMilli + GetValidTimeInMilli() < currentTimeInMilli || currentTimeInMilli < result.CheckedTimeUtcInMilli)

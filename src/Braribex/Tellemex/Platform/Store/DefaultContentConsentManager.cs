@@ -510,7 +510,7 @@ namespace Braribex.Tellemex.Platform.Store
             // In PrefOnly mode the cached form is used only when it has a checksum, and
             // DoGetContentConsentFormFromPreferences sets one only on success. In every other case
             // the service is asked and the cache rewritten.
-            if (syncType == ServiceManagerFactory.SyncType.UseCache && !string.IsNullOrWhiteSpace(result.Checksum))
+            if (syncType == ServiceManagerFactory.SyncType.PrefOnly && !string.IsNullOrWhiteSpace(result.Checksum))
             {
                 return result;
             }
@@ -548,7 +548,7 @@ namespace Braribex.Tellemex.Platform.Store
             // now falls strictly inside (last update, last update + valid time). Example: last
             // update 1,000,000 ms with a valid time of 86,400,000 ms holds until 87,400,000 ms. A
             // last-update time later than now also forces a refetch.
-            if (syncType == ServiceManagerFactory.SyncType.UseCache && result.Status == GetContentTitleStatus.Ok && result.LastUpdateTimeInMilli < nowTimeInMilli && nowTimeInMilli < result.LastUpdateTimeInMilli + GetValidTimeInMilli())
+            if (syncType == ServiceManagerFactory.SyncType.PrefOnly && result.Status == GetContentTitleStatus.Ok && result.LastUpdateTimeInMilli < nowTimeInMilli && nowTimeInMilli < result.LastUpdateTimeInMilli + GetValidTimeInMilli())
             {
                 return result;
             }
@@ -1622,7 +1622,7 @@ namespace Braribex.Tellemex.Platform.Store
             // Same cache rule as the asynchronous version: PrefOnly returns the cache only when it
             // carries a checksum.
             var result = GetContentConsentFormFromPreferences(serviceUri);
-            if (syncType == ServiceManagerFactory.SyncType.UseCache && !string.IsNullOrWhiteSpace(result.Checksum))
+            if (syncType == ServiceManagerFactory.SyncType.PrefOnly && !string.IsNullOrWhiteSpace(result.Checksum))
             {
                 return result;
             }
@@ -1657,7 +1657,7 @@ namespace Braribex.Tellemex.Platform.Store
             long nowTimeInMilli = Convert.ToTimestampInMilli(DateTime.UtcNow);
             // Same freshness window as the asynchronous version. The cached title must be Ok and
             // newer than now minus the valid time.
-            if (syncType == ServiceManagerFactory.SyncType.UseCache && result.Status == GetContentTitleStatus.Ok && result.LastUpdateTimeInMilli < nowTimeInMilli && nowTimeInMilli < result.LastUpdateTimeInMilli + GetValidTimeInMilli())
+            if (syncType == ServiceManagerFactory.SyncType.PrefOnly && result.Status == GetContentTitleStatus.Ok && result.LastUpdateTimeInMilli < nowTimeInMilli && nowTimeInMilli < result.LastUpdateTimeInMilli + GetValidTimeInMilli())
             {
                 return result;
             }
