@@ -575,8 +575,9 @@ namespace Braribex.Stubs.WebServices
             });
 
             // CDN: the published folder's files as they are now, with range support. Each request
-            // is noted in Kind("store2-cdn-log").
-            app.MapGet("/cdn/{appId}/{**path}", (HttpContext context, string appId, string path) =>
+            // is noted in Kind("store2-cdn-log"). A request for the range a test put in
+            // Kind("store2-cdn-hold")[appId] ({"range"}) waits until the test removes the entry.
+            app.MapGet("/cdn/{appId}/{**path}", async (HttpContext context, string appId, string path) =>
             {
                 if (!Kind("store2-app").TryGetValue(appId, out JsonObject published))
                 {
@@ -589,6 +590,10 @@ namespace Braribex.Stubs.WebServices
                     return Results.NotFound();
                 }
                 Kind("store2-cdn-log")[NewToken()] = new JsonObject { ["appId"] = appId, ["path"] = path, ["range"] = context.Request.Headers.Range.ToString() };
+                while (Kind("store2-cdn-hold").TryGetValue(appId, out JsonObject hold) && (string)hold["range"] == context.Request.Headers.Range.ToString() && !context.RequestAborted.IsCancellationRequested)
+                {
+                    await Task.Delay(20);
+                }
                 return Results.File(File.ReadAllBytes(file), "application/octet-stream", enableRangeProcessing: true);
             });
         }

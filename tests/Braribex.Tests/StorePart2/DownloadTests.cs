@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Text.Json.Nodes;
+using System.Threading;
 using System.Threading.Tasks;
 using Braribex.Stubs.WebServices;
 using Braribex.Tellemex.Platform.Store;
@@ -36,7 +37,7 @@ namespace Braribex.Tests.StorePart2
 
             public void Report(DownloadManager.EventInfo value)
             {
-                if (value.DownloadId == DownloadId && (value.DownloadEvent == DownloadManager.DownloadEvent.DownloadCompleted || value.DownloadEvent == DownloadManager.DownloadEvent.DownloadTerminatedError))
+                if (value.DownloadId == DownloadId && (value.DownloadEvent == DownloadManager.DownloadEvent.DownloadCompleted || value.DownloadEvent == DownloadManager.DownloadEvent.DownloadTerminatedError || value.DownloadEvent == DownloadManager.DownloadEvent.DownloadCancelled))
                 {
                     End.TrySetResult(value);
                 }
@@ -89,6 +90,35 @@ namespace Braribex.Tests.StorePart2
             }
             Assert.Contains(StandIn.Kind("store2-cdn-log").Values, r => (string)r["appId"] == appId && (string)r["range"] == "bytes=4097-8193");
             Assert.Contains(listener.Progress, p => p.TotalSize == 20000 + ("hello " + appId).Length && p.ProgressSize > 0);
+        }
+
+        [Fact]
+        public void A_stopped_download_resumes_asking_only_for_the_ranges_it_lacks()
+        {
+            string appId = "dl-resume-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var asked = new HashSet<string>();
+            Func<IEnumerable<string>> ranges = () => StandIn.Kind("store2-cdn-log").Where(e => !asked.Contains(e.Key) && (string)e.Value["appId"] == appId && (string)e.Value["path"] == "data/level.pak")
+                .Select(e => (string)e.Value["range"]).OrderBy(r => r, StringComparer.Ordinal).ToList();
+            // The third range of level.pak is held at the CDN; once asked for, the download is stopped.
+            var (stopped, _, dest) = Download(appId, source =>
+            {
+                StandIn.Kind("store2-cdn-hold")[appId] = new JsonObject { ["range"] = "bytes=8194-12290" };
+                Task.Run(() =>
+                {
+                    SpinWait.SpinUntil(() => ranges().Contains("bytes=8194-12290"), 30000);
+                    DownloadManager.GetInstance().StopDownload();
+                });
+            });
+            Assert.Equal(DownloadManager.DownloadEvent.DownloadCancelled, stopped.End.Task.Result.DownloadEvent);
+            Assert.Equal(8194, new FileInfo(Path.Combine(dest, "data", "level.pak")).Length);
+
+            StandIn.Kind("store2-cdn-hold").TryRemove(appId, out _);
+            asked.UnionWith(StandIn.Kind("store2-cdn-log").Keys);
+            var (resumed, source, _) = Download(appId);
+
+            Assert.Equal(DownloadManager.DownloadEvent.DownloadCompleted, resumed.End.Task.Result.DownloadEvent);
+            Assert.Equal(File.ReadAllBytes(Path.Combine(source, "data", "level.pak")), File.ReadAllBytes(Path.Combine(dest, "data", "level.pak")));
+            Assert.Equal(new[] { "bytes=12291-19999", "bytes=8194-12290" }, ranges());
         }
 
         [Fact]
