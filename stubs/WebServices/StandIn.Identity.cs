@@ -43,7 +43,7 @@ namespace Braribex.Stubs.WebServices
                 }
                 string accountId = (string)grantRecord["account_id"];
                 string accessToken = NewToken(), refreshToken = NewToken();
-                Kind("token")[accessToken] = new JsonObject { ["account_id"] = accountId, ["expires"] = Now() + expiresIn * 1000 };
+                Kind("token")[accessToken] = new JsonObject { ["account_id"] = accountId, ["expires"] = NowMs() + expiresIn * 1000 };
                 Kind("refresh")[refreshToken] = new JsonObject { ["account_id"] = accountId };
                 return Json(new JsonObject
                 {
@@ -53,7 +53,7 @@ namespace Braribex.Stubs.WebServices
             });
 
             app.MapGet("/SS/api/oauth/v2/verify-token", (HttpRequest request) => WithAccount(request, accountId =>
-                Json(new JsonObject { ["account_id"] = accountId, ["expires_in"] = ((long)Kind("token")[request.Headers["AuthKey"]]["expires"] - Now()) / 1000 })));
+                Json(new JsonObject { ["account_id"] = accountId, ["expires_in"] = ((long)Kind("token")[request.Headers["AuthKey"]]["expires"] - NowMs()) / 1000 })));
 
             app.MapPost("/standin/expire-token", (HttpRequest request) =>
             {
@@ -61,7 +61,7 @@ namespace Braribex.Stubs.WebServices
                 {
                     return Results.NotFound();
                 }
-                token["expires"] = Now();
+                token["expires"] = NowMs();
                 return Results.NoContent();
             });
 
@@ -108,11 +108,6 @@ namespace Braribex.Stubs.WebServices
             });
         }
 
-        private static long Now()
-        {
-            return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-        }
-
         /// <summary>The login page; submitted with an account (any id; seeded ones keep their data) it signs in and redirects with a code.</summary>
         private static IResult Authorize(HttpRequest request, JsonObject seed)
         {
@@ -146,7 +141,7 @@ namespace Braribex.Stubs.WebServices
             {
                 return Json(new JsonObject { ["code"] = 4003004, ["message"] = "Invalid auth key" }, 400);
             }
-            if ((long)token["expires"] <= Now())
+            if ((long)token["expires"] <= NowMs())
             {
                 return Json(new JsonObject { ["code"] = 4003010, ["message"] = "Expired auth key", ["ErrorString"] = "Your token has expired, please login again." }, 400);
             }
