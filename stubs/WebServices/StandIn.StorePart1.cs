@@ -30,14 +30,8 @@ namespace Braribex.Stubs.WebServices
         /// <summary>The account behind the AuthKey header, or the error reply to give.</summary>
         private static IResult Caller(HttpContext context, out string accountId)
         {
-            accountId = null;
-            string token = context.Request.Headers["AuthKey"].ToString();
-            if (string.IsNullOrWhiteSpace(token) || !Kind("authkey").TryGetValue(token, out JsonObject entry))
-            {
-                return Json(new JsonObject { ["message"] = "Invalid auth key" }, 400);
-            }
-            accountId = (string)entry["accountId"];
-            return Fault(accountId);
+            accountId = AuthKeyAccount(context);
+            return accountId == null ? InvalidAuthKey() : Fault(accountId);
         }
 
         private static IResult Fault(string id)

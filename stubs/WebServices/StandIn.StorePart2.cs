@@ -50,9 +50,9 @@ namespace Braribex.Stubs.WebServices
             // Notifications: the seeded messages that have not ended yet.
             app.MapGet("/api/vrpns/v1/messages", (HttpContext context) =>
             {
-                if (Store2Account(context) == null)
+                if (AuthKeyAccount(context) == null)
                 {
-                    return Store2InvalidAuthKey();
+                    return InvalidAuthKey();
                 }
                 long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
                 JsonArray messages = new JsonArray(seed["notifications"].AsArray().Where(m => (long)m["endTime"] >= now).Select(m => m.DeepClone()).ToArray());
@@ -63,11 +63,11 @@ namespace Braribex.Stubs.WebServices
             // Free order: only a product whose catalogue price is 0, once per account.
             app.MapPost("/api/order-entrance/v1/guest/payment/purchase/free", async (HttpContext context) =>
             {
-                string accountId = Store2Account(context);
+                string accountId = AuthKeyAccount(context);
                 JsonObject body = await ReadJsonAsync(context.Request);
                 if (accountId == null)
                 {
-                    return Store2InvalidAuthKey();
+                    return InvalidAuthKey();
                 }
                 string productId = (string)body?["productId"];
                 JsonNode product = productId == null ? null : seed["products"]?[productId];
@@ -91,10 +91,10 @@ namespace Braribex.Stubs.WebServices
             // Partner tokens.
             app.MapGet("/api/thirdpartygatewayservice/v1/monitor/usertoken", (HttpContext context) =>
             {
-                string accountId = Store2Account(context);
+                string accountId = AuthKeyAccount(context);
                 if (accountId == null)
                 {
-                    return Store2InvalidAuthKey();
+                    return InvalidAuthKey();
                 }
                 string userToken = NewToken();
                 Kind("store2-partner-user")[userToken] = new JsonObject { ["accountId"] = accountId };
@@ -102,9 +102,9 @@ namespace Braribex.Stubs.WebServices
             });
             app.MapGet("/api/thirdpartygatewayservice/v1/monitor/servicetoken", (HttpContext context, string appId, string appSecret) =>
             {
-                if (Store2Account(context) == null)
+                if (AuthKeyAccount(context) == null)
                 {
-                    return Store2InvalidAuthKey();
+                    return InvalidAuthKey();
                 }
                 if (appId == null || (string)seed["partnerApps"]?[appId] != appSecret)
                 {
@@ -117,9 +117,9 @@ namespace Braribex.Stubs.WebServices
             app.MapPost("/api/thirdpartygatewayservice/v1/monitor/tokens/validate", async (HttpContext context) =>
             {
                 JsonObject body = await ReadJsonAsync(context.Request);
-                if (Store2Account(context) == null)
+                if (AuthKeyAccount(context) == null)
                 {
-                    return Store2InvalidAuthKey();
+                    return InvalidAuthKey();
                 }
                 Kind("store2-partner-user").TryGetValue((string)body?["userToken"] ?? "", out JsonObject user);
                 Kind("store2-partner-service").TryGetValue((string)body?["serviceToken"] ?? "", out JsonObject service);
@@ -134,15 +134,15 @@ namespace Braribex.Stubs.WebServices
             // ({"balance","currency","pin"}) into Kind("store2-wallet").
             app.MapGet("/api/payment/v1/pin/isset", (HttpContext context) =>
             {
-                string accountId = Store2Account(context);
-                return accountId == null ? Store2InvalidAuthKey() : Json(new JsonObject { ["isSet"] = Store2Wallet(accountId)["pin"] != null });
+                string accountId = AuthKeyAccount(context);
+                return accountId == null ? InvalidAuthKey() : Json(new JsonObject { ["isSet"] = Store2Wallet(accountId)["pin"] != null });
             });
             app.MapGet("/api/payment/v1/pin/info", (HttpContext context) =>
             {
-                string accountId = Store2Account(context);
+                string accountId = AuthKeyAccount(context);
                 if (accountId == null)
                 {
-                    return Store2InvalidAuthKey();
+                    return InvalidAuthKey();
                 }
                 JsonObject wallet = Store2Wallet(accountId);
                 int retryLeft = (int?)wallet["retryLeft"] ?? 5;
@@ -150,10 +150,10 @@ namespace Braribex.Stubs.WebServices
             });
             app.MapGet("/api/payment/v1/wallet/balance", (HttpContext context) =>
             {
-                string accountId = Store2Account(context);
+                string accountId = AuthKeyAccount(context);
                 if (accountId == null)
                 {
-                    return Store2InvalidAuthKey();
+                    return InvalidAuthKey();
                 }
                 JsonObject wallet = Store2Wallet(accountId);
                 return Json(new JsonObject { ["balance"] = ((decimal?)wallet["balance"] ?? 0m).ToString(CultureInfo.InvariantCulture), ["currency"] = (string)wallet["currency"] ?? "USD" });
@@ -162,9 +162,9 @@ namespace Braribex.Stubs.WebServices
             // Product metadata.
             app.MapGet("/api/vrproductmeta/v1/productmetas/app/{appId}", (HttpContext context, string appId) =>
             {
-                if (Store2Account(context) == null)
+                if (AuthKeyAccount(context) == null)
                 {
-                    return Store2InvalidAuthKey();
+                    return InvalidAuthKey();
                 }
                 JsonNode meta = seed["productMetas"]?[appId];
                 return meta == null ? Json(new JsonObject { ["code"] = "404", ["message"] = "no metadata" }, 404) : Json(meta.DeepClone());
@@ -190,10 +190,10 @@ namespace Braribex.Stubs.WebServices
             // Session token: a fresh AES key, encrypted under the caller's RSA public key.
             app.MapGet("/api/ironhide/v1/token", (HttpContext context, string app_id) =>
             {
-                string accountId = Store2Account(context);
+                string accountId = AuthKeyAccount(context);
                 if (accountId == null)
                 {
-                    return Store2InvalidAuthKey();
+                    return InvalidAuthKey();
                 }
                 string publicKey = context.Request.Headers["x-braribex-public-key"];
                 if (string.IsNullOrWhiteSpace(publicKey))
@@ -222,9 +222,9 @@ namespace Braribex.Stubs.WebServices
 
             app.MapGet(Base + "/apikey/{appId}", (HttpContext context, string appId) =>
             {
-                if (Store2Account(context) == null)
+                if (AuthKeyAccount(context) == null)
                 {
-                    return Store2InvalidAuthKey();
+                    return InvalidAuthKey();
                 }
                 if (!seed["quickpayApps"].AsArray().Any(a => (string)a == appId))
                 {
@@ -257,10 +257,10 @@ namespace Braribex.Stubs.WebServices
 
             app.MapGet(Base + "/purchase/list", (HttpContext context, string app_id, string status, int from, int size) =>
             {
-                string accountId = Store2Account(context);
+                string accountId = AuthKeyAccount(context);
                 if (accountId == null)
                 {
-                    return Store2InvalidAuthKey();
+                    return InvalidAuthKey();
                 }
                 List<JsonObject> all = Kind("store2-purchase").Values
                     .Where(o => (string)o["account"] == accountId && (string)o["app_id"] == app_id && (status == "unknown" || (string)o["status"] == status))
@@ -328,9 +328,9 @@ namespace Braribex.Stubs.WebServices
 
             app.MapGet(Base + "/check/s/{serial}/t/{type}/c/{country}", (HttpContext context, string serial, string type, string country) =>
             {
-                if (Store2Account(context) == null)
+                if (AuthKeyAccount(context) == null)
                 {
-                    return Store2InvalidAuthKey();
+                    return InvalidAuthKey();
                 }
                 return Json(new JsonObject { ["isRegistered"] = Kind("store2-redeem").ContainsKey(type + "/" + serial) });
             });
@@ -338,10 +338,10 @@ namespace Braribex.Stubs.WebServices
             app.MapPost(Base + "/register", async (HttpContext context) =>
             {
                 JsonObject body = await ReadJsonAsync(context.Request);
-                string accountId = Store2Account(context);
+                string accountId = AuthKeyAccount(context);
                 if (accountId == null)
                 {
-                    return Store2InvalidAuthKey();
+                    return InvalidAuthKey();
                 }
                 string status = Store2Register(seed, accountId, body, out string code);
                 // An already registered headset gets an empty answer.
@@ -353,10 +353,10 @@ namespace Braribex.Stubs.WebServices
             app.MapPost(Base + "/multiregister", async (HttpContext context) =>
             {
                 JsonObject body = await ReadJsonAsync(context.Request);
-                string accountId = Store2Account(context);
+                string accountId = AuthKeyAccount(context);
                 if (accountId == null)
                 {
-                    return Store2InvalidAuthKey();
+                    return InvalidAuthKey();
                 }
                 JsonObject info = body?["deviceInfo"]?.AsObject();
                 JsonArray registrations = new JsonArray();
@@ -373,10 +373,10 @@ namespace Braribex.Stubs.WebServices
 
             app.MapGet("/api/redeem/v2/codes", (HttpContext context, string redeemCode) =>
             {
-                string accountId = Store2Account(context);
+                string accountId = AuthKeyAccount(context);
                 if (accountId == null)
                 {
-                    return Store2InvalidAuthKey();
+                    return InvalidAuthKey();
                 }
                 bool held = Kind("store2-redeem").Values.Any(r => (string)r["redeemCode"] == redeemCode && (string)r["accountId"] == accountId);
                 return Json(new JsonObject { ["codes"] = held ? new JsonArray(new JsonObject { ["redeemCode"] = redeemCode }) : new JsonArray() });
@@ -406,10 +406,10 @@ namespace Braribex.Stubs.WebServices
             app.MapPost(Dispatch + "/userapp/getapps", async (HttpContext context) =>
             {
                 JsonObject body = await ReadJsonAsync(context.Request);
-                string accountId = Store2Account(context);
+                string accountId = AuthKeyAccount(context);
                 if (accountId == null)
                 {
-                    return Store2InvalidAuthKey();
+                    return InvalidAuthKey();
                 }
                 JsonArray result = new JsonArray();
                 foreach (JsonNode plan in body?["planIds"]?.AsArray() ?? new JsonArray())
@@ -429,20 +429,20 @@ namespace Braribex.Stubs.WebServices
             // ({"subscribers":[...]}); none otherwise.
             app.MapGet("/api/subscription-dispatch/v2/subscriber", (HttpContext context) =>
             {
-                string accountId = Store2Account(context);
+                string accountId = AuthKeyAccount(context);
                 if (accountId == null)
                 {
-                    return Store2InvalidAuthKey();
+                    return InvalidAuthKey();
                 }
                 return Json(new JsonObject { ["subscribers"] = Store2Subscribers(accountId).DeepClone() });
             });
 
             app.MapGet(Dispatch + "/infinity/user/selection", (HttpContext context, string appIds, string groupId) =>
             {
-                string accountId = Store2Account(context);
+                string accountId = AuthKeyAccount(context);
                 if (accountId == null)
                 {
-                    return Store2InvalidAuthKey();
+                    return InvalidAuthKey();
                 }
                 HashSet<string> wanted = new HashSet<string>((appIds ?? "").Split(','));
                 return Json(new JsonObject { ["apps"] = new JsonArray(Store2Chosen(accountId).Where(c => wanted.Contains((string)c["appId"]) && (string)c["groupId"] == groupId).Select(c => c.DeepClone()).ToArray()) });
@@ -450,9 +450,9 @@ namespace Braribex.Stubs.WebServices
 
             app.MapGet(Dispatch + "/infinity/user/groupapp/search", (HttpContext context, string groupId, int from, int size) =>
             {
-                if (Store2Account(context) == null)
+                if (AuthKeyAccount(context) == null)
                 {
-                    return Store2InvalidAuthKey();
+                    return InvalidAuthKey();
                 }
                 JsonArray apps = seed["groupApps"]?[groupId ?? ""]?.AsArray() ?? new JsonArray();
                 return Json(new JsonObject
@@ -465,10 +465,10 @@ namespace Braribex.Stubs.WebServices
             app.MapPost(Dispatch + "/infinity/user/select", async (HttpContext context) =>
             {
                 JsonObject body = await ReadJsonAsync(context.Request);
-                string accountId = Store2Account(context);
+                string accountId = AuthKeyAccount(context);
                 if (accountId == null)
                 {
-                    return Store2InvalidAuthKey();
+                    return InvalidAuthKey();
                 }
                 string planId = (string)body?["planId"];
                 JsonObject subscriber = Store2ActiveSubscriber(accountId, s => (string)s["planId"] == planId);
@@ -499,10 +499,10 @@ namespace Braribex.Stubs.WebServices
             // Concurrent seats: an active subscription holds at most seatLimit apps at once.
             app.MapGet("/api/drm/v1/u/concurrent/check/{appId}", (HttpContext context, string appId) =>
             {
-                string accountId = Store2Account(context);
+                string accountId = AuthKeyAccount(context);
                 if (accountId == null)
                 {
-                    return Store2InvalidAuthKey();
+                    return InvalidAuthKey();
                 }
                 if (Store2ActiveSubscriber(accountId, s => true) == null)
                 {
@@ -531,10 +531,10 @@ namespace Braribex.Stubs.WebServices
             app.MapPost("/api/update/v3/download", async (HttpContext context) =>
             {
                 JsonObject body = await ReadJsonAsync(context.Request);
-                string accountId = Store2Account(context);
+                string accountId = AuthKeyAccount(context);
                 if (accountId == null)
                 {
-                    return Store2InvalidAuthKey();
+                    return InvalidAuthKey();
                 }
                 string appId = (string)body?["appId"];
                 if (appId == null || !Kind("store2-app").TryGetValue(appId, out JsonObject published))
@@ -551,9 +551,9 @@ namespace Braribex.Stubs.WebServices
 
             app.MapGet("/api/netmethod/v2/{client}", (HttpContext context, string client) =>
             {
-                if (Store2Account(context) == null)
+                if (AuthKeyAccount(context) == null)
                 {
-                    return Store2InvalidAuthKey();
+                    return InvalidAuthKey();
                 }
                 return Json(new JsonObject
                 {
@@ -565,9 +565,9 @@ namespace Braribex.Stubs.WebServices
 
             app.MapGet("/api/store2/files/{appId}", (HttpContext context, string appId) =>
             {
-                if (Store2Account(context) == null)
+                if (AuthKeyAccount(context) == null)
                 {
-                    return Store2InvalidAuthKey();
+                    return InvalidAuthKey();
                 }
                 return Kind("store2-app").TryGetValue(appId, out JsonObject published)
                     ? Json(new JsonObject { ["method"] = new JsonObject { ["http"] = new JsonObject { ["paths"] = published["paths"].DeepClone() } } })
@@ -596,18 +596,6 @@ namespace Braribex.Stubs.WebServices
                 }
                 return Results.File(File.ReadAllBytes(file), "application/octet-stream", enableRangeProcessing: true);
             });
-        }
-
-        /// <summary>The account of the caller's AuthKey, or null.</summary>
-        private static string Store2Account(HttpContext context)
-        {
-            string token = context.Request.Headers["AuthKey"];
-            return !string.IsNullOrEmpty(token) && Kind("authkey").TryGetValue(token, out JsonObject entry) ? (string)entry["accountId"] : null;
-        }
-
-        private static IResult Store2InvalidAuthKey()
-        {
-            return Json(new JsonObject { ["message"] = "Invalid auth key" }, 400);
         }
 
         private static IResult Store2ProductError(int status)
@@ -682,10 +670,10 @@ namespace Braribex.Stubs.WebServices
         private static async Task<IResult> Store2Quickpay(HttpContext context, Func<string, JsonObject, IResult> handle)
         {
             string body = await new StreamReader(context.Request.Body).ReadToEndAsync();
-            string accountId = Store2Account(context);
+            string accountId = AuthKeyAccount(context);
             if (accountId == null)
             {
-                return Store2InvalidAuthKey();
+                return InvalidAuthKey();
             }
             JsonObject json;
             try

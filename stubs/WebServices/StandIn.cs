@@ -94,6 +94,18 @@ namespace Braribex.Stubs.WebServices
             return app;
         }
 
+        /// <summary>The account of the caller's AuthKey (issued at sign-in or by a test), or null.</summary>
+        public static string AuthKeyAccount(HttpContext context)
+        {
+            string token = context.Request.Headers["AuthKey"].ToString();
+            return !string.IsNullOrWhiteSpace(token) && Kind("authkey").TryGetValue(token, out JsonObject entry) ? (string)entry["accountId"] : null;
+        }
+
+        public static IResult InvalidAuthKey()
+        {
+            return Json(new JsonObject { ["message"] = "Invalid auth key" }, 400);
+        }
+
         public static string BaseAddress(HttpContext context)
         {
             return context.Request.Scheme + "://" + context.Request.Host + "/";
