@@ -70,7 +70,7 @@ namespace Braribex.Stubs.WebServices
 
             app.MapGet("/api/whattime/v1/json", () =>
             {
-                decimal seconds = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000m;
+                decimal seconds = NowMs() / 1000m;
                 return Json(new JsonObject
                 {
                     ["unixdecimal"] = seconds,

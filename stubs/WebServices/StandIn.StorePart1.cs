@@ -53,11 +53,6 @@ namespace Braribex.Stubs.WebServices
             return new JsonArray(nodes.Select(n => n?.DeepClone()).ToArray());
         }
 
-        private static long NowMs()
-        {
-            return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-        }
-
         /// <summary>Decrypts a playtime body with the AES key behind an ironhide session token (part 2 issues it).</summary>
         private static JsonObject OpenSession(HttpContext context, JsonObject body)
         {

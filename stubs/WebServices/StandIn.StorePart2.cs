@@ -54,7 +54,7 @@ namespace Braribex.Stubs.WebServices
                 {
                     return InvalidAuthKey();
                 }
-                long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+                long now = NowMs();
                 JsonArray messages = new JsonArray(seed["notifications"].AsArray().Where(m => (long)m["endTime"] >= now).Select(m => m.DeepClone()).ToArray());
                 context.Response.Headers["Retry-After"] = "60";
                 return Json(new JsonObject { ["messages"] = messages });
@@ -488,7 +488,7 @@ namespace Braribex.Stubs.WebServices
                             : chosen.Any(c => (string)c["appId"] == appId) ? "duplicate" : "success";
                         if (bucket == "success")
                         {
-                            chosen.Add(new JsonObject { ["appId"] = appId, ["groupId"] = groupId, ["planId"] = planId, ["chosenTms"] = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(), ["effectiveEnd"] = (long?)subscriber["dateExpiration"] ?? 0 });
+                            chosen.Add(new JsonObject { ["appId"] = appId, ["groupId"] = groupId, ["planId"] = planId, ["chosenTms"] = NowMs(), ["effectiveEnd"] = (long?)subscriber["dateExpiration"] ?? 0 });
                         }
                         answer[bucket].AsArray().Add(appId);
                     }
@@ -624,7 +624,7 @@ namespace Braribex.Stubs.WebServices
                 if ((string)order["status"] == "created")
                 {
                     order["status"] = Store2Charge(accountId, (string)order["price"], (string)body["pincode"]) ? "success" : "failure";
-                    order[stampKey] = (string)order["status"] == "success" ? DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() : 0;
+                    order[stampKey] = (string)order["status"] == "success" ? NowMs() : 0;
                 }
                 return Json(Store2Public(order));
             }
@@ -754,7 +754,7 @@ namespace Braribex.Stubs.WebServices
         /// <summary>An ACTIVE subscriber entry of the account that has not expired, or null.</summary>
         private static JsonObject Store2ActiveSubscriber(string accountId, Func<JsonObject, bool> match)
         {
-            long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            long now = NowMs();
             return Store2Subscribers(accountId).Select(s => s.AsObject())
                 .FirstOrDefault(s => (string)s["userStatusV2"] == "ACTIVE" && ((long?)s["dateExpiration"] ?? 0) > now && match(s));
         }
