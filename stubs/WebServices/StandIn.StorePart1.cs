@@ -2,8 +2,7 @@
 // user apps, CMS, updates, playtime, payment, usopp, client profile, SDK consent, friends).
 // The licence server here always refuses (403, not owner): it signs nothing and hands out no
 // wrapped key. Data comes from seed-store1.json and from what callers post.
-// Test-only endpoints: POST /stand-in/authkeys {"accountId"} -> {"authKey"} issues an auth key;
-// POST /stand-in/faults {"accountId","status"} makes that account's calls answer that status;
+// Test-only endpoints: POST /stand-in/faults {"accountId","status"} makes that account's calls answer that status;
 // POST /stand-in/store1/{kind}/{id} keeps a record (kinds: owned, install, friend, request).
 using System;
 using System.Collections.Generic;
@@ -78,19 +77,6 @@ namespace Braribex.Stubs.WebServices
 
         static partial void MapStorePart1(WebApplication app)
         {
-            app.MapPost("/stand-in/authkeys", async (HttpContext context) =>
-            {
-                JsonObject body = await ReadJsonAsync(context.Request);
-                string accountId = (string)body?["accountId"];
-                if (string.IsNullOrWhiteSpace(accountId))
-                {
-                    return Results.BadRequest();
-                }
-                string token = NewToken();
-                Kind("authkey")[token] = new JsonObject { ["accountId"] = accountId };
-                return Json(new JsonObject { ["authKey"] = token });
-            });
-
             app.MapPost("/stand-in/faults", async (HttpContext context) =>
             {
                 JsonObject body = await ReadJsonAsync(context.Request);

@@ -19,6 +19,15 @@ namespace Braribex.Tests
         /// <summary>The stand-in's base address, ending in '/'.</summary>
         public static string BaseUri => s_baseUri.Value;
 
+        /// <summary>A new account id (starting with PREFIX) and an auth key the stand-in knows it by.</summary>
+        public static (string Id, string Token) NewAccount(string prefix)
+        {
+            string id = prefix + Guid.NewGuid().ToString("N");
+            string token = StandIn.NewToken();
+            StandIn.Kind("authkey")[token] = new System.Text.Json.Nodes.JsonObject { ["accountId"] = id };
+            return (id, token);
+        }
+
         /// <summary>Points the setting KEY at the stand-in's address plus PATH, and returns that address.</summary>
         public static string Point(string key, string path)
         {

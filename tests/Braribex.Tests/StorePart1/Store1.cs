@@ -26,9 +26,7 @@ namespace Braribex.Tests.StorePart1
         /// <summary>A new account id with an auth key the stand-in issued.</summary>
         public static (string Id, string Token) NewAccount()
         {
-            string id = "acct-" + Guid.NewGuid().ToString("N");
-            JsonNode reply = Post("stand-in/authkeys", new JsonObject { ["accountId"] = id });
-            return (id, (string)reply["authKey"]);
+            return WebStandIn.NewAccount("acct-");
         }
 
         public static JsonNode Post(string path, JsonObject body)

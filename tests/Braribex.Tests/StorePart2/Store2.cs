@@ -29,10 +29,7 @@ namespace Braribex.Tests.StorePart2
         public static (string Id, string Token) NewAccount()
         {
             _ = s_pointed.Value;
-            string id = "store2-" + Guid.NewGuid().ToString("N");
-            string token = StandIn.NewToken();
-            StandIn.Kind("authkey")[token] = new JsonObject { ["accountId"] = id };
-            return (id, token);
+            return WebStandIn.NewAccount("store2-");
         }
     }
 }
