@@ -28,8 +28,6 @@ namespace ObveRio.Model.LogCollector
         /// and as the age filter when copying its output. A change here affects both.
         /// </summary>
         private const int CosmosLogFilterDays = 3;
-        private static string HKLM = "HKEY_LOCAL_MACHINE";
-        private static string HKCU = "HKEY_CURRENT_USER";
 
         /// <summary>
         /// Entries build up across calls to InitLogCollector. The list is cleared only when loading
@@ -118,19 +116,19 @@ namespace ObveRio.Model.LogCollector
             g_logFolders.Add(new LogFolder("owner", LogPathType.TYPE_FOLDER, "", "", localAppDataPath, FilterType.FILTER_ALL, 7, "PhoneService", null, null));
 
             // phone serice log
-            string servicePath = HKCU + "\\SOFTWARE\\BRARIBEX\\BRARIBEX Vive\\VivePhoneServices\\";
+            string servicePath = "SOFTWARE\\BRARIBEX\\BRARIBEX Vive\\VivePhoneServices\\";
             g_logFolders.Add(new LogFolder("owner", LogPathType.TYPE_REGKEY, servicePath, "InstallDir", "\\vivephoneinit\\", FilterType.FILTER_SINGLEFILE, 0, "VivePhoneInit", "log.txt", null));
 
             // BTMgr
-            string btmgrPath = HKLM + "\\SOFTWARE\\Valve\\Steam\\";
+            string btmgrPath = "SOFTWARE\\Valve\\Steam\\";
             g_logFolders.Add(new LogFolder("owner", LogPathType.TYPE_REGKEY, btmgrPath, "InstallPath", "\\steamapps\\common\\SteamVR\\tools\\lighthouse\\bin\\win64\\Log\\", FilterType.FILTER_ALL, 7, "BTManager", null, null));
 
             // BTMgr China
-            string btmgrchinaPath = HKLM + "\\SOFTWARE\\BraribexVive\\";
+            string btmgrchinaPath = "SOFTWARE\\BraribexVive\\";
             g_logFolders.Add(new LogFolder("owner", LogPathType.TYPE_REGKEY, btmgrchinaPath, "InstallPathPrefix", "\\ViveSetup\\SteamVR\\tools\\lighthouse\\bin\\win64\\Log\\", FilterType.FILTER_ALL, 7, "BTManager_China", null, null));
 
             // Dashboard
-            string vivesetupPath = HKLM + "\\Software\\BraribexVive\\";
+            string vivesetupPath = "Software\\BraribexVive\\";
             g_logFolders.Add(new LogFolder("owner", LogPathType.TYPE_REGKEY, vivesetupPath, "InstallPathPrefix", "\\ViveSetup\\Updater\\App\\Dashboard\\win32\\log\\", FilterType.FILTER_ALL, 7, "Dashboard", null, null));
 
             // Home
@@ -169,7 +167,7 @@ namespace ObveRio.Model.LogCollector
             g_logFolders.Add(new LogFolder("owner", LogPathType.TYPE_FOLDER, "", "", localAppDataTempPath, FilterType.FILTER_POSTFIX, 7, "ApplicationDataTemp", null, "vita_api.log"));
 
             // ProgramFileSteamLogs
-            string steamPath = HKLM + "\\SOFTWARE\\Valve\\Steam\\";
+            string steamPath = "SOFTWARE\\Valve\\Steam\\";
             g_logFolders.Add(new LogFolder("owner", LogPathType.TYPE_REGKEY, steamPath, "InstallPath", "\\logs\\", FilterType.FILTER_ALL, 7, "ProgramFileSteamLogs", null, null));
 
             // OpenVR
