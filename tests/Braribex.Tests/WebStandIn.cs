@@ -19,12 +19,13 @@ namespace Braribex.Tests
         /// <summary>The stand-in's base address, ending in '/'.</summary>
         public static string BaseUri => s_baseUri.Value;
 
-        /// <summary>A new account id (starting with PREFIX) and an auth key the stand-in knows it by.</summary>
+        /// <summary>A new account id (starting with PREFIX) and an auth key the stand-in's parts know it by.</summary>
         public static (string Id, string Token) NewAccount(string prefix)
         {
             string id = prefix + Guid.NewGuid().ToString("N");
             string token = StandIn.NewToken();
             StandIn.Kind("authkey")[token] = new System.Text.Json.Nodes.JsonObject { ["accountId"] = id };
+            StandIn.Kind("token")[token] = new System.Text.Json.Nodes.JsonObject { ["account_id"] = id, ["expires"] = StandIn.NowMs() + 3600000 };
             return (id, token);
         }
 

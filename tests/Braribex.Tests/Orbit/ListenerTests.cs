@@ -107,20 +107,20 @@ namespace Braribex.Tests.Orbit
         }
 
         [Fact]
-        public async Task Name_request_answers_the_public_name_of_the_cached_profile()
+        public async Task Name_and_avatar_requests_answer_the_profile_set_on_the_server()
         {
             var accountId = IdentityStandIn.NewAccountId();
             var token = (await IdentityStandIn.SignInAsync(accountId)).ParseString("access_token");
             var profile = (JsonObject)StandIn.Seed("identity")["accounts"]["seed-account-1"]["profile"].DeepClone();
             profile["publicName"] = "Iris O.";
             StandIn.Kind("profile")[accountId] = profile;
-            // The listener answers from the cached profile; a full sync fills it.
-            AccountProfileManagerFactory.GetInstance(accountId, token).GetAccountProfileManager().GetAccountProfile(AccountProfileManager.SyncType.FullSync);
             var listener = UserProfileListenerFactory.GetInstance(accountId, token).GetUserProfileListener();
 
-            var reply = Send(listener, (int)UserProfileListener.MessageId.GetName, "");
+            var name = Send(listener, (int)UserProfileListener.MessageId.GetName, "");
+            var avatar = Send(listener, (int)UserProfileListener.MessageId.GetAvatarUrl, "");
 
-            Assert.Equal("Iris O.", reply.Text(0));
+            Assert.Equal("Iris O.", name.Text(0));
+            Assert.Equal((string)profile["profilePicture"]["imageHref"], avatar.Text(0));
         }
 
         [Fact]

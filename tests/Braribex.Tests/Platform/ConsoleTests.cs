@@ -1,9 +1,13 @@
 using System;
+using System.Threading.Tasks;
+using Braribex.Stubs.WebServices;
 using Braribex.Tellemex.Platform.Console;
+using Braribex.Tests.PlatformIdentity;
 using Xunit;
 
 namespace Braribex.Tests.Platform
 {
+    [Collection("PlatformIdentity")]
     public class ConsoleTests
     {
         [Fact]
@@ -22,6 +26,22 @@ namespace Braribex.Tests.Platform
             Assert.False(string.IsNullOrWhiteSpace(version.Version));
             Assert.Equal(LocalControl.ClientGenericStatus.InsufficientPermission, token.Status);
             Assert.Equal(LocalControl.ClientGenericStatus.InvalidData, client.GetUserV1UserAccessToken(" ").Status);
+        }
+
+        [Fact]
+        public async Task Local_caller_first_request_lists_the_signed_in_users_public_ids()
+        {
+            var accountId = IdentityStandIn.NewAccountId();
+            await AccountStoreTests.ImportAsync(accountId, DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeMilliseconds());
+            var name = "braribex-test-" + Guid.NewGuid().ToString("N");
+            var provider = LocalControl.Provider.GetInstance(name);
+            Assert.True(provider.Start());
+
+            var list = LocalControl.Client.GetInstance(name).GetUserV1List();
+            Assert.True(provider.Stop());
+
+            Assert.Equal(LocalControl.ClientGenericStatus.Ok, list.Status);
+            Assert.Contains((string)StandIn.Kind("account")[accountId]["userId"], list.UserList);
         }
 
         [Fact]

@@ -54,7 +54,7 @@ namespace Braribex.Tests.PlatformIdentity
 
             var result = await manager.GetAccountProfileAsync(ServiceManagerFactory.SyncType.FullSync);
             await IdentityStandIn.SendAsync(HttpMethod.Post, "SS/Profiles/v3/Me", token, "{\"firstName\":\"Bob\"}");
-            var cached = manager.GetAccountProfile(ServiceManagerFactory.SyncType.UseCache);
+            var cached = manager.GetAccountProfile(ServiceManagerFactory.SyncType.Async);
             var publicId = await manager.GetPublicIdAsync(ServiceManagerFactory.SyncType.FullSync);
 
             Assert.Equal(ServiceManagerFactory.ResultStatus.Ok, result.Status);

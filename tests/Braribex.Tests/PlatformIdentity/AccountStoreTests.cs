@@ -9,7 +9,7 @@ namespace Braribex.Tests.PlatformIdentity
     [Collection("PlatformIdentity")]
     public class AccountStoreTests
     {
-        private static async Task<AccountManager> ImportAsync(string accountId, long expiryUtcInMilli)
+        internal static async Task<AccountManager> ImportAsync(string accountId, long expiryUtcInMilli)
         {
             var signIn = await IdentityStandIn.SignInAsync(accountId);
             var manager = AccountManager.GetInstance();

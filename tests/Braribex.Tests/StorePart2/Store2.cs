@@ -16,7 +16,7 @@ namespace Braribex.Tests.StorePart2
                 WebStandIn.Point("BraribexTellemexPlatformStore" + service + "BaseUri", "/");
             }
             WebStandIn.Point("BraribexTellemexPlatformStoreDownloadNetMethodV2Uri", "api/netmethod/v2/pcclient");
-            // The redeem registration reads the profile, which this account has none of.
+            // The redeem registration reads the profile, which an account may have none of.
             Environment.SetEnvironmentVariable("BraribexTellemexPlatformIdentityAccountProfileConnectionRetryIntervalInSec", "0");
             foreach (string service in new[] { "Drm", "Ironhide", "Notification", "Order", "Partner", "Payment", "ProductMetadata", "Quickpay", "RedeemPromotion", "Subscription", "SubscriptionDispatcher" })
             {

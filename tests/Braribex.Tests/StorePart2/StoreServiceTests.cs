@@ -122,9 +122,11 @@ namespace Braribex.Tests.StorePart2
         }
 
         [Fact]
-        public void A_headset_is_registered_once_and_its_redeem_code_is_preheld()
+        public void A_headset_is_registered_once_with_the_account_email_and_its_redeem_code_is_preheld()
         {
             var (id, token) = Store2.NewAccount();
+            PlatformIdentity.IdentityStandIn.Uri("");
+            StandIn.Kind("profile")[id] = new JsonObject { ["accountEmail"] = "redeem@example.com" };
             var manager = ServiceManagerFactory.GetInstance(id, token).GetServiceManager<RedeemPromotionManager>();
             var headset = new HmdDeviceManager.HmdDeviceInfo { SerialNumber = "SN-" + Guid.NewGuid().ToString("N"), Type = HmdDeviceManager.DeviceType.BraribexVivePro, DisplayName = "VIVE Pro" };
 
@@ -137,6 +139,7 @@ namespace Braribex.Tests.StorePart2
             Assert.Equal(RedeemPromotionManager.RegisterStatus.AlreadyRegistered, again.Status);
             Assert.True(manager.CheckRegistration(headset).IsRegistered);
             Assert.True(manager.CheckPrehold(registered.RedeemCode).IsPreheld);
+            Assert.Equal("redeem@example.com", (string)StandIn.Kind("store2-redeem").Single(entry => entry.Key.EndsWith("/" + headset.SerialNumber)).Value["email"]);
         }
     }
 }

@@ -202,7 +202,7 @@ namespace Braribex.Tellemex.Platform.Identity
         {
             UseCache,
             FullSync,
-            Local = UseCache
+            Local
         }
 
         /// <summary>

@@ -313,11 +313,16 @@ namespace Braribex.Tellemex.Platform.Identity
             FullSync = 1,
 
             DiffSync = 2,
-            Async = UseCache,
-            Cache = UseCache,
-            FromCache = UseCache,
-            PrefOnly = UseCache,
-            AsAvailable = UseCache
+
+            Async = 3,
+
+            Cache = 4,
+
+            FromCache = 5,
+
+            PrefOnly = 6,
+
+            AsAvailable = 7
         }
     }
 }
