@@ -81,7 +81,9 @@ namespace Braribex.Stubs.WebServices
             app.MapGet("/api/cntysettings/v1/find/{accountId}", (HttpContext context, string accountId) =>
             {
                 string self = BaseAddress(context);
-                JsonObject settings = new JsonObject { ["c"] = "US", ["defaultLocale"] = "en-US" };
+                // The country that the account registered (StandIn.StorePart1.cs), else US, with its currency from the seed.
+                string country = Kind("store1-country").TryGetValue(accountId, out JsonObject registered) ? (string)registered["c"] : "US";
+                JsonObject settings = new JsonObject { ["c"] = country, ["defaultLocale"] = "en-US", ["currency"] = Store1Seed["countries"]?["currency"]?[country]?.ToJsonString() };
                 foreach (string name in CountryServiceNames)
                 {
                     settings[name] = self;

@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Reflection;
+using System.Text;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using Braribex.Stubs.WebServices;
@@ -58,15 +60,16 @@ namespace Braribex.Tests.Diagnostics
         }
 
         [Fact]
-        public void VdfParserReadsNestedSectionsEscapesAndNumbers()
+        public void VdfParserReadsNestedSectionsEscapesEmptyValuesAndNumbers()
         {
-            var vdf = Write("appmanifest.acf", "\"AppState\"\n{\n\t\"appid\"\t\"250820\"\n\t\"name\"\t\"Steam\\\"VR\\\" {beta}\"\n" +
+            var vdf = Write("appmanifest.acf", "\"AppState\"\n{\n\t\"appid\"\t\"250820\"\n\t\"name\"\t\"Steam\\\"VR\\\" {beta}\"\n\t\"BetaKey\"\t\"\"\n" +
                 "\t\"UserConfig\"\n\t{\n\t\t\"language\"\t\"english\"\n\t}\n\t\"SizeOnDisk\"\t\"-12.5kb\"\n}\n");
 
             var keyValues = new SteamManager.VDFSimpleParser { UsesEscapeSequences = true }.ParseFile(new FileInfo(vdf));
 
             Assert.Equal(250820m, SteamManager.KeyValues.FindKey(keyValues, new[] { "AppState", "appid" }).GetNumberValue());
             Assert.Equal("Steam\"VR\" {beta}", SteamManager.KeyValues.FindKey(keyValues, new[] { "AppState", "name" }).GetStringValue());
+            Assert.Equal("", SteamManager.KeyValues.FindKey(keyValues, new[] { "AppState", "BetaKey" }).GetStringValue());
             Assert.Equal("english", SteamManager.KeyValues.FindKey(keyValues, new[] { "AppState", "UserConfig", "language" }).GetStringValue());
             Assert.Equal(-12.5m, SteamManager.KeyValues.FindKey(keyValues, new[] { "AppState", "SizeOnDisk" }).GetNumberValue());
             Assert.Null(SteamManager.KeyValues.FindKey(keyValues, new[] { "appstate" }));
@@ -151,6 +154,27 @@ namespace Braribex.Tests.Diagnostics
             var process = Process.Start(executable, "60");
             _processes.Add(process);
             return process;
+        }
+
+        [Fact]
+        public void LegacyAppListCarriesTheDatesTheLocalStoreSent()
+        {
+            using var localStore = new HttpListener();
+            localStore.Prefixes.Add("http://localhost:35447/");
+            localStore.Start();
+            var served = Task.Run(() =>
+            {
+                var context = localStore.GetContext();
+                context.Response.OutputStream.Write(Encoding.UTF8.GetBytes(
+                    "[{\"AppId\":\"app-1\",\"PurchaseTime\":\"\\/Date(1600000000000)\\/\",\"SubscriptionExpirationDate\":\"\\/Date(1700000000000)\\/\"}]"));
+                context.Response.Close();
+            });
+
+            var app = Assert.Single(TellemexDesktopManager.LegacyConsole.GetCompactApplicationList("app-1", 0));
+            served.Wait();
+
+            Assert.Equal(DateTimeOffset.FromUnixTimeMilliseconds(1600000000000).UtcDateTime, app.PurchaseTime.ToUniversalTime());
+            Assert.Equal(DateTimeOffset.FromUnixTimeMilliseconds(1700000000000).UtcDateTime, app.SubscriptionExpirationDate.ToUniversalTime());
         }
 
         [Fact]

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using Braribex.Tellemex.Platform.Identity;
 using Braribex.Tellemex.Platform.Store;
+using Braribex.Vita.Core.Json;
 using Xunit;
 
 namespace Braribex.Tests.StorePart1
@@ -23,6 +24,19 @@ namespace Braribex.Tests.StorePart1
             Assert.Contains(manager.GetSupportedCountryList(), c => c.CountryCodeAlpha2 == "QZ" && c.CountryName == "Quartz Isles");
             Assert.Equal(CountrySettingManager.RegisterStatus.Ok, manager.Register("QZ"));
             Assert.Equal(CountrySettingManager.RegisterStatus.InvalidCountry, manager.Register("XX"));
+        }
+
+        [Fact]
+        public void CountrySettingsCarryTheRegisteredCountryAndItsCurrency()
+        {
+            var (id, token) = Store1.NewAccount();
+            var manager = CountrySettingManagerFactory.GetInstance(id, token).GetCountrySettingManager();
+
+            Assert.Equal(CountrySettingManager.RegisterStatus.Ok, manager.Register("DE"));
+            var settings = manager.GetCountrySettings();
+
+            Assert.Equal("DE", settings.GetCountryCode());
+            Assert.Equal("EUR", JsonFactory.GetInstance().GetJsonObject(settings.Get("currency")).ParseString("name"));
         }
 
         [Fact]
@@ -68,6 +82,21 @@ namespace Braribex.Tests.StorePart1
             Assert.True(Assert.Single(manager.LoadContentLicensingList()).IsHidden);
             Assert.True(manager.SetContentVisibility("app-orchard", ContentLicensingManagerV2.Visibility.Visible));
             Assert.False(Assert.Single(manager.LoadContentLicensingList()).IsHidden);
+        }
+
+        [Fact]
+        public void LicensingV2ReadsACachedBetaLicenceAsTheServiceSentIt()
+        {
+            var (id, token) = Store1.NewAccount();
+            Store1.Post("stand-in/store1/owned/" + id + "-app-orchard",
+                new System.Text.Json.Nodes.JsonObject { ["accountId"] = id, ["appId"] = "app-orchard", ["createdDate"] = 1700000000000, ["beta"] = true });
+            var manager = ContentLicensingManagerV2Factory.GetInstance(id, token).GetContentLicensingManager();
+
+            var fetched = Assert.Single(manager.LoadContentLicensingList(ContentLicensingManagerV2.SyncType.FullSync));
+            var cached = Assert.Single(manager.LoadContentLicensingList(ContentLicensingManagerV2.SyncType.UseCache));
+
+            Assert.Equal(ContentLicensingManagerV2.LicensingType.BetaTestingUser, fetched.Licensing);
+            Assert.Equal(fetched.Licensing, cached.Licensing);
         }
 
 #pragma warning disable CS0618

@@ -266,7 +266,7 @@ namespace Braribex.Identity.Common {
             }
             try
             {
-                Process.Start(url);
+                Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
                 return true;
             }
             catch (Exception ex)

@@ -940,8 +940,9 @@ namespace Braribex.Tellemex.Platform.Diagnostics
             }
 
             /// <summary>
-            /// Returns one token. Control characters come back alone and are consumed. The end of
-            /// input gives an empty string. A quote that ends a quoted token is left unread, so the
+            /// Returns one token. Outside quotes, control characters come back alone and are
+            /// consumed. The end of input gives an empty string. A quoted token reads up to its
+            /// closing quote, so an empty one is an empty string; that quote is left unread, so the
             /// caller reads it next as its own token.
             /// </summary>
             private string GoToNextToken(StreamReader text, bool isQouted)
@@ -953,9 +954,9 @@ namespace Braribex.Tellemex.Platform.Diagnostics
                 bool checkForEscapables = isQouted && UsesEscapeSequences;
 
                 int cur;
-                // Skips whitespace. A slash drops the rest of the line as a comment, so a lone
-                // slash also starts a comment.
-                while ((cur = text.Peek()) != -1)
+                // Outside quotes, skips whitespace. A slash drops the rest of the line as a
+                // comment, so a lone slash also starts a comment.
+                while ((cur = text.Peek()) != -1 && !isQouted)
                 {
                     if (WHITESPACE_SET.IndexOf((char)cur) != -1)
                         text.Read();
@@ -967,7 +968,7 @@ namespace Braribex.Tellemex.Platform.Diagnostics
 
                 if (cur == -1)
                     return string.Empty;
-                else if (CONTROL_SET.IndexOf((char)cur) != -1)
+                else if (!isQouted && CONTROL_SET.IndexOf((char)cur) != -1)
                 {
                     text.Read();
                     return ((char)cur).ToString();

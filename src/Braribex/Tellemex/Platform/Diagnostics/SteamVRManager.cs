@@ -224,7 +224,7 @@ namespace Braribex.Tellemex.Platform.Diagnostics
                     .Info(@"Try to add / launch SteamVR external driver via URI: """ + uri + @"""");
                 // The returned Process, which can be null for a URI, is disposed right away. The
                 // launched program is neither waited for nor tracked.
-                using (Process.Start(uri))
+                using (Process.Start(new ProcessStartInfo(uri) { UseShellExecute = true }))
                 {
                 }
 
@@ -388,7 +388,7 @@ namespace Braribex.Tellemex.Platform.Diagnostics
             {
                 Logger.GetInstance(typeof(SteamVRManager))
                     .Info(@"Try to launch SteamVR via URI: ""steam://rungameid/250820""");
-                using (Process.Start("steam://rungameid/250820"))
+                using (Process.Start(new ProcessStartInfo("steam://rungameid/250820") { UseShellExecute = true }))
                 {
                 }
 

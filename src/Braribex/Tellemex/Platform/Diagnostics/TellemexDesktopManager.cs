@@ -75,7 +75,7 @@ namespace Braribex.Tellemex.Platform.Diagnostics
                 Logger.GetInstance(typeof(SteamVRManager)).Info("Try to launch TellemexDesktop via URI: \"" + uri + "\"", "LaunchRuntimeViaUri");
                 // Process.Start may return null for a URI handed to the shell, and a using block
                 // accepts null. True means the shell accepted the URI, not that the app came up.
-                using (Process.Start(uri))
+                using (Process.Start(new ProcessStartInfo(uri) { UseShellExecute = true }))
                 {
                 }
                 return true;

@@ -494,6 +494,11 @@ namespace Braribex.Tellemex.Platform.Store
                     return LicensingType.OneTimePurchaseUser;
                 }
 
+                if (LicensingType.BetaTestingUser.GetDescription().Equals(type))
+                {
+                    return LicensingType.BetaTestingUser;
+                }
+
                 return LicensingType.RecurringSubscriptionUser.GetDescription().Equals(type)
                     ? LicensingType.RecurringSubscriptionUser
                     : LicensingType.Unknown;

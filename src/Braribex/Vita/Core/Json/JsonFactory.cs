@@ -66,7 +66,7 @@ namespace Braribex.Vita.Core.Json
 
             try
             {
-                return JToken.Parse(json);
+                return JsonConvert.DeserializeObject<JToken>(json, new JsonSerializerSettings { DateParseHandling = DateParseHandling.None });
             }
             catch (Exception)
             {
