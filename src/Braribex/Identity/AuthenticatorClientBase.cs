@@ -69,7 +69,17 @@ namespace Braribex.Identity
                 case RpcError.RPC_S_OK:
                     // The transport code only says the call went through. The service's own result
                     // comes from the decoded reply.
-                    var response = Serializer.Deserialize<Protocol.AddAccountResponse>(new MemoryStream(r.Result.response));
+                    Protocol.AddAccountResponse response;
+                    try
+                    {
+                        response = Serializer.Deserialize<Protocol.AddAccountResponse>(new MemoryStream(r.Result.response));
+                    }
+                    catch (Exception e)
+                    {
+                        Log.Error("Authenticator.addAccount failed, unexpected error: {0}", e);
+                        callback.callback(ResponseCode.INVALID_RESPONSE, new BundleImpl());
+                        break;
+                    }
                     BundleImpl opt = new BundleImpl();
                     foreach (Protocol.Option op in response.options)
                     {
@@ -149,7 +159,17 @@ namespace Braribex.Identity
                 switch (r.Result.result)
                 {
                 case RpcError.RPC_S_OK:
-                    var response = Serializer.Deserialize<Protocol.ChooseAccountResponse>(new MemoryStream(r.Result.response));
+                    Protocol.ChooseAccountResponse response;
+                    try
+                    {
+                        response = Serializer.Deserialize<Protocol.ChooseAccountResponse>(new MemoryStream(r.Result.response));
+                    }
+                    catch (Exception e)
+                    {
+                        Log.Error("Authenticator.chooseAccount failed, unexpected error: {0}", e);
+                        callback.callback(ResponseCode.INVALID_RESPONSE, new BundleImpl());
+                        break;
+                    }
                     BundleImpl opt = new BundleImpl();
                     foreach (Protocol.Option op in response.options)
                     {
@@ -192,7 +212,17 @@ namespace Braribex.Identity
                 switch (r.Result.result)
                 {
                 case RpcError.RPC_S_OK:
-                    var response = Serializer.Deserialize<Protocol.RemoveAccountResponse>(new MemoryStream(r.Result.response));
+                    Protocol.RemoveAccountResponse response;
+                    try
+                    {
+                        response = Serializer.Deserialize<Protocol.RemoveAccountResponse>(new MemoryStream(r.Result.response));
+                    }
+                    catch (Exception e)
+                    {
+                        Log.Error("Authenticator.removeAccount failed, unexpected error: {0}", e);
+                        callback.callback(ResponseCode.INVALID_RESPONSE, new BundleImpl());
+                        break;
+                    }
                     BundleImpl opt = new BundleImpl();
                     // Unlike the other replies, every option here is stored as a plain string, and
                     // "scopes" is not split.
@@ -265,7 +295,17 @@ namespace Braribex.Identity
                 switch (r.Result.result)
                 {
                 case RpcError.RPC_S_OK:
-                    var response = Serializer.Deserialize<Protocol.GetAuthTokenResponse>(new MemoryStream(r.Result.response));
+                    Protocol.GetAuthTokenResponse response;
+                    try
+                    {
+                        response = Serializer.Deserialize<Protocol.GetAuthTokenResponse>(new MemoryStream(r.Result.response));
+                    }
+                    catch (Exception e)
+                    {
+                        Log.Error("Authenticator.getAuthToken failed, unexpected error: {0}", e);
+                        callback.callback(ResponseCode.INVALID_RESPONSE, new BundleImpl());
+                        break;
+                    }
                     BundleImpl opt = new BundleImpl();
                     foreach (Protocol.Option op in response.options)
                     {
