@@ -50,6 +50,7 @@ namespace Braribex.Identity
                 catch (Exception e)
                 {
                     Log.Warn(e);
+                    _clientApi = null;
                     launchAuthenticator();
                     prepareRpcClient();
                 }
