@@ -119,9 +119,12 @@ namespace Braribex.Tellemex.Platform.Advertisement
       // of the id.
       var key = type.FullName + "_account_" + account.GetId().Mask();
       ContentAdsManagerFactory instance = null;
-      if (Instances.ContainsKey(key))
+      lock (InstancesLock)
       {
-        instance = Instances[key];
+        if (Instances.ContainsKey(key))
+        {
+          instance = Instances[key];
+        }
       }
 
       if (instance == null)
@@ -174,9 +177,12 @@ namespace Braribex.Tellemex.Platform.Advertisement
       // one cache entry.
       var key = type.FullName + "_id_" + accountId.Mask();
       ContentAdsManagerFactory instance = null;
-      if (Instances.ContainsKey(key))
+      lock (InstancesLock)
       {
-        instance = Instances[key];
+        if (Instances.ContainsKey(key))
+        {
+          instance = Instances[key];
+        }
       }
 
       if (instance == null)
