@@ -134,6 +134,8 @@ namespace Braribex.Tellemex.Platform.Auth
 
             private bool _shouldKeepListening;
 
+            private bool _isPinging;
+
             private OAuth2TokenInfo _tokenInfo;
 
             private static async System.Threading.Tasks.Task<bool> CheckUrlAvailableAsync(string url)
@@ -189,6 +191,7 @@ namespace Braribex.Tellemex.Platform.Auth
                 PingHttpListenerInThreadPool(httpListener, cancellationToken);
 
                 _shouldKeepListening = true;
+                _authorizationCode = null;
 
                 while (_shouldKeepListening && !cancellationToken.IsCancellationRequested)
                 {
@@ -592,6 +595,7 @@ namespace Braribex.Tellemex.Platform.Auth
                     return;
                 }
 
+                _isPinging = true;
                 System.Threading.Tasks.Task.Run(() =>
                 {
                     try
@@ -681,10 +685,15 @@ namespace Braribex.Tellemex.Platform.Auth
                     return;
                 }
 
+                var isPinging = _isPinging;
+                _isPinging = false;
                 System.Threading.Tasks.Task.Run(() =>
                 {
-                    _httpListenerCloseEvent.Set();
-                    _httpListenerPingStoppedEvent.WaitOne();
+                    if (isPinging)
+                    {
+                        _httpListenerCloseEvent.Set();
+                        _httpListenerPingStoppedEvent.WaitOne();
+                    }
                     System.Threading.Thread.Sleep(2000);
                     httpListener.Close();
                 });
@@ -700,6 +709,7 @@ namespace Braribex.Tellemex.Platform.Auth
                 PingHttpListenerInThreadPool(httpListener, cancellationToken);
 
                 _shouldKeepListening = true;
+                _authorizationCode = null;
 
                 while (_shouldKeepListening && !cancellationToken.IsCancellationRequested)
                 {
