@@ -67,9 +67,12 @@ namespace Braribex.Tellemex.Platform.Auth
 
       var key = type.FullName + "_";
       OAuth2Factory instance = null;
-      if (Instances.ContainsKey(key))
+      lock (InstancesLock)
       {
-        instance = Instances[key];
+        if (Instances.ContainsKey(key))
+        {
+          instance = Instances[key];
+        }
       }
 
       if (instance == null)
