@@ -151,9 +151,12 @@ namespace Braribex.Tellemex.Platform.Console
             // For type A.B.Mgr the key is "A.B.Mgr_", giving one entry per type.
             var key = type.FullName + "_";
             RemoteControlManager instance = null;
-            if (Instances.ContainsKey(key))
+            lock (InstanceLock)
             {
-                instance = Instances[key];
+                if (Instances.ContainsKey(key))
+                {
+                    instance = Instances[key];
+                }
             }
 
             if (instance == null)
@@ -180,6 +183,10 @@ namespace Braribex.Tellemex.Platform.Console
                 if (!Instances.ContainsKey(key))
                 {
                     Instances.Add(key, instance);
+                }
+                else
+                {
+                    instance = Instances[key];
                 }
             }
 
