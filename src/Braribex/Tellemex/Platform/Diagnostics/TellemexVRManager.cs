@@ -99,7 +99,8 @@ namespace Braribex.Tellemex.Platform.Diagnostics
                     {
                         StartInfo = startInfo
                     };
-                    return process.Start();
+                    process.Start();
+                    return true;
                 }
                 catch (Exception ex)
                 {
