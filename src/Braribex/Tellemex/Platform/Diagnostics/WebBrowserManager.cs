@@ -209,8 +209,8 @@ namespace Braribex.Tellemex.Platform.Diagnostics
                             return launchCommand;
                         }
 
-                        var subValueKind = programRegistryKey.GetValueKind(null);
-                        if (subValueKind == RegistryValueKind.String)
+                        var subValue = programRegistryKey.GetValue(null);
+                        if (subValue != null && programRegistryKey.GetValueKind(null) == RegistryValueKind.String)
                         {
                             launchCommand = programRegistryKey.GetValue(null) as string;
                         }
