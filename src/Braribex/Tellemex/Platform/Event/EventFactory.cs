@@ -143,9 +143,12 @@ namespace Braribex.Tellemex.Platform.Event
 
             EventFactory instance = null;
 
-            if (Instances.ContainsKey(key))
+            lock (InstancesLock)
             {
-                instance = Instances[key];
+                if (Instances.ContainsKey(key))
+                {
+                    instance = Instances[key];
+                }
             }
 
             if (instance == null)
