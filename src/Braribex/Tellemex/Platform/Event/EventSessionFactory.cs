@@ -105,9 +105,12 @@ namespace Braribex.Tellemex.Platform.Event
 
             EventSessionFactory instance = null;
 
-            if (Instances.ContainsKey(key))
+            lock (InstancesLock)
             {
-                instance = Instances[key];
+                if (Instances.ContainsKey(key))
+                {
+                    instance = Instances[key];
+                }
             }
 
             if (instance == null)
