@@ -78,8 +78,10 @@ namespace Braribex.Tellemex.Platform.Event {
             var instanceName = type.FullName + "_account_" + account.GetId().Mask();
 
             ServiceEventManagerFactory instance = null;
-            if (Instances.ContainsKey(instanceName)) {
-                instance = Instances[instanceName];
+            lock (InstancesLock) {
+                if (Instances.ContainsKey(instanceName)) {
+                    instance = Instances[instanceName];
+                }
             }
 
             if (instance == null) {
@@ -119,8 +121,10 @@ namespace Braribex.Tellemex.Platform.Event {
             var instanceName = type.FullName + "_id_" + accountId.Mask();
 
             ServiceEventManagerFactory instance = null;
-            if (Instances.ContainsKey(instanceName)) {
-                instance = Instances[instanceName];
+            lock (InstancesLock) {
+                if (Instances.ContainsKey(instanceName)) {
+                    instance = Instances[instanceName];
+                }
             }
 
             if (instance == null) {
