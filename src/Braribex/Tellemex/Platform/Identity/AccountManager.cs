@@ -388,9 +388,12 @@ namespace Braribex.Tellemex.Platform.Identity
             // The key is the type's full name plus an underscore, e.g. "Ns.MyManager_".
             var cacheKey = type.FullName + "_";
             AccountManager result = null;
-            if (Instances.ContainsKey(cacheKey))
+            lock (InstancesLock)
             {
-                result = Instances[cacheKey];
+                if (Instances.ContainsKey(cacheKey))
+                {
+                    result = Instances[cacheKey];
+                }
             }
 
             if (result == null)
