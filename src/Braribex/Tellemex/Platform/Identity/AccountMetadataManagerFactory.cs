@@ -148,9 +148,12 @@ namespace Braribex.Tellemex.Platform.Identity
 
             var preferredKey = type.FullName + "_account_" + account.GetId().Mask();
             AccountMetadataManagerFactory preferredInstance = null;
-            if (Instances.ContainsKey(preferredKey))
+            lock (InstancesLock)
             {
-                preferredInstance = Instances[preferredKey];
+                if (Instances.ContainsKey(preferredKey))
+                {
+                    preferredInstance = Instances[preferredKey];
+                }
             }
             if (preferredInstance == null)
             {
@@ -180,6 +183,10 @@ namespace Braribex.Tellemex.Platform.Identity
                 if (!Instances.ContainsKey(preferredKey))
                 {
                     Instances.Add(preferredKey, preferredInstance);
+                }
+                else
+                {
+                    preferredInstance = Instances[preferredKey];
                 }
             }
             return preferredInstance;
