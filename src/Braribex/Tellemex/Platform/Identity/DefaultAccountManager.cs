@@ -879,6 +879,7 @@ namespace Braribex.Tellemex.Platform.Identity
             {
                 // Runs on every path once the listener has started, including a missing URL or a
                 // failed browser launch.
+                _httpListenerPingStoppedEvent.Set();
                 CloseHttpListener(httpListener);
             }
 
