@@ -200,7 +200,7 @@ namespace Braribex.Tellemex.Platform.Identity
                 // 1,060,000 ms.
                 if (ts + GetValidTimeInMilli() < t || t < ts)
                 {
-                    await Task.Run(
+                    Task.Run(
                         async () =>
                         {
                             if (!await SetAccountMetadataToPreferencesAsync(
@@ -215,7 +215,7 @@ namespace Braribex.Tellemex.Platform.Identity
                                     "OnGetAccountMetadataAsync"
                                 );
                             }
-                        }).ConfigureAwait(false);
+                        });
                 }
 
                 // The cached value is returned as it was read, not the result of the refresh.
