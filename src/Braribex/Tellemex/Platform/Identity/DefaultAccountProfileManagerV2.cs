@@ -1723,8 +1723,8 @@ namespace Braribex.Tellemex.Platform.Identity
         /// <returns>AccountProfileManagerV2.GetAccountProfileResult.</returns>
         private static GetAccountProfileResult ParseGetAccountProfileResultFromResponse(string content)
         {
-            // Unparsable content is logged in full and reported as InvalidResponse. The fields are
-            // not validated here; the Id check happens only when reading the cache.
+            // Unparsable content is logged in full and reported as InvalidResponse. Only the Id is
+            // validated here; a body without it is also reported as InvalidResponse.
             var jsonObject = JsonFactory.GetInstance().GetJsonObject(content);
             if (jsonObject == null)
             {
@@ -1753,6 +1753,11 @@ namespace Braribex.Tellemex.Platform.Identity
                 RegionId = ParseAccountProfileRegionIdFromResponse(jsonObject),
                 UserName = ParseAccountProfileUserNameFromResponse(jsonObject)
             };
+            if (string.IsNullOrWhiteSpace(accountProfile.Id))
+            {
+                Logger.GetInstance(typeof(DefaultAccountProfileManagerV2)).Error("Can not parse account profile id: " + content, nameof(ParseGetAccountProfileResultFromResponse));
+                return new GetAccountProfileResult { Status = ServiceManagerFactory.ResultStatus.InvalidResponse };
+            }
             return new GetAccountProfileResult
             {
                 CheckedTimeInMilli = DateTime.UtcNow.ToTimestampInMilli(),
