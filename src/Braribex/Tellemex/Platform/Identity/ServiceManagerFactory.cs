@@ -152,9 +152,9 @@ namespace Braribex.Tellemex.Platform.Identity
             // with, even when a later call passes a different Account object with the same id.
             var instanceKey = type.FullName + "_account_" + account.GetId().Mask();
             ServiceManagerFactory instance = null;
-            if (Instances.ContainsKey(instanceKey))
+            lock (InstancesLock)
             {
-                instance = Instances[instanceKey];
+                Instances.TryGetValue(instanceKey, out instance);
             }
 
             if (instance == null)
@@ -176,12 +176,16 @@ namespace Braribex.Tellemex.Platform.Identity
                 instance = new DefaultServiceManagerFactory(account);
             }
 
-            // The lock covers only the add, and an existing entry is never replaced.
+            // An existing entry is never replaced; a caller that loses the race gets the cached one.
             lock (InstancesLock)
             {
                 if (!Instances.ContainsKey(instanceKey))
                 {
                     Instances.Add(instanceKey, instance);
+                }
+                else
+                {
+                    instance = Instances[instanceKey];
                 }
             }
 
@@ -198,9 +202,9 @@ namespace Braribex.Tellemex.Platform.Identity
 
             var instanceKey = type.FullName + "_id_" + accountId.Mask();
             ServiceManagerFactory instance = null;
-            if (Instances.ContainsKey(instanceKey))
+            lock (InstancesLock)
             {
-                instance = Instances[instanceKey];
+                Instances.TryGetValue(instanceKey, out instance);
             }
 
             if (instance == null)
@@ -225,6 +229,10 @@ namespace Braribex.Tellemex.Platform.Identity
                 if (!Instances.ContainsKey(instanceKey))
                 {
                     Instances.Add(instanceKey, instance);
+                }
+                else
+                {
+                    instance = Instances[instanceKey];
                 }
             }
             // This runs for cached instances too, so the latest token always wins. Unlike the
