@@ -287,7 +287,13 @@ namespace Braribex.Tellemex.Platform.Orbit
                 var transfer = new Transfer();
                 transfer.SetNative(nativeTransfer);
 
-                foreach (var listener in _messageListeners)
+                IMessageListener[] listeners;
+                lock (Lock)
+                {
+                    listeners = _messageListeners.ToArray();
+                }
+
+                foreach (var listener in listeners)
                 {
                     if (listener != null)
                     {
