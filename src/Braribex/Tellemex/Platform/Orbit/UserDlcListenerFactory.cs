@@ -126,8 +126,10 @@ namespace Braribex.Tellemex.Platform.Orbit {
 			// account never share an entry.
 			string accountInstanceFactoryKey = type.FullName + "_account_" + account.GetId().Mask();
 			UserDlcListenerFactory instanceFactory = null;
-			if (Instances.ContainsKey(accountInstanceFactoryKey)) {
-				instanceFactory = Instances[accountInstanceFactoryKey];
+			lock (InstancesLock) {
+				if (Instances.ContainsKey(accountInstanceFactoryKey)) {
+					instanceFactory = Instances[accountInstanceFactoryKey];
+				}
 			}
 
 			if (instanceFactory == null) {
@@ -156,6 +158,8 @@ namespace Braribex.Tellemex.Platform.Orbit {
 			lock (InstancesLock) {
 				if (!Instances.ContainsKey(accountInstanceFactoryKey)) {
 					Instances.Add(accountInstanceFactoryKey, instanceFactory);
+				} else {
+					instanceFactory = Instances[accountInstanceFactoryKey];
 				}
 			}
 
@@ -171,8 +175,10 @@ namespace Braribex.Tellemex.Platform.Orbit {
 
 			string accountInstanceFactoryKey = type.FullName + "_id_" + accountId.Mask();
 			UserDlcListenerFactory instanceFactory = null;
-			if (Instances.ContainsKey(accountInstanceFactoryKey)) {
-				instanceFactory = Instances[accountInstanceFactoryKey];
+			lock (InstancesLock) {
+				if (Instances.ContainsKey(accountInstanceFactoryKey)) {
+					instanceFactory = Instances[accountInstanceFactoryKey];
+				}
 			}
 
 			if (instanceFactory == null) {
@@ -194,6 +200,8 @@ namespace Braribex.Tellemex.Platform.Orbit {
 			lock (InstancesLock) {
 				if (!Instances.ContainsKey(accountInstanceFactoryKey)) {
 					Instances.Add(accountInstanceFactoryKey, instanceFactory);
+				} else {
+					instanceFactory = Instances[accountInstanceFactoryKey];
 				}
 			}
 
