@@ -124,8 +124,10 @@ namespace Braribex.Tellemex.Platform.Orbit {
 			// account stay apart.
 			string accountInstanceFactoryKey = type.FullName + "_account_" + account.GetId().Mask();
 			UserProfileListenerFactory instanceFactory = null;
-			if (Instances.ContainsKey(accountInstanceFactoryKey)) {
-				instanceFactory = Instances[accountInstanceFactoryKey];
+			lock (InstancesLock) {
+				if (Instances.ContainsKey(accountInstanceFactoryKey)) {
+					instanceFactory = Instances[accountInstanceFactoryKey];
+				}
 			}
 
 			if (instanceFactory == null) {
@@ -167,8 +169,10 @@ namespace Braribex.Tellemex.Platform.Orbit {
 
 			string accountInstanceFactoryKey = type.FullName + "_id_" + accountId.Mask();
 			UserProfileListenerFactory instanceFactory = null;
-			if (Instances.ContainsKey(accountInstanceFactoryKey)) {
-				instanceFactory = Instances[accountInstanceFactoryKey];
+			lock (InstancesLock) {
+				if (Instances.ContainsKey(accountInstanceFactoryKey)) {
+					instanceFactory = Instances[accountInstanceFactoryKey];
+				}
 			}
 
 			if (instanceFactory == null) {
