@@ -164,20 +164,21 @@ namespace Braribex.Tellemex.Platform.Store
                     "Invalid arguments to get " + typeof(BundledContentManagerFactory).Name + " instance");
             }
 
-            // Only the first 8 characters of the account id go into the key. Ids "abcdefgh1" and
-            // "abcdefgh2" both map to "..._account_abcdefgh" and share one cached factory.
-            var key = type.FullName + "_account_" + account.GetId().Mask();
+            var key = type.FullName + "_account_" + account.GetId();
 
             BundledContentManagerFactory instance = null;
-            if (Instances.ContainsKey(key))
+            lock (InstancesLock)
             {
-                instance = Instances[key];
+                if (Instances.ContainsKey(key))
+                {
+                    instance = Instances[key];
+                }
             }
 
             if (instance == null)
             {
                 Logger.GetInstance(typeof(BundledContentManagerFactory)).Info(
-                    "Initializing " + key + "...",
+                    "Initializing " + type.FullName + "_account_" + account.GetId().Mask() + "...",
                     "DoGetInstance");
 
                 // Needs a public constructor taking exactly an Account. Without one, the default
@@ -198,8 +199,8 @@ namespace Braribex.Tellemex.Platform.Store
                 instance = new DefaultBundledContentManagerFactory(account);
             }
 
-            // Only the insert is locked. If two callers build for the same key at once, the first
-            // one stored stays cached and the other caller still returns its own.
+            // If two callers build for the same key at once, the first one stored stays cached and
+            // the other caller still returns its own.
             lock (InstancesLock)
             {
                 if (!Instances.ContainsKey(key))
@@ -224,20 +225,22 @@ namespace Braribex.Tellemex.Platform.Store
                     "Invalid arguments to get " + typeof(BundledContentManagerFactory).Name + " instance");
             }
 
-            // Same 8-character truncation as the Account key. The "_id_" marker keeps these keys
-            // apart from the "_account_" ones.
-            var key = type.FullName + "_id_" + accountId.Mask();
+            // The "_id_" marker keeps these keys apart from the "_account_" ones.
+            var key = type.FullName + "_id_" + accountId;
 
             BundledContentManagerFactory instance = null;
-            if (Instances.ContainsKey(key))
+            lock (InstancesLock)
             {
-                instance = Instances[key];
+                if (Instances.ContainsKey(key))
+                {
+                    instance = Instances[key];
+                }
             }
 
             if (instance == null)
             {
                 Logger.GetInstance(typeof(BundledContentManagerFactory)).Info(
-                    "Initializing " + key + "...",
+                    "Initializing " + type.FullName + "_id_" + accountId.Mask() + "...",
                     "DoGetInstance");
 
                 var constructor = type.GetConstructor(new[] { typeof(string), typeof(string) });
@@ -262,12 +265,15 @@ namespace Braribex.Tellemex.Platform.Store
                 {
                     Instances.Add(key, instance);
                 }
-            }
 
-            // Also runs on cache hits, so the latest token replaces the stored one for everyone
-            // holding this instance. Unlike the constructor, it stores null or blank tokens as
-            // well.
-            instance.AccountToken = accessToken;
+                // Also runs on cache hits, so the latest token replaces the stored one for everyone
+                // holding this instance. Like the constructor, it leaves the stored token in place
+                // for null or blank tokens.
+                if (!string.IsNullOrWhiteSpace(accessToken))
+                {
+                    instance.AccountToken = accessToken;
+                }
+            }
 
             return instance;
         }
