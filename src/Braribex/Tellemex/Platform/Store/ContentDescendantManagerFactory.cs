@@ -163,9 +163,9 @@ namespace Braribex.Tellemex.Platform.Store
 
             ContentDescendantManagerFactory factory = null;
 
-            if (Instances.ContainsKey(name))
+            lock (InstancesLock)
             {
-                factory = Instances[name];
+                Instances.TryGetValue(name, out factory);
             }
 
             if (factory == null)
@@ -211,9 +211,9 @@ namespace Braribex.Tellemex.Platform.Store
 
             ContentDescendantManagerFactory factory = null;
 
-            if (Instances.ContainsKey(name))
+            lock (InstancesLock)
             {
-                factory = Instances[name];
+                Instances.TryGetValue(name, out factory);
             }
 
             if (factory == null)
