@@ -162,9 +162,12 @@ namespace Braribex.Tellemex.Platform.Store
 
             ContentKeyManagerFactory factory = null;
 
-            if (Instances.ContainsKey(name))
+            lock (InstancesLock)
             {
-                factory = Instances[name];
+                if (Instances.ContainsKey(name))
+                {
+                    factory = Instances[name];
+                }
             }
 
             if (factory == null)
@@ -209,9 +212,12 @@ namespace Braribex.Tellemex.Platform.Store
 
             ContentKeyManagerFactory factory = null;
 
-            if (Instances.ContainsKey(name))
+            lock (InstancesLock)
             {
-                factory = Instances[name];
+                if (Instances.ContainsKey(name))
+                {
+                    factory = Instances[name];
+                }
             }
 
             if (factory == null)
