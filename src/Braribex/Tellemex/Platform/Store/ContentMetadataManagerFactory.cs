@@ -146,9 +146,12 @@ namespace Braribex.Tellemex.Platform.Store
             string key = type.FullName + "_account_" + account.GetId().Mask();
             ContentMetadataManagerFactory instance = null;
 
-            if (Instances.ContainsKey(key))
+            lock (InstancesLock)
             {
-                instance = Instances[key];
+                if (Instances.ContainsKey(key))
+                {
+                    instance = Instances[key];
+                }
             }
 
             if (instance == null)
