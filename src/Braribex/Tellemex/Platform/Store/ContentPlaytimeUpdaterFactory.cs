@@ -143,9 +143,12 @@ namespace Braribex.Tellemex.Platform.Store
             var key = type.FullName + "_account_" + account.GetId().Mask();
 
             ContentPlaytimeUpdaterFactory instance = null;
-            if (Instances.ContainsKey(key))
+            lock (InstancesLock)
             {
-                instance = Instances[key];
+                if (Instances.ContainsKey(key))
+                {
+                    instance = Instances[key];
+                }
             }
 
             if (instance == null)
@@ -201,9 +204,12 @@ namespace Braribex.Tellemex.Platform.Store
             var key = type.FullName + "_id_" + accountId.Mask();
 
             ContentPlaytimeUpdaterFactory instance = null;
-            if (Instances.ContainsKey(key))
+            lock (InstancesLock)
             {
-                instance = Instances[key];
+                if (Instances.ContainsKey(key))
+                {
+                    instance = Instances[key];
+                }
             }
 
             if (instance == null)
