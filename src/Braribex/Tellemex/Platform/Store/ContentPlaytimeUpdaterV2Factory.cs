@@ -182,9 +182,12 @@ namespace Braribex.Tellemex.Platform.Store
 
             var key = type.FullName + "_account_" + account.GetId().Mask();
             ContentPlaytimeUpdaterV2Factory instance = null;
-            if (Instances.ContainsKey(key))
+            lock (InstancesLock)
             {
-                instance = Instances[key];
+                if (Instances.ContainsKey(key))
+                {
+                    instance = Instances[key];
+                }
             }
 
             if (null == instance)
@@ -231,9 +234,12 @@ namespace Braribex.Tellemex.Platform.Store
 
             var key = type.FullName + "_id_" + accountId.Mask();
             ContentPlaytimeUpdaterV2Factory instance = null;
-            if (Instances.ContainsKey(key))
+            lock (InstancesLock)
             {
-                instance = Instances[key];
+                if (Instances.ContainsKey(key))
+                {
+                    instance = Instances[key];
+                }
             }
 
             if (null == instance)
