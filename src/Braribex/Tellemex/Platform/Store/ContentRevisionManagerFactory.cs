@@ -181,9 +181,12 @@ namespace Braribex.Tellemex.Platform.Store
             // into the key, and that key is also written to the log.
             var key = type.FullName + "_account_" + account.GetId().Mask();
             ContentRevisionManagerFactory instance = null;
-            if (Instances.ContainsKey(key))
+            lock (InstancesLock)
             {
-                instance = Instances[key];
+                if (Instances.ContainsKey(key))
+                {
+                    instance = Instances[key];
+                }
             }
 
             if (null == instance)
@@ -213,6 +216,10 @@ namespace Braribex.Tellemex.Platform.Store
                 {
                     Instances.Add(key, instance);
                 }
+                else
+                {
+                    instance = Instances[key];
+                }
             }
             return instance;
         }
@@ -228,9 +235,12 @@ namespace Braribex.Tellemex.Platform.Store
 
             var key = type.FullName + "_id_" + accountId.Mask();
             ContentRevisionManagerFactory instance = null;
-            if (Instances.ContainsKey(key))
+            lock (InstancesLock)
             {
-                instance = Instances[key];
+                if (Instances.ContainsKey(key))
+                {
+                    instance = Instances[key];
+                }
             }
 
             if (null == instance)
@@ -255,6 +265,10 @@ namespace Braribex.Tellemex.Platform.Store
                 if (!Instances.ContainsKey(key))
                 {
                     Instances.Add(key, instance);
+                }
+                else
+                {
+                    instance = Instances[key];
                 }
             }
 
