@@ -143,9 +143,12 @@ namespace Braribex.Tellemex.Platform.Store
             var key = type.FullName + "_account_" + account.GetId().Mask();
 
             ContentRevisionManagerV2Factory factory = null;
-            if (Instances.ContainsKey(key))
+            lock (InstancesLock)
             {
-                factory = Instances[key];
+                if (Instances.ContainsKey(key))
+                {
+                    factory = Instances[key];
+                }
             }
 
             if (factory == null)
@@ -179,6 +182,10 @@ namespace Braribex.Tellemex.Platform.Store
                 {
                     Instances.Add(key, factory);
                 }
+                else
+                {
+                    factory = Instances[key];
+                }
             }
 
             return factory;
@@ -198,9 +205,12 @@ namespace Braribex.Tellemex.Platform.Store
             var key = type.FullName + "_id_" + accountId.Mask();
 
             ContentRevisionManagerV2Factory factory = null;
-            if (Instances.ContainsKey(key))
+            lock (InstancesLock)
             {
-                factory = Instances[key];
+                if (Instances.ContainsKey(key))
+                {
+                    factory = Instances[key];
+                }
             }
 
             if (factory == null)
@@ -224,6 +234,10 @@ namespace Braribex.Tellemex.Platform.Store
                 if (!(Instances.ContainsKey(key)))
                 {
                     Instances.Add(key, factory);
+                }
+                else
+                {
+                    factory = Instances[key];
                 }
             }
 
