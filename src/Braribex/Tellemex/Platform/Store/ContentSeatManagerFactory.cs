@@ -150,9 +150,12 @@ namespace Braribex.Tellemex.Platform.Store
             var key = type.FullName + "_account_" + account.GetId().Mask();
 
             ContentSeatManagerFactory factory = null;
-            if (Instances.ContainsKey(key))
+            lock (InstancesLock)
             {
-                factory = Instances[key];
+                if (Instances.ContainsKey(key))
+                {
+                    factory = Instances[key];
+                }
             }
 
             if (factory == null)
@@ -184,6 +187,10 @@ namespace Braribex.Tellemex.Platform.Store
                 {
                     Instances.Add(key, factory);
                 }
+                else
+                {
+                    factory = Instances[key];
+                }
             }
 
             return factory;
@@ -200,9 +207,12 @@ namespace Braribex.Tellemex.Platform.Store
             var key = type.FullName + "_id_" + accountId.Mask();
 
             ContentSeatManagerFactory factory = null;
-            if (Instances.ContainsKey(key))
+            lock (InstancesLock)
             {
-                factory = Instances[key];
+                if (Instances.ContainsKey(key))
+                {
+                    factory = Instances[key];
+                }
             }
 
             if (factory == null)
@@ -226,6 +236,10 @@ namespace Braribex.Tellemex.Platform.Store
                 if (!(Instances.ContainsKey(key)))
                 {
                     Instances.Add(key, factory);
+                }
+                else
+                {
+                    factory = Instances[key];
                 }
             }
 
