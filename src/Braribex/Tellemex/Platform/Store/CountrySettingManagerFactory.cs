@@ -184,9 +184,12 @@ namespace Braribex.Tellemex.Platform.Store
             var key = type.FullName + "_account_" + account.GetId().Mask();
 
             CountrySettingManagerFactory instance = null;
-            if (Instances.ContainsKey(key))
+            lock (InstancesLock)
             {
-                instance = Instances[key];
+                if (Instances.ContainsKey(key))
+                {
+                    instance = Instances[key];
+                }
             }
 
             if (instance == null)
@@ -245,9 +248,12 @@ namespace Braribex.Tellemex.Platform.Store
             var key = type.FullName + "_id_" + accountId.Mask();
 
             CountrySettingManagerFactory instance = null;
-            if (Instances.ContainsKey(key))
+            lock (InstancesLock)
             {
-                instance = Instances[key];
+                if (Instances.ContainsKey(key))
+                {
+                    instance = Instances[key];
+                }
             }
 
             if (instance == null)
