@@ -210,7 +210,7 @@ namespace Braribex.Tellemex.Platform.Store
                 {
                     // The refresh only writes the cache. This call still returns the result read
                     // before it, and a failed refresh leaves the cache as it was.
-                    await Task.Run(async () =>
+                    Task.Run(async () =>
                     {
                         var res = await GetContentChannelListFromUriInBetaAsync(_accountProxy, serviceUri, appIdList).ConfigureAwait(false);
                         if (res.Status != ServiceManagerFactory.ResultStatus.Ok)
@@ -223,7 +223,7 @@ namespace Braribex.Tellemex.Platform.Store
                             Logger.GetInstance(typeof(DefaultContentChannelManager)).Error("Can not save content channel list in async", "GetContentChannelListInBetaAsync");
                         }
                         return;
-                    }).ConfigureAwait(false);
+                    });
                 }
                 return result;
             }
@@ -267,7 +267,7 @@ namespace Braribex.Tellemex.Platform.Store
                 {
                     // The refresh only writes the cache. This call returns the result read above,
                     // whatever the refresh does.
-                    await Task.Run(async () =>
+                    Task.Run(async () =>
                     {
                         var res = await GetContentChannelListFromUriInReleaseAsync(_accountProxy, serviceUri, appIdList).ConfigureAwait(false);
                         if (res.Status != ServiceManagerFactory.ResultStatus.Ok)
@@ -280,7 +280,7 @@ namespace Braribex.Tellemex.Platform.Store
                             Logger.GetInstance(typeof(DefaultContentChannelManager)).Error("Can not save content channel list in async", "GetContentChannelListInReleaseAsync");
                         }
                         return;
-                    }).ConfigureAwait(false);
+                    });
                 }
                 return result;
             }
@@ -445,8 +445,8 @@ namespace Braribex.Tellemex.Platform.Store
                     }
                 }
 
-                // Dictionary.Add throws ArgumentException if the response lists the same id twice.
-                result.Add(id, channelTypes);
+                // If the response lists the same id twice, the later entry replaces the earlier one.
+                result[id] = channelTypes;
             }
 
             return result;
@@ -549,9 +549,9 @@ namespace Braribex.Tellemex.Platform.Store
                         }
                     }
 
-                    // Dictionary.Add throws ArgumentException if the same app id appears twice
-                    // anywhere in the response.
-                    result.Add(id, channelTypes);
+                    // If the same app id appears twice anywhere in the response, the later entry
+                    // replaces the earlier one.
+                    result[id] = channelTypes;
                 }
             }
 
