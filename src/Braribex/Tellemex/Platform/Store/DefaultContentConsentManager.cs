@@ -2033,6 +2033,7 @@ namespace Braribex.Tellemex.Platform.Store
             }
 
             result.Status = GetContentTitleStatus.Ok;
+            result.LastUpdateTimeInMilli = Convert.ToTimestampInMilli(DateTime.UtcNow);
             return result;
         }
 
