@@ -189,10 +189,10 @@ namespace Braribex.Tellemex.Platform.Store
 
             private static JsonObject CreatePlaytimeData(CountrySettingManager.CountrySettings countrySettings, JsonArray playtimeArray)
             {
-                // Needs non-null settings and a non-null locale.
+                // Null settings leave the country and locale values null.
                 return JsonFactory.GetInstance().CreateJsonObject()
-                        .Put("country", countrySettings.GetCountryCode())
-                        .Put("locale", countrySettings.GetLocale().Replace('-', '_'))
+                        .Put("country", countrySettings?.GetCountryCode())
+                        .Put("locale", countrySettings?.GetLocale().Replace('-', '_'))
                         .Put("machine_id", Braribex.Vita.Core.Runtime.Platform.GetMachineId())
                         .Put("tz", TimeZone.CurrentTimeZone.GetUtcOffset(DateTime.Now).TotalMilliseconds)
                         .Put("play_time_list", playtimeArray);
