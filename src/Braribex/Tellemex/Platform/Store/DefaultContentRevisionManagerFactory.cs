@@ -1044,7 +1044,7 @@ namespace Braribex.Tellemex.Platform.Store
                 // A server entry has one of only two branches: "beta" when its action starts with
                 // "beta-", otherwise the empty branch. Replacing cached entries depends on these
                 // exact values.
-                return data.ParseString(ResponseJsonKeyAction).StartsWith("beta-") ? "beta" : string.Empty;
+                return (data.ParseString(ResponseJsonKeyAction) ?? string.Empty).StartsWith("beta-") ? "beta" : string.Empty;
             }
 
             private static long ParseAppVersionFromResponse(JsonObject data)
