@@ -268,10 +268,15 @@ namespace Braribex.Tellemex.Platform.Store
                 do
                 {
                     var json = await GetContentRevisionDataFromUriAsync(_accountProxy, serviceUri, lastCheckTimestampInMilli, nextToken).ConfigureAwait(false);
-                    // A failed page stops paging, but entries merged from earlier pages and from
-                    // the cache are still saved below.
+                    // A failed page stops paging. If the first page fails, the cache is left as it
+                    // is; otherwise entries merged from earlier pages and from the cache are still
+                    // saved below.
                     if (json == null)
                     {
+                        if (nextToken == null)
+                        {
+                            return result;
+                        }
                         break;
                     }
 
@@ -841,6 +846,10 @@ namespace Braribex.Tellemex.Platform.Store
                     var json = GetContentRevisionDataFromUri(_accountProxy, serviceUri, lastCheckTimestampInMilli, nextToken);
                     if (json == null)
                     {
+                        if (nextToken == null)
+                        {
+                            return result;
+                        }
                         break;
                     }
 
@@ -966,7 +975,7 @@ namespace Braribex.Tellemex.Platform.Store
                 // An action starting with "beta-" puts the entry on the "beta" branch. Every other
                 // action gives the empty branch, matching how cached entries without a branch key
                 // are read.
-                return action.StartsWith("beta-") ? "beta" : string.Empty;
+                return action != null && action.StartsWith("beta-") ? "beta" : string.Empty;
             }
 
             private static string ParseAppParentFromResponse(JsonObject data)
