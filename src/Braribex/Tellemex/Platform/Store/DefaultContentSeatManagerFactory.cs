@@ -147,6 +147,7 @@ namespace Braribex.Tellemex.Platform.Store
 
                     var serviceResponse = await serviceRequest.SetContentType("application/json")
                         .ProcessAsync().ConfigureAwait(false);
+                    content = serviceResponse.Content;
                     if (serviceResponse.Status != ServiceResponse.ResponseStatus.Ok)
                     {
                         if (string.IsNullOrWhiteSpace(content))
@@ -158,7 +159,6 @@ namespace Braribex.Tellemex.Platform.Store
                         break;
                     }
 
-                    content = serviceResponse.Content;
                     var result = new List<ContentSeatInfo>();
                     // A reply that is not JSON, or that has no "items" array, yields null here and
                     // is retried after a pause. It does not count as an empty list.
@@ -386,6 +386,7 @@ namespace Braribex.Tellemex.Platform.Store
 
                     var serviceResponse = serviceRequest.SetContentType("application/json")
                         .Process();
+                    content = serviceResponse.Content;
                     if (serviceResponse.Status != ServiceResponse.ResponseStatus.Ok)
                     {
                         if (string.IsNullOrWhiteSpace(content))
@@ -397,7 +398,6 @@ namespace Braribex.Tellemex.Platform.Store
                         break;
                     }
 
-                    content = serviceResponse.Content;
                     var result = new List<ContentSeatInfo>();
                     var jsonArray =
                         JsonFactory.GetInstance().GetJsonObject(content)?.ParseJsonArray("items");
