@@ -251,6 +251,8 @@ namespace Braribex.Tellemex.Platform.Store
                         return;
                     }
 
+                    downloadInfo.IsDownloaded = true;
+
                     lock (_progressSizeLock)
                     {
                         _completeDownloadedProgressSize += downloadInfo.TotalSize;
