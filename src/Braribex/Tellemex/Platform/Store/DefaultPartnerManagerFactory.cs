@@ -265,7 +265,8 @@ namespace Braribex.Tellemex.Platform.Store
                 var pathTemplate = type == TokenType.User
                     ? UserTokenUriPathTemplate
                     : ServiceTokenUriPathTemplate;
-                return new Uri(string.Format(baseUrl.TrimEnd('/') + pathTemplate, appId, appSecret));
+                return new Uri(string.Format(baseUrl.TrimEnd('/') + pathTemplate,
+                    Uri.EscapeDataString(appId ?? string.Empty), Uri.EscapeDataString(appSecret ?? string.Empty)));
             }
 
             private static Uri DoGetTokenValidateServiceUriWith(CountrySettingManager.CountrySettings countrySettings)
