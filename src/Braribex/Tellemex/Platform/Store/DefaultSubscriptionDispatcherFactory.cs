@@ -296,6 +296,7 @@ namespace Braribex.Tellemex.Platform.Store
                         {
                             Logger.GetInstance(typeof(DefaultSubscriptionDispatcher)).Error("Cannot get successful response with uri in async: " + webRequest.RequestUri + ". " + webEx.Message, nameof(GetPlanIdFromUriAsync));
                         }
+                        webEx.Response?.Dispose();
                     }
                     catch (Exception ex)
                     {
@@ -654,6 +655,7 @@ namespace Braribex.Tellemex.Platform.Store
                         {
                             Logger.GetInstance(typeof(DefaultSubscriptionDispatcher)).Error("Cannot get successful response with uri: " + webRequest.RequestUri + ". " + webEx.Message, nameof(GetPlanIdFromUri));
                         }
+                        webEx.Response?.Dispose();
                     }
                     catch (Exception ex)
                     {
