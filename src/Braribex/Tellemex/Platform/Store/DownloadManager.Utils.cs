@@ -567,7 +567,7 @@ namespace Braribex.Tellemex.Platform.Store
                                 lastReportTime = DateTime.UtcNow;
                             }
 
-                            var checkResult = await IsFileFullyDownloadedAsync(Path.Combine(folderPath, fileItem.RelPath), fileItem.Size, fileItem.Hash, HashAlgorithm.MD5, cancellationToken).ConfigureAwait(false);
+                            var checkResult = await IsFileFullyDownloadedAsync(Path.Combine(folderPath, fileItem.RelPath), fileItem.Size, fileItem.Hash, fileItem.HashAlgorithm, cancellationToken).ConfigureAwait(false);
 
                             fileItem.IsDownloaded = checkResult.Success;
                             // A cancelled check stops the whole pass. IsDownloaded for this item
