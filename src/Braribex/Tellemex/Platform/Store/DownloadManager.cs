@@ -781,8 +781,9 @@ namespace Braribex.Tellemex.Platform.Store
         public bool IsDownloading => _currentDownloadJob?.IsDownloading() ?? false;
 
         /// <summary>
-        /// Instances is read and the subclass constructor is invoked without holding InstanceLock.
-        /// Only the add is locked, and an entry already stored under the key is never replaced.
+        /// Instances is read and written under InstanceLock, but the subclass constructor is invoked
+        /// without holding it. An entry already stored under the key is never replaced, and that
+        /// stored entry is what every caller returns.
         /// </summary>
         private static DownloadManager DoGetInstance(Type type)
         {
@@ -794,9 +795,12 @@ namespace Braribex.Tellemex.Platform.Store
             string instKey = type.FullName + '_';
             DownloadManager instance = null;
 
-            if (Instances.ContainsKey(instKey))
+            lock (InstanceLock)
             {
-                instance = Instances[instKey];
+                if (Instances.ContainsKey(instKey))
+                {
+                    instance = Instances[instKey];
+                }
             }
 
             if (instance == null)
@@ -824,6 +828,10 @@ namespace Braribex.Tellemex.Platform.Store
                 if (!Instances.ContainsKey(instKey))
                 {
                     Instances.Add(instKey, instance);
+                }
+                else
+                {
+                    instance = Instances[instKey];
                 }
             }
 
