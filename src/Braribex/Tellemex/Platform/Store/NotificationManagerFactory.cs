@@ -13,8 +13,8 @@ namespace Braribex.Tellemex.Platform.Store
     internal abstract class NotificationManagerFactory
     {
         /// <summary>
-        /// Keys are "&lt;type full name&gt;_account_&lt;masked id&gt;" or "&lt;type full
-        /// name&gt;_id_&lt;masked id&gt;". An Account lookup and an id lookup for the same user
+        /// Keys are "&lt;type full name&gt;_account_&lt;id&gt;" or "&lt;type full
+        /// name&gt;_id_&lt;id&gt;". An Account lookup and an id lookup for the same user
         /// never share an entry.
         /// </summary>
         private static Dictionary<string, NotificationManagerFactory> Instances { get; } = new Dictionary<string, NotificationManagerFactory>();
@@ -29,8 +29,7 @@ namespace Braribex.Tellemex.Platform.Store
 
         protected Account AccountIdentity { get; }
         /// <summary>
-        /// Blank constructor arguments leave these as empty strings. AccountToken can still become
-        /// null later through DoGetInstance.
+        /// Blank constructor arguments leave these as empty strings.
         /// </summary>
         protected string AccountId { get; } = string.Empty;
         protected string AccountToken { get; private set; } = string.Empty;
@@ -170,18 +169,18 @@ namespace Braribex.Tellemex.Platform.Store
                 throw new ArgumentException("Invalid arguments to get " + typeof(NotificationManagerFactory).Name + " instance");
             }
 
-            // Accounts whose ids give the same Mask() result share one cached instance.
-            var key = type.FullName + "_account_" + account.GetId().Mask();
+            // Each account id gets its own cached instance; only the logged key is masked.
+            var key = type.FullName + "_account_" + account.GetId();
             NotificationManagerFactory instance = null;
-            if (Instances.ContainsKey(key))
+            lock (InstancesLock)
             {
-                instance = Instances[key];
+                Instances.TryGetValue(key, out instance);
             }
 
             if (instance == null)
             {
                 Logger.GetInstance(typeof(NotificationManagerFactory)).Info(
-                    "Initializing " + key + "...",
+                    "Initializing " + type.FullName + "_account_" + account.GetId().Mask() + "...",
                     nameof(DoGetInstance)
                 );
 
@@ -235,17 +234,17 @@ namespace Braribex.Tellemex.Platform.Store
                 throw new ArgumentException("Invalid arguments to get " + typeof(NotificationManagerFactory).Name + " instance");
             }
 
-            var key = type.FullName + "_id_" + accountId.Mask();
+            var key = type.FullName + "_id_" + accountId;
             NotificationManagerFactory instance = null;
-            if (Instances.ContainsKey(key))
+            lock (InstancesLock)
             {
-                instance = Instances[key];
+                Instances.TryGetValue(key, out instance);
             }
 
             if (instance == null)
             {
                 Logger.GetInstance(typeof(NotificationManagerFactory)).Info(
-                    "Initializing " + key + "...",
+                    "Initializing " + type.FullName + "_id_" + accountId.Mask() + "...",
                     nameof(DoGetInstance)
                 );
 
@@ -284,8 +283,11 @@ namespace Braribex.Tellemex.Platform.Store
             }
 
             // Runs on every lookup, including cache hits, so the newest token replaces the cached
-            // one. A null or blank token is stored too, unlike in the constructor.
-            instance.AccountToken = accessToken;
+            // one. A null or blank token is skipped, as in the constructor.
+            if (!string.IsNullOrWhiteSpace(accessToken))
+            {
+                instance.AccountToken = accessToken;
+            }
 
             return instance;
         }
