@@ -174,9 +174,12 @@ namespace Braribex.Tellemex.Platform.Store
             var uniId = type.FullName + "_account_" + account.GetId().Mask();
 
             PartnerManagerFactory instance = null;
-            if (Instances.ContainsKey(uniId))
+            lock (InstancesLock)
             {
-                instance = Instances[uniId];
+                if (Instances.ContainsKey(uniId))
+                {
+                    instance = Instances[uniId];
+                }
             }
 
             if (instance == null)
@@ -227,9 +230,12 @@ namespace Braribex.Tellemex.Platform.Store
             var uniId = type.FullName + "_id_" + accountId.Mask();
 
             PartnerManagerFactory instance = null;
-            if (Instances.ContainsKey(uniId))
+            lock (InstancesLock)
             {
-                instance = Instances[uniId];
+                if (Instances.ContainsKey(uniId))
+                {
+                    instance = Instances[uniId];
+                }
             }
 
             if (instance == null)
