@@ -287,7 +287,7 @@ namespace Braribex.Tellemex.Platform.Store
 
                                     using (var stream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
                                     using (var fileStream =
-                                           new FileStream(filePath, FileMode.OpenOrCreate, FileAccess.ReadWrite))
+                                           new FileStream(filePath, FileMode.Create, FileAccess.ReadWrite))
                                     {
                                         stream.CopyTo(fileStream, combinedCancellationToken, 0, (int)DownloadBufferSizeInBytes);
                                     }
