@@ -72,9 +72,12 @@ namespace Braribex.Tellemex.Platform.Store
         {
             var fullName = type.FullName ?? "";
             SearchManagerFactory factory = null;
-            if (Instances.ContainsKey(fullName))
+            lock (InstancesLock)
             {
-                factory = Instances[fullName];
+                if (Instances.ContainsKey(fullName))
+                {
+                    factory = Instances[fullName];
+                }
             }
 
             if (factory == null)
