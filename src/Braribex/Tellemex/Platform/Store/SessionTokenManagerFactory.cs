@@ -147,9 +147,12 @@ namespace Braribex.Tellemex.Platform.Store
             // an entry.
             string key = type.FullName + "_account_" + account.GetId().Mask();
             SessionTokenManagerFactory instance = null;
-            if (Instances.ContainsKey(key))
+            lock (InstancesLock)
             {
-                instance = Instances[key];
+                if (Instances.ContainsKey(key))
+                {
+                    instance = Instances[key];
+                }
             }
 
             if (instance == null)
@@ -198,9 +201,12 @@ namespace Braribex.Tellemex.Platform.Store
 
             string key = type.FullName + "_id_" + accountId.Mask();
             SessionTokenManagerFactory instance = null;
-            if (Instances.ContainsKey(key))
+            lock (InstancesLock)
             {
-                instance = Instances[key];
+                if (Instances.ContainsKey(key))
+                {
+                    instance = Instances[key];
+                }
             }
 
             if (instance == null)
@@ -228,10 +234,13 @@ namespace Braribex.Tellemex.Platform.Store
             }
 
             // This runs on cached instances too, so the most recent caller's token replaces the
-            // stored one for everyone sharing this factory. Unlike the constructor, this
-            // assignment does not skip null or whitespace tokens. The Account path never touches
+            // stored one for everyone sharing this factory. Like the constructor, this
+            // assignment skips null or whitespace tokens. The Account path never touches
             // the token.
-            instance.AccountToken = accessToken;
+            if (!string.IsNullOrWhiteSpace(accessToken))
+            {
+                instance.AccountToken = accessToken;
+            }
 
             return instance;
         }
