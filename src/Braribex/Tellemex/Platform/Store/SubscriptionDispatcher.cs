@@ -66,9 +66,9 @@ namespace Braribex.Tellemex.Platform.Store
         // <returns>Task of group id</returns>
         public Task<string> GetGroupIdAsync()
         {
-            // This overload uses a fixed group name, while GetGroupId() reads the name from
-            // FeatureFactory.Internal, so the two can ask for different groups.
-            return GetGroupIdAsync("tellemex");
+            // This overload reads the group name from FeatureFactory.Internal, as GetGroupId() does,
+            // so the two ask for the same group.
+            return GetGroupIdAsync(Platform.Util.FeatureFactory.Internal.StoreSubscriptionDispatcherGroupName);
         }
 
         // <summary>
