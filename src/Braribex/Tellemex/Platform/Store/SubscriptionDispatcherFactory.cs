@@ -145,9 +145,12 @@ namespace Braribex.Tellemex.Platform.Store
             // Different types never share a key.
             string key = type.FullName + "_account_" + account.GetId().Mask();
             SubscriptionDispatcherFactory instance = null;
-            if (Instances.ContainsKey(key))
+            lock (InstancesLock)
             {
-                instance = Instances[key];
+                if (Instances.ContainsKey(key))
+                {
+                    instance = Instances[key];
+                }
             }
 
             if (instance == null)
@@ -194,9 +197,12 @@ namespace Braribex.Tellemex.Platform.Store
 
             string key = type.FullName + "_id_" + accountId.Mask();
             SubscriptionDispatcherFactory instance = null;
-            if (Instances.ContainsKey(key))
+            lock (InstancesLock)
             {
-                instance = Instances[key];
+                if (Instances.ContainsKey(key))
+                {
+                    instance = Instances[key];
+                }
             }
 
             if (instance == null)
