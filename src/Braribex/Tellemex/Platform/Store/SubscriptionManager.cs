@@ -168,8 +168,11 @@ namespace Braribex.Tellemex.Platform.Store
             var key = type.FullName + "_account_" + account.GetId().Mask();
 
             SubscriptionManagerFactory instance = null;
-            if (Instances.ContainsKey(key))
-                instance = Instances[key];
+            lock (InstancesLock)
+            {
+                if (Instances.ContainsKey(key))
+                    instance = Instances[key];
+            }
 
             if (instance == null)
             {
@@ -198,7 +201,7 @@ namespace Braribex.Tellemex.Platform.Store
                 instance = new DefaultSubscriptionManagerFactory(account);
             }
 
-            // The cache is read without the lock and written under it. Two callers racing on a new
+            // The cache is read and written under the lock, but in separate steps. Two callers racing on a new
             // key may each build an instance. Only the first is stored, but each caller still
             // returns the instance it built, so the second one is not the cached one.
             lock (InstancesLock)
@@ -225,8 +228,11 @@ namespace Braribex.Tellemex.Platform.Store
             var key = type.FullName + "_id_" + accountId.Mask();
 
             SubscriptionManagerFactory instance = null;
-            if (Instances.ContainsKey(key))
-                instance = Instances[key];
+            lock (InstancesLock)
+            {
+                if (Instances.ContainsKey(key))
+                    instance = Instances[key];
+            }
 
             if (instance == null)
             {
