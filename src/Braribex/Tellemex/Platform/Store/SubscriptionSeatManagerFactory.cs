@@ -150,12 +150,15 @@ namespace Braribex.Tellemex.Platform.Store
             // Keys look like "Full.TypeName_account_" plus the masked id. The id path uses "_id_",
             // so one user can hold two separate cached factories.
             SubscriptionSeatManagerFactory instance = null;
-            // The lookup is not locked. Concurrent first calls for one key may each build an
+            // The lookup is locked, but construction is not. Concurrent first calls for one key may each build an
             // instance. Only the first is cached, and the others are still returned to their
             // callers.
-            if (Instances.ContainsKey(key))
+            lock (InstancesLock)
             {
-                instance = Instances[key];
+                if (Instances.ContainsKey(key))
+                {
+                    instance = Instances[key];
+                }
             }
 
             if (null == instance)
@@ -203,9 +206,12 @@ namespace Braribex.Tellemex.Platform.Store
             var key = type.FullName + @"_id_" + accountId.Mask();
 
             SubscriptionSeatManagerFactory instance = null;
-            if (Instances.ContainsKey(key))
+            lock (InstancesLock)
             {
-                instance = Instances[key];
+                if (Instances.ContainsKey(key))
+                {
+                    instance = Instances[key];
+                }
             }
 
             if (null == instance)
