@@ -121,7 +121,7 @@ namespace Braribex.Tellemex.Platform.VR
                     }
 
                     // LaunchFile from the manifest is relative to the install directory.
-                    var launchFile = new FileInfo(Path.Combine(rootPath, manifest.LaunchFile));
+                    var launchFile = new FileInfo(Path.Combine(rootPath, manifest.LaunchFile ?? string.Empty));
                     if (!launchFile.Exists)
                     {
                         Logger.GetInstance(typeof(OculusVR))
@@ -372,6 +372,7 @@ namespace Braribex.Tellemex.Platform.VR
                 {
                     // Compares against the time recorded at the last parse. An unchanged time
                     // means the file is not read again.
+                    ManifestPath.Refresh();
                     if (!ManifestPath.Exists || _lastWriteTimeUtc == ManifestPath.LastWriteTimeUtc)
                     {
                         return;
@@ -582,7 +583,7 @@ namespace Braribex.Tellemex.Platform.VR
 
                     if (record?.Key == keys.Last())
                     {
-                        result = record?.Value.ToString();
+                        result = record?.Value?.ToString();
                     }
 
                     return result;
@@ -1083,6 +1084,7 @@ namespace Braribex.Tellemex.Platform.VR
                 /// </summary>
                 private void ParseRecords()
                 {
+                    _source?.Refresh();
                     if (_source == null || !_source.Exists)
                     {
                         return;
@@ -1427,7 +1429,16 @@ namespace Braribex.Tellemex.Platform.VR
                         var runner = CallbackRunner.GetInstance();
                         while (true)
                         {
-                            runner.Update();
+                            try
+                            {
+                                runner.Update();
+                            }
+                            catch (Exception e)
+                            {
+                                Logger
+                                    .GetInstance(typeof(OculusVR))
+                                    .Error($"Can not run callbacks: {e.Message}", "Initialize");
+                            }
 
                             // The condition is never true, so this simply waits out the 15 ms
                             // timeout between polls.
@@ -1548,12 +1559,18 @@ namespace Braribex.Tellemex.Platform.VR
 
                 internal static void OnComplete<T>(Request<T> request, Message<T>.Callback callback)
                 {
-                    RequestIDsToCallbacks[request.RequestID] = new RequestCallback<T>(callback);
+                    lock (RequestIDsToCallbacks)
+                    {
+                        RequestIDsToCallbacks[request.RequestID] = new RequestCallback<T>(callback);
+                    }
                 }
 
                 internal static void OnComplete(Request request, Message.Callback callback)
                 {
-                    RequestIDsToCallbacks[request.RequestID] = new RequestCallback(callback);
+                    lock (RequestIDsToCallbacks)
+                    {
+                        RequestIDsToCallbacks[request.RequestID] = new RequestCallback(callback);
+                    }
                 }
 
                 internal static void RunCallbacks()
@@ -1593,9 +1610,13 @@ namespace Braribex.Tellemex.Platform.VR
                 /// </summary>
                 private static void HandleMessage(Message message)
                 {
-                    if (!RequestIDsToCallbacks.TryGetValue(message.RequestID, out var requestCallback))
+                    RequestCallback requestCallback;
+                    lock (RequestIDsToCallbacks)
                     {
-                        return;
+                        if (!RequestIDsToCallbacks.TryGetValue(message.RequestID, out requestCallback))
+                        {
+                            return;
+                        }
                     }
 
                     try
@@ -1604,7 +1625,10 @@ namespace Braribex.Tellemex.Platform.VR
                     }
                     finally
                     {
-                        RequestIDsToCallbacks.Remove(message.RequestID);
+                        lock (RequestIDsToCallbacks)
+                        {
+                            RequestIDsToCallbacks.Remove(message.RequestID);
+                        }
                     }
                 }
             }
@@ -2616,8 +2640,8 @@ namespace Braribex.Tellemex.Platform.VR
                 {
                     var result = new DetectResult
                     {
-                        OculusAPIReady = IsInSearchPath(Libraries.Libovrplatform32) &&
-                                         IsInSearchPath(Libraries.Libovrplatform64) &&
+                        OculusAPIReady = IsInSearchPath(Libraries.Libovrplatform32 + ".dll") &&
+                                         IsInSearchPath(Libraries.Libovrplatform64 + ".dll") &&
                                          IsInSearchPath(Libraries.Libovrrt32) && IsInSearchPath(Libraries.Libovrrt64)
                     };
 
