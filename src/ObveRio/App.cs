@@ -84,6 +84,10 @@ namespace ObveRio
             AppDomain.CurrentDomain.AssemblyResolve += (sender, args) => {
                 string resourceName = new AssemblyName(args.Name).Name + ".dll";
                 string resource = Array.Find(this.GetType().Assembly.GetManifestResourceNames(), element => element.EndsWith(resourceName));
+                if (resource == null)
+                {
+                    return null;
+                }
 
                 using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resource))
                 {
