@@ -48,11 +48,9 @@ namespace ObveRio.Model.ItemsCheckImpl
                     else
                     {
                         int fireWallStatus = Convert.ToInt32(item["productState"]);
-                        // Formats as uppercase hex without padding. The result is compared with an
-                        // exact string, so a state value with any other digits is not counted.
-                        String result2 = fireWallStatus.ToString("X");
-
-                        if (result2.Equals("41010"))
+                        // A product counts as enabled when the enabled bit of the state's middle
+                        // byte is set.
+                        if ((fireWallStatus & 0x1000) != 0)
                         {
                             temp += " Enable";
                             firewallInstalled.Add(temp);
