@@ -85,7 +85,7 @@ namespace ObveRio.Model.ItemsCheckImpl
             string contextHelperName = Path.GetFileNameWithoutExtension(ContextHelperExeName);            
             Process[] processlist = Process.GetProcessesByName(contextHelperName.ToLower());
 
-            if (processlist.Length > 1) {
+            if (processlist.Length > 0) {
                 returnvalue = ServiceStatus.Running;
             }
             return (int)returnvalue;
