@@ -626,8 +626,10 @@ namespace ObveRio.Model.LogCollector
                     zip.Save(strDesZipFile);
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Trace.WriteLine(String.Format("Zip log folder fail. {0} ---\r\n", e));
+                throw;
             }
         }
     }
