@@ -596,7 +596,7 @@ namespace ObveRio.Utility
             {
                 client = new WebClient();
                 var rawData = client.DownloadData("https://shop.vrstorefront.example/api/whattime/v1/unixdecimal");
-                var timespan = Double.Parse(Encoding.UTF8.GetString(rawData));
+                var timespan = Double.Parse(Encoding.UTF8.GetString(rawData), System.Globalization.CultureInfo.InvariantCulture);
                 DateTime dt = new DateTime(1970, 1, 1).AddSeconds(timespan);
                 stringBuilder.AppendFormat("UTC from server: {0}\r\n", dt.ToString());
             }
