@@ -33,7 +33,18 @@ namespace ObveRio.View
                 Process[] localAll = Process.GetProcessesByName(name);
                 foreach (Process element in localAll)
                 {
-                    element.Kill();
+                    try
+                    {
+                        element.Kill();
+                    }
+                    catch (InvalidOperationException)
+                    {
+                        // The process has already exited.
+                    }
+                    catch (System.ComponentModel.Win32Exception)
+                    {
+                        // The process could not be terminated.
+                    }
                 }
             }
 
