@@ -590,9 +590,12 @@ namespace Braribex.Tellemex.Platform.Identity
             // "_id_", so the two paths never share an entry.
             var preferredKey = type.FullName + "_account_" + account.GetId().Mask();
             AccountProfileManagerFactory preferredInstance = null;
-            if (Instances.ContainsKey(preferredKey))
+            lock (InstancesLock)
             {
-                preferredInstance = Instances[preferredKey];
+                if (Instances.ContainsKey(preferredKey))
+                {
+                    preferredInstance = Instances[preferredKey];
+                }
             }
             if (preferredInstance == null)
             {
@@ -636,9 +639,12 @@ namespace Braribex.Tellemex.Platform.Identity
 
             var preferredKey = type.FullName + "_id_" + accountId.Mask();
             AccountProfileManagerFactory preferredInstance = null;
-            if (Instances.ContainsKey(preferredKey))
+            lock (InstancesLock)
             {
-                preferredInstance = Instances[preferredKey];
+                if (Instances.ContainsKey(preferredKey))
+                {
+                    preferredInstance = Instances[preferredKey];
+                }
             }
             if (preferredInstance == null)
             {

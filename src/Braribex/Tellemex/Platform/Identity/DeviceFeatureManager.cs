@@ -51,9 +51,12 @@ namespace Braribex.Tellemex.Platform.Identity
             // one instance.
             var instanceKey = type.FullName + "_";
             DeviceFeatureManager instance = null;
-            if (Instances.ContainsKey(instanceKey))
+            lock (InstanceLock)
             {
-                instance = Instances[instanceKey];
+                if (Instances.ContainsKey(instanceKey))
+                {
+                    instance = Instances[instanceKey];
+                }
             }
 
             if (instance == null)

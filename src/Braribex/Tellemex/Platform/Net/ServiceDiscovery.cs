@@ -158,9 +158,12 @@ namespace Braribex.Tellemex.Platform.Net
                 var typeName = type.FullName + "_";
                 Provider instance = null;
 
-                if (Instances.ContainsKey(typeName))
+                lock (InstancesLock)
                 {
-                    instance = Instances[typeName];
+                    if (Instances.ContainsKey(typeName))
+                    {
+                        instance = Instances[typeName];
+                    }
                 }
 
                 if (instance == null)
@@ -478,9 +481,12 @@ namespace Braribex.Tellemex.Platform.Net
                 var typeName = type.FullName + "_";
                 Client instance = null;
 
-                if (Instances.ContainsKey(typeName))
+                lock (InstancesLock)
                 {
-                    instance = Instances[typeName];
+                    if (Instances.ContainsKey(typeName))
+                    {
+                        instance = Instances[typeName];
+                    }
                 }
 
                 if (instance == null)

@@ -62,9 +62,12 @@ namespace Braribex.Tellemex.Platform.Orbit
             // "Braribex.Tellemex.Platform.Orbit.DefaultClientProfileListenerFactory_".
             var id = type.FullName + "_";
             ClientProfileListenerFactory instance = null;
-            if (Instances.ContainsKey(id))
+            lock (InstancesLock)
             {
-                instance = Instances[id];
+                if (Instances.ContainsKey(id))
+                {
+                    instance = Instances[id];
+                }
             }
             if (instance == null)
             {

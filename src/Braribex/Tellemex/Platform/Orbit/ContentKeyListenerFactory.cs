@@ -132,9 +132,12 @@ namespace Braribex.Tellemex.Platform.Orbit
             // with.
             var id = type.FullName + "_account_" + account.GetId().Mask();
             ContentKeyListenerFactory instance = null;
-            if (Instances.ContainsKey(id))
+            lock (InstancesLock)
             {
-                instance = Instances[id];
+                if (Instances.ContainsKey(id))
+                {
+                    instance = Instances[id];
+                }
             }
             if (instance == null)
             {
@@ -174,9 +177,12 @@ namespace Braribex.Tellemex.Platform.Orbit
             // The "_id_" part keeps this key apart from the Account-based key for the same id.
             var id = type.FullName + "_id_" + accountId.Mask();
             ContentKeyListenerFactory instance = null;
-            if (Instances.ContainsKey(id))
+            lock (InstancesLock)
             {
-                instance = Instances[id];
+                if (Instances.ContainsKey(id))
+                {
+                    instance = Instances[id];
+                }
             }
             if (instance == null)
             {

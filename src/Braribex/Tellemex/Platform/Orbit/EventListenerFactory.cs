@@ -60,9 +60,12 @@ namespace Braribex.Tellemex.Platform.Orbit
             // The cache key is the type's full name with a trailing underscore.
             var key = type.FullName + "_";
             EventListenerFactory instance = null;
-            if (Instances.ContainsKey(key))
+            lock (InstancesLock)
             {
-                instance = Instances[key];
+                if (Instances.ContainsKey(key))
+                {
+                    instance = Instances[key];
+                }
             }
             if (instance == null)
             {
@@ -81,7 +84,7 @@ namespace Braribex.Tellemex.Platform.Orbit
                 Logger.GetInstance(typeof(EventListenerFactory)).Info("Initializing " + typeof(DefaultEventListenerFactory).FullName + "...", "DoGetInstance");
                 instance = new DefaultEventListenerFactory();
             }
-            // Only the insert is locked, and an entry already stored is never replaced.
+            // An entry already stored is never replaced.
             lock (InstancesLock)
             {
                 if (!Instances.ContainsKey(key))

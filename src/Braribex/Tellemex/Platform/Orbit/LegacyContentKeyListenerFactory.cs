@@ -60,9 +60,12 @@ namespace Braribex.Tellemex.Platform.Orbit
             // The cache key is the type's full name plus "_".
             var key = type.FullName + "_";
             LegacyContentKeyListenerFactory instance = null;
-            if (Instances.ContainsKey(key))
+            lock (InstancesLock)
             {
-                instance = Instances[key];
+                if (Instances.ContainsKey(key))
+                {
+                    instance = Instances[key];
+                }
             }
             if (instance == null)
             {
@@ -81,7 +84,7 @@ namespace Braribex.Tellemex.Platform.Orbit
                 Logger.GetInstance(typeof(LegacyContentKeyListenerFactory)).Info("Initializing " + typeof(DefaultLegacyContentKeyListenerFactory).FullName + "...", "DoGetInstance");
                 instance = new DefaultLegacyContentKeyListenerFactory();
             }
-            // The lock covers only the insert, and an existing entry is kept.
+            // An existing entry is kept.
             lock (InstancesLock)
             {
                 if (!Instances.ContainsKey(key))

@@ -60,9 +60,12 @@ namespace Braribex.Tellemex.Platform.Orbit
             // Instances are keyed by the type's full name followed by "_".
             var key = type.FullName + "_";
             LegacyPartnerListenerFactory instance = null;
-            if (Instances.ContainsKey(key))
+            lock (InstancesLock)
             {
-                instance = Instances[key];
+                if (Instances.ContainsKey(key))
+                {
+                    instance = Instances[key];
+                }
             }
             if (instance == null)
             {
@@ -81,7 +84,7 @@ namespace Braribex.Tellemex.Platform.Orbit
                 Logger.GetInstance(typeof(LegacyPartnerListenerFactory)).Info("Initializing " + typeof(DefaultLegacyPartnerListenerFactory).FullName + "...", "DoGetInstance");
                 instance = new DefaultLegacyPartnerListenerFactory();
             }
-            // The lock guards only the insert, and a stored entry is never overwritten.
+            // A stored entry is never overwritten.
             lock (InstancesLock)
             {
                 if (!Instances.ContainsKey(key))

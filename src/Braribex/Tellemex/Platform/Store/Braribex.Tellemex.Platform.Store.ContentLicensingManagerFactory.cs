@@ -389,9 +389,12 @@ namespace Braribex.Tellemex.Platform.Store
                 data: account.GetId()
             );
             ContentLicensingManagerFactory instance = null;
-            if (Instances.ContainsKey(key: key))
+            lock (InstancesLock)
             {
-                instance = Instances[key: key];
+                if (Instances.ContainsKey(key: key))
+                {
+                    instance = Instances[key: key];
+                }
             }
 
             if (instance == null)
@@ -463,9 +466,12 @@ namespace Braribex.Tellemex.Platform.Store
                     data: accountId
                 );
             ContentLicensingManagerFactory instance = null;
-            if (Instances.ContainsKey(key: key))
+            lock (InstancesLock)
             {
-                instance = Instances[key: key];
+                if (Instances.ContainsKey(key: key))
+                {
+                    instance = Instances[key: key];
+                }
             }
 
             if (instance == null)

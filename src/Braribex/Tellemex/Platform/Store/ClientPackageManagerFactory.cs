@@ -11,7 +11,7 @@ namespace Braribex.Tellemex.Platform.Store
     internal abstract class ClientPackageManagerFactory
     {
         /// <summary>
-        /// Guards only inserts into Instances; lookups run outside the lock.
+        /// Guards lookups in and inserts into Instances.
         /// </summary>
         private static readonly object InstancesLock = new object();
 
@@ -129,9 +129,12 @@ namespace Braribex.Tellemex.Platform.Store
             var key = type.FullName + "_";
 
             ClientPackageManagerFactory instance = null;
-            if (Instances.ContainsKey(key))
+            lock (InstancesLock)
             {
-                instance = Instances[key];
+                if (Instances.ContainsKey(key))
+                {
+                    instance = Instances[key];
+                }
             }
 
             if (instance == null)
@@ -158,7 +161,7 @@ namespace Braribex.Tellemex.Platform.Store
                 instance = new DefaultClientPackageManagerFactory();
             }
 
-            // Only the insert is locked. If two callers build for the same key at once, the first
+            // If two callers build for the same key at once, the first
             // one stored stays cached while the other returns its own instance.
             lock (InstancesLock)
             {

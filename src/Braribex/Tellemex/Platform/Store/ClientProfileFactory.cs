@@ -139,9 +139,12 @@ namespace Braribex.Tellemex.Platform.Store
             var key = type.FullName + "_";
 
             ClientProfileFactory instance = null;
-            if (Instances.ContainsKey(key))
+            lock (InstancesLock)
             {
-                instance = Instances[key];
+                if (Instances.ContainsKey(key))
+                {
+                    instance = Instances[key];
+                }
             }
 
             if (instance == null)
@@ -168,7 +171,7 @@ namespace Braribex.Tellemex.Platform.Store
                 instance = new DefaultClientProfileFactory();
             }
 
-            // Only the insert is locked. When two callers race on one key, the first stored
+            // When two callers race on one key, the first stored
             // instance stays cached and the other returns its own.
             lock (InstancesLock)
             {

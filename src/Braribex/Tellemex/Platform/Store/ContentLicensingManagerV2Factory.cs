@@ -166,9 +166,12 @@ namespace Braribex.Tellemex.Platform.Store
             string key = type.FullName + "_account_" + account.GetId().Mask();
             ContentLicensingManagerV2Factory instance = null;
 
-            if (Instances.ContainsKey(key))
+            lock (InstancesLock)
             {
-                instance = Instances[key];
+                if (Instances.ContainsKey(key))
+                {
+                    instance = Instances[key];
+                }
             }
 
             if (instance == null)
@@ -223,9 +226,12 @@ namespace Braribex.Tellemex.Platform.Store
             string key = type.FullName + "_id_" + accountId.Mask();
             ContentLicensingManagerV2Factory instance = null;
 
-            if (Instances.ContainsKey(key))
+            lock (InstancesLock)
             {
-                instance = Instances[key];
+                if (Instances.ContainsKey(key))
+                {
+                    instance = Instances[key];
+                }
             }
 
             if (instance == null)

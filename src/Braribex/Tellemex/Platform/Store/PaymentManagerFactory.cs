@@ -151,9 +151,12 @@ namespace Braribex.Tellemex.Platform.Store
             var uniId = type.FullName + "_account_" + account.GetId().Mask();
 
             PaymentManagerFactory instance = null;
-            if (Instances.ContainsKey(uniId))
+            lock (InstancesLock)
             {
-                instance = Instances[uniId];
+                if (Instances.ContainsKey(uniId))
+                {
+                    instance = Instances[uniId];
+                }
             }
 
             if (instance == null)
@@ -200,9 +203,12 @@ namespace Braribex.Tellemex.Platform.Store
             var uniId = type.FullName + "_id_" + accountId.Mask();
 
             PaymentManagerFactory instance = null;
-            if (Instances.ContainsKey(uniId))
+            lock (InstancesLock)
             {
-                instance = Instances[uniId];
+                if (Instances.ContainsKey(uniId))
+                {
+                    instance = Instances[uniId];
+                }
             }
 
             if (instance == null)

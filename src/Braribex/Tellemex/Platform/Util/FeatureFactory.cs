@@ -86,11 +86,12 @@ namespace Braribex.Tellemex.Platform.Util
 
             FeatureFactory instance = null;
 
-            // The lookup happens before the lock is taken; only the insertion below is guarded by
-            // InstancesLock.
-            if (Instances.ContainsKey(instanceKey))
+            lock (InstancesLock)
             {
-                instance = Instances[instanceKey];
+                if (Instances.ContainsKey(instanceKey))
+                {
+                    instance = Instances[instanceKey];
+                }
             }
 
             if (instance == null)
