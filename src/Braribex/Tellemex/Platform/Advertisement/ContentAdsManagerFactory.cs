@@ -115,9 +115,8 @@ namespace Braribex.Tellemex.Platform.Advertisement
         throw new ArgumentException("Invalid arguments to get " + typeof(ContentAdsManagerFactory).Name + " instance");
       }
 
-      // Key is the type name plus the masked id, e.g. "Ns.MyFactory_account_" followed by Mask()
-      // of the id.
-      var key = type.FullName + "_account_" + account.GetId().Mask();
+      // Key is the type name plus the id, e.g. "Ns.MyFactory_account_" followed by the id.
+      var key = type.FullName + "_account_" + account.GetId();
       ContentAdsManagerFactory instance = null;
       lock (InstancesLock)
       {
@@ -129,7 +128,7 @@ namespace Braribex.Tellemex.Platform.Advertisement
 
       if (instance == null)
       {
-        Logger.GetInstance(typeof(ContentAdsManagerFactory)).Info("Initializing " + key + "...");
+        Logger.GetInstance(typeof(ContentAdsManagerFactory)).Info("Initializing " + type.FullName + "_account_" + account.GetId().Mask() + "...");
         // Needs a public constructor taking exactly Account. Without one, the default factory is
         // cached under this type's key and served from then on.
         var constructor = type.GetConstructor(new[]
@@ -175,7 +174,7 @@ namespace Braribex.Tellemex.Platform.Advertisement
 
       // Same type and id share one instance whatever the token, e.g. two tokens for one id map to
       // one cache entry.
-      var key = type.FullName + "_id_" + accountId.Mask();
+      var key = type.FullName + "_id_" + accountId;
       ContentAdsManagerFactory instance = null;
       lock (InstancesLock)
       {
@@ -187,7 +186,7 @@ namespace Braribex.Tellemex.Platform.Advertisement
 
       if (instance == null)
       {
-        Logger.GetInstance(typeof(ContentAdsManagerFactory)).Info("Initializing " + key + "...");
+        Logger.GetInstance(typeof(ContentAdsManagerFactory)).Info("Initializing " + type.FullName + "_id_" + accountId.Mask() + "...");
         var constructor = type.GetConstructor(new[]
         {
           typeof(string),

@@ -8,7 +8,7 @@ using Braribex.Tellemex.Platform.Util;
 namespace Braribex.Tellemex.Platform.Event {
     /// <summary>
     /// Caches one factory per type and account under a key built from the type's full name and the
-    /// masked id. Failures fall back to DefaultServiceEventManagerFactory, so GetInstance never
+    /// id. Failures fall back to DefaultServiceEventManagerFactory, so GetInstance never
     /// returns null.
     /// </summary>
     internal abstract class ServiceEventManagerFactory {
@@ -75,7 +75,7 @@ namespace Braribex.Tellemex.Platform.Event {
 
             // The "_account_" and "_id_" infixes keep Account-based and id-based entries apart, so
             // one account reached through both overloads gets two factories.
-            var instanceName = type.FullName + "_account_" + account.GetId().Mask();
+            var instanceName = type.FullName + "_account_" + account.GetId();
 
             ServiceEventManagerFactory instance = null;
             lock (InstancesLock) {
@@ -85,7 +85,7 @@ namespace Braribex.Tellemex.Platform.Event {
             }
 
             if (instance == null) {
-                Logger.GetInstance(typeof(ServiceEventManagerFactory)).Info("Initializing " + instanceName + "...", "DoGetInstance");
+                Logger.GetInstance(typeof(ServiceEventManagerFactory)).Info("Initializing " + type.FullName + "_account_" + account.GetId().Mask() + "...", "DoGetInstance");
                 // GetConstructor without binding flags finds only public constructors taking
                 // exactly (Account). If there is none, a default factory is cached under the
                 // requested type's key and returned on every later call.
@@ -118,7 +118,7 @@ namespace Braribex.Tellemex.Platform.Event {
                 throw new ArgumentException("Invalid arguments to get " + typeof(ServiceEventManagerFactory).Name + " instance");
             }
 
-            var instanceName = type.FullName + "_id_" + accountId.Mask();
+            var instanceName = type.FullName + "_id_" + accountId;
 
             ServiceEventManagerFactory instance = null;
             lock (InstancesLock) {
@@ -128,7 +128,7 @@ namespace Braribex.Tellemex.Platform.Event {
             }
 
             if (instance == null) {
-                Logger.GetInstance(typeof(ServiceEventManagerFactory)).Info("Initializing " + instanceName + "...", "DoGetInstance");
+                Logger.GetInstance(typeof(ServiceEventManagerFactory)).Info("Initializing " + type.FullName + "_id_" + accountId.Mask() + "...", "DoGetInstance");
                 // Requires a public (string, string) constructor. Otherwise the default factory is
                 // used, as in the Account overload.
                 var constructorWithAccountId = type.GetConstructor(new[] { typeof(string), typeof(string) });

@@ -16,8 +16,8 @@ namespace Braribex.Tellemex.Platform.Identity
     internal abstract class AccountMetadataManagerFactory
     {
         /// <summary>
-        /// Keys are "&lt;type full name&gt;_account_&lt;masked id&gt;" or "&lt;type full
-        /// name&gt;_id_&lt;masked id&gt;". The same account reached through an Account and through
+        /// Keys are "&lt;type full name&gt;_account_&lt;id&gt;" or "&lt;type full
+        /// name&gt;_id_&lt;id&gt;". The same account reached through an Account and through
         /// a bare id therefore gets two separate entries.
         /// </summary>
         private static Dictionary<string, AccountMetadataManagerFactory> Instances { get; } = new Dictionary<string, AccountMetadataManagerFactory>();
@@ -146,7 +146,7 @@ namespace Braribex.Tellemex.Platform.Identity
                 throw new ArgumentException("Invalid arguments to get " + typeof(AccountMetadataManagerFactory).Name + " instance");
             }
 
-            var preferredKey = type.FullName + "_account_" + account.GetId().Mask();
+            var preferredKey = type.FullName + "_account_" + account.GetId();
             AccountMetadataManagerFactory preferredInstance = null;
             lock (InstancesLock)
             {
@@ -157,7 +157,7 @@ namespace Braribex.Tellemex.Platform.Identity
             }
             if (preferredInstance == null)
             {
-                Logger.GetInstance(typeof(AccountMetadataManagerFactory)).Info("Initializing " + preferredKey + "...", "DoGetInstance");
+                Logger.GetInstance(typeof(AccountMetadataManagerFactory)).Info("Initializing " + type.FullName + "_account_" + account.GetId().Mask() + "...", "DoGetInstance");
 
                 // Only a public constructor taking exactly one Account is found. Without one this
                 // stays null, and the default factory is then cached under this type's key.
@@ -200,15 +200,18 @@ namespace Braribex.Tellemex.Platform.Identity
                 throw new ArgumentException("Invalid arguments to get " + typeof(AccountMetadataManagerFactory).Name + " instance");
             }
 
-            var preferredKey = type.FullName + "_id_" + accountId.Mask();
+            var preferredKey = type.FullName + "_id_" + accountId;
             AccountMetadataManagerFactory preferredInstance = null;
-            if (Instances.ContainsKey(preferredKey))
+            lock (InstancesLock)
             {
-                preferredInstance = Instances[preferredKey];
+                if (Instances.ContainsKey(preferredKey))
+                {
+                    preferredInstance = Instances[preferredKey];
+                }
             }
             if (preferredInstance == null)
             {
-                Logger.GetInstance(typeof(AccountMetadataManagerFactory)).Info("Initializing " + preferredKey + "...", "DoGetInstance");
+                Logger.GetInstance(typeof(AccountMetadataManagerFactory)).Info("Initializing " + type.FullName + "_id_" + accountId.Mask() + "...", "DoGetInstance");
 
                 var preferredConstructorInfo = type.GetConstructor(new[] { typeof(string), typeof(string) });
                 if (preferredConstructorInfo != null)

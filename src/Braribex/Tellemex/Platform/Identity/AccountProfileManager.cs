@@ -586,9 +586,9 @@ namespace Braribex.Tellemex.Platform.Identity
                 throw new ArgumentException("Invalid arguments to get " + typeof(AccountProfileManagerFactory).Name + " instance");
             }
 
-            // The key is "<type full name>_account_" plus the masked id. The id overload uses
+            // The key is "<type full name>_account_" plus the id. The id overload uses
             // "_id_", so the two paths never share an entry.
-            var preferredKey = type.FullName + "_account_" + account.GetId().Mask();
+            var preferredKey = type.FullName + "_account_" + account.GetId();
             AccountProfileManagerFactory preferredInstance = null;
             lock (InstancesLock)
             {
@@ -599,7 +599,7 @@ namespace Braribex.Tellemex.Platform.Identity
             }
             if (preferredInstance == null)
             {
-                Logger.GetInstance(typeof(AccountProfileManagerFactory)).Info("Initializing " + preferredKey + "...", "DoGetInstance");
+                Logger.GetInstance(typeof(AccountProfileManagerFactory)).Info("Initializing " + type.FullName + "_account_" + account.GetId().Mask() + "...", "DoGetInstance");
 
                 // Without a public constructor taking one Account, the default factory is created
                 // and cached under this type's key.
@@ -637,7 +637,7 @@ namespace Braribex.Tellemex.Platform.Identity
                 throw new ArgumentException("Invalid arguments to get " + typeof(AccountProfileManagerFactory).Name + " instance");
             }
 
-            var preferredKey = type.FullName + "_id_" + accountId.Mask();
+            var preferredKey = type.FullName + "_id_" + accountId;
             AccountProfileManagerFactory preferredInstance = null;
             lock (InstancesLock)
             {
@@ -648,7 +648,7 @@ namespace Braribex.Tellemex.Platform.Identity
             }
             if (preferredInstance == null)
             {
-                Logger.GetInstance(typeof(AccountProfileManagerFactory)).Info("Initializing " + preferredKey + "...", "DoGetInstance");
+                Logger.GetInstance(typeof(AccountProfileManagerFactory)).Info("Initializing " + type.FullName + "_id_" + accountId.Mask() + "...", "DoGetInstance");
 
                 var preferredConstructorInfo = type.GetConstructor(new[] { typeof(string), typeof(string) });
                 if (preferredConstructorInfo != null)

@@ -150,7 +150,7 @@ namespace Braribex.Tellemex.Platform.Identity
             // Account-based and id-based keys use different infixes, so one account reached both
             // ways yields two separate factories. A cached factory keeps the Account it was built
             // with, even when a later call passes a different Account object with the same id.
-            var instanceKey = type.FullName + "_account_" + account.GetId().Mask();
+            var instanceKey = type.FullName + "_account_" + account.GetId();
             ServiceManagerFactory instance = null;
             lock (InstancesLock)
             {
@@ -159,7 +159,7 @@ namespace Braribex.Tellemex.Platform.Identity
 
             if (instance == null)
             {
-                Logger.GetInstance(typeof(ServiceManagerFactory)).Info("Initializing " + instanceKey + "...", "DoGetInstance");
+                Logger.GetInstance(typeof(ServiceManagerFactory)).Info("Initializing " + type.FullName + "_account_" + account.GetId().Mask() + "...", "DoGetInstance");
                 // Only a public constructor taking an Account is found. The initial default type
                 // is abstract with protected constructors, so until Register is called this is
                 // null and DefaultServiceManagerFactory is used.
@@ -200,7 +200,7 @@ namespace Braribex.Tellemex.Platform.Identity
                 throw new ArgumentException("Invalid arguments to get " + typeof(ServiceManagerFactory).Name + " instance");
             }
 
-            var instanceKey = type.FullName + "_id_" + accountId.Mask();
+            var instanceKey = type.FullName + "_id_" + accountId;
             ServiceManagerFactory instance = null;
             lock (InstancesLock)
             {
@@ -209,7 +209,7 @@ namespace Braribex.Tellemex.Platform.Identity
 
             if (instance == null)
             {
-                Logger.GetInstance(typeof(ServiceManagerFactory)).Info("Initializing " + instanceKey + " ...", "DoGetInstance");
+                Logger.GetInstance(typeof(ServiceManagerFactory)).Info("Initializing " + type.FullName + "_id_" + accountId.Mask() + " ...", "DoGetInstance");
 
                 var constructor = type.GetConstructor(new[] { typeof(string), typeof(string) });
                 if (constructor != null)

@@ -127,10 +127,9 @@ namespace Braribex.Tellemex.Platform.Orbit
             {
                 throw new ArgumentException("Invalid arguments to get " + typeof(ContentKeyListenerFactory).Name + " instance");
             }
-            // The key is the type name, "_account_" and the masked id. Accounts whose ids mask
-            // alike share a factory, and a cached factory keeps the Account it was first built
-            // with.
-            var id = type.FullName + "_account_" + account.GetId().Mask();
+            // The key is the type name, "_account_" and the id. A cached factory keeps the
+            // Account it was first built with.
+            var id = type.FullName + "_account_" + account.GetId();
             ContentKeyListenerFactory instance = null;
             lock (InstancesLock)
             {
@@ -141,7 +140,7 @@ namespace Braribex.Tellemex.Platform.Orbit
             }
             if (instance == null)
             {
-                Logger.GetInstance(typeof(ContentKeyListenerFactory)).Info("Initializing " + id + "...", "DoGetInstance");
+                Logger.GetInstance(typeof(ContentKeyListenerFactory)).Info("Initializing " + type.FullName + "_account_" + account.GetId().Mask() + "...", "DoGetInstance");
                 // The type needs a public constructor taking an Account; otherwise the default
                 // factory is cached under this key.
                 var constructor = type.GetConstructor(new[] { typeof(Account) });
@@ -175,7 +174,7 @@ namespace Braribex.Tellemex.Platform.Orbit
                 throw new ArgumentException("Invalid arguments to get " + typeof(ContentKeyListenerFactory).Name + " instance");
             }
             // The "_id_" part keeps this key apart from the Account-based key for the same id.
-            var id = type.FullName + "_id_" + accountId.Mask();
+            var id = type.FullName + "_id_" + accountId;
             ContentKeyListenerFactory instance = null;
             lock (InstancesLock)
             {
@@ -186,7 +185,7 @@ namespace Braribex.Tellemex.Platform.Orbit
             }
             if (instance == null)
             {
-                Logger.GetInstance(typeof(ContentKeyListenerFactory)).Info("Initializing " + id + "...", "DoGetInstance");
+                Logger.GetInstance(typeof(ContentKeyListenerFactory)).Info("Initializing " + type.FullName + "_id_" + accountId.Mask() + "...", "DoGetInstance");
                 var constructor = type.GetConstructor(new[] { typeof(string), typeof(string) });
                 if (constructor != null)
                 {

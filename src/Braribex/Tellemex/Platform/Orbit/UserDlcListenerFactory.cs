@@ -124,7 +124,7 @@ namespace Braribex.Tellemex.Platform.Orbit {
 
 			// The key includes the type's full name, so different factory types for the same
 			// account never share an entry.
-			string accountInstanceFactoryKey = type.FullName + "_account_" + account.GetId().Mask();
+			string accountInstanceFactoryKey = type.FullName + "_account_" + account.GetId();
 			UserDlcListenerFactory instanceFactory = null;
 			lock (InstancesLock) {
 				if (Instances.ContainsKey(accountInstanceFactoryKey)) {
@@ -133,7 +133,7 @@ namespace Braribex.Tellemex.Platform.Orbit {
 			}
 
 			if (instanceFactory == null) {
-				Logger.GetInstance(typeof(UserDlcListenerFactory)).Info("Initializing " + accountInstanceFactoryKey + "...");
+				Logger.GetInstance(typeof(UserDlcListenerFactory)).Info("Initializing " + type.FullName + "_account_" + account.GetId().Mask() + "...");
 				// GetConstructor only finds public instance constructors. The protected
 				// constructors declared here do not match.
 				ConstructorInfo constructor = type.GetConstructor(new[] { typeof(Account) });
@@ -173,7 +173,7 @@ namespace Braribex.Tellemex.Platform.Orbit {
 				throw new ArgumentException("Invalid arguments to get " + typeof(UserDlcListenerFactory).Name + " instance");
 			}
 
-			string accountInstanceFactoryKey = type.FullName + "_id_" + accountId.Mask();
+			string accountInstanceFactoryKey = type.FullName + "_id_" + accountId;
 			UserDlcListenerFactory instanceFactory = null;
 			lock (InstancesLock) {
 				if (Instances.ContainsKey(accountInstanceFactoryKey)) {
@@ -182,7 +182,7 @@ namespace Braribex.Tellemex.Platform.Orbit {
 			}
 
 			if (instanceFactory == null) {
-				Logger.GetInstance(typeof(UserDlcListenerFactory)).Info("Initializing " + accountInstanceFactoryKey + "...");
+				Logger.GetInstance(typeof(UserDlcListenerFactory)).Info("Initializing " + type.FullName + "_id_" + accountId.Mask() + "...");
 				ConstructorInfo constructor = type.GetConstructor(new[] { typeof(string), typeof(string) });
 				if (constructor != null) {
 					instanceFactory = (UserDlcListenerFactory)constructor.Invoke(new object[] {

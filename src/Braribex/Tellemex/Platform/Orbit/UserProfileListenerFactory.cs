@@ -122,7 +122,7 @@ namespace Braribex.Tellemex.Platform.Orbit {
 
 			// The key includes the type's full name, so factories of different types for one
 			// account stay apart.
-			string accountInstanceFactoryKey = type.FullName + "_account_" + account.GetId().Mask();
+			string accountInstanceFactoryKey = type.FullName + "_account_" + account.GetId();
 			UserProfileListenerFactory instanceFactory = null;
 			lock (InstancesLock) {
 				if (Instances.ContainsKey(accountInstanceFactoryKey)) {
@@ -131,7 +131,7 @@ namespace Braribex.Tellemex.Platform.Orbit {
 			}
 
 			if (instanceFactory == null) {
-				Logger.GetInstance(typeof(UserProfileListenerFactory)).Info("Initializing " + accountInstanceFactoryKey + "...");
+				Logger.GetInstance(typeof(UserProfileListenerFactory)).Info("Initializing " + type.FullName + "_account_" + account.GetId().Mask() + "...");
 				// Only public instance constructors are found, so a subclass relying on a
 				// protected one falls through to the default.
 				ConstructorInfo constructor = type.GetConstructor(new[] { typeof(Account) });
@@ -167,7 +167,7 @@ namespace Braribex.Tellemex.Platform.Orbit {
 				throw new ArgumentException("Invalid arguments to get " + typeof(UserProfileListenerFactory).Name + " instance");
 			}
 
-			string accountInstanceFactoryKey = type.FullName + "_id_" + accountId.Mask();
+			string accountInstanceFactoryKey = type.FullName + "_id_" + accountId;
 			UserProfileListenerFactory instanceFactory = null;
 			lock (InstancesLock) {
 				if (Instances.ContainsKey(accountInstanceFactoryKey)) {
@@ -176,7 +176,7 @@ namespace Braribex.Tellemex.Platform.Orbit {
 			}
 
 			if (instanceFactory == null) {
-				Logger.GetInstance(typeof(UserProfileListenerFactory)).Info("Initializing " + accountInstanceFactoryKey + "...");
+				Logger.GetInstance(typeof(UserProfileListenerFactory)).Info("Initializing " + type.FullName + "_id_" + accountId.Mask() + "...");
 				ConstructorInfo constructor = type.GetConstructor(new[] { typeof(string), typeof(string) });
 				if (constructor != null) {
 					instanceFactory = (UserProfileListenerFactory)constructor.Invoke(new object[] {

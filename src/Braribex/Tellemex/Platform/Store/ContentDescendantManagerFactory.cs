@@ -10,7 +10,7 @@ namespace Braribex.Tellemex.Platform.Store
 {
     /// <summary>
     /// Base for per-account factories. Instances are cached in a static map keyed by concrete type
-    /// name plus the masked account id. Every lookup failure falls back to
+    /// name plus the account id. Every lookup failure falls back to
     /// DefaultContentDescendantManagerFactory rather than throwing.
     /// </summary>
     abstract class ContentDescendantManagerFactory
@@ -156,10 +156,10 @@ namespace Braribex.Tellemex.Platform.Store
                 throw new ArgumentException($"Invalid arguments to get {nameof(ContentDescendantManagerFactory)} instance");
             }
 
-            // The key is the type's full name, then "_account_", then the masked id. The
+            // The key is the type's full name, then "_account_", then the id. The
             // "_account_" and "_id_" infixes keep Account-based and string-based entries for the
             // same id apart.
-            var name = $"{type.FullName}_account_{account.GetId().Mask()}";
+            var name = $"{type.FullName}_account_{account.GetId()}";
 
             ContentDescendantManagerFactory factory = null;
 
@@ -170,7 +170,7 @@ namespace Braribex.Tellemex.Platform.Store
 
             if (factory == null)
             {
-                Logger.GetInstance(typeof(ContentDescendantManagerFactory)).Info($"Initializing {name}...");
+                Logger.GetInstance(typeof(ContentDescendantManagerFactory)).Info($"Initializing {type.FullName}_account_{account.GetId().Mask()}...");
 
                 // GetConstructor with a type array finds public constructors only. A derived type
                 // therefore needs a public (Account) constructor, or the default factory is built
@@ -207,7 +207,7 @@ namespace Braribex.Tellemex.Platform.Store
 
             // Only the id is part of the key, so a call with a different token for the same id
             // reuses the cached factory.
-            var name = $"{type.FullName}_id_{accountId.Mask()}";
+            var name = $"{type.FullName}_id_{accountId}";
 
             ContentDescendantManagerFactory factory = null;
 
@@ -218,7 +218,7 @@ namespace Braribex.Tellemex.Platform.Store
 
             if (factory == null)
             {
-                Logger.GetInstance(typeof(ContentDescendantManagerFactory)).Info($"Initializing {name}...");
+                Logger.GetInstance(typeof(ContentDescendantManagerFactory)).Info($"Initializing {type.FullName}_id_{accountId.Mask()}...");
 
                 // Needs a public (string, string) constructor, the same rule as the Account path.
                 var costructorInfo = type.GetConstructor(new[] { typeof(string), typeof(string) });

@@ -10,7 +10,7 @@ namespace Braribex.Tellemex.Platform.Store
 {
     /// <summary>
     /// Base for per-account factories. Instances are cached in a static map keyed by concrete type
-    /// name plus the masked account id. Every lookup failure falls back to
+    /// name plus the account id. Every lookup failure falls back to
     /// DefaultContentKeyManagerFactory rather than throwing.
     /// </summary>
     abstract class ContentKeyManagerFactory
@@ -156,9 +156,9 @@ namespace Braribex.Tellemex.Platform.Store
                 throw new ArgumentException($"Invalid arguments to get {nameof(ContentKeyManagerFactory)} instance");
             }
 
-            // The key is the type's full name, then "_account_", then the masked id. The infix
+            // The key is the type's full name, then "_account_", then the id. The infix
             // keeps these entries apart from the "_id_" entries of the string path.
-            var name = $"{type.FullName}_account_{account.GetId().Mask()}";
+            var name = $"{type.FullName}_account_{account.GetId()}";
 
             ContentKeyManagerFactory factory = null;
 
@@ -172,7 +172,7 @@ namespace Braribex.Tellemex.Platform.Store
 
             if (factory == null)
             {
-                Logger.GetInstance(typeof(ContentKeyManagerFactory)).Info($"Initializing {name}...");
+                Logger.GetInstance(typeof(ContentKeyManagerFactory)).Info($"Initializing {type.FullName}_account_{account.GetId().Mask()}...");
 
                 // GetConstructor with a type array finds public constructors only. A derived type
                 // without a public (Account) constructor gets the default factory instead.
@@ -208,7 +208,7 @@ namespace Braribex.Tellemex.Platform.Store
 
             // The token is not part of the key, so a new token for the same id reuses the cached
             // factory.
-            var name = $"{type.FullName}_id_{accountId.Mask()}";
+            var name = $"{type.FullName}_id_{accountId}";
 
             ContentKeyManagerFactory factory = null;
 
@@ -222,7 +222,7 @@ namespace Braribex.Tellemex.Platform.Store
 
             if (factory == null)
             {
-                Logger.GetInstance(typeof(ContentKeyManagerFactory)).Info($"Initializing {name}...");
+                Logger.GetInstance(typeof(ContentKeyManagerFactory)).Info($"Initializing {type.FullName}_id_{accountId.Mask()}...");
 
                 // Needs a public (string, string) constructor, the same rule as the Account path.
                 var costructorInfo = type.GetConstructor(new[] { typeof(string), typeof(string) });

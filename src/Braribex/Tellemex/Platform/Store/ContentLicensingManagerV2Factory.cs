@@ -163,7 +163,7 @@ namespace Braribex.Tellemex.Platform.Store
 
             // The "_account_" and "_id_" parts keep the two lookup paths apart. The same account
             // reached by Account and by id string therefore gets two separate factory instances.
-            string key = type.FullName + "_account_" + account.GetId().Mask();
+            string key = type.FullName + "_account_" + account.GetId();
             ContentLicensingManagerV2Factory instance = null;
 
             lock (InstancesLock)
@@ -176,7 +176,7 @@ namespace Braribex.Tellemex.Platform.Store
 
             if (instance == null)
             {
-                Braribex.Vita.Core.Log.Logger.GetInstance(typeof(ContentLicensingManagerV2Factory)).Info("Initializing " + key + "...", "DoGetInstance");
+                Braribex.Vita.Core.Log.Logger.GetInstance(typeof(ContentLicensingManagerV2Factory)).Info("Initializing " + type.FullName + "_account_" + account.GetId().Mask() + "...", "DoGetInstance");
 
                 // Only a public constructor taking exactly one Account is found. Without one, the
                 // default factory is built and then cached under the requested type's key, so that
@@ -223,7 +223,7 @@ namespace Braribex.Tellemex.Platform.Store
                 throw new ArgumentException("Invalid arguments to get " + typeof(ContentLicensingManagerV2Factory).Name + " instance");
             }
 
-            string key = type.FullName + "_id_" + accountId.Mask();
+            string key = type.FullName + "_id_" + accountId;
             ContentLicensingManagerV2Factory instance = null;
 
             lock (InstancesLock)
@@ -236,7 +236,7 @@ namespace Braribex.Tellemex.Platform.Store
 
             if (instance == null)
             {
-                Braribex.Vita.Core.Log.Logger.GetInstance(typeof(ContentLicensingManagerV2Factory)).Info("Initializing " + key + "...", "DoGetInstance");
+                Braribex.Vita.Core.Log.Logger.GetInstance(typeof(ContentLicensingManagerV2Factory)).Info("Initializing " + type.FullName + "_id_" + accountId.Mask() + "...", "DoGetInstance");
 
                 ConstructorInfo ctr = type.GetConstructor(new[]
                 {

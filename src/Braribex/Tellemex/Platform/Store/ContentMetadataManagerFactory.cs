@@ -141,9 +141,9 @@ namespace Braribex.Tellemex.Platform.Store
                 throw new ArgumentException("Invalid arguments to get " + typeof(ContentMetadataManagerFactory).Name + " instance");
             }
 
-            // The key combines the type name, the lookup path and the masked id. An Account and a
+            // The key combines the type name, the lookup path and the id. An Account and a
             // plain id for the same user therefore map to different instances.
-            string key = type.FullName + "_account_" + account.GetId().Mask();
+            string key = type.FullName + "_account_" + account.GetId();
             ContentMetadataManagerFactory instance = null;
 
             lock (InstancesLock)
@@ -156,7 +156,7 @@ namespace Braribex.Tellemex.Platform.Store
 
             if (instance == null)
             {
-                Braribex.Vita.Core.Log.Logger.GetInstance(typeof(ContentMetadataManagerFactory)).Info("Initializing " + key + "...", "DoGetInstance");
+                Braribex.Vita.Core.Log.Logger.GetInstance(typeof(ContentMetadataManagerFactory)).Info("Initializing " + type.FullName + "_account_" + account.GetId().Mask() + "...", "DoGetInstance");
 
                 // Requires a public constructor taking one Account. If there is none, a default
                 // factory is created and cached under this type's key, and that key returns it
@@ -202,17 +202,20 @@ namespace Braribex.Tellemex.Platform.Store
                 throw new ArgumentException("Invalid arguments to get " + typeof(ContentMetadataManagerFactory).Name + " instance");
             }
 
-            string key = type.FullName + "_id_" + accountId.Mask();
+            string key = type.FullName + "_id_" + accountId;
             ContentMetadataManagerFactory instance = null;
 
-            if (Instances.ContainsKey(key))
+            lock (InstancesLock)
             {
-                instance = Instances[key];
+                if (Instances.ContainsKey(key))
+                {
+                    instance = Instances[key];
+                }
             }
 
             if (instance == null)
             {
-                Braribex.Vita.Core.Log.Logger.GetInstance(typeof(ContentMetadataManagerFactory)).Info("Initializing " + key + "...", "DoGetInstance");
+                Braribex.Vita.Core.Log.Logger.GetInstance(typeof(ContentMetadataManagerFactory)).Info("Initializing " + type.FullName + "_id_" + accountId.Mask() + "...", "DoGetInstance");
 
                 ConstructorInfo ctr = type.GetConstructor(new[]
                 {

@@ -140,7 +140,7 @@ namespace Braribex.Tellemex.Platform.Store
 
             // The "_account_" and "_id_" segments keep the Account and string overloads in
             // separate cache entries, even for the same account.
-            var key = type.FullName + "_account_" + account.GetId().Mask();
+            var key = type.FullName + "_account_" + account.GetId();
 
             ContentPlaytimeUpdaterFactory instance = null;
             lock (InstancesLock)
@@ -153,7 +153,7 @@ namespace Braribex.Tellemex.Platform.Store
 
             if (instance == null)
             {
-                Logger.GetInstance(typeof(ContentPlaytimeUpdaterFactory)).Info("Initializing " + key + "...",
+                Logger.GetInstance(typeof(ContentPlaytimeUpdaterFactory)).Info("Initializing " + type.FullName + "_account_" + account.GetId().Mask() + "...",
                     "DoGetInstance");
                 // GetConstructor only finds public constructors. The base type's constructors are
                 // protected, so until Register is called this is null and the default factory is
@@ -201,7 +201,7 @@ namespace Braribex.Tellemex.Platform.Store
                                             " instance");
             }
 
-            var key = type.FullName + "_id_" + accountId.Mask();
+            var key = type.FullName + "_id_" + accountId;
 
             ContentPlaytimeUpdaterFactory instance = null;
             lock (InstancesLock)
@@ -214,7 +214,7 @@ namespace Braribex.Tellemex.Platform.Store
 
             if (instance == null)
             {
-                Logger.GetInstance(typeof(ContentPlaytimeUpdaterFactory)).Info("Initializing " + key + "...",
+                Logger.GetInstance(typeof(ContentPlaytimeUpdaterFactory)).Info("Initializing " + type.FullName + "_id_" + accountId.Mask() + "...",
                     "DoGetInstance");
                 var constructorInfo = type.GetConstructor(new[] { typeof(string), typeof(string) });
                 if (constructorInfo != null)

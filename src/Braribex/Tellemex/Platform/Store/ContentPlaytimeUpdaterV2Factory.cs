@@ -180,7 +180,7 @@ namespace Braribex.Tellemex.Platform.Store
                 throw new ArgumentException("Invalid arguments to get " + typeof(ContentPlaytimeUpdaterV2Factory).Name + " instance");
             }
 
-            var key = type.FullName + "_account_" + account.GetId().Mask();
+            var key = type.FullName + "_account_" + account.GetId();
             ContentPlaytimeUpdaterV2Factory instance = null;
             lock (InstancesLock)
             {
@@ -192,7 +192,7 @@ namespace Braribex.Tellemex.Platform.Store
 
             if (null == instance)
             {
-                Logger.GetInstance(typeof(ContentPlaytimeUpdaterV2Factory)).Info("Initializing " + key + "...", "DoGetInstance");
+                Logger.GetInstance(typeof(ContentPlaytimeUpdaterV2Factory)).Info("Initializing " + type.FullName + "_account_" + account.GetId().Mask() + "...", "DoGetInstance");
 
                 // This needs a public constructor taking exactly one Account. An exception thrown
                 // inside that constructor reaches the caller's GetInstance catch, not the fallback
@@ -232,7 +232,7 @@ namespace Braribex.Tellemex.Platform.Store
                 throw new ArgumentException("Invalid arguments to get " + typeof(ContentPlaytimeUpdaterV2Factory).Name + " instance");
             }
 
-            var key = type.FullName + "_id_" + accountId.Mask();
+            var key = type.FullName + "_id_" + accountId;
             ContentPlaytimeUpdaterV2Factory instance = null;
             lock (InstancesLock)
             {
@@ -244,7 +244,7 @@ namespace Braribex.Tellemex.Platform.Store
 
             if (null == instance)
             {
-                Logger.GetInstance(typeof(ContentPlaytimeUpdaterV2Factory)).Info("Initializing " + key + "...", "DoGetInstance");
+                Logger.GetInstance(typeof(ContentPlaytimeUpdaterV2Factory)).Info("Initializing " + type.FullName + "_id_" + accountId.Mask() + "...", "DoGetInstance");
 
                 var c = type.GetConstructor(new[] { typeof(string), typeof(string) });
                 if (null != c)

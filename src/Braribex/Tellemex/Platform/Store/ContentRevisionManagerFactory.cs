@@ -177,9 +177,8 @@ namespace Braribex.Tellemex.Platform.Store
             }
 
             // Account-based keys use "_account_" and id-based keys use "_id_", so the same account
-            // reached both ways yields two factories. The id passes through Mask() before it goes
-            // into the key, and that key is also written to the log.
-            var key = type.FullName + "_account_" + account.GetId().Mask();
+            // reached both ways yields two factories. The log shows the id through Mask().
+            var key = type.FullName + "_account_" + account.GetId();
             ContentRevisionManagerFactory instance = null;
             lock (InstancesLock)
             {
@@ -191,7 +190,7 @@ namespace Braribex.Tellemex.Platform.Store
 
             if (null == instance)
             {
-                Logger.GetInstance(typeof(ContentRevisionManagerFactory)).Info("Initializing " + key + "...", "DoGetInstance");
+                Logger.GetInstance(typeof(ContentRevisionManagerFactory)).Info("Initializing " + type.FullName + "_account_" + account.GetId().Mask() + "...", "DoGetInstance");
 
                 // This needs a public constructor with a single Account parameter. Exceptions from
                 // it propagate to GetInstance rather than reaching the fallback below.
@@ -233,7 +232,7 @@ namespace Braribex.Tellemex.Platform.Store
                 throw new ArgumentException("Invalid arguments to get " + typeof(ContentRevisionManagerFactory).Name + " instance");
             }
 
-            var key = type.FullName + "_id_" + accountId.Mask();
+            var key = type.FullName + "_id_" + accountId;
             ContentRevisionManagerFactory instance = null;
             lock (InstancesLock)
             {
@@ -245,7 +244,7 @@ namespace Braribex.Tellemex.Platform.Store
 
             if (null == instance)
             {
-                Logger.GetInstance(typeof(ContentRevisionManagerFactory)).Info("Initializing " + key + "...", "DoGetInstance");
+                Logger.GetInstance(typeof(ContentRevisionManagerFactory)).Info("Initializing " + type.FullName + "_id_" + accountId.Mask() + "...", "DoGetInstance");
 
                 var c = type.GetConstructor(new[] { typeof(string), typeof(string) });
                 if (null != c)

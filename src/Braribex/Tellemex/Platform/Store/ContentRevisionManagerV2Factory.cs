@@ -21,8 +21,8 @@ namespace Braribex.Tellemex.Platform.Store
         private static readonly object InstancesLock = new object();
 
         /// <summary>
-        /// Keys look like "&lt;type full name&gt;_account_&lt;masked id&gt;" or "&lt;type full
-        /// name&gt;_id_&lt;masked id&gt;". An Account and a plain id for the same user therefore
+        /// Keys look like "&lt;type full name&gt;_account_&lt;id&gt;" or "&lt;type full
+        /// name&gt;_id_&lt;id&gt;". An Account and a plain id for the same user therefore
         /// get separate entries.
         /// </summary>
         private static Dictionary<string, ContentRevisionManagerV2Factory> Instances { get; } = new Dictionary<string, ContentRevisionManagerV2Factory>();
@@ -140,7 +140,7 @@ namespace Braribex.Tellemex.Platform.Store
 
             // The generic argument's full name is part of the key, so each registered type keeps
             // its own instance per account.
-            var key = type.FullName + "_account_" + account.GetId().Mask();
+            var key = type.FullName + "_account_" + account.GetId();
 
             ContentRevisionManagerV2Factory factory = null;
             lock (InstancesLock)
@@ -153,7 +153,7 @@ namespace Braribex.Tellemex.Platform.Store
 
             if (factory == null)
             {
-                Logger.GetInstance(typeof(ContentRevisionManagerV2Factory)).Info("Initializing " + key + "...", "DoGetInstance");
+                Logger.GetInstance(typeof(ContentRevisionManagerV2Factory)).Info("Initializing " + type.FullName + "_account_" + account.GetId().Mask() + "...", "DoGetInstance");
                 // GetConstructor(Type[]) finds only public constructors whose parameter list is
                 // exactly (Account). A subclass that offers only the protected base constructors
                 // falls through to the default factory below.
@@ -202,7 +202,7 @@ namespace Braribex.Tellemex.Platform.Store
                 throw new ArgumentException("Invalid arguments to get " + typeof(ContentRevisionManagerV2Factory).Name + " instance");
             }
 
-            var key = type.FullName + "_id_" + accountId.Mask();
+            var key = type.FullName + "_id_" + accountId;
 
             ContentRevisionManagerV2Factory factory = null;
             lock (InstancesLock)
@@ -215,7 +215,7 @@ namespace Braribex.Tellemex.Platform.Store
 
             if (factory == null)
             {
-                Logger.GetInstance(typeof(ContentRevisionManagerV2Factory)).Info("Initializing " + key + "...", "DoGetInstance");
+                Logger.GetInstance(typeof(ContentRevisionManagerV2Factory)).Info("Initializing " + type.FullName + "_id_" + accountId.Mask() + "...", "DoGetInstance");
                 var constructorInfo = type.GetConstructor(new[] { typeof(string), typeof(string) });
                 if (constructorInfo != null)
                 {

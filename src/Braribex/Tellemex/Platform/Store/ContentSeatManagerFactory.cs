@@ -17,8 +17,8 @@ namespace Braribex.Tellemex.Platform.Store
         private static readonly object InstancesLock = new object();
 
         /// <summary>
-        /// Keys are "&lt;type full name&gt;_account_&lt;masked id&gt;" or "&lt;type full
-        /// name&gt;_id_&lt;masked id&gt;", so the Account path and the id path cache separately.
+        /// Keys are "&lt;type full name&gt;_account_&lt;id&gt;" or "&lt;type full
+        /// name&gt;_id_&lt;id&gt;", so the Account path and the id path cache separately.
         /// </summary>
         private static Dictionary<string, ContentSeatManagerFactory> Instances { get; } = new Dictionary<string, ContentSeatManagerFactory>();
 
@@ -147,7 +147,7 @@ namespace Braribex.Tellemex.Platform.Store
                 throw new ArgumentException("Invalid arguments to get " + typeof(ContentSeatManagerFactory).Name + " instance");
             }
 
-            var key = type.FullName + "_account_" + account.GetId().Mask();
+            var key = type.FullName + "_account_" + account.GetId();
 
             ContentSeatManagerFactory factory = null;
             lock (InstancesLock)
@@ -160,7 +160,7 @@ namespace Braribex.Tellemex.Platform.Store
 
             if (factory == null)
             {
-                Logger.GetInstance(typeof(ContentSeatManagerFactory)).Info("Initializing " + key + "...", "DoGetInstance");
+                Logger.GetInstance(typeof(ContentSeatManagerFactory)).Info("Initializing " + type.FullName + "_account_" + account.GetId().Mask() + "...", "DoGetInstance");
                 // Matches only a public constructor taking exactly (Account); anything else yields
                 // null and the default below.
                 var constructorInfo = type.GetConstructor(new[] { typeof(Account) });
@@ -198,13 +198,13 @@ namespace Braribex.Tellemex.Platform.Store
 
         private static ContentSeatManagerFactory DoGetInstance(Type type, string accountId, string accessToken)
         {
-            // Only null is rejected; a blank id still gets cached under its masked form.
+            // Only null is rejected; a blank id still gets cached.
             if (type == null || accountId == null)
             {
                 throw new ArgumentException("Invalid arguments to get " + typeof(ContentSeatManagerFactory).Name + " instance");
             }
 
-            var key = type.FullName + "_id_" + accountId.Mask();
+            var key = type.FullName + "_id_" + accountId;
 
             ContentSeatManagerFactory factory = null;
             lock (InstancesLock)
@@ -217,7 +217,7 @@ namespace Braribex.Tellemex.Platform.Store
 
             if (factory == null)
             {
-                Logger.GetInstance(typeof(ContentSeatManagerFactory)).Info("Initializing " + key + "...", "DoGetInstance");
+                Logger.GetInstance(typeof(ContentSeatManagerFactory)).Info("Initializing " + type.FullName + "_id_" + accountId.Mask() + "...", "DoGetInstance");
                 var constructorInfo = type.GetConstructor(new[] { typeof(string), typeof(string) });
                 if (constructorInfo != null)
                 {

@@ -16,7 +16,7 @@ namespace Braribex.Tellemex.Platform.Store
     internal abstract class CountrySettingManagerFactory
     {
         /// <summary>
-        /// A key is the type's full name, then "_account_" or "_id_", then the masked id. The same
+        /// A key is the type's full name, then "_account_" or "_id_", then the id. The same
         /// id reached through an Account and through a plain id therefore yields two separate
         /// instances.
         /// </summary>
@@ -181,7 +181,7 @@ namespace Braribex.Tellemex.Platform.Store
                                             " instance");
             }
 
-            var key = type.FullName + "_account_" + account.GetId().Mask();
+            var key = type.FullName + "_account_" + account.GetId();
 
             CountrySettingManagerFactory instance = null;
             lock (InstancesLock)
@@ -194,7 +194,7 @@ namespace Braribex.Tellemex.Platform.Store
 
             if (instance == null)
             {
-                Logger.GetInstance(typeof(CountrySettingManagerFactory)).Info("Initializing " + key + "...",
+                Logger.GetInstance(typeof(CountrySettingManagerFactory)).Info("Initializing " + type.FullName + "_account_" + account.GetId().Mask() + "...",
                                                                               nameof(DoGetInstance));
 
                 // GetConstructor with only a type array finds public instance constructors. A
@@ -245,7 +245,7 @@ namespace Braribex.Tellemex.Platform.Store
                                             " instance");
             }
 
-            var key = type.FullName + "_id_" + accountId.Mask();
+            var key = type.FullName + "_id_" + accountId;
 
             CountrySettingManagerFactory instance = null;
             lock (InstancesLock)
@@ -258,7 +258,7 @@ namespace Braribex.Tellemex.Platform.Store
 
             if (instance == null)
             {
-                Logger.GetInstance(typeof(CountrySettingManagerFactory)).Info("Initializing " + key + "...",
+                Logger.GetInstance(typeof(CountrySettingManagerFactory)).Info("Initializing " + type.FullName + "_id_" + accountId.Mask() + "...",
                                                                               nameof(DoGetInstance));
 
                 var constructor = type.GetConstructor(new[]

@@ -171,7 +171,7 @@ namespace Braribex.Tellemex.Platform.Store
 
             // Account-based and id-based lookups use different key segments. The same account
             // reached both ways therefore gets two separate cached factories.
-            var uniId = type.FullName + "_account_" + account.GetId().Mask();
+            var uniId = type.FullName + "_account_" + account.GetId();
 
             PartnerManagerFactory instance = null;
             lock (InstancesLock)
@@ -184,7 +184,7 @@ namespace Braribex.Tellemex.Platform.Store
 
             if (instance == null)
             {
-                Logger.GetInstance(typeof(PartnerManagerFactory)).Info("Initializing " + uniId + "...", "DoGetInstance");
+                Logger.GetInstance(typeof(PartnerManagerFactory)).Info("Initializing " + type.FullName + "_account_" + account.GetId().Mask() + "...", "DoGetInstance");
 
                 var classConstructor = type.GetConstructor(new[] { typeof(Account) });
                 if (classConstructor != null)
@@ -227,7 +227,7 @@ namespace Braribex.Tellemex.Platform.Store
                 throw new ArgumentException("Invalid arguments to get " + typeof(PartnerManagerFactory).Name + " instance");
             }
 
-            var uniId = type.FullName + "_id_" + accountId.Mask();
+            var uniId = type.FullName + "_id_" + accountId;
 
             PartnerManagerFactory instance = null;
             lock (InstancesLock)
@@ -240,7 +240,7 @@ namespace Braribex.Tellemex.Platform.Store
 
             if (instance == null)
             {
-                Logger.GetInstance(typeof(PartnerManagerFactory)).Info("Initializing " + uniId + "...", "DoGetInstance");
+                Logger.GetInstance(typeof(PartnerManagerFactory)).Info("Initializing " + type.FullName + "_id_" + accountId.Mask() + "...", "DoGetInstance");
 
                 var classConstructor = type.GetConstructor(new[] { typeof(string), typeof(string) });
                 if (classConstructor != null)

@@ -148,7 +148,7 @@ namespace Braribex.Tellemex.Platform.Store
 
             // The "_account_" and "_id_" segments keep Account and id lookups apart, so each path
             // caches its own instance for the same account.
-            var uniId = type.FullName + "_account_" + account.GetId().Mask();
+            var uniId = type.FullName + "_account_" + account.GetId();
 
             PaymentManagerFactory instance = null;
             lock (InstancesLock)
@@ -161,7 +161,7 @@ namespace Braribex.Tellemex.Platform.Store
 
             if (instance == null)
             {
-                Logger.GetInstance(typeof(PaymentManagerFactory)).Info("Initializing " + uniId + "...", "DoGetInstance");
+                Logger.GetInstance(typeof(PaymentManagerFactory)).Info("Initializing " + type.FullName + "_account_" + account.GetId().Mask() + "...", "DoGetInstance");
 
                 var classConstructor = type.GetConstructor(new[] { typeof(Account) });
                 if (classConstructor != null)
@@ -200,7 +200,7 @@ namespace Braribex.Tellemex.Platform.Store
                 throw new ArgumentException("Invalid arguments to get " + typeof(PaymentManagerFactory).Name + " instance");
             }
 
-            var uniId = type.FullName + "_id_" + accountId.Mask();
+            var uniId = type.FullName + "_id_" + accountId;
 
             PaymentManagerFactory instance = null;
             lock (InstancesLock)
@@ -213,7 +213,7 @@ namespace Braribex.Tellemex.Platform.Store
 
             if (instance == null)
             {
-                Logger.GetInstance(typeof(PaymentManagerFactory)).Info("Initializing " + uniId + "...", "DoGetInstance");
+                Logger.GetInstance(typeof(PaymentManagerFactory)).Info("Initializing " + type.FullName + "_id_" + accountId.Mask() + "...", "DoGetInstance");
 
                 var classConstructor = type.GetConstructor(new[] { typeof(string), typeof(string) });
                 if (classConstructor != null)

@@ -145,7 +145,7 @@ namespace Braribex.Tellemex.Platform.Store
             // through an Account and through an id/token pair gets two separate cached factories.
             // Because the type name is part of the key, factories of different types never share
             // an entry.
-            string key = type.FullName + "_account_" + account.GetId().Mask();
+            string key = type.FullName + "_account_" + account.GetId();
             SessionTokenManagerFactory instance = null;
             lock (InstancesLock)
             {
@@ -157,7 +157,7 @@ namespace Braribex.Tellemex.Platform.Store
 
             if (instance == null)
             {
-                Logger.GetInstance(typeof(SessionTokenManagerFactory)).Info("Initializing " + key + "...", "DoGetInstance");
+                Logger.GetInstance(typeof(SessionTokenManagerFactory)).Info("Initializing " + type.FullName + "_account_" + account.GetId().Mask() + "...", "DoGetInstance");
                 // GetConstructor with only a Type[] finds public instance constructors only, so
                 // the protected base constructor is not enough. Without a public (Account)
                 // constructor on the subclass, the default factory is stored under this key, and
@@ -199,7 +199,7 @@ namespace Braribex.Tellemex.Platform.Store
                 throw new ArgumentException("Invalid arguments to get " + typeof(SessionTokenManagerFactory).Name + " instance");
             }
 
-            string key = type.FullName + "_id_" + accountId.Mask();
+            string key = type.FullName + "_id_" + accountId;
             SessionTokenManagerFactory instance = null;
             lock (InstancesLock)
             {
@@ -211,7 +211,7 @@ namespace Braribex.Tellemex.Platform.Store
 
             if (instance == null)
             {
-                Logger.GetInstance(typeof(SessionTokenManagerFactory)).Info("Initializing " + key + "...", "DoGetInstance");
+                Logger.GetInstance(typeof(SessionTokenManagerFactory)).Info("Initializing " + type.FullName + "_id_" + accountId.Mask() + "...", "DoGetInstance");
                 var ctor = type.GetConstructor(new Type[] { typeof(string), typeof(string) });
                 if (ctor != null)
                 {

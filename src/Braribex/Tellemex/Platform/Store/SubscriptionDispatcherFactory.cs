@@ -140,10 +140,10 @@ namespace Braribex.Tellemex.Platform.Store
                 throw new ArgumentException("Invalid arguments to get " + typeof(SubscriptionDispatcherFactory).Name + " instance");
             }
 
-            // The key is the type's full name, then "_account_", then the masked id. The id path
+            // The key is the type's full name, then "_account_", then the id. The id path
             // uses "_id_" instead, so one account reached both ways has two cached factories.
             // Different types never share a key.
-            string key = type.FullName + "_account_" + account.GetId().Mask();
+            string key = type.FullName + "_account_" + account.GetId();
             SubscriptionDispatcherFactory instance = null;
             lock (InstancesLock)
             {
@@ -155,7 +155,7 @@ namespace Braribex.Tellemex.Platform.Store
 
             if (instance == null)
             {
-                Logger.GetInstance(typeof(SubscriptionDispatcherFactory)).Info("Initializing " + key + "...", "DoGetInstance");
+                Logger.GetInstance(typeof(SubscriptionDispatcherFactory)).Info("Initializing " + type.FullName + "_account_" + account.GetId().Mask() + "...", "DoGetInstance");
                 // This GetConstructor overload finds public constructors only. Without a public
                 // (Account) constructor on the subclass, the default factory is cached under this
                 // key, and later calls keep getting it. A throwing constructor surfaces as
@@ -195,7 +195,7 @@ namespace Braribex.Tellemex.Platform.Store
                 throw new ArgumentException("Invalid arguments to get " + typeof(SubscriptionDispatcherFactory).Name + " instance");
             }
 
-            string key = type.FullName + "_id_" + accountId.Mask();
+            string key = type.FullName + "_id_" + accountId;
             SubscriptionDispatcherFactory instance = null;
             lock (InstancesLock)
             {
@@ -207,7 +207,7 @@ namespace Braribex.Tellemex.Platform.Store
 
             if (instance == null)
             {
-                Logger.GetInstance(typeof(SubscriptionDispatcherFactory)).Info("Initializing " + key + "...", "DoGetInstance");
+                Logger.GetInstance(typeof(SubscriptionDispatcherFactory)).Info("Initializing " + type.FullName + "_id_" + accountId.Mask() + "...", "DoGetInstance");
                 var ctor = type.GetConstructor(new Type[] { typeof(string), typeof(string) });
                 if (ctor != null)
                 {

@@ -163,9 +163,9 @@ namespace Braribex.Tellemex.Platform.Store
                 throw new ArgumentException("Invalid arguments to get " + typeof(SubscriptionManagerFactory).Name +
                                             " instance");
 
-            // The key is "<type full name>_account_<masked account id>". Account.GetId() is called
+            // The key is "<type full name>_account_<account id>". Account.GetId() is called
             // on every lookup.
-            var key = type.FullName + "_account_" + account.GetId().Mask();
+            var key = type.FullName + "_account_" + account.GetId();
 
             SubscriptionManagerFactory instance = null;
             lock (InstancesLock)
@@ -176,7 +176,7 @@ namespace Braribex.Tellemex.Platform.Store
 
             if (instance == null)
             {
-                Logger.GetInstance(typeof(SubscriptionManagerFactory)).Info("Initializing " + key + "...",
+                Logger.GetInstance(typeof(SubscriptionManagerFactory)).Info("Initializing " + type.FullName + "_account_" + account.GetId().Mask() + "...",
                     nameof(DoGetInstance));
 
                 // Type.GetConstructor with only a type array finds public instance constructors
@@ -221,11 +221,11 @@ namespace Braribex.Tellemex.Platform.Store
                 throw new ArgumentException("Invalid arguments to get " + typeof(SubscriptionManagerFactory).Name +
                                             " instance");
 
-            // The key has the form "<type full name>_id_<masked id>". Id-based and account-based
+            // The key has the form "<type full name>_id_<id>". Id-based and account-based
             // entries are kept apart, so one account reached both ways gets two factories. The key
             // also holds the type name, so changing the registered type starts new entries and
             // leaves the old ones cached.
-            var key = type.FullName + "_id_" + accountId.Mask();
+            var key = type.FullName + "_id_" + accountId;
 
             SubscriptionManagerFactory instance = null;
             lock (InstancesLock)
@@ -236,7 +236,7 @@ namespace Braribex.Tellemex.Platform.Store
 
             if (instance == null)
             {
-                Logger.GetInstance(typeof(SubscriptionManagerFactory)).Info("Initializing " + key + "...",
+                Logger.GetInstance(typeof(SubscriptionManagerFactory)).Info("Initializing " + type.FullName + "_id_" + accountId.Mask() + "...",
                     nameof(DoGetInstance));
 
                 // This needs a public (string, string) constructor, or the default factory is used

@@ -145,9 +145,9 @@ namespace Braribex.Tellemex.Platform.Store
             }
             
             // mask user id here for more secure on logging and log view especially.
-            var key = type.FullName + @"_account_" + account.GetId().Mask();
+            var key = type.FullName + @"_account_" + account.GetId();
             
-            // Keys look like "Full.TypeName_account_" plus the masked id. The id path uses "_id_",
+            // Keys look like "Full.TypeName_account_" plus the id. The id path uses "_id_",
             // so one user can hold two separate cached factories.
             SubscriptionSeatManagerFactory instance = null;
             // The lookup is locked, but construction is not. Concurrent first calls for one key may each build an
@@ -163,7 +163,7 @@ namespace Braribex.Tellemex.Platform.Store
 
             if (null == instance)
             {
-                Logger.GetInstance(typeof(SubscriptionSeatManagerFactory)).Info("Initializing " + key + "...");
+                Logger.GetInstance(typeof(SubscriptionSeatManagerFactory)).Info("Initializing " + type.FullName + @"_account_" + account.GetId().Mask() + "...");
                 // GetConstructor finds only public constructors. A subclass needs a public
                 // (Account) constructor, because the base ones are protected.
                 var constructorInfo = type.GetConstructor(new[] { typeof(Account) });
@@ -203,7 +203,7 @@ namespace Braribex.Tellemex.Platform.Store
                 throw new ArgumentException(@"Invalid arguments to get " + typeof(SubscriptionSeatManagerFactory).Name + @" instance");
             }
             // mask user id here for more secure on logging and log view especially.
-            var key = type.FullName + @"_id_" + accountId.Mask();
+            var key = type.FullName + @"_id_" + accountId;
 
             SubscriptionSeatManagerFactory instance = null;
             lock (InstancesLock)
@@ -216,7 +216,7 @@ namespace Braribex.Tellemex.Platform.Store
 
             if (null == instance)
             {
-                Logger.GetInstance(typeof(SubscriptionSeatManagerFactory)).Info("Initializing " + key + "...");
+                Logger.GetInstance(typeof(SubscriptionSeatManagerFactory)).Info("Initializing " + type.FullName + @"_id_" + accountId.Mask() + "...");
                 var constructorInfo = type.GetConstructor(new[] { typeof(string), typeof(string) });
                 if (null != constructorInfo)
                 {
