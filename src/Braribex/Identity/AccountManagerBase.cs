@@ -326,8 +326,17 @@ namespace Braribex.Identity
                     switch (r.Result.result)
                     {
                         case RpcError.RPC_S_OK:
-                            AddAccountResponse response =
-                                ProtoBuf.Serializer.Deserialize<AddAccountResponse>(new MemoryStream(r.Result.response));
+                            AddAccountResponse response;
+                            try
+                            {
+                                response = ProtoBuf.Serializer.Deserialize<AddAccountResponse>(new MemoryStream(r.Result.response));
+                            }
+                            catch (Exception e)
+                            {
+                                Log.Error("AccountManager.addAccount failed, unexpected error: {0}", e);
+                                callback.callback(ResponseCode.INVALID_RESPONSE, new BundleImpl());
+                                break;
+                            }
 
                             Log.Debug("AccountManager.addAccount returned, result={0}", response.result);
                             BundleImpl responseBundle = new BundleImpl();
@@ -433,8 +442,17 @@ namespace Braribex.Identity
                     switch (r.Result.result)
                     {
                         case RpcError.RPC_S_OK:
-                            ChooseAccountResponse response =
-                                ProtoBuf.Serializer.Deserialize<ChooseAccountResponse>(new MemoryStream(r.Result.response));
+                            ChooseAccountResponse response;
+                            try
+                            {
+                                response = ProtoBuf.Serializer.Deserialize<ChooseAccountResponse>(new MemoryStream(r.Result.response));
+                            }
+                            catch (Exception e)
+                            {
+                                Log.Error("AccountManager.chooseAccount failed, unexpected error: {0}", e);
+                                callback.callback(ResponseCode.INVALID_RESPONSE, new BundleImpl());
+                                break;
+                            }
 
                             Log.Debug("AccountManager.addAccount returned, result={0}", response.result);
                             BundleImpl responseBundle = new BundleImpl();
@@ -503,8 +521,17 @@ namespace Braribex.Identity
                     switch (r.Result.result)
                     {
                         case RpcError.RPC_S_OK:
-                            RemoveAccountResponse response =
-                                ProtoBuf.Serializer.Deserialize<RemoveAccountResponse>(new MemoryStream(r.Result.response));
+                            RemoveAccountResponse response;
+                            try
+                            {
+                                response = ProtoBuf.Serializer.Deserialize<RemoveAccountResponse>(new MemoryStream(r.Result.response));
+                            }
+                            catch (Exception e)
+                            {
+                                Log.Error("AccountManager.removeAccount failed, unexpected error: {0}", e);
+                                callback.callback(ResponseCode.INVALID_RESPONSE, new BundleImpl());
+                                break;
+                            }
 
                             Log.Debug("AccountManager.removeAccount returned, result={0}", response.result);
                             BundleImpl responseBundle = new BundleImpl();
@@ -595,8 +622,17 @@ namespace Braribex.Identity
                     switch (r.Result.result)
                     {
                         case RpcError.RPC_S_OK:
-                            GetAuthTokenResponse response =
-                                ProtoBuf.Serializer.Deserialize<GetAuthTokenResponse>(new MemoryStream(r.Result.response));
+                            GetAuthTokenResponse response;
+                            try
+                            {
+                                response = ProtoBuf.Serializer.Deserialize<GetAuthTokenResponse>(new MemoryStream(r.Result.response));
+                            }
+                            catch (Exception e)
+                            {
+                                Log.Error("AccountManager.getAuthToken failed, unexpected error: {0}", e);
+                                callback.callback(ResponseCode.INVALID_RESPONSE, new BundleImpl());
+                                break;
+                            }
 
                             Log.Debug("AccountManager.getAuthToken returned, result={0}", response.result);
                             BundleImpl responseBundle = new BundleImpl();
