@@ -332,8 +332,8 @@ namespace Braribex.Tellemex.Platform.Store
 
                         // Locale separators become underscores, so "en-US" is sent as "en_US".
                         var jsonObject = JsonFactory.GetInstance().CreateJsonObject()
-                            .Put("country", countrySetting.GetCountryCode())
-                            .Put("locale", countrySetting.GetLocale().Replace('-', '_'))
+                            .Put("country", countrySetting?.GetCountryCode())
+                            .Put("locale", countrySetting?.GetLocale().Replace('-', '_'))
                             .Put("machineId", Platform.GetMachineId())
                             .Put("tz", TimeZone.CurrentTimeZone.GetUtcOffset(DateTime.Now).TotalMilliseconds)
                             .Put("playTimeList", contentPlaytimeArray);
@@ -699,8 +699,8 @@ namespace Braribex.Tellemex.Platform.Store
                         var countrySetting = CountrySettingManagerFactory.GetInstance(_accountProxy).GetCountrySettingManager().GetCountrySettings();
 
                         var jsonObject = JsonFactory.GetInstance().CreateJsonObject()
-                            .Put("country", countrySetting.GetCountryCode())
-                            .Put("locale", countrySetting.GetLocale().Replace('-', '_'))
+                            .Put("country", countrySetting?.GetCountryCode())
+                            .Put("locale", countrySetting?.GetLocale().Replace('-', '_'))
                             .Put("machineId", Platform.GetMachineId())
                             .Put("tz", TimeZone.CurrentTimeZone.GetUtcOffset(DateTime.Now).TotalMilliseconds)
                             .Put("playTimeList", contentPlaytimeArray);
