@@ -162,7 +162,7 @@ namespace Braribex.Tellemex.Platform.Diagnostics
             )
             {
                 // If cached data is too old (more than valid time) or cached timestamp is larger than local timestamp (client has change timestamp), asynchronously update cached data.
-                await Task.Run(async () =>
+                Task.Run(async () =>
                 {
                     var imageUri = await GetHeaderImageUriFromServerAsync(targetAppId)
                         .ConfigureAwait(false);
@@ -175,10 +175,10 @@ namespace Braribex.Tellemex.Platform.Diagnostics
                         );
                     }
                     return;
-                }).ConfigureAwait(false);
+                });
             }
-            // The refresh above has finished by this point, but this still returns the URI that
-            // was read before it. A newly fetched value only shows up on the next call.
+            // This returns the URI that was read before the refresh. A newly fetched value only
+            // shows up on the next call.
             return lastHeaderImageUri;
         }
 

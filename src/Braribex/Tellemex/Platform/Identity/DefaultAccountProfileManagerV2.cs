@@ -886,10 +886,10 @@ namespace Braribex.Tellemex.Platform.Identity
                 // runs.
                 if (result.CheckedTimeInMilli + FeatureFactory.Internal.GetIdentityAccountPublicIdValidTimeInMilli() < checkedTimeInMilli || checkedTimeInMilli < result.CheckedTimeInMilli)
                 {
-                    // This Task.Run is awaited, so the caller waits for the fetch and save to
-                    // finish. It still receives the result read from the cache before the refresh,
-                    // not the new data.
-                    await Task.Run(async () =>
+                    // This Task.Run is not awaited, so the caller does not wait for the fetch and
+                    // save. It receives the result read from the cache before the refresh, not the
+                    // new data.
+                    Task.Run(async () =>
                     {
                         var resultToSave = await GetAccountProfileFromUriAsync(_accountProxy, serviceUri).ConfigureAwait(false);
                         // A failed refresh leaves the cached entry untouched.
@@ -902,7 +902,7 @@ namespace Braribex.Tellemex.Platform.Identity
                         {
                             Logger.GetInstance(typeof(DefaultAccountProfileManagerV2)).Error("Can not save account profile in async", nameof(OnGetAccountProfileAsync));
                         }
-                    }).ConfigureAwait(false);
+                    });
                 }
                 return result;
             }
@@ -946,9 +946,9 @@ namespace Braribex.Tellemex.Platform.Identity
             {
                 if (result.CheckedTimeInMilli + FeatureFactory.Internal.GetIdentityAccountPublicIdValidTimeInMilli() < checkedTimeInMilli || checkedTimeInMilli < result.CheckedTimeInMilli)
                 {
-                    // Awaited like the profile refresh, so the caller waits for it but gets the
-                    // earlier cache result.
-                    await Task.Run(async () =>
+                    // Not awaited, like the profile refresh, so the caller gets the earlier cache
+                    // result at once.
+                    Task.Run(async () =>
                     {
                         var resultToSave = await GetPublicIdFromUriAsync(_accountProxy, serviceUri);
                         if (resultToSave.Status != ServiceManagerFactory.ResultStatus.Ok)
@@ -961,7 +961,7 @@ namespace Braribex.Tellemex.Platform.Identity
                         {
                             Logger.GetInstance(typeof(DefaultAccountProfileManagerV2)).Error("Can not save public id in async", nameof(OnGetPublicIdAsync));
                         }
-                    }).ConfigureAwait(false);
+                    });
                 }
                 return result;
             }

@@ -831,9 +831,9 @@ namespace Braribex.Tellemex.Platform.Partner
                     FeatureFactory.Internal.GetPartnerUtomikContentValidTimeInMilli() <
                     checkedTime || checkedTime < getAppListResult.CheckedTimeInMilli)
                 {
-                    // Here the refresh is awaited, so the caller waits for the whole fetch and
-                    // save. It still receives the cached result read above, not the fetched one.
-                    await Task.Run(async () =>
+                    // The refresh runs in the background, so the caller does not wait for the fetch
+                    // and save. It receives the cached result read above, not the fetched one.
+                    Task.Run(async () =>
                     {
                         var result = await GetAppListFromUriAsync(serviceUri).ConfigureAwait(false);
                         if (result.Status != ServiceManagerFactory.ResultStatus.Ok)
@@ -847,7 +847,7 @@ namespace Braribex.Tellemex.Platform.Partner
                             Logger.GetInstance(typeof(DefaultUtomikContentMetadataManager))
                                 .Error("Can not save app list in async");
                         }
-                    }).ConfigureAwait(false);
+                    });
                 }
 
                 return getAppListResult;
@@ -889,9 +889,9 @@ namespace Braribex.Tellemex.Platform.Partner
                     checkedTime ||
                     checkedTime < result.CheckedTimeInMilli)
                 {
-                    // The refresh is awaited, but the result returned is still the one read from
-                    // the cache before it.
-                    await Task.Run(async () =>
+                    // The refresh runs in the background, and the result returned is the one read
+                    // from the cache before it.
+                    Task.Run(async () =>
                     {
                         var resultInUri = await GetContentMetadataListFromUriAsync(serviceUri, applicationIds,
                                 _iso639Locale)
@@ -908,7 +908,7 @@ namespace Braribex.Tellemex.Platform.Partner
                             Logger.GetInstance(typeof(DefaultUtomikContentMetadataManager))
                                 .Error("Can not save app list");
                         }
-                    }).ConfigureAwait(false);
+                    });
                 }
 
                 return result;

@@ -236,17 +236,17 @@ namespace Braribex.Tellemex.Platform.Store
                 if (cachedTimestampInMilli + GetValidTimeInMilli() < currentTimestampInMilli ||
                     currentTimestampInMilli < cachedTimestampInMilli)
                 {
-                    // The refresh is awaited, so this call waits for it. Even so, this instance
-                    // keeps the old cached data; the new data shows only on a later
+                    // The refresh runs in the background, and this call does not wait for it. This
+                    // instance keeps the old cached data; the new data shows only on a later
                     // initialization.
-                    await Task.Run(async () =>
+                    Task.Run(async () =>
                     {
                         var data = GetClientProfileDataFromKnownList() ?? await GetClientProfileDataFromUriAsync(GetServerUri()).ConfigureAwait(false);
                         if (!await SetClientProfileToPreferencesAsync(serviceUri, data).ConfigureAwait(false))
                         {
                             Logger.GetInstance(typeof(DefaultClientProfile)).Error("Can not update cached client profile in async", "OnInitializeAsync");
                         }
-                    }).ConfigureAwait(false);
+                    });
                 }
 
                 // A stale cache is still served; only the stored copy is renewed.

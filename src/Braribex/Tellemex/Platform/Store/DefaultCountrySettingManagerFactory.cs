@@ -401,10 +401,10 @@ namespace Braribex.Tellemex.Platform.Store
                 if (lastCountrySettingsDataSaveDateInMilli + GetValidTimeInMilli() < currentTimestampInMilli ||
                     currentTimestampInMilli < lastCountrySettingsDataSaveDateInMilli)
                 {
-                    // The refresh is awaited, yet the method still returns the cached copy read
-                    // above. The fresh data is only seen by the next call, which reads it back
+                    // The refresh runs in the background, and the method returns the cached copy
+                    // read above. The fresh data is only seen by the next call, which reads it back
                     // from preferences.
-                    await Task.Run(async () =>
+                    Task.Run(async () =>
                     {
                         var accountProxy = _accountProxy;
                         var data = await GetCountrySettingsDataFromUriAsync(GetServerUri()).ConfigureAwait(false);
@@ -414,7 +414,7 @@ namespace Braribex.Tellemex.Platform.Store
                                 .GetInstance(typeof(DefaultCountrySettingManager))
                                 .Error("Can not update cached country settings in async", nameof(OnGetCountrySettingsAsync));
                         }
-                    }).ConfigureAwait(false);
+                    });
                 }
 
                 return new CountrySettings(lastCountrySettingsData);

@@ -410,11 +410,11 @@ namespace Braribex.Tellemex.Platform.Store
                     // so does a read at 999999.
                     if ((result.CheckedTimeInMilli + GetValidTimeInMilli() < checkedTimeInMilli) || (checkedTimeInMilli < result.CheckedTimeInMilli))
                     {
-                        // Awaiting Task.Run makes the caller wait for the whole fetch and save.
-                        // The result returned is still the one read from the cache before the
+                        // The fetch and save run in the background, and the caller does not wait.
+                        // The result returned is the one read from the cache before the
                         // fetch, so the fresh data shows up only on the next call. A failed fetch
                         // leaves the cache as it was.
-                        await Task.Run(async () =>
+                        Task.Run(async () =>
                         {
                             var getAppInfoResult = await GetAppInfoFromUriAsync(_accountProxy, serviceUri, groupId, appId).ConfigureAwait(false);
                             if (GetAppInfoStatus.Ok != getAppInfoResult.Status)
@@ -427,7 +427,7 @@ namespace Braribex.Tellemex.Platform.Store
                             {
                                 Braribex.Vita.Core.Log.Logger.GetInstance(typeof(DefaultSubscriptionManager)).Error("Can not save app info in async", "OnGetAppInfoAsync");
                             }
-                        }).ConfigureAwait(false);
+                        });
                     }
 
                     // The data from cache file.
@@ -478,7 +478,7 @@ namespace Braribex.Tellemex.Platform.Store
                     // Same staleness test as OnGetAppInfoAsync, comparing milliseconds.
                     if ((result.CheckedTime + GetValidTimeInMilli() < checkedTime) || (checkedTime < result.CheckedTime))
                     {
-                        await Task.Run(async () =>
+                        Task.Run(async () =>
                         {
                             var getGroupAppListResult = await GetGroupAppListFromUriAsync(_accountProxy, groupId, pageSize).ConfigureAwait(false);
                             if (GetGroupAppListStatus.Ok != getGroupAppListResult.Status)
@@ -491,7 +491,7 @@ namespace Braribex.Tellemex.Platform.Store
                             {
                                 Braribex.Vita.Core.Log.Logger.GetInstance(typeof(DefaultSubscriptionManager)).Error("Can not save group app list in async", "OnGetGroupAppListAsync");
                             }
-                        }).ConfigureAwait(false);
+                        });
                     }
 
                     // The data from cache file.
@@ -536,7 +536,7 @@ namespace Braribex.Tellemex.Platform.Store
                     // Same staleness test as OnGetAppInfoAsync.
                     if ((result.CheckedTime + GetValidTimeInMilli() < checkedTime) || (checkedTime < result.CheckedTime))
                     {
-                        await Task.Run(async () =>
+                        Task.Run(async () =>
                         {
                             // The request URI is resolved again here, while the cache entry is
                             // still saved under serviceUri from the lookup above.
@@ -551,7 +551,7 @@ namespace Braribex.Tellemex.Platform.Store
                             {
                                 Braribex.Vita.Core.Log.Logger.GetInstance(typeof(DefaultSubscriptionManager)).Error("Can not save subscriber list in async", "OnGetSubscriberListAsync");
                             }
-                        }).ConfigureAwait(false);
+                        });
                     }
 
                     // The data from cache file.
