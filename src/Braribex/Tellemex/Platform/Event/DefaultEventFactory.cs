@@ -190,6 +190,7 @@ namespace Braribex.Tellemex.Platform.Event
                 catch (WebException e)
                 {
                     Logger.GetInstance(typeof(DefaultEvent)).Error("Cannot send event to " + uri + ": " + e.Message, "OnCommit");
+                    e.Response?.Dispose();
                     return false;
                 }
             }

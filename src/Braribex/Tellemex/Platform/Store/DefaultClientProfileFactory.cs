@@ -140,6 +140,7 @@ namespace Braribex.Tellemex.Platform.Store
                         {
                             Logger.GetInstance(typeof(DefaultClientProfile)).Error($"Cannot get successful response in async with uri: {request.RequestUri}. {e.Message}", "GetClientProfileDataFromUriAsync");
                         }
+                        e.Response?.Dispose();
                     }
                     catch (Exception e)
                     {
@@ -407,6 +408,7 @@ namespace Braribex.Tellemex.Platform.Store
                         {
                             Logger.GetInstance(typeof(DefaultClientProfile)).Error($"Cannot get successful response with uri: {request.RequestUri}. {e.Message}", "GetClientProfileDataFromUri");
                         }
+                        e.Response?.Dispose();
                     }
                     catch (Exception e)
                     {

@@ -135,6 +135,7 @@ namespace Braribex.Tellemex.Platform.Store {
                                   httpWebRequest.RequestUri +
                                   ". " + webException.Message, "GetContentDescendantDataFromUriAsync");
                         }
+                        webException.Response?.Dispose();
                     } catch (Exception exception) {
                         if (i <= 0) {
                             Logger.GetInstance(typeof(DefaultContentDescendantManager))
@@ -409,6 +410,7 @@ namespace Braribex.Tellemex.Platform.Store {
                                .Error("Cannot get successful response with uri: " + httpWebRequest.RequestUri +
                                   ". " + webException.Message, "GetContentDescendantDataFromUri");
                         }
+                        webException.Response?.Dispose();
                     } catch (Exception exception) {
                         if (i <= 0) {
                             Logger.GetInstance(typeof(DefaultContentDescendantManager))

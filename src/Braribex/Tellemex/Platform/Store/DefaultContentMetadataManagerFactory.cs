@@ -119,6 +119,7 @@ namespace Braribex.Tellemex.Platform.Store
                                 "Cannot get successful response in async with uri: " + request.RequestUri?.ToString() +
                                 ". " + e.Message, nameof(GetContentMetadataDataFromUriAsync));
                         }
+                        e.Response?.Dispose();
                     }
                     catch (Exception e)
                     {
@@ -359,6 +360,7 @@ namespace Braribex.Tellemex.Platform.Store
                                 "Cannot get successful response with uri: " + request.RequestUri?.ToString() +
                                 ". " + e.Message, nameof(GetContentMetadataDataFromUri));
                         }
+                        e.Response?.Dispose();
                     }
                     catch (Exception e)
                     {
