@@ -216,9 +216,12 @@ namespace Braribex.Tellemex.Platform.Advertisement
         }
       }
 
-      // Runs on cache hits too, so the shared instance carries the token of the latest call, null
-      // included.
-      instance.AccountToken = accessToken;
+      // Runs on cache hits too, so the shared instance carries the token of the latest call,
+      // unless it is null or blank.
+      if (!string.IsNullOrWhiteSpace(accessToken))
+      {
+        instance.AccountToken = accessToken;
+      }
       return instance;
     }
 

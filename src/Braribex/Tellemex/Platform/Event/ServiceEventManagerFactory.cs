@@ -148,9 +148,12 @@ namespace Braribex.Tellemex.Platform.Event {
                 }
             }
 
-            // Runs on cached instances too, overwriting the token on every call, even with null or
+            // Runs on cached instances too, overwriting the token on every call unless it is null or
             // blank, so the shared factory holds the latest token given for this id.
-            instance.AccountToken = accessToken;
+            if (!string.IsNullOrWhiteSpace(accessToken))
+            {
+                instance.AccountToken = accessToken;
+            }
             return instance;
         }
 

@@ -237,8 +237,12 @@ namespace Braribex.Tellemex.Platform.Identity
             }
 
             // The key leaves out the token, so a cached factory is handed the caller's latest
-            // token on every lookup. The Account overload does no such update.
-            preferredInstance.AccountToken = accessToken;
+            // token on every lookup, unless it is null or blank. The Account overload does no such
+            // update.
+            if (!string.IsNullOrWhiteSpace(accessToken))
+            {
+                preferredInstance.AccountToken = accessToken;
+            }
 
             return preferredInstance;
         }

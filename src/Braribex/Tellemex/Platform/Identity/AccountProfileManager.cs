@@ -674,8 +674,11 @@ namespace Braribex.Tellemex.Platform.Identity
             }
 
             // The token is not part of the key, so a cached factory gets the caller's latest token
-            // on each lookup.
-            preferredInstance.AccountToken = accessToken;
+            // on each lookup, unless it is null or blank.
+            if (!string.IsNullOrWhiteSpace(accessToken))
+            {
+                preferredInstance.AccountToken = accessToken;
+            }
 
             return preferredInstance;
         }

@@ -235,9 +235,12 @@ namespace Braribex.Tellemex.Platform.Identity
                     instance = Instances[instanceKey];
                 }
             }
-            // This runs for cached instances too, so the latest token always wins. Unlike the
-            // constructor, a null or blank token is stored as given.
-            instance.AccountToken = accessToken;
+            // This runs for cached instances too, so the latest token always wins. Like the
+            // constructor, it skips a null or blank token.
+            if (!string.IsNullOrWhiteSpace(accessToken))
+            {
+                instance.AccountToken = accessToken;
+            }
 
             return instance;
         }

@@ -206,8 +206,10 @@ namespace Braribex.Tellemex.Platform.Orbit {
 			}
 
 			// This runs for cached instances too, so the latest token replaces the stored one. It
-			// assigns null or blank values as given, unlike the constructor.
-			instanceFactory.AccountToken = accessToken;
+			// skips null or blank values, like the constructor.
+			if (!string.IsNullOrWhiteSpace(accessToken)) {
+				instanceFactory.AccountToken = accessToken;
+			}
 			return instanceFactory;
 		}
 

@@ -198,8 +198,10 @@ namespace Braribex.Tellemex.Platform.Orbit {
 			}
 
 			// Applies to cached instances as well, so the most recent token wins. Null or blank
-			// tokens are stored as given.
-			instanceFactory.AccountToken = accessToken;
+			// tokens are skipped.
+			if (!string.IsNullOrWhiteSpace(accessToken)) {
+				instanceFactory.AccountToken = accessToken;
+			}
 			return instanceFactory;
 		}
 

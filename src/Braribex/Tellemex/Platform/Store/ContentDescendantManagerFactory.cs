@@ -239,9 +239,11 @@ namespace Braribex.Tellemex.Platform.Store
                 if (!Instances.ContainsKey(name)) { Instances.Add(name, factory); }
             }
 
-            // This runs after caching and skips the whitespace check the constructor applies, so a
-            // null or blank token replaces the stored one.
-            factory.AccountToken = accessToken;
+            // This runs after caching and, like the constructor, skips a null or blank token.
+            if (!string.IsNullOrWhiteSpace(accessToken))
+            {
+                factory.AccountToken = accessToken;
+            }
 
             return factory;
         }

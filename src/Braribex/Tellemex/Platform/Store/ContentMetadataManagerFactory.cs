@@ -248,9 +248,11 @@ namespace Braribex.Tellemex.Platform.Store
             }
 
             // This is applied to cached instances too, so every caller sharing this instance sees
-            // the latest token. That includes a null or blank token, which the constructor would
-            // have skipped.
-            instance.AccountToken = accessToken;
+            // the latest token. A null or blank token is skipped, as in the constructor.
+            if (!string.IsNullOrWhiteSpace(accessToken))
+            {
+                instance.AccountToken = accessToken;
+            }
 
             return instance;
         }

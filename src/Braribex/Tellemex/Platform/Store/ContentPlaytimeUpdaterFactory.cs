@@ -240,8 +240,11 @@ namespace Braribex.Tellemex.Platform.Store
             }
 
             // This runs on cached instances as well, so the factory always holds the token from
-            // the latest call. Unlike the constructor, it also stores null or blank tokens.
-            instance.AccountToken = accessToken;
+            // the latest call. Like the constructor, it skips null or blank tokens.
+            if (!string.IsNullOrWhiteSpace(accessToken))
+            {
+                instance.AccountToken = accessToken;
+            }
 
             return instance;
         }

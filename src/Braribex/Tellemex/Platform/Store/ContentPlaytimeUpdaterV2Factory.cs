@@ -268,9 +268,11 @@ namespace Braribex.Tellemex.Platform.Store
             }
 
             // This also runs for cached instances, so the latest token passed for an id replaces
-            // the earlier one. Unlike the constructor, it stores the value as given, null or blank
-            // included.
-            instance.AccountToken = accessToken;
+            // the earlier one. Like the constructor, it skips a null or blank value.
+            if (!string.IsNullOrWhiteSpace(accessToken))
+            {
+                instance.AccountToken = accessToken;
+            }
             return instance;
         }
 

@@ -271,9 +271,12 @@ namespace Braribex.Tellemex.Platform.Store
                 }
             }
 
-            // This also applies to a cached factory, so the newest token given for an id wins. The
-            // value is stored as given, null or blank included.
-            instance.AccountToken = accessToken;
+            // This also applies to a cached factory, so the newest token given for an id wins. A null
+            // or blank value is skipped.
+            if (!string.IsNullOrWhiteSpace(accessToken))
+            {
+                instance.AccountToken = accessToken;
+            }
             return instance;
         }
 

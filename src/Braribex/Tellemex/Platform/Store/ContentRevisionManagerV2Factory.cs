@@ -241,10 +241,12 @@ namespace Braribex.Tellemex.Platform.Store
                 }
             }
 
-            // Runs on every call, cached or new, so the latest token wins. Unlike the constructor,
-            // it stores the token as given, including null or blank. The Account overload never
-            // refreshes anything.
-            factory.AccountToken = accessToken;
+            // Runs on every call, cached or new, so the latest token wins. Like the constructor,
+            // it skips a null or blank token. The Account overload never refreshes anything.
+            if (!string.IsNullOrWhiteSpace(accessToken))
+            {
+                factory.AccountToken = accessToken;
+            }
             return factory;
         }
 

@@ -243,9 +243,12 @@ namespace Braribex.Tellemex.Platform.Store
                 }
             }
 
-            // Refreshed on every call, including cache hits, and stored as given even when null or
-            // blank. The Account path never refreshes.
-            factory.AccountToken = accessToken;
+            // Refreshed on every call, including cache hits, unless null or blank. The Account path
+            // never refreshes.
+            if (!string.IsNullOrWhiteSpace(accessToken))
+            {
+                factory.AccountToken = accessToken;
+            }
             return factory;
         }
 

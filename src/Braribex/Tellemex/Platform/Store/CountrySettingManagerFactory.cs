@@ -295,8 +295,12 @@ namespace Braribex.Tellemex.Platform.Store
             }
 
             // Runs on every call, so a cached id-based instance always carries the token from the
-            // latest request. Account-based instances get no such update.
-            instance.AccountToken = accessToken;
+            // latest request; a null or blank token is skipped. Account-based instances get no such
+            // update.
+            if (!string.IsNullOrWhiteSpace(accessToken))
+            {
+                instance.AccountToken = accessToken;
+            }
 
             return instance;
         }

@@ -266,9 +266,11 @@ namespace Braribex.Tellemex.Platform.Store
             }
 
             // This runs on cached hits too, so every call replaces the token on the shared
-            // instance with the latest one. Unlike the constructor, it stores null or blank tokens
-            // as given.
-            instance.AccountToken = accessToken;
+            // instance with the latest one. Like the constructor, it skips null or blank tokens.
+            if (!string.IsNullOrWhiteSpace(accessToken))
+            {
+                instance.AccountToken = accessToken;
+            }
 
             return instance;
         }

@@ -230,9 +230,12 @@ namespace Braribex.Tellemex.Platform.Store
             }
 
             // This is applied to cached instances as well, so the last caller sets the token seen
-            // by every holder of this factory. A null or blank token overwrites a previous one
-            // here, unlike in the constructor. The Account path leaves the token alone.
-            instance.AccountToken = accessToken;
+            // by every holder of this factory. A null or blank token is skipped, as in the
+            // constructor. The Account path leaves the token alone.
+            if (!string.IsNullOrWhiteSpace(accessToken))
+            {
+                instance.AccountToken = accessToken;
+            }
 
             return instance;
         }

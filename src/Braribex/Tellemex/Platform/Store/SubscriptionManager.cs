@@ -264,10 +264,12 @@ namespace Braribex.Tellemex.Platform.Store
                     Instances.Add(key, instance);
             }
             // The token is written on every call, including cache hits, so the cached factory for
-            // an id always carries the token from the most recent call. There is no whitespace
-            // guard here, unlike the constructor, so a null or blank token replaces the stored
-            // one.
-            instance.AccountToken = accessToken;
+            // an id always carries the token from the most recent call. Like the constructor, it
+            // skips a null or blank token.
+            if (!string.IsNullOrWhiteSpace(accessToken))
+            {
+                instance.AccountToken = accessToken;
+            }
 
             return instance;
         }

@@ -239,8 +239,11 @@ namespace Braribex.Tellemex.Platform.Store
             }
 
             // Runs on cached instances as well, so the latest token wins for every holder of this
-            // factory. Unlike the constructor, this stores a null or blank token as given.
-            instance.AccountToken = accessToken;
+            // factory. Like the constructor, this skips a null or blank token.
+            if (!string.IsNullOrWhiteSpace(accessToken))
+            {
+                instance.AccountToken = accessToken;
+            }
 
             return instance;
         }
