@@ -141,6 +141,19 @@ namespace Braribex.Tests.Identity
         }
 
         [Fact]
+        public void SignIn_WithAnAuthenticatorReplyThatDoesNotDecode_ComesBackAsInvalidResponse()
+        {
+            string endpoint = "undecodable-" + Guid.NewGuid().ToString("N");
+            using (new Braribex.Identity.RpcLibrary.RpcServerApi(AccountService.Interface, Braribex.Identity.RpcLibrary.RpcProtseq.ncalrpc, endpoint,
+                _ => Task.FromResult(new byte[] { 0xFF, 0xFF, 0xFF })))
+            {
+                var (code, _) = Call(cb => new AuthenticatorClientImpl(endpoint).addAccount(AccountType, "default", ProgramBundle(), cb));
+
+                Assert.Equal(ResponseCode.INVALID_RESPONSE, code);
+            }
+        }
+
+        [Fact]
         public void SignIn_WithTheServiceNotAnswering_ComesBackAsServiceUnavailable()
         {
             _fixture.Service.Dispose();

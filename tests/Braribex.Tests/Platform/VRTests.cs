@@ -79,5 +79,19 @@ namespace Braribex.Tests.Platform
             Assert.Equal(3, manifest.VersionCode);
             Assert.False(manifest.ThirdParty);
         }
+        [Fact]
+        public void Manifest_is_read_again_after_the_file_changes()
+        {
+            var path = Path.Combine(_folder, "app.json.mini");
+            File.WriteAllText(path, "{\"appId\":\"1234\",\"canonicalName\":\"maker-game\",\"launchFile\":\"game.exe\",\"version\":\"1.0.3\",\"versionCode\":3}");
+            var manifest = new OculusVR.Datastore.Manifest(new FileInfo(path));
+
+            File.WriteAllText(path, "{\"appId\":\"1234\",\"canonicalName\":\"maker-game\",\"launchFile\":\"game.exe\",\"version\":\"1.0.4\",\"versionCode\":4}");
+            File.SetLastWriteTimeUtc(path, DateTime.UtcNow.AddMinutes(1));
+            manifest.Refresh();
+
+            Assert.Equal("1.0.4", manifest.Version);
+        }
+
     }
 }

@@ -66,6 +66,22 @@ namespace Braribex.Tests.PlatformIdentity
         }
 
         [Fact]
+        public async Task Profile_v2_refused_with_an_expired_token_leaves_the_cached_profile()
+        {
+            var accountId = IdentityStandIn.NewAccountId();
+            var token = await SignInAsync(accountId);
+            await IdentityStandIn.SendAsync(HttpMethod.Post, "SS/Profiles/v3/Me", token, "{\"firstName\":\"Ann\"}");
+            var manager = ServiceManagerFactory.GetInstance(accountId, token).GetServiceManager<AccountProfileManagerV2>();
+            Assert.Equal(ServiceManagerFactory.ResultStatus.Ok, (await manager.GetAccountProfileAsync(ServiceManagerFactory.SyncType.FullSync)).Status);
+
+            await IdentityStandIn.ExpireAsync(token);
+            var refused = await manager.GetAccountProfileAsync(ServiceManagerFactory.SyncType.FullSync);
+
+            Assert.NotEqual(ServiceManagerFactory.ResultStatus.Ok, refused.Status);
+            Assert.Equal("Ann", manager.GetAccountProfile(ServiceManagerFactory.SyncType.Async).Profile.FirstName);
+        }
+
+        [Fact]
         public async Task Device_profile_sent_is_listed_for_this_machine()
         {
             var accountId = IdentityStandIn.NewAccountId();

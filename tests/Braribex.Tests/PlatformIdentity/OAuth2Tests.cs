@@ -23,6 +23,47 @@ namespace Braribex.Tests.PlatformIdentity
             Assert.Contains("email", result.Token.Scope);
         }
 
+        private class NoBrowserOAuth2Factory : DefaultOAuth2Factory
+        {
+            protected override OAuth2Client OnGetClient(OAuth2Config config)
+            {
+                return new NoBrowserClient().Initialize(config);
+            }
+
+            private class NoBrowserClient : DefaultOAuth2Client
+            {
+                protected override bool LaunchUserAgentToAuthorize(System.Uri uri)
+                {
+                    return false;
+                }
+            }
+        }
+
+        [Fact]
+        public void Authorization_without_a_browser_frees_the_redirect_port()
+        {
+            IdentityStandIn.Uri("");
+            var client = OAuth2Factory.GetInstance<NoBrowserOAuth2Factory>().GetClient();
+            int port = client.GetConfig().RedirectUri.Port;
+
+            Assert.Equal(OAuth2Client.AuthorizeStatus.UnsupportedUserAgent, client.Authorize(CancellationToken.None).Status);
+
+            Assert.True(SpinWait.SpinUntil(() =>
+            {
+                try
+                {
+                    var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, port);
+                    listener.Start();
+                    listener.Stop();
+                    return true;
+                }
+                catch (System.Net.Sockets.SocketException)
+                {
+                    return false;
+                }
+            }, System.TimeSpan.FromSeconds(6)));
+        }
+
         [Fact]
         public async Task Refresh_token_gives_new_tokens_once()
         {

@@ -166,6 +166,20 @@ namespace Braribex.Tests.StorePart1
             Assert.Equal(new[] { "app-orchard", "app-orchard-dlc-harvest", "app-skyline" }, list.Select(r => r.AppId).OrderBy(a => a));
         }
 
+        [Fact]
+        public void RevisionV2KeepsItsCacheWhenTheFirstPageFails()
+        {
+            var (id, token) = Store1.NewAccount();
+            Store1.Own(id, "app-orchard");
+            var manager = ContentRevisionManagerV2Factory.GetInstance(id, token).GetContentRevisionManager();
+            Assert.Single(manager.LoadContentRevisionList(ContentRevisionManagerV2.SyncType.FullSync));
+
+            Store1.Fault(id, 500);
+            manager.LoadContentRevisionList(ContentRevisionManagerV2.SyncType.DiffSync);
+
+            Assert.Equal("app-orchard", Assert.Single(manager.LoadContentRevisionList(ContentRevisionManagerV2.SyncType.UseCache)).AppId);
+        }
+
 #pragma warning disable CS0618
         [Fact]
         public void PlaytimeV1SendsAndReadsLast()
@@ -218,6 +232,16 @@ namespace Braribex.Tests.StorePart1
         }
 
         [Fact]
+        public void AccountsSharingTheirFirstEightCharactersGetTheirOwnFactories()
+        {
+            var (aId, aToken) = WebStandIn.NewAccount("samepfx-");
+            var (bId, bToken) = WebStandIn.NewAccount("samepfx-");
+
+            Assert.NotSame(BundledContentManagerFactory.GetInstance(aId, aToken), BundledContentManagerFactory.GetInstance(bId, bToken));
+            Assert.NotSame(NotificationManagerFactory.GetInstance(aId, aToken), NotificationManagerFactory.GetInstance(bId, bToken));
+        }
+
+        [Fact]
         public void ClientPackageEndOfLife()
         {
             var manager = ClientPackageManagerFactory.GetInstance().GetClientPackageManager();
@@ -248,6 +272,17 @@ namespace Braribex.Tests.StorePart1
         }
 
         [Fact]
+        public void ContentChannelsForAnAppAskedTwice()
+        {
+            var (id, token) = Store1.NewAccount();
+            var manager = ServiceManagerFactory.GetInstance(id, token).GetServiceManager<ContentChannelManager>();
+            var twice = new List<string> { "app-orchard", "app-orchard" };
+
+            Assert.Equal(ServiceManagerFactory.ResultStatus.Ok, manager.GetContentChannelList(twice).Status);
+            Assert.Equal(ServiceManagerFactory.ResultStatus.Ok, manager.GetContentChannelList(ServiceManagerFactory.SyncType.FullSync, twice, "beta").Status);
+        }
+
+        [Fact]
         public void SdkConsentFormTitleAndAnswers()
         {
             var (id, token) = Store1.NewAccount();
@@ -262,6 +297,20 @@ namespace Braribex.Tests.StorePart1
             Assert.Equal(ContentConsentManager.SetContentConsentAnswerListStatus.Ok, manager.SetContentConsentAnswerList("app-orchard", "ck-orchard", answers).Status);
             var read = manager.GetContentConsentAnswerList("app-orchard", "ck-orchard", new List<string> { "usage-stats" });
             Assert.Equal(ContentConsentManager.AnswerStatus.Agree, Assert.Single(read.AnswerList).Status);
+        }
+
+        [Fact]
+        public void SdkConsentTitleIsServedFromTheCacheOnceFetched()
+        {
+            var (id, token) = Store1.NewAccount();
+            var manager = ServiceManagerFactory.GetInstance(id, token).GetServiceManager<ContentConsentManager>();
+            Assert.Equal(ContentConsentManager.GetContentTitleStatus.Ok, manager.GetContentTitle(ServiceManagerFactory.SyncType.FullSync, "app-orchard", "ck-orchard").Status);
+
+            Store1.Fault(id, 500);
+            var cached = manager.GetContentTitle(ServiceManagerFactory.SyncType.PrefOnly, "app-orchard", "ck-orchard");
+
+            Assert.Equal(ContentConsentManager.GetContentTitleStatus.Ok, cached.Status);
+            Assert.Equal("Orchard Run", cached.Title.Get("en_US"));
         }
 
         [Fact]

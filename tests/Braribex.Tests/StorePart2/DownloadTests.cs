@@ -132,5 +132,87 @@ namespace Braribex.Tests.StorePart2
             Assert.Equal(DownloadManager.DownloadStatus.IncorrectFileHashError, end.EventOperationResult.Status);
             Assert.False(DownloadManager.GetInstance().IsDownloading);
         }
+        [Fact]
+        public void A_sha256_listed_file_already_in_place_counts_as_downloaded()
+        {
+            string dir = Path.Combine(_root, "sha");
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "a.txt"), "hello");
+            var item = new DownloadManager.FileItem
+            {
+                RelPath = "a.txt",
+                Size = 5,
+                Hash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes("hello"))).ToLowerInvariant(),
+                HashAlgorithm = DownloadManager.HashAlgorithm.SHA256
+            };
+
+            Assert.True(DownloadManager.Utils.UpdateFileItemsDownloadStatus(new List<DownloadManager.FileItem> { item }, dir, null, CancellationToken.None).Result.Success);
+            Assert.True(item.IsDownloaded);
+        }
+
+        [Fact]
+        public void A_resumed_download_replaces_a_file_left_longer_than_listed()
+        {
+            string appId = "dl-long-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            Func<bool> asked = () => StandIn.Kind("store2-cdn-log").Values.Any(e => (string)e["appId"] == appId && (string)e["range"] == "bytes=8194-12290");
+            var (stopped, _, dest) = Download(appId, source =>
+            {
+                StandIn.Kind("store2-cdn-hold")[appId] = new JsonObject { ["range"] = "bytes=8194-12290" };
+                Task.Run(() =>
+                {
+                    SpinWait.SpinUntil(asked, 30000);
+                    DownloadManager.GetInstance().StopDownload();
+                });
+            });
+            Assert.Equal(DownloadManager.DownloadEvent.DownloadCancelled, stopped.End.Task.Result.DownloadEvent);
+            StandIn.Kind("store2-cdn-hold").TryRemove(appId, out _);
+            File.WriteAllText(Path.Combine(dest, "readme.txt"), "hello " + appId + " and a stale tail");
+
+            var (resumed, source, _) = Download(appId);
+
+            Assert.Equal(DownloadManager.DownloadEvent.DownloadCompleted, resumed.End.Task.Result.DownloadEvent);
+            Assert.Equal(File.ReadAllBytes(Path.Combine(source, "readme.txt")), File.ReadAllBytes(Path.Combine(dest, "readme.txt")));
+        }
+
+        [Fact]
+        public void A_resumed_job_does_not_fetch_an_app_it_already_finished()
+        {
+            var (id, token) = Store2.NewAccount();
+            string tag = Guid.NewGuid().ToString("N").Substring(0, 8);
+            string app1 = "dl-one-" + tag, app2 = "dl-two-" + tag;
+            var infos = new List<DownloadManager.DownloadInfo>();
+            foreach (string appId in new[] { app1, app2 })
+            {
+                string source = Path.Combine(_root, appId + "-src");
+                Directory.CreateDirectory(source);
+                File.WriteAllBytes(Path.Combine(source, "level.pak"), Enumerable.Range(0, 20000).Select(i => (byte)(i * 7)).ToArray());
+                StandIn.PublishStore2App(appId, source);
+                string dest = Path.Combine(_root, appId + "-dest");
+                Directory.CreateDirectory(dest);
+                infos.Add(new DownloadManager.DownloadInfo(appId, "1.0", DownloadManager.AppBranch.Production, dest, null, 0, true));
+            }
+            StandIn.Kind("store2-owned")[id] = new JsonObject { [app1] = true, [app2] = true };
+            StandIn.Kind("store2-cdn-hold")[app2] = new JsonObject { ["range"] = "bytes=8194-12290" };
+            var manager = DownloadManager.GetInstance();
+            var first = new Listener { DownloadId = DownloadManager.Utils.CreateDownloadId(infos).RetValue };
+            manager.AddEventListener(first);
+            Task.Run(() =>
+            {
+                SpinWait.SpinUntil(() => StandIn.Kind("store2-cdn-log").Values.Any(e => (string)e["appId"] == app2 && (string)e["range"] == "bytes=8194-12290"), 30000);
+                manager.StopDownload();
+            });
+            manager.StartDownload(id, token, infos);
+            Assert.True(first.End.Task.Wait(TimeSpan.FromSeconds(60)));
+            Assert.Equal(DownloadManager.DownloadEvent.DownloadCancelled, first.End.Task.Result.DownloadEvent);
+
+            // The finished app is withdrawn from the store; the resumed job must not need it again.
+            StandIn.Kind("store2-cdn-hold").TryRemove(app2, out _);
+            StandIn.Kind("store2-app").TryRemove(app1, out _);
+            var second = new Listener { DownloadId = first.DownloadId };
+            manager.AddEventListener(second);
+            manager.StartDownload(id, token, infos);
+            Assert.True(second.End.Task.Wait(TimeSpan.FromSeconds(60)));
+            Assert.Equal(DownloadManager.DownloadEvent.DownloadCompleted, second.End.Task.Result.DownloadEvent);
+        }
     }
 }
