@@ -16,8 +16,8 @@ namespace Braribex.Tellemex.Platform.Identity
     internal abstract class AccountMetadataManagerFactory
     {
         /// <summary>
-        /// Keys are "&lt;type full name&gt;_account_&lt;masked id&gt;" or "&lt;type full
-        /// name&gt;_id_&lt;masked id&gt;". The same account reached through an Account and through
+        /// Keys are "&lt;type full name&gt;_account_&lt;id&gt;" or "&lt;type full
+        /// name&gt;_id_&lt;id&gt;". The same account reached through an Account and through
         /// a bare id therefore gets two separate entries.
         /// </summary>
         private static Dictionary<string, AccountMetadataManagerFactory> Instances { get; } = new Dictionary<string, AccountMetadataManagerFactory>();
@@ -146,15 +146,18 @@ namespace Braribex.Tellemex.Platform.Identity
                 throw new ArgumentException("Invalid arguments to get " + typeof(AccountMetadataManagerFactory).Name + " instance");
             }
 
-            var preferredKey = type.FullName + "_account_" + account.GetId().Mask();
+            var preferredKey = type.FullName + "_account_" + account.GetId();
             AccountMetadataManagerFactory preferredInstance = null;
-            if (Instances.ContainsKey(preferredKey))
+            lock (InstancesLock)
             {
-                preferredInstance = Instances[preferredKey];
+                if (Instances.ContainsKey(preferredKey))
+                {
+                    preferredInstance = Instances[preferredKey];
+                }
             }
             if (preferredInstance == null)
             {
-                Logger.GetInstance(typeof(AccountMetadataManagerFactory)).Info("Initializing " + preferredKey + "...", "DoGetInstance");
+                Logger.GetInstance(typeof(AccountMetadataManagerFactory)).Info("Initializing " + type.FullName + "_account_" + account.GetId().Mask() + "...", "DoGetInstance");
 
                 // Only a public constructor taking exactly one Account is found. Without one this
                 // stays null, and the default factory is then cached under this type's key.
@@ -181,6 +184,10 @@ namespace Braribex.Tellemex.Platform.Identity
                 {
                     Instances.Add(preferredKey, preferredInstance);
                 }
+                else
+                {
+                    preferredInstance = Instances[preferredKey];
+                }
             }
             return preferredInstance;
         }
@@ -193,15 +200,18 @@ namespace Braribex.Tellemex.Platform.Identity
                 throw new ArgumentException("Invalid arguments to get " + typeof(AccountMetadataManagerFactory).Name + " instance");
             }
 
-            var preferredKey = type.FullName + "_id_" + accountId.Mask();
+            var preferredKey = type.FullName + "_id_" + accountId;
             AccountMetadataManagerFactory preferredInstance = null;
-            if (Instances.ContainsKey(preferredKey))
+            lock (InstancesLock)
             {
-                preferredInstance = Instances[preferredKey];
+                if (Instances.ContainsKey(preferredKey))
+                {
+                    preferredInstance = Instances[preferredKey];
+                }
             }
             if (preferredInstance == null)
             {
-                Logger.GetInstance(typeof(AccountMetadataManagerFactory)).Info("Initializing " + preferredKey + "...", "DoGetInstance");
+                Logger.GetInstance(typeof(AccountMetadataManagerFactory)).Info("Initializing " + type.FullName + "_id_" + accountId.Mask() + "...", "DoGetInstance");
 
                 var preferredConstructorInfo = type.GetConstructor(new[] { typeof(string), typeof(string) });
                 if (preferredConstructorInfo != null)
@@ -227,8 +237,12 @@ namespace Braribex.Tellemex.Platform.Identity
             }
 
             // The key leaves out the token, so a cached factory is handed the caller's latest
-            // token on every lookup. The Account overload does no such update.
-            preferredInstance.AccountToken = accessToken;
+            // token on every lookup, unless it is null or blank. The Account overload does no such
+            // update.
+            if (!string.IsNullOrWhiteSpace(accessToken))
+            {
+                preferredInstance.AccountToken = accessToken;
+            }
 
             return preferredInstance;
         }

@@ -586,17 +586,20 @@ namespace Braribex.Tellemex.Platform.Identity
                 throw new ArgumentException("Invalid arguments to get " + typeof(AccountProfileManagerFactory).Name + " instance");
             }
 
-            // The key is "<type full name>_account_" plus the masked id. The id overload uses
+            // The key is "<type full name>_account_" plus the id. The id overload uses
             // "_id_", so the two paths never share an entry.
-            var preferredKey = type.FullName + "_account_" + account.GetId().Mask();
+            var preferredKey = type.FullName + "_account_" + account.GetId();
             AccountProfileManagerFactory preferredInstance = null;
-            if (Instances.ContainsKey(preferredKey))
+            lock (InstancesLock)
             {
-                preferredInstance = Instances[preferredKey];
+                if (Instances.ContainsKey(preferredKey))
+                {
+                    preferredInstance = Instances[preferredKey];
+                }
             }
             if (preferredInstance == null)
             {
-                Logger.GetInstance(typeof(AccountProfileManagerFactory)).Info("Initializing " + preferredKey + "...", "DoGetInstance");
+                Logger.GetInstance(typeof(AccountProfileManagerFactory)).Info("Initializing " + type.FullName + "_account_" + account.GetId().Mask() + "...", "DoGetInstance");
 
                 // Without a public constructor taking one Account, the default factory is created
                 // and cached under this type's key.
@@ -634,15 +637,18 @@ namespace Braribex.Tellemex.Platform.Identity
                 throw new ArgumentException("Invalid arguments to get " + typeof(AccountProfileManagerFactory).Name + " instance");
             }
 
-            var preferredKey = type.FullName + "_id_" + accountId.Mask();
+            var preferredKey = type.FullName + "_id_" + accountId;
             AccountProfileManagerFactory preferredInstance = null;
-            if (Instances.ContainsKey(preferredKey))
+            lock (InstancesLock)
             {
-                preferredInstance = Instances[preferredKey];
+                if (Instances.ContainsKey(preferredKey))
+                {
+                    preferredInstance = Instances[preferredKey];
+                }
             }
             if (preferredInstance == null)
             {
-                Logger.GetInstance(typeof(AccountProfileManagerFactory)).Info("Initializing " + preferredKey + "...", "DoGetInstance");
+                Logger.GetInstance(typeof(AccountProfileManagerFactory)).Info("Initializing " + type.FullName + "_id_" + accountId.Mask() + "...", "DoGetInstance");
 
                 var preferredConstructorInfo = type.GetConstructor(new[] { typeof(string), typeof(string) });
                 if (preferredConstructorInfo != null)
@@ -668,8 +674,11 @@ namespace Braribex.Tellemex.Platform.Identity
             }
 
             // The token is not part of the key, so a cached factory gets the caller's latest token
-            // on each lookup.
-            preferredInstance.AccountToken = accessToken;
+            // on each lookup, unless it is null or blank.
+            if (!string.IsNullOrWhiteSpace(accessToken))
+            {
+                preferredInstance.AccountToken = accessToken;
+            }
 
             return preferredInstance;
         }

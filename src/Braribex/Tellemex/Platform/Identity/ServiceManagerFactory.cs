@@ -150,16 +150,16 @@ namespace Braribex.Tellemex.Platform.Identity
             // Account-based and id-based keys use different infixes, so one account reached both
             // ways yields two separate factories. A cached factory keeps the Account it was built
             // with, even when a later call passes a different Account object with the same id.
-            var instanceKey = type.FullName + "_account_" + account.GetId().Mask();
+            var instanceKey = type.FullName + "_account_" + account.GetId();
             ServiceManagerFactory instance = null;
-            if (Instances.ContainsKey(instanceKey))
+            lock (InstancesLock)
             {
-                instance = Instances[instanceKey];
+                Instances.TryGetValue(instanceKey, out instance);
             }
 
             if (instance == null)
             {
-                Logger.GetInstance(typeof(ServiceManagerFactory)).Info("Initializing " + instanceKey + "...", "DoGetInstance");
+                Logger.GetInstance(typeof(ServiceManagerFactory)).Info("Initializing " + type.FullName + "_account_" + account.GetId().Mask() + "...", "DoGetInstance");
                 // Only a public constructor taking an Account is found. The initial default type
                 // is abstract with protected constructors, so until Register is called this is
                 // null and DefaultServiceManagerFactory is used.
@@ -176,12 +176,16 @@ namespace Braribex.Tellemex.Platform.Identity
                 instance = new DefaultServiceManagerFactory(account);
             }
 
-            // The lock covers only the add, and an existing entry is never replaced.
+            // An existing entry is never replaced; a caller that loses the race gets the cached one.
             lock (InstancesLock)
             {
                 if (!Instances.ContainsKey(instanceKey))
                 {
                     Instances.Add(instanceKey, instance);
+                }
+                else
+                {
+                    instance = Instances[instanceKey];
                 }
             }
 
@@ -196,16 +200,16 @@ namespace Braribex.Tellemex.Platform.Identity
                 throw new ArgumentException("Invalid arguments to get " + typeof(ServiceManagerFactory).Name + " instance");
             }
 
-            var instanceKey = type.FullName + "_id_" + accountId.Mask();
+            var instanceKey = type.FullName + "_id_" + accountId;
             ServiceManagerFactory instance = null;
-            if (Instances.ContainsKey(instanceKey))
+            lock (InstancesLock)
             {
-                instance = Instances[instanceKey];
+                Instances.TryGetValue(instanceKey, out instance);
             }
 
             if (instance == null)
             {
-                Logger.GetInstance(typeof(ServiceManagerFactory)).Info("Initializing " + instanceKey + " ...", "DoGetInstance");
+                Logger.GetInstance(typeof(ServiceManagerFactory)).Info("Initializing " + type.FullName + "_id_" + accountId.Mask() + " ...", "DoGetInstance");
 
                 var constructor = type.GetConstructor(new[] { typeof(string), typeof(string) });
                 if (constructor != null)
@@ -226,10 +230,17 @@ namespace Braribex.Tellemex.Platform.Identity
                 {
                     Instances.Add(instanceKey, instance);
                 }
+                else
+                {
+                    instance = Instances[instanceKey];
+                }
             }
-            // This runs for cached instances too, so the latest token always wins. Unlike the
-            // constructor, a null or blank token is stored as given.
-            instance.AccountToken = accessToken;
+            // This runs for cached instances too, so the latest token always wins. Like the
+            // constructor, it skips a null or blank token.
+            if (!string.IsNullOrWhiteSpace(accessToken))
+            {
+                instance.AccountToken = accessToken;
+            }
 
             return instance;
         }

@@ -124,14 +124,16 @@ namespace Braribex.Tellemex.Platform.Orbit {
 
 			// The key includes the type's full name, so different factory types for the same
 			// account never share an entry.
-			string accountInstanceFactoryKey = type.FullName + "_account_" + account.GetId().Mask();
+			string accountInstanceFactoryKey = type.FullName + "_account_" + account.GetId();
 			UserDlcListenerFactory instanceFactory = null;
-			if (Instances.ContainsKey(accountInstanceFactoryKey)) {
-				instanceFactory = Instances[accountInstanceFactoryKey];
+			lock (InstancesLock) {
+				if (Instances.ContainsKey(accountInstanceFactoryKey)) {
+					instanceFactory = Instances[accountInstanceFactoryKey];
+				}
 			}
 
 			if (instanceFactory == null) {
-				Logger.GetInstance(typeof(UserDlcListenerFactory)).Info("Initializing " + accountInstanceFactoryKey + "...");
+				Logger.GetInstance(typeof(UserDlcListenerFactory)).Info("Initializing " + type.FullName + "_account_" + account.GetId().Mask() + "...");
 				// GetConstructor only finds public instance constructors. The protected
 				// constructors declared here do not match.
 				ConstructorInfo constructor = type.GetConstructor(new[] { typeof(Account) });
@@ -156,6 +158,8 @@ namespace Braribex.Tellemex.Platform.Orbit {
 			lock (InstancesLock) {
 				if (!Instances.ContainsKey(accountInstanceFactoryKey)) {
 					Instances.Add(accountInstanceFactoryKey, instanceFactory);
+				} else {
+					instanceFactory = Instances[accountInstanceFactoryKey];
 				}
 			}
 
@@ -169,14 +173,16 @@ namespace Braribex.Tellemex.Platform.Orbit {
 				throw new ArgumentException("Invalid arguments to get " + typeof(UserDlcListenerFactory).Name + " instance");
 			}
 
-			string accountInstanceFactoryKey = type.FullName + "_id_" + accountId.Mask();
+			string accountInstanceFactoryKey = type.FullName + "_id_" + accountId;
 			UserDlcListenerFactory instanceFactory = null;
-			if (Instances.ContainsKey(accountInstanceFactoryKey)) {
-				instanceFactory = Instances[accountInstanceFactoryKey];
+			lock (InstancesLock) {
+				if (Instances.ContainsKey(accountInstanceFactoryKey)) {
+					instanceFactory = Instances[accountInstanceFactoryKey];
+				}
 			}
 
 			if (instanceFactory == null) {
-				Logger.GetInstance(typeof(UserDlcListenerFactory)).Info("Initializing " + accountInstanceFactoryKey + "...");
+				Logger.GetInstance(typeof(UserDlcListenerFactory)).Info("Initializing " + type.FullName + "_id_" + accountId.Mask() + "...");
 				ConstructorInfo constructor = type.GetConstructor(new[] { typeof(string), typeof(string) });
 				if (constructor != null) {
 					instanceFactory = (UserDlcListenerFactory)constructor.Invoke(new object[] {
@@ -194,12 +200,16 @@ namespace Braribex.Tellemex.Platform.Orbit {
 			lock (InstancesLock) {
 				if (!Instances.ContainsKey(accountInstanceFactoryKey)) {
 					Instances.Add(accountInstanceFactoryKey, instanceFactory);
+				} else {
+					instanceFactory = Instances[accountInstanceFactoryKey];
 				}
 			}
 
 			// This runs for cached instances too, so the latest token replaces the stored one. It
-			// assigns null or blank values as given, unlike the constructor.
-			instanceFactory.AccountToken = accessToken;
+			// skips null or blank values, like the constructor.
+			if (!string.IsNullOrWhiteSpace(accessToken)) {
+				instanceFactory.AccountToken = accessToken;
+			}
 			return instanceFactory;
 		}
 

@@ -122,14 +122,16 @@ namespace Braribex.Tellemex.Platform.Orbit {
 
 			// The key includes the type's full name, so factories of different types for one
 			// account stay apart.
-			string accountInstanceFactoryKey = type.FullName + "_account_" + account.GetId().Mask();
+			string accountInstanceFactoryKey = type.FullName + "_account_" + account.GetId();
 			UserProfileListenerFactory instanceFactory = null;
-			if (Instances.ContainsKey(accountInstanceFactoryKey)) {
-				instanceFactory = Instances[accountInstanceFactoryKey];
+			lock (InstancesLock) {
+				if (Instances.ContainsKey(accountInstanceFactoryKey)) {
+					instanceFactory = Instances[accountInstanceFactoryKey];
+				}
 			}
 
 			if (instanceFactory == null) {
-				Logger.GetInstance(typeof(UserProfileListenerFactory)).Info("Initializing " + accountInstanceFactoryKey + "...");
+				Logger.GetInstance(typeof(UserProfileListenerFactory)).Info("Initializing " + type.FullName + "_account_" + account.GetId().Mask() + "...");
 				// Only public instance constructors are found, so a subclass relying on a
 				// protected one falls through to the default.
 				ConstructorInfo constructor = type.GetConstructor(new[] { typeof(Account) });
@@ -165,14 +167,16 @@ namespace Braribex.Tellemex.Platform.Orbit {
 				throw new ArgumentException("Invalid arguments to get " + typeof(UserProfileListenerFactory).Name + " instance");
 			}
 
-			string accountInstanceFactoryKey = type.FullName + "_id_" + accountId.Mask();
+			string accountInstanceFactoryKey = type.FullName + "_id_" + accountId;
 			UserProfileListenerFactory instanceFactory = null;
-			if (Instances.ContainsKey(accountInstanceFactoryKey)) {
-				instanceFactory = Instances[accountInstanceFactoryKey];
+			lock (InstancesLock) {
+				if (Instances.ContainsKey(accountInstanceFactoryKey)) {
+					instanceFactory = Instances[accountInstanceFactoryKey];
+				}
 			}
 
 			if (instanceFactory == null) {
-				Logger.GetInstance(typeof(UserProfileListenerFactory)).Info("Initializing " + accountInstanceFactoryKey + "...");
+				Logger.GetInstance(typeof(UserProfileListenerFactory)).Info("Initializing " + type.FullName + "_id_" + accountId.Mask() + "...");
 				ConstructorInfo constructor = type.GetConstructor(new[] { typeof(string), typeof(string) });
 				if (constructor != null) {
 					instanceFactory = (UserProfileListenerFactory)constructor.Invoke(new object[] {
@@ -194,8 +198,10 @@ namespace Braribex.Tellemex.Platform.Orbit {
 			}
 
 			// Applies to cached instances as well, so the most recent token wins. Null or blank
-			// tokens are stored as given.
-			instanceFactory.AccountToken = accessToken;
+			// tokens are skipped.
+			if (!string.IsNullOrWhiteSpace(accessToken)) {
+				instanceFactory.AccountToken = accessToken;
+			}
 			return instanceFactory;
 		}
 

@@ -140,17 +140,20 @@ namespace Braribex.Tellemex.Platform.Store
 
             // The "_account_" and "_id_" segments keep the Account and string overloads in
             // separate cache entries, even for the same account.
-            var key = type.FullName + "_account_" + account.GetId().Mask();
+            var key = type.FullName + "_account_" + account.GetId();
 
             ContentPlaytimeUpdaterFactory instance = null;
-            if (Instances.ContainsKey(key))
+            lock (InstancesLock)
             {
-                instance = Instances[key];
+                if (Instances.ContainsKey(key))
+                {
+                    instance = Instances[key];
+                }
             }
 
             if (instance == null)
             {
-                Logger.GetInstance(typeof(ContentPlaytimeUpdaterFactory)).Info("Initializing " + key + "...",
+                Logger.GetInstance(typeof(ContentPlaytimeUpdaterFactory)).Info("Initializing " + type.FullName + "_account_" + account.GetId().Mask() + "...",
                     "DoGetInstance");
                 // GetConstructor only finds public constructors. The base type's constructors are
                 // protected, so until Register is called this is null and the default factory is
@@ -198,17 +201,20 @@ namespace Braribex.Tellemex.Platform.Store
                                             " instance");
             }
 
-            var key = type.FullName + "_id_" + accountId.Mask();
+            var key = type.FullName + "_id_" + accountId;
 
             ContentPlaytimeUpdaterFactory instance = null;
-            if (Instances.ContainsKey(key))
+            lock (InstancesLock)
             {
-                instance = Instances[key];
+                if (Instances.ContainsKey(key))
+                {
+                    instance = Instances[key];
+                }
             }
 
             if (instance == null)
             {
-                Logger.GetInstance(typeof(ContentPlaytimeUpdaterFactory)).Info("Initializing " + key + "...",
+                Logger.GetInstance(typeof(ContentPlaytimeUpdaterFactory)).Info("Initializing " + type.FullName + "_id_" + accountId.Mask() + "...",
                     "DoGetInstance");
                 var constructorInfo = type.GetConstructor(new[] { typeof(string), typeof(string) });
                 if (constructorInfo != null)
@@ -234,8 +240,11 @@ namespace Braribex.Tellemex.Platform.Store
             }
 
             // This runs on cached instances as well, so the factory always holds the token from
-            // the latest call. Unlike the constructor, it also stores null or blank tokens.
-            instance.AccountToken = accessToken;
+            // the latest call. Like the constructor, it skips null or blank tokens.
+            if (!string.IsNullOrWhiteSpace(accessToken))
+            {
+                instance.AccountToken = accessToken;
+            }
 
             return instance;
         }

@@ -180,16 +180,19 @@ namespace Braribex.Tellemex.Platform.Store
                 throw new ArgumentException("Invalid arguments to get " + typeof(ContentPlaytimeUpdaterV2Factory).Name + " instance");
             }
 
-            var key = type.FullName + "_account_" + account.GetId().Mask();
+            var key = type.FullName + "_account_" + account.GetId();
             ContentPlaytimeUpdaterV2Factory instance = null;
-            if (Instances.ContainsKey(key))
+            lock (InstancesLock)
             {
-                instance = Instances[key];
+                if (Instances.ContainsKey(key))
+                {
+                    instance = Instances[key];
+                }
             }
 
             if (null == instance)
             {
-                Logger.GetInstance(typeof(ContentPlaytimeUpdaterV2Factory)).Info("Initializing " + key + "...", "DoGetInstance");
+                Logger.GetInstance(typeof(ContentPlaytimeUpdaterV2Factory)).Info("Initializing " + type.FullName + "_account_" + account.GetId().Mask() + "...", "DoGetInstance");
 
                 // This needs a public constructor taking exactly one Account. An exception thrown
                 // inside that constructor reaches the caller's GetInstance catch, not the fallback
@@ -229,16 +232,19 @@ namespace Braribex.Tellemex.Platform.Store
                 throw new ArgumentException("Invalid arguments to get " + typeof(ContentPlaytimeUpdaterV2Factory).Name + " instance");
             }
 
-            var key = type.FullName + "_id_" + accountId.Mask();
+            var key = type.FullName + "_id_" + accountId;
             ContentPlaytimeUpdaterV2Factory instance = null;
-            if (Instances.ContainsKey(key))
+            lock (InstancesLock)
             {
-                instance = Instances[key];
+                if (Instances.ContainsKey(key))
+                {
+                    instance = Instances[key];
+                }
             }
 
             if (null == instance)
             {
-                Logger.GetInstance(typeof(ContentPlaytimeUpdaterV2Factory)).Info("Initializing " + key + "...", "DoGetInstance");
+                Logger.GetInstance(typeof(ContentPlaytimeUpdaterV2Factory)).Info("Initializing " + type.FullName + "_id_" + accountId.Mask() + "...", "DoGetInstance");
 
                 var c = type.GetConstructor(new[] { typeof(string), typeof(string) });
                 if (null != c)
@@ -262,9 +268,11 @@ namespace Braribex.Tellemex.Platform.Store
             }
 
             // This also runs for cached instances, so the latest token passed for an id replaces
-            // the earlier one. Unlike the constructor, it stores the value as given, null or blank
-            // included.
-            instance.AccountToken = accessToken;
+            // the earlier one. Like the constructor, it skips a null or blank value.
+            if (!string.IsNullOrWhiteSpace(accessToken))
+            {
+                instance.AccountToken = accessToken;
+            }
             return instance;
         }
 

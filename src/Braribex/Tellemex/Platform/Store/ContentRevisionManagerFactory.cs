@@ -177,18 +177,20 @@ namespace Braribex.Tellemex.Platform.Store
             }
 
             // Account-based keys use "_account_" and id-based keys use "_id_", so the same account
-            // reached both ways yields two factories. The id passes through Mask() before it goes
-            // into the key, and that key is also written to the log.
-            var key = type.FullName + "_account_" + account.GetId().Mask();
+            // reached both ways yields two factories. The log shows the id through Mask().
+            var key = type.FullName + "_account_" + account.GetId();
             ContentRevisionManagerFactory instance = null;
-            if (Instances.ContainsKey(key))
+            lock (InstancesLock)
             {
-                instance = Instances[key];
+                if (Instances.ContainsKey(key))
+                {
+                    instance = Instances[key];
+                }
             }
 
             if (null == instance)
             {
-                Logger.GetInstance(typeof(ContentRevisionManagerFactory)).Info("Initializing " + key + "...", "DoGetInstance");
+                Logger.GetInstance(typeof(ContentRevisionManagerFactory)).Info("Initializing " + type.FullName + "_account_" + account.GetId().Mask() + "...", "DoGetInstance");
 
                 // This needs a public constructor with a single Account parameter. Exceptions from
                 // it propagate to GetInstance rather than reaching the fallback below.
@@ -213,6 +215,10 @@ namespace Braribex.Tellemex.Platform.Store
                 {
                     Instances.Add(key, instance);
                 }
+                else
+                {
+                    instance = Instances[key];
+                }
             }
             return instance;
         }
@@ -226,16 +232,19 @@ namespace Braribex.Tellemex.Platform.Store
                 throw new ArgumentException("Invalid arguments to get " + typeof(ContentRevisionManagerFactory).Name + " instance");
             }
 
-            var key = type.FullName + "_id_" + accountId.Mask();
+            var key = type.FullName + "_id_" + accountId;
             ContentRevisionManagerFactory instance = null;
-            if (Instances.ContainsKey(key))
+            lock (InstancesLock)
             {
-                instance = Instances[key];
+                if (Instances.ContainsKey(key))
+                {
+                    instance = Instances[key];
+                }
             }
 
             if (null == instance)
             {
-                Logger.GetInstance(typeof(ContentRevisionManagerFactory)).Info("Initializing " + key + "...", "DoGetInstance");
+                Logger.GetInstance(typeof(ContentRevisionManagerFactory)).Info("Initializing " + type.FullName + "_id_" + accountId.Mask() + "...", "DoGetInstance");
 
                 var c = type.GetConstructor(new[] { typeof(string), typeof(string) });
                 if (null != c)
@@ -256,11 +265,18 @@ namespace Braribex.Tellemex.Platform.Store
                 {
                     Instances.Add(key, instance);
                 }
+                else
+                {
+                    instance = Instances[key];
+                }
             }
 
-            // This also applies to a cached factory, so the newest token given for an id wins. The
-            // value is stored as given, null or blank included.
-            instance.AccountToken = accessToken;
+            // This also applies to a cached factory, so the newest token given for an id wins. A null
+            // or blank value is skipped.
+            if (!string.IsNullOrWhiteSpace(accessToken))
+            {
+                instance.AccountToken = accessToken;
+            }
             return instance;
         }
 

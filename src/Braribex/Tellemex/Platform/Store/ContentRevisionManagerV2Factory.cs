@@ -21,8 +21,8 @@ namespace Braribex.Tellemex.Platform.Store
         private static readonly object InstancesLock = new object();
 
         /// <summary>
-        /// Keys look like "&lt;type full name&gt;_account_&lt;masked id&gt;" or "&lt;type full
-        /// name&gt;_id_&lt;masked id&gt;". An Account and a plain id for the same user therefore
+        /// Keys look like "&lt;type full name&gt;_account_&lt;id&gt;" or "&lt;type full
+        /// name&gt;_id_&lt;id&gt;". An Account and a plain id for the same user therefore
         /// get separate entries.
         /// </summary>
         private static Dictionary<string, ContentRevisionManagerV2Factory> Instances { get; } = new Dictionary<string, ContentRevisionManagerV2Factory>();
@@ -140,17 +140,20 @@ namespace Braribex.Tellemex.Platform.Store
 
             // The generic argument's full name is part of the key, so each registered type keeps
             // its own instance per account.
-            var key = type.FullName + "_account_" + account.GetId().Mask();
+            var key = type.FullName + "_account_" + account.GetId();
 
             ContentRevisionManagerV2Factory factory = null;
-            if (Instances.ContainsKey(key))
+            lock (InstancesLock)
             {
-                factory = Instances[key];
+                if (Instances.ContainsKey(key))
+                {
+                    factory = Instances[key];
+                }
             }
 
             if (factory == null)
             {
-                Logger.GetInstance(typeof(ContentRevisionManagerV2Factory)).Info("Initializing " + key + "...", "DoGetInstance");
+                Logger.GetInstance(typeof(ContentRevisionManagerV2Factory)).Info("Initializing " + type.FullName + "_account_" + account.GetId().Mask() + "...", "DoGetInstance");
                 // GetConstructor(Type[]) finds only public constructors whose parameter list is
                 // exactly (Account). A subclass that offers only the protected base constructors
                 // falls through to the default factory below.
@@ -179,6 +182,10 @@ namespace Braribex.Tellemex.Platform.Store
                 {
                     Instances.Add(key, factory);
                 }
+                else
+                {
+                    factory = Instances[key];
+                }
             }
 
             return factory;
@@ -195,17 +202,20 @@ namespace Braribex.Tellemex.Platform.Store
                 throw new ArgumentException("Invalid arguments to get " + typeof(ContentRevisionManagerV2Factory).Name + " instance");
             }
 
-            var key = type.FullName + "_id_" + accountId.Mask();
+            var key = type.FullName + "_id_" + accountId;
 
             ContentRevisionManagerV2Factory factory = null;
-            if (Instances.ContainsKey(key))
+            lock (InstancesLock)
             {
-                factory = Instances[key];
+                if (Instances.ContainsKey(key))
+                {
+                    factory = Instances[key];
+                }
             }
 
             if (factory == null)
             {
-                Logger.GetInstance(typeof(ContentRevisionManagerV2Factory)).Info("Initializing " + key + "...", "DoGetInstance");
+                Logger.GetInstance(typeof(ContentRevisionManagerV2Factory)).Info("Initializing " + type.FullName + "_id_" + accountId.Mask() + "...", "DoGetInstance");
                 var constructorInfo = type.GetConstructor(new[] { typeof(string), typeof(string) });
                 if (constructorInfo != null)
                 {
@@ -225,12 +235,18 @@ namespace Braribex.Tellemex.Platform.Store
                 {
                     Instances.Add(key, factory);
                 }
+                else
+                {
+                    factory = Instances[key];
+                }
             }
 
-            // Runs on every call, cached or new, so the latest token wins. Unlike the constructor,
-            // it stores the token as given, including null or blank. The Account overload never
-            // refreshes anything.
-            factory.AccountToken = accessToken;
+            // Runs on every call, cached or new, so the latest token wins. Like the constructor,
+            // it skips a null or blank token. The Account overload never refreshes anything.
+            if (!string.IsNullOrWhiteSpace(accessToken))
+            {
+                factory.AccountToken = accessToken;
+            }
             return factory;
         }
 

@@ -16,7 +16,7 @@ namespace Braribex.Tellemex.Platform.Store
     internal abstract class CountrySettingManagerFactory
     {
         /// <summary>
-        /// A key is the type's full name, then "_account_" or "_id_", then the masked id. The same
+        /// A key is the type's full name, then "_account_" or "_id_", then the id. The same
         /// id reached through an Account and through a plain id therefore yields two separate
         /// instances.
         /// </summary>
@@ -181,17 +181,20 @@ namespace Braribex.Tellemex.Platform.Store
                                             " instance");
             }
 
-            var key = type.FullName + "_account_" + account.GetId().Mask();
+            var key = type.FullName + "_account_" + account.GetId();
 
             CountrySettingManagerFactory instance = null;
-            if (Instances.ContainsKey(key))
+            lock (InstancesLock)
             {
-                instance = Instances[key];
+                if (Instances.ContainsKey(key))
+                {
+                    instance = Instances[key];
+                }
             }
 
             if (instance == null)
             {
-                Logger.GetInstance(typeof(CountrySettingManagerFactory)).Info("Initializing " + key + "...",
+                Logger.GetInstance(typeof(CountrySettingManagerFactory)).Info("Initializing " + type.FullName + "_account_" + account.GetId().Mask() + "...",
                                                                               nameof(DoGetInstance));
 
                 // GetConstructor with only a type array finds public instance constructors. A
@@ -242,17 +245,20 @@ namespace Braribex.Tellemex.Platform.Store
                                             " instance");
             }
 
-            var key = type.FullName + "_id_" + accountId.Mask();
+            var key = type.FullName + "_id_" + accountId;
 
             CountrySettingManagerFactory instance = null;
-            if (Instances.ContainsKey(key))
+            lock (InstancesLock)
             {
-                instance = Instances[key];
+                if (Instances.ContainsKey(key))
+                {
+                    instance = Instances[key];
+                }
             }
 
             if (instance == null)
             {
-                Logger.GetInstance(typeof(CountrySettingManagerFactory)).Info("Initializing " + key + "...",
+                Logger.GetInstance(typeof(CountrySettingManagerFactory)).Info("Initializing " + type.FullName + "_id_" + accountId.Mask() + "...",
                                                                               nameof(DoGetInstance));
 
                 var constructor = type.GetConstructor(new[]
@@ -289,8 +295,12 @@ namespace Braribex.Tellemex.Platform.Store
             }
 
             // Runs on every call, so a cached id-based instance always carries the token from the
-            // latest request. Account-based instances get no such update.
-            instance.AccountToken = accessToken;
+            // latest request; a null or blank token is skipped. Account-based instances get no such
+            // update.
+            if (!string.IsNullOrWhiteSpace(accessToken))
+            {
+                instance.AccountToken = accessToken;
+            }
 
             return instance;
         }

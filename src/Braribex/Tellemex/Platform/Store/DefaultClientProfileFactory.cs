@@ -140,6 +140,7 @@ namespace Braribex.Tellemex.Platform.Store
                         {
                             Logger.GetInstance(typeof(DefaultClientProfile)).Error($"Cannot get successful response in async with uri: {request.RequestUri}. {e.Message}", "GetClientProfileDataFromUriAsync");
                         }
+                        e.Response?.Dispose();
                     }
                     catch (Exception e)
                     {
@@ -236,17 +237,17 @@ namespace Braribex.Tellemex.Platform.Store
                 if (cachedTimestampInMilli + GetValidTimeInMilli() < currentTimestampInMilli ||
                     currentTimestampInMilli < cachedTimestampInMilli)
                 {
-                    // The refresh is awaited, so this call waits for it. Even so, this instance
-                    // keeps the old cached data; the new data shows only on a later
+                    // The refresh runs in the background, and this call does not wait for it. This
+                    // instance keeps the old cached data; the new data shows only on a later
                     // initialization.
-                    await Task.Run(async () =>
+                    Task.Run(async () =>
                     {
                         var data = GetClientProfileDataFromKnownList() ?? await GetClientProfileDataFromUriAsync(GetServerUri()).ConfigureAwait(false);
                         if (!await SetClientProfileToPreferencesAsync(serviceUri, data).ConfigureAwait(false))
                         {
                             Logger.GetInstance(typeof(DefaultClientProfile)).Error("Can not update cached client profile in async", "OnInitializeAsync");
                         }
-                    }).ConfigureAwait(false);
+                    });
                 }
 
                 // A stale cache is still served; only the stored copy is renewed.
@@ -407,6 +408,7 @@ namespace Braribex.Tellemex.Platform.Store
                         {
                             Logger.GetInstance(typeof(DefaultClientProfile)).Error($"Cannot get successful response with uri: {request.RequestUri}. {e.Message}", "GetClientProfileDataFromUri");
                         }
+                        e.Response?.Dispose();
                     }
                     catch (Exception e)
                     {

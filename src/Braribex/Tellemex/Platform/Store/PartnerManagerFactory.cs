@@ -171,17 +171,20 @@ namespace Braribex.Tellemex.Platform.Store
 
             // Account-based and id-based lookups use different key segments. The same account
             // reached both ways therefore gets two separate cached factories.
-            var uniId = type.FullName + "_account_" + account.GetId().Mask();
+            var uniId = type.FullName + "_account_" + account.GetId();
 
             PartnerManagerFactory instance = null;
-            if (Instances.ContainsKey(uniId))
+            lock (InstancesLock)
             {
-                instance = Instances[uniId];
+                if (Instances.ContainsKey(uniId))
+                {
+                    instance = Instances[uniId];
+                }
             }
 
             if (instance == null)
             {
-                Logger.GetInstance(typeof(PartnerManagerFactory)).Info("Initializing " + uniId + "...", "DoGetInstance");
+                Logger.GetInstance(typeof(PartnerManagerFactory)).Info("Initializing " + type.FullName + "_account_" + account.GetId().Mask() + "...", "DoGetInstance");
 
                 var classConstructor = type.GetConstructor(new[] { typeof(Account) });
                 if (classConstructor != null)
@@ -224,17 +227,20 @@ namespace Braribex.Tellemex.Platform.Store
                 throw new ArgumentException("Invalid arguments to get " + typeof(PartnerManagerFactory).Name + " instance");
             }
 
-            var uniId = type.FullName + "_id_" + accountId.Mask();
+            var uniId = type.FullName + "_id_" + accountId;
 
             PartnerManagerFactory instance = null;
-            if (Instances.ContainsKey(uniId))
+            lock (InstancesLock)
             {
-                instance = Instances[uniId];
+                if (Instances.ContainsKey(uniId))
+                {
+                    instance = Instances[uniId];
+                }
             }
 
             if (instance == null)
             {
-                Logger.GetInstance(typeof(PartnerManagerFactory)).Info("Initializing " + uniId + "...", "DoGetInstance");
+                Logger.GetInstance(typeof(PartnerManagerFactory)).Info("Initializing " + type.FullName + "_id_" + accountId.Mask() + "...", "DoGetInstance");
 
                 var classConstructor = type.GetConstructor(new[] { typeof(string), typeof(string) });
                 if (classConstructor != null)
@@ -260,9 +266,11 @@ namespace Braribex.Tellemex.Platform.Store
             }
 
             // This runs on cached hits too, so every call replaces the token on the shared
-            // instance with the latest one. Unlike the constructor, it stores null or blank tokens
-            // as given.
-            instance.AccountToken = accessToken;
+            // instance with the latest one. Like the constructor, it skips null or blank tokens.
+            if (!string.IsNullOrWhiteSpace(accessToken))
+            {
+                instance.AccountToken = accessToken;
+            }
 
             return instance;
         }

@@ -145,16 +145,19 @@ namespace Braribex.Tellemex.Platform.Store
             // through an Account and through an id/token pair gets two separate cached factories.
             // Because the type name is part of the key, factories of different types never share
             // an entry.
-            string key = type.FullName + "_account_" + account.GetId().Mask();
+            string key = type.FullName + "_account_" + account.GetId();
             SessionTokenManagerFactory instance = null;
-            if (Instances.ContainsKey(key))
+            lock (InstancesLock)
             {
-                instance = Instances[key];
+                if (Instances.ContainsKey(key))
+                {
+                    instance = Instances[key];
+                }
             }
 
             if (instance == null)
             {
-                Logger.GetInstance(typeof(SessionTokenManagerFactory)).Info("Initializing " + key + "...", "DoGetInstance");
+                Logger.GetInstance(typeof(SessionTokenManagerFactory)).Info("Initializing " + type.FullName + "_account_" + account.GetId().Mask() + "...", "DoGetInstance");
                 // GetConstructor with only a Type[] finds public instance constructors only, so
                 // the protected base constructor is not enough. Without a public (Account)
                 // constructor on the subclass, the default factory is stored under this key, and
@@ -196,16 +199,19 @@ namespace Braribex.Tellemex.Platform.Store
                 throw new ArgumentException("Invalid arguments to get " + typeof(SessionTokenManagerFactory).Name + " instance");
             }
 
-            string key = type.FullName + "_id_" + accountId.Mask();
+            string key = type.FullName + "_id_" + accountId;
             SessionTokenManagerFactory instance = null;
-            if (Instances.ContainsKey(key))
+            lock (InstancesLock)
             {
-                instance = Instances[key];
+                if (Instances.ContainsKey(key))
+                {
+                    instance = Instances[key];
+                }
             }
 
             if (instance == null)
             {
-                Logger.GetInstance(typeof(SessionTokenManagerFactory)).Info("Initializing " + key + "...", "DoGetInstance");
+                Logger.GetInstance(typeof(SessionTokenManagerFactory)).Info("Initializing " + type.FullName + "_id_" + accountId.Mask() + "...", "DoGetInstance");
                 var ctor = type.GetConstructor(new Type[] { typeof(string), typeof(string) });
                 if (ctor != null)
                 {
@@ -228,10 +234,13 @@ namespace Braribex.Tellemex.Platform.Store
             }
 
             // This runs on cached instances too, so the most recent caller's token replaces the
-            // stored one for everyone sharing this factory. Unlike the constructor, this
-            // assignment does not skip null or whitespace tokens. The Account path never touches
+            // stored one for everyone sharing this factory. Like the constructor, this
+            // assignment skips null or whitespace tokens. The Account path never touches
             // the token.
-            instance.AccountToken = accessToken;
+            if (!string.IsNullOrWhiteSpace(accessToken))
+            {
+                instance.AccountToken = accessToken;
+            }
 
             return instance;
         }

@@ -140,19 +140,22 @@ namespace Braribex.Tellemex.Platform.Store
                 throw new ArgumentException("Invalid arguments to get " + typeof(SubscriptionDispatcherFactory).Name + " instance");
             }
 
-            // The key is the type's full name, then "_account_", then the masked id. The id path
+            // The key is the type's full name, then "_account_", then the id. The id path
             // uses "_id_" instead, so one account reached both ways has two cached factories.
             // Different types never share a key.
-            string key = type.FullName + "_account_" + account.GetId().Mask();
+            string key = type.FullName + "_account_" + account.GetId();
             SubscriptionDispatcherFactory instance = null;
-            if (Instances.ContainsKey(key))
+            lock (InstancesLock)
             {
-                instance = Instances[key];
+                if (Instances.ContainsKey(key))
+                {
+                    instance = Instances[key];
+                }
             }
 
             if (instance == null)
             {
-                Logger.GetInstance(typeof(SubscriptionDispatcherFactory)).Info("Initializing " + key + "...", "DoGetInstance");
+                Logger.GetInstance(typeof(SubscriptionDispatcherFactory)).Info("Initializing " + type.FullName + "_account_" + account.GetId().Mask() + "...", "DoGetInstance");
                 // This GetConstructor overload finds public constructors only. Without a public
                 // (Account) constructor on the subclass, the default factory is cached under this
                 // key, and later calls keep getting it. A throwing constructor surfaces as
@@ -192,16 +195,19 @@ namespace Braribex.Tellemex.Platform.Store
                 throw new ArgumentException("Invalid arguments to get " + typeof(SubscriptionDispatcherFactory).Name + " instance");
             }
 
-            string key = type.FullName + "_id_" + accountId.Mask();
+            string key = type.FullName + "_id_" + accountId;
             SubscriptionDispatcherFactory instance = null;
-            if (Instances.ContainsKey(key))
+            lock (InstancesLock)
             {
-                instance = Instances[key];
+                if (Instances.ContainsKey(key))
+                {
+                    instance = Instances[key];
+                }
             }
 
             if (instance == null)
             {
-                Logger.GetInstance(typeof(SubscriptionDispatcherFactory)).Info("Initializing " + key + "...", "DoGetInstance");
+                Logger.GetInstance(typeof(SubscriptionDispatcherFactory)).Info("Initializing " + type.FullName + "_id_" + accountId.Mask() + "...", "DoGetInstance");
                 var ctor = type.GetConstructor(new Type[] { typeof(string), typeof(string) });
                 if (ctor != null)
                 {
@@ -224,9 +230,12 @@ namespace Braribex.Tellemex.Platform.Store
             }
 
             // This is applied to cached instances as well, so the last caller sets the token seen
-            // by every holder of this factory. A null or blank token overwrites a previous one
-            // here, unlike in the constructor. The Account path leaves the token alone.
-            instance.AccountToken = accessToken;
+            // by every holder of this factory. A null or blank token is skipped, as in the
+            // constructor. The Account path leaves the token alone.
+            if (!string.IsNullOrWhiteSpace(accessToken))
+            {
+                instance.AccountToken = accessToken;
+            }
 
             return instance;
         }

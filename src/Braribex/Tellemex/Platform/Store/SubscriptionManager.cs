@@ -163,17 +163,20 @@ namespace Braribex.Tellemex.Platform.Store
                 throw new ArgumentException("Invalid arguments to get " + typeof(SubscriptionManagerFactory).Name +
                                             " instance");
 
-            // The key is "<type full name>_account_<masked account id>". Account.GetId() is called
+            // The key is "<type full name>_account_<account id>". Account.GetId() is called
             // on every lookup.
-            var key = type.FullName + "_account_" + account.GetId().Mask();
+            var key = type.FullName + "_account_" + account.GetId();
 
             SubscriptionManagerFactory instance = null;
-            if (Instances.ContainsKey(key))
-                instance = Instances[key];
+            lock (InstancesLock)
+            {
+                if (Instances.ContainsKey(key))
+                    instance = Instances[key];
+            }
 
             if (instance == null)
             {
-                Logger.GetInstance(typeof(SubscriptionManagerFactory)).Info("Initializing " + key + "...",
+                Logger.GetInstance(typeof(SubscriptionManagerFactory)).Info("Initializing " + type.FullName + "_account_" + account.GetId().Mask() + "...",
                     nameof(DoGetInstance));
 
                 // Type.GetConstructor with only a type array finds public instance constructors
@@ -198,7 +201,7 @@ namespace Braribex.Tellemex.Platform.Store
                 instance = new DefaultSubscriptionManagerFactory(account);
             }
 
-            // The cache is read without the lock and written under it. Two callers racing on a new
+            // The cache is read and written under the lock, but in separate steps. Two callers racing on a new
             // key may each build an instance. Only the first is stored, but each caller still
             // returns the instance it built, so the second one is not the cached one.
             lock (InstancesLock)
@@ -218,19 +221,22 @@ namespace Braribex.Tellemex.Platform.Store
                 throw new ArgumentException("Invalid arguments to get " + typeof(SubscriptionManagerFactory).Name +
                                             " instance");
 
-            // The key has the form "<type full name>_id_<masked id>". Id-based and account-based
+            // The key has the form "<type full name>_id_<id>". Id-based and account-based
             // entries are kept apart, so one account reached both ways gets two factories. The key
             // also holds the type name, so changing the registered type starts new entries and
             // leaves the old ones cached.
-            var key = type.FullName + "_id_" + accountId.Mask();
+            var key = type.FullName + "_id_" + accountId;
 
             SubscriptionManagerFactory instance = null;
-            if (Instances.ContainsKey(key))
-                instance = Instances[key];
+            lock (InstancesLock)
+            {
+                if (Instances.ContainsKey(key))
+                    instance = Instances[key];
+            }
 
             if (instance == null)
             {
-                Logger.GetInstance(typeof(SubscriptionManagerFactory)).Info("Initializing " + key + "...",
+                Logger.GetInstance(typeof(SubscriptionManagerFactory)).Info("Initializing " + type.FullName + "_id_" + accountId.Mask() + "...",
                     nameof(DoGetInstance));
 
                 // This needs a public (string, string) constructor, or the default factory is used
@@ -258,10 +264,12 @@ namespace Braribex.Tellemex.Platform.Store
                     Instances.Add(key, instance);
             }
             // The token is written on every call, including cache hits, so the cached factory for
-            // an id always carries the token from the most recent call. There is no whitespace
-            // guard here, unlike the constructor, so a null or blank token replaces the stored
-            // one.
-            instance.AccountToken = accessToken;
+            // an id always carries the token from the most recent call. Like the constructor, it
+            // skips a null or blank token.
+            if (!string.IsNullOrWhiteSpace(accessToken))
+            {
+                instance.AccountToken = accessToken;
+            }
 
             return instance;
         }

@@ -145,22 +145,25 @@ namespace Braribex.Tellemex.Platform.Store
             }
             
             // mask user id here for more secure on logging and log view especially.
-            var key = type.FullName + @"_account_" + account.GetId().Mask();
+            var key = type.FullName + @"_account_" + account.GetId();
             
-            // Keys look like "Full.TypeName_account_" plus the masked id. The id path uses "_id_",
+            // Keys look like "Full.TypeName_account_" plus the id. The id path uses "_id_",
             // so one user can hold two separate cached factories.
             SubscriptionSeatManagerFactory instance = null;
-            // The lookup is not locked. Concurrent first calls for one key may each build an
+            // The lookup is locked, but construction is not. Concurrent first calls for one key may each build an
             // instance. Only the first is cached, and the others are still returned to their
             // callers.
-            if (Instances.ContainsKey(key))
+            lock (InstancesLock)
             {
-                instance = Instances[key];
+                if (Instances.ContainsKey(key))
+                {
+                    instance = Instances[key];
+                }
             }
 
             if (null == instance)
             {
-                Logger.GetInstance(typeof(SubscriptionSeatManagerFactory)).Info("Initializing " + key + "...");
+                Logger.GetInstance(typeof(SubscriptionSeatManagerFactory)).Info("Initializing " + type.FullName + @"_account_" + account.GetId().Mask() + "...");
                 // GetConstructor finds only public constructors. A subclass needs a public
                 // (Account) constructor, because the base ones are protected.
                 var constructorInfo = type.GetConstructor(new[] { typeof(Account) });
@@ -200,17 +203,20 @@ namespace Braribex.Tellemex.Platform.Store
                 throw new ArgumentException(@"Invalid arguments to get " + typeof(SubscriptionSeatManagerFactory).Name + @" instance");
             }
             // mask user id here for more secure on logging and log view especially.
-            var key = type.FullName + @"_id_" + accountId.Mask();
+            var key = type.FullName + @"_id_" + accountId;
 
             SubscriptionSeatManagerFactory instance = null;
-            if (Instances.ContainsKey(key))
+            lock (InstancesLock)
             {
-                instance = Instances[key];
+                if (Instances.ContainsKey(key))
+                {
+                    instance = Instances[key];
+                }
             }
 
             if (null == instance)
             {
-                Logger.GetInstance(typeof(SubscriptionSeatManagerFactory)).Info("Initializing " + key + "...");
+                Logger.GetInstance(typeof(SubscriptionSeatManagerFactory)).Info("Initializing " + type.FullName + @"_id_" + accountId.Mask() + "...");
                 var constructorInfo = type.GetConstructor(new[] { typeof(string), typeof(string) });
                 if (null != constructorInfo)
                 {
@@ -233,8 +239,11 @@ namespace Braribex.Tellemex.Platform.Store
             }
 
             // Runs on cached instances as well, so the latest token wins for every holder of this
-            // factory. Unlike the constructor, this stores a null or blank token as given.
-            instance.AccountToken = accessToken;
+            // factory. Like the constructor, this skips a null or blank token.
+            if (!string.IsNullOrWhiteSpace(accessToken))
+            {
+                instance.AccountToken = accessToken;
+            }
 
             return instance;
         }
