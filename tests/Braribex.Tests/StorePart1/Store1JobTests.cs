@@ -246,8 +246,8 @@ namespace Braribex.Tests.StorePart1
         {
             var manager = ClientPackageManagerFactory.GetInstance().GetClientPackageManager();
 
-            Assert.True(manager.CheckIfPackageEol(new ClientPackageManager.ClientContextInfo { PacakgeName = "tellemex-client", PackageVersion = "1.1.0" }).IsEol);
-            Assert.False(manager.CheckIfPackageEol(new ClientPackageManager.ClientContextInfo { PacakgeName = "tellemex-client", PackageVersion = "2.0.0" }).IsEol);
+            Assert.True(manager.CheckIfPackageEol(new ClientPackageManager.ClientContextInfo { PackageName = "tellemex-client", PackageVersion = "1.1.0" }).IsEol);
+            Assert.False(manager.CheckIfPackageEol(new ClientPackageManager.ClientContextInfo { PackageName = "tellemex-client", PackageVersion = "2.0.0" }).IsEol);
         }
 
         [Fact]

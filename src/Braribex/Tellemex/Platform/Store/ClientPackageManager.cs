@@ -139,7 +139,7 @@ namespace Braribex.Tellemex.Platform.Store
             /// <value>
             /// The name of the package.
             /// </value>
-            public string PacakgeName { get; set; }
+            public string PackageName { get; set; }
 
             /// <summary>
             /// Gets or sets the package version.

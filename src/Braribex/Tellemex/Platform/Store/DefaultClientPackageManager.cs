@@ -37,7 +37,7 @@ namespace Braribex.Tellemex.Platform.Store
             {
                 // Uri.EscapeDataString throws on a null name or version, so the context must carry
                 // both. A null Uri from the builder becomes InvalidUri and no request is sent.
-                var usoppUri = GetCheckIfPackageEolUri(clientContextInfo.PacakgeName, clientContextInfo.PackageVersion);
+                var usoppUri = GetCheckIfPackageEolUri(clientContextInfo.PackageName, clientContextInfo.PackageVersion);
                 var serviceRequest = usoppUri != null ? new ServiceRequest(usoppUri) : null;
                 if (serviceRequest == null)
                 {
@@ -108,7 +108,7 @@ namespace Braribex.Tellemex.Platform.Store
             {
                 // Blocking twin of OnCheckIfPackageEolAsync. Keep the URI, headers and status
                 // mapping identical in both.
-                var usoppUri = GetCheckIfPackageEolUri(clientContextInfo.PacakgeName, clientContextInfo.PackageVersion);
+                var usoppUri = GetCheckIfPackageEolUri(clientContextInfo.PackageName, clientContextInfo.PackageVersion);
                 var serviceRequest = usoppUri != null ? new ServiceRequest(usoppUri) : null;
                 if (serviceRequest == null)
                 {
