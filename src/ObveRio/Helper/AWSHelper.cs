@@ -60,24 +60,24 @@ namespace ObveRio.Helper
                 HttpResponseMessage response = WebServiceHelper.HttpSend(false, s_api, null, null, "application/json", stringContent);
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
-                    string resonseBody = response.Content.ReadAsStringAsync().Result;
-                    if (!string.IsNullOrEmpty(resonseBody))
+                    string responseBody = response.Content.ReadAsStringAsync().Result;
+                    if (!string.IsNullOrEmpty(responseBody))
                     {
                         s_log.Error("[AWSHelper] token response received");
-                        dynamic data = Newtonsoft.Json.Linq.JToken.Parse(resonseBody);
+                        dynamic data = Newtonsoft.Json.Linq.JToken.Parse(responseBody);
 
                         string bucket = (string)data.Bucket;
                         string key = (string)data.Key;
-                        string assKeyId = (string)data.AccessKeyId;
-                        string secKeyId = (string)data.SecretAccessKey;
-                        string sessToken = (string)data.SessionToken;
+                        string accessKeyId = (string)data.AccessKeyId;
+                        string secretAccessKey = (string)data.SecretAccessKey;
+                        string sessionToken = (string)data.SessionToken;
                         string region = (string)data.Region;
 
                         // If any of the three credential parts is null or empty, the upload is
                         // skipped and false is returned.
-                        if (!string.IsNullOrEmpty(assKeyId) && !string.IsNullOrEmpty(secKeyId) && !string.IsNullOrEmpty(sessToken))
+                        if (!string.IsNullOrEmpty(accessKeyId) && !string.IsNullOrEmpty(secretAccessKey) && !string.IsNullOrEmpty(sessionToken))
                         {
-                            var credentials = new SessionAWSCredentials(assKeyId, secKeyId, sessToken);
+                            var credentials = new SessionAWSCredentials(accessKeyId, secretAccessKey, sessionToken);
                             var s3Client = new AmazonS3Client(credentials, Amazon.RegionEndpoint.APSoutheast1);
                             var fileTransferUtility = new TransferUtility(s3Client);
                             // S3 stores Metadata entries as user metadata headers prefixed with

@@ -122,8 +122,8 @@ namespace ObveRio.Helper
             List<ApplicationInfo> ret = new List<ApplicationInfo>();
 
             OperatingSystem os = Environment.OSVersion;
-            string[] ecTakgs = ECTagsHelper.GetECTags();
-            if (ecTakgs == null)
+            string[] ecTags = ECTagsHelper.GetECTags();
+            if (ecTags == null)
             {
                 return null;
             }
@@ -132,7 +132,7 @@ namespace ObveRio.Helper
             var headers = new Dictionary<string, string>() { { "AuthKey", authToken } };
 
             var postBodyObject = new Dictionary<object, object>();
-            postBodyObject.Add("ecTags", ecTakgs);
+            postBodyObject.Add("ecTags", ecTags);
             // An empty version list is sent, so no installed versions are reported.
             postBodyObject.Add("appVersions", new string[0]);
             
@@ -165,8 +165,8 @@ namespace ObveRio.Helper
                             {
                                 // If this returns "", Parse throws. The apps are kept but stay
                                 // unnamed.
-                                string content3 = GetCMSBundle(accountId, appIds);
-                                JArray cmsBundle = (JArray)JToken.Parse(content3)?["contents"];
+                                string cmsBundleText = GetCMSBundle(accountId, appIds);
+                                JArray cmsBundle = (JArray)JToken.Parse(cmsBundleText)?["contents"];
                                 int cmsBundlecount = cmsBundle.Count;
                                 foreach (JObject cmsitem in cmsBundle)
                                 {

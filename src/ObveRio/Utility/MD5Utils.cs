@@ -35,8 +35,8 @@ namespace ObveRio.Utility
                 // so callers see one format either way.
                 try
                 {
-                    MD5Digest MD5 = new MD5Digest();
-                    var md5Value = new byte[MD5.GetDigestSize()];
+                    MD5Digest digest = new MD5Digest();
+                    var md5Value = new byte[digest.GetDigestSize()];
 
                     using (FileStream stream = System.IO.File.OpenRead(filePath))
                     {
@@ -45,9 +45,9 @@ namespace ObveRio.Utility
                         int read;
                         while ((read = stream.Read(buffer, 0, buffer.Length)) > 0)
                         {
-                            MD5.BlockUpdate(buffer, 0, read);
+                            digest.BlockUpdate(buffer, 0, read);
                         }
-                        MD5.DoFinal(md5Value, 0);
+                        digest.DoFinal(md5Value, 0);
 
                         md5 = Convert.ToBase64String(md5Value);
                     }
@@ -70,10 +70,10 @@ namespace ObveRio.Utility
             {
                 byte[] bytes = Encoding.ASCII.GetBytes(raw);
 
-                MD5Digest MD5 = new MD5Digest();
-                MD5.BlockUpdate(bytes, 0, bytes.Length);
-                byte[] Md5Hash = new byte[MD5.GetDigestSize()];
-                MD5.DoFinal(Md5Hash, 0);
+                MD5Digest digest = new MD5Digest();
+                digest.BlockUpdate(bytes, 0, bytes.Length);
+                byte[] Md5Hash = new byte[digest.GetDigestSize()];
+                digest.DoFinal(Md5Hash, 0);
                 
                 // Loop through each byte of the hashed data 
                 // and format each one as a hexadecimal string.

@@ -479,16 +479,16 @@ namespace ObveRio.Utility
         {
             string ret = "------ Current Time: ------ " + "\r\n";
 
-            DateTime utcTime0 = DateTime.Now;
+            DateTime localTime = DateTime.Now;
             DateTime utcTime = DateTime.UtcNow;
 
             TimeZone time = TimeZone.CurrentTimeZone;
-            DateTime utcTime2 = time.ToUniversalTime(utcTime0);
-            TimeSpan span = time.GetUtcOffset(utcTime0);
+            DateTime utcTime2 = time.ToUniversalTime(localTime);
+            TimeSpan span = time.GetUtcOffset(localTime);
 
             ret += "UTC offset:" + span + "\r\n";
             ret += "UTC time: " + utcTime.ToString() + "\r\n";
-            ret += "Local time: " + utcTime0.ToString() + "\r\n";
+            ret += "Local time: " + localTime.ToString() + "\r\n";
 
             return ret;
         }

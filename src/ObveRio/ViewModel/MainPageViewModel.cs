@@ -39,18 +39,18 @@ namespace ObveRio.ViewModel
         private void CreateIssueList()
         {
             // Insertion order is the display order: download, content, hardware, tellemex.
-            List<MainCategoryBase> issuseList = new List<MainCategoryBase>();
+            List<MainCategoryBase> issueList = new List<MainCategoryBase>();
             DownloadTaskBase downloadTask = new DownloadTaskBase();
             ContentTaskBase contentTask = new ContentTaskBase();
             HardwareTaskBase hardwareTask = new HardwareTaskBase();
             TellemexTaskBase tellemexTask = new TellemexTaskBase();
 
-            issuseList.Add(downloadTask);
-            issuseList.Add(contentTask);
-            issuseList.Add(hardwareTask);
-            issuseList.Add(tellemexTask);
+            issueList.Add(downloadTask);
+            issueList.Add(contentTask);
+            issueList.Add(hardwareTask);
+            issueList.Add(tellemexTask);
 
-            _issueList = new ReadOnlyCollection<MainCategoryBase>(issuseList);
+            _issueList = new ReadOnlyCollection<MainCategoryBase>(issueList);
         }
 
         #region Move to view

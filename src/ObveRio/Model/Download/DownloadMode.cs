@@ -36,7 +36,7 @@ namespace ObveRio.Model.Download
 
         private DateTime m_dwSpeedLastUpdate;
         private double m_dwSpeedLastBytes = 0;
-        private double m_dwSpeedBytesMS = 0;
+        private double m_dwSpeedMBPerSec = 0;
 
         private double m_lastFilesInstalledSize;
         private double m_bytesReceived;
@@ -272,7 +272,7 @@ namespace ObveRio.Model.Download
 
             selectedApp.Status = Resources.vivediag_issuepage_download_start;
             // Reset so that the first progress event of this run sets a new speed baseline.
-            m_dwSpeedBytesMS = 0;
+            m_dwSpeedMBPerSec = 0;
             m_dwSpeedLastBytes = 0;
 
             foreach (HttpDownloadFile file in selectedApp.FileList)
@@ -351,7 +351,7 @@ namespace ObveRio.Model.Download
                 // Until then the previous rate is shown.
                 if (dDeltaSize > 0 && tsSpan.TotalMilliseconds > m_dwSpeedCheckInterval)
                 {
-                    m_dwSpeedBytesMS = dDeltaSize / tsSpan.TotalSeconds;
+                    m_dwSpeedMBPerSec = dDeltaSize / tsSpan.TotalSeconds;
                     m_dwSpeedLastBytes = selectedApp.FilesInstalledSize;
                     m_dwSpeedLastUpdate = dtNow;
                 }
@@ -367,7 +367,7 @@ namespace ObveRio.Model.Download
                 {
                     selectedApp.FilesInstalledSize = m_lastFilesInstalledSize + m_bytesReceived;
                 }
-                selectedApp.Speed = m_dwSpeedBytesMS == 0 ? "" : ", " + string.Format("{0:0.##}", m_dwSpeedBytesMS) + " MB/s";
+                selectedApp.Speed = m_dwSpeedMBPerSec == 0 ? "" : ", " + string.Format("{0:0.##}", m_dwSpeedMBPerSec) + " MB/s";
 
                 downloadProgressCallback();
             });
@@ -490,11 +490,11 @@ namespace ObveRio.Model.Download
         }
 
         /// <summary>
-        /// With middleOnly, the installed file is kept and only the temp file is removed.
+        /// With tempOnly, the installed file is kept and only the temp file is removed.
         /// </summary>
-        private void DeleteFile(HttpDownloadFile file, bool middleOnly = false)
+        private void DeleteFile(HttpDownloadFile file, bool tempOnly = false)
         {
-            if (!middleOnly && File.Exists(file.FinalFilePath))
+            if (!tempOnly && File.Exists(file.FinalFilePath))
             {
                 try
                 {

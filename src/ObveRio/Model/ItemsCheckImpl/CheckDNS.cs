@@ -7,7 +7,7 @@ namespace ObveRio.Model.ItemsCheckImpl
 {
   class CheckDNS: CheckItemBase
   {
-    private const string m_DNSServer = "blob-cn.example";
+    private const string m_testHostName = "blob-cn.example";
 
         private static readonly ILog s_log = LogManager.GetLogger(typeof(CheckDNS));
 
@@ -41,9 +41,9 @@ namespace ObveRio.Model.ItemsCheckImpl
 
             try
             {
-                // Passes when the host in m_DNSServer resolves to at least one address. An empty
+                // Passes when the host in m_testHostName resolves to at least one address. An empty
                 // result or any exception returns -1 and sets the failure message.
-                hostEntry = Dns.GetHostEntry(m_DNSServer);
+                hostEntry = Dns.GetHostEntry(m_testHostName);
 
                 foreach (IPAddress ip in hostEntry.AddressList)
                 {
@@ -52,19 +52,19 @@ namespace ObveRio.Model.ItemsCheckImpl
 
                 if (ipAddressList.Count == 0)
                 {
-                    s_log.Debug("[CheckDNS] Fail in " + m_DNSServer);
+                    s_log.Debug("[CheckDNS] Fail in " + m_testHostName);
                     ContentMsg = Braribex.Tellemex.Globalization.Properties.Resources.vivediag_checkitem_dns_fail;                    
                     iRet = -1;
                 }
                 else
                 {
-                    s_log.Debug("[CheckDNS] Pass in " + m_DNSServer);
+                    s_log.Debug("[CheckDNS] Pass in " + m_testHostName);
                     iRet = 1;
                 }                
             }
             catch (Exception e)
             {
-                s_log.Debug("[CheckDNS] Exception at : " + m_DNSServer + " " + e.ToString());
+                s_log.Debug("[CheckDNS] Exception at : " + m_testHostName + " " + e.ToString());
                 ContentMsg = Braribex.Tellemex.Globalization.Properties.Resources.vivediag_checkitem_dns_fail;                
                 iRet = -1;
             }

@@ -15,7 +15,7 @@ namespace ObveRio.Model.ItemsCheckImpl
     {
         static string TelleMexServiceName = "Tellemex";
         static string BraribexAccountServiceName = "BRARIBEX Account Service";
-        static string DokenyDriverName = "dokan1";
+        static string DokanDriverName = "dokan1";
         static string ContextHelperExeName = "TellemexDesktopHelper.exe";
         List<CheckSubItems> _checkDetailItems;
 
@@ -46,7 +46,7 @@ namespace ObveRio.Model.ItemsCheckImpl
 
             CheckSubItems checkSubItem3 = new CheckSubItems();
             checkSubItem3.ItemDescription = "Dokeny service status";
-            checkSubItem3.CheckItemDelegate = checkDokenyServiceStatus;
+            checkSubItem3.CheckItemDelegate = checkDokanServiceStatus;
 
 
             CheckSubItems checkSubItem4 = new CheckSubItems();
@@ -63,19 +63,19 @@ namespace ObveRio.Model.ItemsCheckImpl
         int checkTellemexServiceStatus()
         {
             ServiceType type = ServiceType.Service;
-            return (int)checkAccountServiceStatus(type, TelleMexServiceName);
+            return (int)getServiceStatus(type, TelleMexServiceName);
         }
 
         int checkAccountServiceStatus()
         {
             ServiceType type = ServiceType.Service;
-            return (int)checkAccountServiceStatus(type, BraribexAccountServiceName);
+            return (int)getServiceStatus(type, BraribexAccountServiceName);
         }
 
-        int checkDokenyServiceStatus()
+        int checkDokanServiceStatus()
         {
             ServiceType type = ServiceType.Driver;
-            return (int)checkAccountServiceStatus(type, DokenyDriverName);
+            return (int)getServiceStatus(type, DokanDriverName);
         }
 
         int checkContextHelperStatus()
@@ -96,7 +96,7 @@ namespace ObveRio.Model.ItemsCheckImpl
         /// entry gives NotInstalled instead of an exception from ServiceController. The name match
         /// is exact and case-sensitive.
         /// </summary>
-        ServiceStatus checkAccountServiceStatus(ServiceType type, string serviceName)
+        ServiceStatus getServiceStatus(ServiceType type, string serviceName)
         {
             ServiceStatus status = ServiceStatus.Default;
             bool find = false;

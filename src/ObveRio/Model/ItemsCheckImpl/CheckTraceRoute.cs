@@ -88,16 +88,16 @@ namespace ObveRio.Model.ItemsCheckImpl
         }
 
         /// <summary>
-        /// Sends one probe with TTL = numberOfRountingNodes and recurses with TTL + 1 while hops
+        /// Sends one probe with TTL = ttl and recurses with TTL + 1 while hops
         /// answer TtlExpired. Any other status, or an exception, ends the trace.
         /// </summary>
-        private void GetTraceRouteList(List<TraceRouteInfo> traceRouteResults, int numberOfRountingNodes, string targetUri = TARGET_URL)
+        private void GetTraceRouteList(List<TraceRouteInfo> traceRouteResults, int ttl, string targetUri = TARGET_URL)
         {
             try
             {
                 Ping ping = new Ping();
                 // The second argument sets the don't-fragment flag.
-                PingOptions pingOptions = new PingOptions(numberOfRountingNodes, true);
+                PingOptions pingOptions = new PingOptions(ttl, true);
                 byte[] data = Encoding.ASCII.GetBytes(DATA);
 
                 PingReply pingReply = null;
@@ -119,7 +119,7 @@ namespace ObveRio.Model.ItemsCheckImpl
 
                     traceRouteResults.Add(new TraceRouteInfo()
                     {
-                        Node = numberOfRountingNodes,
+                        Node = ttl,
                         IP = pingReply.Address.ToString(),
                         Time = sw.ElapsedMilliseconds,
                         Status = pingReply.Status.ToString()
@@ -128,14 +128,14 @@ namespace ObveRio.Model.ItemsCheckImpl
                     if (pingReply.Status == IPStatus.Success)
                         m_reachEndPoint = true;
 
-                    s_log.Debug("[TraceRoute] Node:" + numberOfRountingNodes + 
+                    s_log.Debug("[TraceRoute] Node:" + ttl + 
                         ", IP:" + pingReply.Address.ToString() +
                         ", Time: " + sw.ElapsedMilliseconds + 
                         ", Status:" + pingReply.Status.ToString());
                 }
 
                 if (pingReply.Status == IPStatus.TtlExpired)
-                    GetTraceRouteList(traceRouteResults, numberOfRountingNodes + 1, targetUri);
+                    GetTraceRouteList(traceRouteResults, ttl + 1, targetUri);
             }
             catch (Exception e)
             {

@@ -309,8 +309,8 @@ namespace ObveRio.Model.LogCollector
         {
             // The count is read once; entries added to the list while the loop runs are not
             // visited.
-            int logFodersSize = g_logFolders.Count;
-            Trace.WriteLine("======== Start Collect Logs Total logs: " + logFodersSize + " ========\r\n");
+            int logFoldersCount = g_logFolders.Count;
+            Trace.WriteLine("======== Start Collect Logs Total logs: " + logFoldersCount + " ========\r\n");
 
             // The order matters. The cosmos folder is reset and filled, and the event log
             // exported, before the loop reaches the entries that copy those files.
@@ -318,7 +318,7 @@ namespace ObveRio.Model.LogCollector
             InvokeCosmosLogCollectProcess();
             CollectEventLog();
 
-            for (int index = 0; index < logFodersSize; ++index)
+            for (int index = 0; index < logFoldersCount; ++index)
             {
                 // Cancellation is checked only between folders. After the break, the cosmos
                 // cleanup below still runs.

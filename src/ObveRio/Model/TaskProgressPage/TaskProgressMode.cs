@@ -145,13 +145,13 @@ namespace ObveRio.Model.TaskProgressPage
 
 						// Slow down a little bit to view item checking information
 						System.Threading.Thread.Sleep(2000);
-						int checked_sn = CurrentTask.CheckItems[itemIndex].StartCheck();
+						int checkResult = CurrentTask.CheckItems[itemIndex].StartCheck();
 						// The animation loop sees this after its current one-second sleep and
 						// stops.
 						animation = false;
 
 						// A result above zero is a pass; zero or below is a failure.
-						if (checked_sn > 0)
+						if (checkResult > 0)
 						{
 							if (CurrentTask.CheckItems[itemIndex] is CheckAppInfo)
 							{

@@ -21,7 +21,7 @@ namespace ObveRio.Model.IssuesTask.Hardware
         {
             var items = new List<SubCategoryBase>();
 
-            var salveTrackerIssue = new HardwareBasestationTask();
+            var baseStationIssue = new HardwareBasestationTask();
             var headsetIssue = new HardwareHelmetTask();
             var controllerIssue = new HardwareControllerTask();
             var steamIssue = new HardwareSteamErrorTask();
@@ -30,7 +30,7 @@ namespace ObveRio.Model.IssuesTask.Hardware
             // error code.
             items.Add(controllerIssue);
             items.Add(headsetIssue);
-            items.Add(salveTrackerIssue);
+            items.Add(baseStationIssue);
             items.Add(steamIssue);
 
             _subIssuelists = new ReadOnlyCollection<SubCategoryBase>(items);

@@ -21,15 +21,15 @@ namespace ObveRio.Model.IssuesTask.Tellemex
         {
             var items = new List<SubCategoryBase>();
 
-            var tellemexNoOpenTask = new TellemexNoContentTask();
-            var tellemexErrorTask = new TellemexInstallTask();
-            var tellemexOtherTask = new TellemexLoginFailedTask();
+            var noContentTask = new TellemexNoContentTask();
+            var installTask = new TellemexInstallTask();
+            var loginFailedTask = new TellemexLoginFailedTask();
 
             // The add order, not the creation order, sets the list order: login failed, then
             // install, then no content.
-            items.Add(tellemexOtherTask);
-            items.Add(tellemexErrorTask);
-            items.Add(tellemexNoOpenTask);
+            items.Add(loginFailedTask);
+            items.Add(installTask);
+            items.Add(noContentTask);
 
             _subIssuelists = new ReadOnlyCollection<SubCategoryBase>(items);
         }

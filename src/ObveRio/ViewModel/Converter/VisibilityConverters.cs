@@ -13,19 +13,19 @@ namespace ObveRio.ViewModel.Converter
     {
         public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            Visibility visbile = Visibility.Visible;
+            Visibility visibility = Visibility.Visible;
             if (value is int)
             {
                 if ((int)value > 0)
                 {
-                    visbile = Visibility.Collapsed;
+                    visibility = Visibility.Collapsed;
                 }
                 else
                 {
-                    visbile = Visibility.Visible;
+                    visibility = Visibility.Visible;
                 }
             }
-            return visbile;
+            return visibility;
         }
 
         /// <summary>
