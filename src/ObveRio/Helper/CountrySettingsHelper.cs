@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Http;
 using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
+using ObveRio.Utility;
 
 
 namespace ObveRio.Helper
@@ -67,7 +68,7 @@ namespace ObveRio.Helper
         /// <summary>
         /// Starting at the Unix epoch makes the first call always exceed the 30-minute interval.
         /// </summary>
-        private static DateTime s_lastCheck = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+        private static DateTime s_lastCheck = DateTimeConst.EPOCH_START;
         private static readonly double s_checkInSeconds = 30 * 60; // 30 mins
         private static readonly int s_maxRetry = 3;
 
@@ -79,7 +80,7 @@ namespace ObveRio.Helper
 		/// </summary>
 		private static void CheckCountrySettingsIfNecessary(string account, bool force = false)
         {
-            if (force || IsApiDictionaryIncomlete() || DateTime.UtcNow.Subtract(s_lastCheck).TotalSeconds >= s_checkInSeconds)
+            if (force || IsApiDictionaryIncomplete() || DateTime.UtcNow.Subtract(s_lastCheck).TotalSeconds >= s_checkInSeconds)
             {
                 for (var retryCount = s_maxRetry; retryCount > 0; retryCount--)
                 {
@@ -117,7 +118,7 @@ namespace ObveRio.Helper
             return false;
         }
 
-        private static bool IsApiDictionaryIncomlete()
+        private static bool IsApiDictionaryIncomplete()
         {
             // A count other than four means incomplete. An equal count still needs the loop to
             // reject empty values.
@@ -186,9 +187,7 @@ namespace ObveRio.Helper
         /// </summary>
         private static string GetBaseUri(string account, string component, string defaultBaseUri)
         {
-            string baseUri;
-            baseUri = defaultBaseUri;
-            return baseUri;
+            return defaultBaseUri;
         }
         #endregion
     }

@@ -57,14 +57,12 @@ namespace ObveRio.Model.IssuesTask
         /// </summary>
         public System.Collections.ObjectModel.ReadOnlyCollection<string> ReFormatConfirmLists(List<string> confirmlist)
         {
-            string tempString;
-            List<string> returnString = new List<string>();
+            List<string> numbered = new List<string>();
             for (int i=1 ; i<=confirmlist.Count ; i++)
             {
-                tempString = i +". "+ confirmlist[i-1];
-                returnString.Add(tempString);
+                numbered.Add(i +". "+ confirmlist[i-1]);
             }
-            return new System.Collections.ObjectModel.ReadOnlyCollection<string>(returnString);
+            return new System.Collections.ObjectModel.ReadOnlyCollection<string>(numbered);
         }
         #endregion
     }

@@ -48,22 +48,22 @@ namespace ObveRio.Model.ItemsCheckImpl
 
         public int UpdateApplicationStatus()
         {
-            int result = 0;
+            int result = (int)CheckItemResult.Fail;
             
             // Returns 1 once UpdateApplicationFiles returns, whatever it did. Returns 0 only when
             // no app was selected, and only that case sets ContentMsg.
             if(_mSelectedAppInfo != null)
             {
                 DownloadMode.Instance.UpdateApplicationFiles(_mSelectedAppInfo);
-                result = 1;
+                result = (int)CheckItemResult.Pass;
             }
             else
             {
-                result = 0;
+                result = (int)CheckItemResult.Fail;
             }
 
 
-            if (result == 0)
+            if (result == (int)CheckItemResult.Fail)
             {
                 ContentMsg = Braribex.Tellemex.Globalization.Properties.Resources.vivediag_checkitem_appinfo_fail;
             }
