@@ -201,7 +201,7 @@ namespace Braribex.Tests.StorePart1
         {
             var (id, token) = Store1.NewAccount();
             var updater = ContentPlaytimeUpdaterV2Factory.GetInstance(id, token).GetContentPlaytimeUpdater();
-            var beat = new ContentPlaytimeUpdaterV2.ContentHeatBeatInfo { AppId = "app-skyline", ProcessName = "skyline.exe" };
+            var beat = new ContentPlaytimeUpdaterV2.ContentHeartBeatInfo { AppId = "app-skyline", ProcessName = "skyline.exe" };
 
             Assert.NotEqual(ContentPlaytimeUpdaterV2.ReceiveStatus.Ok, updater.CheckHeartBeat(beat).Status);
             Assert.Equal(60000, updater.SendKeepHeartBeat(beat).TimeToLiveInMilli);

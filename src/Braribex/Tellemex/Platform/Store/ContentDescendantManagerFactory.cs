@@ -175,10 +175,10 @@ namespace Braribex.Tellemex.Platform.Store
                 // GetConstructor with a type array finds public constructors only. A derived type
                 // therefore needs a public (Account) constructor, or the default factory is built
                 // instead.
-                var costructorInfo = type.GetConstructor(new[] { typeof(Account) });
-                if (costructorInfo != null)
+                var constructorInfo = type.GetConstructor(new[] { typeof(Account) });
+                if (constructorInfo != null)
                 {
-                    factory = (ContentDescendantManagerFactory)costructorInfo.Invoke(new object[] { account });
+                    factory = (ContentDescendantManagerFactory)constructorInfo.Invoke(new object[] { account });
                 }
             }
 
@@ -221,10 +221,10 @@ namespace Braribex.Tellemex.Platform.Store
                 Logger.GetInstance(typeof(ContentDescendantManagerFactory)).Info($"Initializing {type.FullName}_id_{accountId.Mask()}...");
 
                 // Needs a public (string, string) constructor, the same rule as the Account path.
-                var costructorInfo = type.GetConstructor(new[] { typeof(string), typeof(string) });
-                if (costructorInfo != null)
+                var constructorInfo = type.GetConstructor(new[] { typeof(string), typeof(string) });
+                if (constructorInfo != null)
                 {
-                    factory = (ContentDescendantManagerFactory)costructorInfo.Invoke(new object[] { accountId, accessToken });
+                    factory = (ContentDescendantManagerFactory)constructorInfo.Invoke(new object[] { accountId, accessToken });
                 }
             }
 

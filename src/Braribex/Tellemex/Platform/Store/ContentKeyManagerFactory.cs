@@ -176,10 +176,10 @@ namespace Braribex.Tellemex.Platform.Store
 
                 // GetConstructor with a type array finds public constructors only. A derived type
                 // without a public (Account) constructor gets the default factory instead.
-                var costructorInfo = type.GetConstructor(new[] { typeof(Account) });
-                if (costructorInfo != null)
+                var constructorInfo = type.GetConstructor(new[] { typeof(Account) });
+                if (constructorInfo != null)
                 {
-                    factory = (ContentKeyManagerFactory)costructorInfo.Invoke(new object[] { account });
+                    factory = (ContentKeyManagerFactory)constructorInfo.Invoke(new object[] { account });
                 }
             }
 
@@ -225,10 +225,10 @@ namespace Braribex.Tellemex.Platform.Store
                 Logger.GetInstance(typeof(ContentKeyManagerFactory)).Info($"Initializing {type.FullName}_id_{accountId.Mask()}...");
 
                 // Needs a public (string, string) constructor, the same rule as the Account path.
-                var costructorInfo = type.GetConstructor(new[] { typeof(string), typeof(string) });
-                if (costructorInfo != null)
+                var constructorInfo = type.GetConstructor(new[] { typeof(string), typeof(string) });
+                if (constructorInfo != null)
                 {
-                    factory = (ContentKeyManagerFactory)costructorInfo.Invoke(new object[] { accountId, accessToken });
+                    factory = (ContentKeyManagerFactory)constructorInfo.Invoke(new object[] { accountId, accessToken });
                 }
             }
 

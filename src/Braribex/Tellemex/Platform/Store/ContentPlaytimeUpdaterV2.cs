@@ -12,10 +12,10 @@ namespace Braribex.Tellemex.Platform.Store
     /// </summary>
     internal abstract class ContentPlaytimeUpdaterV2
     {
-        public async Task<CheckHeartBeatResult> CheckHeartBeatAsync(ContentHeatBeatInfo contentHeatBeat)
+        public async Task<CheckHeartBeatResult> CheckHeartBeatAsync(ContentHeartBeatInfo contentHeartBeat)
         {
             // Null input returns InvalidData without calling the override.
-            if (contentHeatBeat == null)
+            if (contentHeartBeat == null)
             {
                 return new CheckHeartBeatResult { Status = ReceiveStatus.InvalidData };
             }
@@ -28,7 +28,7 @@ namespace Braribex.Tellemex.Platform.Store
             {
                 // ConfigureAwait(false) lets the continuation resume without returning to the
                 // caller's synchronization context, such as the WPF dispatcher.
-                result = await OnCheckHeartBeatAsync(contentHeatBeat).ConfigureAwait(false);
+                result = await OnCheckHeartBeatAsync(contentHeartBeat).ConfigureAwait(false);
             }
             catch (Exception e)
             {
@@ -38,9 +38,9 @@ namespace Braribex.Tellemex.Platform.Store
             return result;
         }
 
-        public async Task<SendKeepHeartBeatResult> SendKeepHeartBeatAsync(ContentHeatBeatInfo contentHeatBeat)
+        public async Task<SendKeepHeartBeatResult> SendKeepHeartBeatAsync(ContentHeartBeatInfo contentHeartBeat)
         {
-            if (contentHeatBeat == null)
+            if (contentHeartBeat == null)
             {
                 return new SendKeepHeartBeatResult { Status = SendStatus.InvalidData };
             }
@@ -49,7 +49,7 @@ namespace Braribex.Tellemex.Platform.Store
 
             try
             {
-                result = await OnSendKeepHeartBeatAsync(contentHeatBeat).ConfigureAwait(false);
+                result = await OnSendKeepHeartBeatAsync(contentHeartBeat).ConfigureAwait(false);
             }
             catch (Exception e)
             {
@@ -60,9 +60,9 @@ namespace Braribex.Tellemex.Platform.Store
             return result;
         }
 
-        public async Task<SendStatus> SendStopHeartBeatAsync(ContentHeatBeatInfo contentHeatBeat)
+        public async Task<SendStatus> SendStopHeartBeatAsync(ContentHeartBeatInfo contentHeartBeat)
         {
-            if (contentHeatBeat == null)
+            if (contentHeartBeat == null)
             {
                 return SendStatus.InvalidData;
             }
@@ -73,7 +73,7 @@ namespace Braribex.Tellemex.Platform.Store
 
             try
             {
-                result = await OnSendStopHeartBeatAsync(contentHeatBeat).ConfigureAwait(false);
+                result = await OnSendStopHeartBeatAsync(contentHeartBeat).ConfigureAwait(false);
             }
             catch (Exception e)
             {
@@ -157,9 +157,9 @@ namespace Braribex.Tellemex.Platform.Store
         /// This is the synchronous counterpart of CheckHeartBeatAsync, with the same null and
         /// failure results.
         /// </summary>
-        public CheckHeartBeatResult CheckHeartBeat(ContentHeatBeatInfo contentHeatBeat)
+        public CheckHeartBeatResult CheckHeartBeat(ContentHeartBeatInfo contentHeartBeat)
         {
-            if (contentHeatBeat == null)
+            if (contentHeartBeat == null)
             {
                 return new CheckHeartBeatResult { Status = ReceiveStatus.InvalidData };
             }
@@ -168,7 +168,7 @@ namespace Braribex.Tellemex.Platform.Store
 
             try
             {
-                result = OnCheckHeartBeat(contentHeatBeat);
+                result = OnCheckHeartBeat(contentHeartBeat);
             }
             catch (Exception e)
             {
@@ -178,9 +178,9 @@ namespace Braribex.Tellemex.Platform.Store
             return result;
         }
 
-        public SendKeepHeartBeatResult SendKeepHeartBeat(ContentHeatBeatInfo contentHeatBeat)
+        public SendKeepHeartBeatResult SendKeepHeartBeat(ContentHeartBeatInfo contentHeartBeat)
         {
-            if (contentHeatBeat == null)
+            if (contentHeartBeat == null)
             {
                 return new SendKeepHeartBeatResult { Status = SendStatus.InvalidData };
             }
@@ -189,7 +189,7 @@ namespace Braribex.Tellemex.Platform.Store
 
             try
             {
-                result = OnSendKeepHeartBeat(contentHeatBeat);
+                result = OnSendKeepHeartBeat(contentHeartBeat);
             }
             catch (Exception e)
             {
@@ -215,9 +215,9 @@ namespace Braribex.Tellemex.Platform.Store
             return result;
         }
 
-        public SendStatus SendStopHeartBeat(ContentHeatBeatInfo contentHeatBeat)
+        public SendStatus SendStopHeartBeat(ContentHeartBeatInfo contentHeartBeat)
         {
-            if (contentHeatBeat == null)
+            if (contentHeartBeat == null)
             {
                 return SendStatus.InvalidData;
             }
@@ -226,7 +226,7 @@ namespace Braribex.Tellemex.Platform.Store
 
             try
             {
-                result = OnSendStopHeartBeat(contentHeatBeat);
+                result = OnSendStopHeartBeat(contentHeartBeat);
             }
             catch (Exception e)
             {
@@ -305,26 +305,26 @@ namespace Braribex.Tellemex.Platform.Store
         }
 
         protected abstract Task<CheckHeartBeatResult>
-            OnCheckHeartBeatAsync(ContentHeatBeatInfo contentHeatBeat);
+            OnCheckHeartBeatAsync(ContentHeartBeatInfo contentHeartBeat);
 
         protected abstract Task<SendKeepHeartBeatResult>
-            OnSendKeepHeartBeatAsync(ContentHeatBeatInfo contentHeatBeat);
+            OnSendKeepHeartBeatAsync(ContentHeartBeatInfo contentHeartBeat);
 
         protected abstract Task<SendStatus> OnSendPlaytimeAsync();
 
-        protected abstract Task<SendStatus> OnSendStopHeartBeatAsync(ContentHeatBeatInfo contentHeatBeat);
+        protected abstract Task<SendStatus> OnSendStopHeartBeatAsync(ContentHeartBeatInfo contentHeartBeat);
 
         protected abstract Task<ReceiveResult> OnReceiveLastPlaytimeAsync(string appId);
 
         protected abstract ContentPlaytimeUpdaterV2 OnAddPlaytime(ContentPlaytimeInfo contentPlaytime);
 
-        protected abstract CheckHeartBeatResult OnCheckHeartBeat(ContentHeatBeatInfo contentHeatBeat);
+        protected abstract CheckHeartBeatResult OnCheckHeartBeat(ContentHeartBeatInfo contentHeartBeat);
 
-        protected abstract SendKeepHeartBeatResult OnSendKeepHeartBeat(ContentHeatBeatInfo contentHeatBeat);
+        protected abstract SendKeepHeartBeatResult OnSendKeepHeartBeat(ContentHeartBeatInfo contentHeartBeat);
 
         protected abstract SendStatus OnSendPlaytime();
 
-        protected abstract SendStatus OnSendStopHeartBeat(ContentHeatBeatInfo contentHeatBeat);
+        protected abstract SendStatus OnSendStopHeartBeat(ContentHeartBeatInfo contentHeartBeat);
 
         protected abstract ContentPlaytimeUpdaterV2 OnSetAccount(Account account);
 
@@ -343,7 +343,7 @@ namespace Braribex.Tellemex.Platform.Store
             public int TimeToLiveInMilli { get; set; }
         }
 
-        public class ContentHeatBeatInfo
+        public class ContentHeartBeatInfo
         {
             public string AppId { get; set; }
 

@@ -464,9 +464,9 @@ namespace Braribex.Tellemex.Platform.Store
                 // A configured value overrides the built-in URI. new Uri throws on a null,
                 // relative or malformed string. Changing the URI changes both cache keys, so the
                 // old cache is no longer found.
-                var uriStrippedBySlash = Config.GetInstance()
+                var uriString = Config.GetInstance()
                     .Get("BraribexTellemexPlatformStoreClientProfileUri", FeatureFactory.Internal.ClientProfileUri);
-                return new Uri(uriStrippedBySlash);
+                return new Uri(uriString);
             }
 
             /// <inheritdoc />

@@ -1161,33 +1161,33 @@ namespace Braribex.Tellemex.Platform.Store
                 }
 
                 var jsonArrayTitle = JsonFactory.GetInstance().CreateJsonArray();
-                foreach (var local in category.Title.Keys())
+                foreach (var locale in category.Title.Keys())
                 {
-                    if (string.IsNullOrWhiteSpace(local))
+                    if (string.IsNullOrWhiteSpace(locale))
                     {
                         continue;
                     }
-                    string title = category.Title.Get(local);
+                    string title = category.Title.Get(locale);
                     if (title == null)
                     {
                         continue;
                     }
-                    jsonArrayTitle.Append(JsonFactory.GetInstance().CreateJsonObject().Put(LocalJsonKeyGetContentConsentFormLocale, local).Put(LocalJsonKeyGetContentConsentFormString, title));
+                    jsonArrayTitle.Append(JsonFactory.GetInstance().CreateJsonObject().Put(LocalJsonKeyGetContentConsentFormLocale, locale).Put(LocalJsonKeyGetContentConsentFormString, title));
                 }
 
                 var jsonArrayContent = JsonFactory.GetInstance().CreateJsonArray();
-                foreach (var local in category.Content.Keys())
+                foreach (var locale in category.Content.Keys())
                 {
-                    if (string.IsNullOrWhiteSpace(local))
+                    if (string.IsNullOrWhiteSpace(locale))
                     {
                         continue;
                     }
-                    string content = category.Content.Get(local);
+                    string content = category.Content.Get(locale);
                     if (content == null)
                     {
                         continue;
                     }
-                    jsonArrayContent.Append(JsonFactory.GetInstance().CreateJsonObject().Put(LocalJsonKeyGetContentConsentFormLocale, local).Put(LocalJsonKeyGetContentConsentFormString, content));
+                    jsonArrayContent.Append(JsonFactory.GetInstance().CreateJsonObject().Put(LocalJsonKeyGetContentConsentFormLocale, locale).Put(LocalJsonKeyGetContentConsentFormString, content));
                 }
 
                 var jsonArrayPermission = JsonFactory.GetInstance().CreateJsonArray();
@@ -1201,20 +1201,20 @@ namespace Braribex.Tellemex.Platform.Store
                     bool required = permission.Required;
 
                     var jsonArrayDescription = JsonFactory.GetInstance().CreateJsonArray();
-                    foreach (var local in permission.Description.Keys())
+                    foreach (var locale in permission.Description.Keys())
                     {
-                        if (string.IsNullOrWhiteSpace(local))
+                        if (string.IsNullOrWhiteSpace(locale))
                         {
                             continue;
                         }
-                        string description = permission.Description.Get(local);
+                        string description = permission.Description.Get(locale);
                         // Blank descriptions are dropped, while blank titles and contents are
                         // kept. The cache reader applies the same rules.
                         if (string.IsNullOrWhiteSpace(description))
                         {
                             continue;
                         }
-                        jsonArrayDescription.Append(JsonFactory.GetInstance().CreateJsonObject().Put(LocalJsonKeyGetContentConsentFormLocale, local).Put(LocalJsonKeyGetContentConsentFormString, description));
+                        jsonArrayDescription.Append(JsonFactory.GetInstance().CreateJsonObject().Put(LocalJsonKeyGetContentConsentFormLocale, locale).Put(LocalJsonKeyGetContentConsentFormString, description));
                     }
 
                     jsonArrayPermission.Append(JsonFactory.GetInstance().CreateJsonObject().Put(LocalJsonKeyGetContentConsentFormPermissionId, permissionId).Put(LocalJsonKeyGetContentConsentFormRequired, required).Put(LocalJsonKeyGetContentConsentFormDescription, jsonArrayDescription));
@@ -1223,7 +1223,7 @@ namespace Braribex.Tellemex.Platform.Store
             }
 
             // The server checksum ("ckm") is stored inside the data so a cache hit can return it.
-            // The outer "_ckm" entry is the local tamper check, which is a different value.
+            // The outer "_ckm" entry is the locale tamper check, which is a different value.
             string json = JsonFactory.GetInstance().CreateJsonObject().Put(LocalJsonKeyGetContentConsentFormChecksum, checksum).Put(LocalJsonKeyGetContentConsentFormCategories, categoryJsonArray).ToString();
             // Must match the key parts used in DoGetContentConsentFormFromPreferences.
             string key = GetChecksumKey(new[] { "form", uri.ToString() });
@@ -1250,18 +1250,18 @@ namespace Braribex.Tellemex.Platform.Store
 
             long lastUpdateTime = data.LastUpdateTimeInMilli;
             var jsonArrayTitle = JsonFactory.GetInstance().CreateJsonArray();
-            foreach (var local in data.Title.Keys())
+            foreach (var locale in data.Title.Keys())
             {
-                if (string.IsNullOrWhiteSpace(local))
+                if (string.IsNullOrWhiteSpace(locale))
                 {
                     continue;
                 }
-                string content = data.Title.Get(local);
+                string content = data.Title.Get(locale);
                 if (string.IsNullOrWhiteSpace(content))
                 {
                     continue;
                 }
-                jsonArrayTitle.Append(JsonFactory.GetInstance().CreateJsonObject().Put(LocalJsonKeyGetContentTitleLocale, local).Put(LocalJsonKeyGetContentTitleString, content));
+                jsonArrayTitle.Append(JsonFactory.GetInstance().CreateJsonObject().Put(LocalJsonKeyGetContentTitleLocale, locale).Put(LocalJsonKeyGetContentTitleString, content));
             }
 
             string json = JsonFactory.GetInstance().CreateJsonObject().Put(LocalJsonKeyGetContentTitleLastUpdateTime, lastUpdateTime).Put(LocalJsonKeyGetContentTitleTitle, jsonArrayTitle).ToString();
@@ -1565,7 +1565,7 @@ namespace Braribex.Tellemex.Platform.Store
             return Sha1.GetInstance().GenerateInHex(Braribex.Vita.Core.Runtime.Platform.GetMachineId() + "_" + data);
         }
 
-        private static Uri GetGetContentConsentAnswerUriWith(AccountProxy accountProxy, string appId, string appKey, List<string> permissionIdList)
+        private static Uri GetGetContentConsentAnswerListUriWith(AccountProxy accountProxy, string appId, string appKey, List<string> permissionIdList)
         {
             return DoGetGetContentConsentAnswerListUriWith(CountrySettingManagerFactory.GetInstance(accountProxy).GetCountrySettingManager().GetCountrySettings(), appId, appKey, permissionIdList);
         }
@@ -1594,7 +1594,7 @@ namespace Braribex.Tellemex.Platform.Store
 
         protected override GetContentConsentAnswerListResult OnGetContentConsentAnswerList(string appId, string appKey, List<string> permissionIdList)
         {
-            var uri = GetGetContentConsentAnswerUriWith(_accountProxy, appId, appKey, permissionIdList);
+            var uri = GetGetContentConsentAnswerListUriWith(_accountProxy, appId, appKey, permissionIdList);
             if (uri == null)
             {
                 Logger.GetInstance(typeof(DefaultContentConsentManager)).Error("Invalid GetContentConsentAnswerList service URI.", "OnGetContentConsentAnswerList");

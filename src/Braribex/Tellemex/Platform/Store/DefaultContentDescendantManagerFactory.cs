@@ -204,8 +204,8 @@ namespace Braribex.Tellemex.Platform.Store {
 
                 var responseData = await GetContentDescendantDataFromUriAsync(serviceUri, appId)
                     .ConfigureAwait(false);
-                var responseData2 = responseData?.ParseJsonObject(ResponseJsonKeyHead);
-                var idsJsonArray = responseData2?.ParseJsonArray(ResponseJsonKeyIds);
+                var headJsonObject = responseData?.ParseJsonObject(ResponseJsonKeyHead);
+                var idsJsonArray = headJsonObject?.ParseJsonArray(ResponseJsonKeyIds);
                 // With no head object or no ids array, the cached list is returned and the store
                 // is left untouched. An ids array that is present but empty still replaces the
                 // cache with an empty list.
@@ -469,8 +469,8 @@ namespace Braribex.Tellemex.Platform.Store {
                 }
 
                 var responseData = GetContentDescendantDataFromUri(serviceUri, appId);
-                var responseData2 = responseData?.ParseJsonObject(ResponseJsonKeyHead);
-                var idsJsonArray = responseData2?.ParseJsonArray(ResponseJsonKeyIds);
+                var headJsonObject = responseData?.ParseJsonObject(ResponseJsonKeyHead);
+                var idsJsonArray = headJsonObject?.ParseJsonArray(ResponseJsonKeyIds);
                 if (idsJsonArray == null) {
                     return result;
                 }

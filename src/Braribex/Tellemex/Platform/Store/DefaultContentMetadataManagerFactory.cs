@@ -677,7 +677,7 @@ namespace Braribex.Tellemex.Platform.Store
                     var author = ParseContentAuthorName(jsonObject);
                     var imageUrl = ParseContentImageUrl(jsonObject);
                     var supportedDeviceTypes = ParseContentSupportedDeviceTypes(jsonObject);
-                    var imageUrl2 = ParseContentImageUrls(jsonObject);
+                    var imageUrlArray = ParseContentImageUrls(jsonObject);
 
                     // An item lacking any of these fields is logged and left out of both the
                     // result and the cache write, so it is requested again on the next sync.
@@ -695,7 +695,7 @@ namespace Braribex.Tellemex.Platform.Store
                     // "thumbnails", and that makes ParseContentImageUrls return an array.
                     sanitizedContentJsonObjectList.Add(JsonFactory.GetInstance().CreateJsonObject().Put("id", id)
                         .Put("title", title).Put("authorName", author).Put("imageUrl", imageUrl)
-                        .Put("deviceTypes", supportedDeviceTypes).Put("imageUrls", imageUrl2));
+                        .Put("deviceTypes", supportedDeviceTypes).Put("imageUrls", imageUrlArray));
 
                     Uri imageUri = null;
                     if (!string.IsNullOrWhiteSpace(imageUrl))
@@ -715,9 +715,9 @@ namespace Braribex.Tellemex.Platform.Store
                     // The image map stays null only if the item had no "thumbnails". The check
                     // above has already rejected such items through imageUrl.
                     Dictionary<string, Uri> imageUriMap = null;
-                    if (imageUrl2 != null)
+                    if (imageUrlArray != null)
                     {
-                        imageUriMap = ParseImageUrlMap(imageUrl2);
+                        imageUriMap = ParseImageUrlMap(imageUrlArray);
                     }
 
                     // HashSet.Add keeps an element that is already present. Any cached entry equal
@@ -921,7 +921,7 @@ namespace Braribex.Tellemex.Platform.Store
                     var author = ParseContentAuthorName(jsonObject);
                     var imageUrl = ParseContentImageUrl(jsonObject);
                     var supportedDeviceTypes = ParseContentSupportedDeviceTypes(jsonObject);
-                    var imageUrl2 = ParseContentImageUrls(jsonObject);
+                    var imageUrlArray = ParseContentImageUrls(jsonObject);
 
                     if (id == null || title == null || author == null || imageUrl == null ||
                         supportedDeviceTypes == null)
@@ -934,7 +934,7 @@ namespace Braribex.Tellemex.Platform.Store
 
                     sanitizedContentJsonObjectList.Add(JsonFactory.GetInstance().CreateJsonObject().Put("id", id)
                         .Put("title", title).Put("authorName", author).Put("imageUrl", imageUrl)
-                        .Put("deviceTypes", supportedDeviceTypes).Put("imageUrls", imageUrl2));
+                        .Put("deviceTypes", supportedDeviceTypes).Put("imageUrls", imageUrlArray));
 
                     Uri imageUri = null;
                     if (!string.IsNullOrWhiteSpace(imageUrl))
@@ -952,9 +952,9 @@ namespace Braribex.Tellemex.Platform.Store
                     }
 
                     Dictionary<string, Uri> imageUriMap = null;
-                    if (imageUrl2 != null)
+                    if (imageUrlArray != null)
                     {
-                        imageUriMap = ParseImageUrlMap(imageUrl2);
+                        imageUriMap = ParseImageUrlMap(imageUrlArray);
                     }
 
                     // Removes the equal cached entry first, because HashSet.Add would otherwise
@@ -1223,11 +1223,11 @@ namespace Braribex.Tellemex.Platform.Store
 
             // Always four entries in the fixed order small, medium, large, square. A size without
             // a URL stays an empty object, which ParseImageUrlMap skips because it has no name.
-            var stickerRelImageUrls = JsonFactory.GetInstance().CreateJsonArray();
-            stickerRelImageUrls.Append(imageSmallData).Append(imageMediumData).Append(imageLargeData)
+            var imageUrls = JsonFactory.GetInstance().CreateJsonArray();
+            imageUrls.Append(imageSmallData).Append(imageMediumData).Append(imageLargeData)
                 .Append(imageSquareData);
 
-            return stickerRelImageUrls;
+            return imageUrls;
         }
 
         [NotNull]

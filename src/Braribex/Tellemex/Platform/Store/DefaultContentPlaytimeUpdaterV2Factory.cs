@@ -82,11 +82,11 @@ namespace Braribex.Tellemex.Platform.Store
             /// Country settings are fetched asynchronously, but the URI rules are shared with the
             /// sync path through DoGetCheckHeartBeatServiceUriWith.
             /// </summary>
-            private static async Task<Uri> GetCheckHeartBeatServiceUriWithAsync(AccountProxy accountProxy, ContentHeatBeatInfo contentHeatBeat)
+            private static async Task<Uri> GetCheckHeartBeatServiceUriWithAsync(AccountProxy accountProxy, ContentHeartBeatInfo contentHeartBeat)
             {
                 var countrySettingManager = await CountrySettingManagerFactory.GetInstance(accountProxy).GetCountrySettingManager().GetCountrySettingsAsync()
                     .ConfigureAwait(false);
-                return DoGetCheckHeartBeatServiceUriWith(countrySettingManager, contentHeatBeat);
+                return DoGetCheckHeartBeatServiceUriWith(countrySettingManager, contentHeartBeat);
             }
             
             private static async Task<Uri> GetKeepHeartBeatServiceUriWithAsync(AccountProxy accountProxy)
@@ -121,9 +121,9 @@ namespace Braribex.Tellemex.Platform.Store
             /// Asks the service whether a heartbeat exists for the app on this machine and returns
             /// its remaining time to live.
             /// </summary>
-            protected override async Task<CheckHeartBeatResult> OnCheckHeartBeatAsync(ContentHeatBeatInfo contentHeatBeat)
+            protected override async Task<CheckHeartBeatResult> OnCheckHeartBeatAsync(ContentHeartBeatInfo contentHeartBeat)
             {
-                var serviceUri = await GetCheckHeartBeatServiceUriWithAsync(_accountProxy, contentHeatBeat).ConfigureAwait(false);
+                var serviceUri = await GetCheckHeartBeatServiceUriWithAsync(_accountProxy, contentHeartBeat).ConfigureAwait(false);
                 if (serviceUri == null)
                 {
                     Logger.GetInstance(typeof(DefaultContentPlaytimeUpdaterV2)).Error("Invalid heartbeat service URI in async");
@@ -211,7 +211,7 @@ namespace Braribex.Tellemex.Platform.Store
             /// Encrypts appId, machineId and process name with the session key and posts them to
             /// keep the heartbeat alive.
             /// </summary>
-            protected override async Task<SendKeepHeartBeatResult> OnSendKeepHeartBeatAsync(ContentHeatBeatInfo contentHeatBeat)
+            protected override async Task<SendKeepHeartBeatResult> OnSendKeepHeartBeatAsync(ContentHeartBeatInfo contentHeartBeat)
             {
                 var heartBeatServiceUri = await GetKeepHeartBeatServiceUriWithAsync(_accountProxy).ConfigureAwait(false);
                 if (heartBeatServiceUri == null)
@@ -258,9 +258,9 @@ namespace Braribex.Tellemex.Platform.Store
                     using (var aesProvider = new AesCryptoServiceProvider { BlockSize = 128, KeySize = 128, Mode = CipherMode.CBC, Padding = PaddingMode.PKCS7, Key = key, IV = iv })
                     {
                         var jsonObject = JsonFactory.GetInstance().CreateJsonObject()
-                            .Put("appId", contentHeatBeat.AppId)
+                            .Put("appId", contentHeartBeat.AppId)
                             .Put("machineId", Platform.GetMachineId())
-                            .Put("procName", contentHeatBeat.ProcessName);
+                            .Put("procName", contentHeartBeat.ProcessName);
                         using (var aesEncryptor = aesProvider.CreateEncryptor())
                         {
                             // The JSON is encrypted as UTF-8 with PKCS7 padding, so 50 bytes of
@@ -353,7 +353,7 @@ namespace Braribex.Tellemex.Platform.Store
             /// Encrypts the same three fields as the keep heartbeat and posts them to the stop
             /// endpoint.
             /// </summary>
-            protected override async Task<SendStatus> OnSendStopHeartBeatAsync(ContentHeatBeatInfo contentHeatBeat)
+            protected override async Task<SendStatus> OnSendStopHeartBeatAsync(ContentHeartBeatInfo contentHeartBeat)
             {
                 var heartBeatServiceUri = await GetStopHeartBeatServiceUriWithAsync(_accountProxy).ConfigureAwait(false);
                 if (heartBeatServiceUri == null)
@@ -378,9 +378,9 @@ namespace Braribex.Tellemex.Platform.Store
                     using (var aesProvider = new AesCryptoServiceProvider { BlockSize = 128, KeySize = 128, Mode = CipherMode.CBC, Padding = PaddingMode.PKCS7, Key = key, IV = iv })
                     {
                         var jsonObject = JsonFactory.GetInstance().CreateJsonObject()
-                            .Put("appId", contentHeatBeat.AppId)
+                            .Put("appId", contentHeartBeat.AppId)
                             .Put("machineId", Platform.GetMachineId())
-                            .Put("procName", contentHeatBeat.ProcessName);
+                            .Put("procName", contentHeartBeat.ProcessName);
                         using (var aesEncryptor = aesProvider.CreateEncryptor())
                         {
                             var textBytes = Encoding.UTF8.GetBytes(jsonObject.ToString());
@@ -393,7 +393,7 @@ namespace Braribex.Tellemex.Platform.Store
                 }
             }
 
-            private static Uri DoGetCheckHeartBeatServiceUriWith(CountrySettingManager.CountrySettings countrySettings, ContentHeatBeatInfo contentHeatBeat)
+            private static Uri DoGetCheckHeartBeatServiceUriWith(CountrySettingManager.CountrySettings countrySettings, ContentHeartBeatInfo contentHeartBeat)
             {
                 // The configured value wins. The country setting's "gamification" base is only the
                 // fallback passed to Config, and the Internal default is used when both are blank.
@@ -405,7 +405,7 @@ namespace Braribex.Tellemex.Platform.Store
                     playtimeBaseUri = Internal.StorePlaytimeBaseUri;
                 }
 
-                var appId = contentHeatBeat?.AppId;
+                var appId = contentHeartBeat?.AppId;
                 // An empty or null appId is the only way this builder returns null, and that null
                 // reaches callers as InvalidUri.
                 return string.IsNullOrEmpty(appId)
@@ -455,9 +455,9 @@ namespace Braribex.Tellemex.Platform.Store
                 return new Uri(playtimeBaseUri.TrimEnd('/') + StopHeartBeatUriPath);
             }
 
-            private static Uri GetCheckHeartBeatServiceUriWith(AccountProxy accountProxy, ContentHeatBeatInfo contentHeatBeat)
+            private static Uri GetCheckHeartBeatServiceUriWith(AccountProxy accountProxy, ContentHeartBeatInfo contentHeartBeat)
             {
-                return DoGetCheckHeartBeatServiceUriWith(CountrySettingManagerFactory.GetInstance(accountProxy).GetCountrySettingManager().GetCountrySettings(), contentHeatBeat);
+                return DoGetCheckHeartBeatServiceUriWith(CountrySettingManagerFactory.GetInstance(accountProxy).GetCountrySettingManager().GetCountrySettings(), contentHeartBeat);
             }
 
             private static Uri GetKeepHeartBeatServiceUriWith(AccountProxy accountProxy)
@@ -536,9 +536,9 @@ namespace Braribex.Tellemex.Platform.Store
             /// <summary>
             /// Synchronous twin of OnCheckHeartBeatAsync with the same retry and result rules.
             /// </summary>
-            protected override CheckHeartBeatResult OnCheckHeartBeat(ContentHeatBeatInfo contentHeatBeat)
+            protected override CheckHeartBeatResult OnCheckHeartBeat(ContentHeartBeatInfo contentHeartBeat)
             {
-                var serviceUri = GetCheckHeartBeatServiceUriWith(_accountProxy, contentHeatBeat);
+                var serviceUri = GetCheckHeartBeatServiceUriWith(_accountProxy, contentHeartBeat);
                 if (serviceUri == null)
                 {
                     Logger.GetInstance(typeof(DefaultContentPlaytimeUpdaterV2)).Error("Invalid heartbeat service URI");
@@ -605,7 +605,7 @@ namespace Braribex.Tellemex.Platform.Store
             /// <summary>
             /// Synchronous twin of OnSendKeepHeartBeatAsync with the same key and IV derivation.
             /// </summary>
-            protected override SendKeepHeartBeatResult OnSendKeepHeartBeat(ContentHeatBeatInfo contentHeatBeat)
+            protected override SendKeepHeartBeatResult OnSendKeepHeartBeat(ContentHeartBeatInfo contentHeartBeat)
             {
                 var heartBeatServiceUri = GetKeepHeartBeatServiceUriWith(_accountProxy);
                 if (heartBeatServiceUri == null)
@@ -636,9 +636,9 @@ namespace Braribex.Tellemex.Platform.Store
                     using (var aesProvider = new AesCryptoServiceProvider { BlockSize = 128, KeySize = 128, Mode = CipherMode.CBC, Padding = PaddingMode.PKCS7, Key = key, IV = iv })
                     {
                         var jsonObject = JsonFactory.GetInstance().CreateJsonObject()
-                            .Put("appId", contentHeatBeat.AppId)
+                            .Put("appId", contentHeartBeat.AppId)
                             .Put("machineId", Platform.GetMachineId())
-                            .Put("procName", contentHeatBeat.ProcessName);
+                            .Put("procName", contentHeartBeat.ProcessName);
                         using (var aesEncryptor = aesProvider.CreateEncryptor())
                         {
                             var textBytes = Encoding.UTF8.GetBytes(jsonObject.ToString());
@@ -717,7 +717,7 @@ namespace Braribex.Tellemex.Platform.Store
             /// <summary>
             /// Synchronous twin of OnSendStopHeartBeatAsync.
             /// </summary>
-            protected override SendStatus OnSendStopHeartBeat(ContentHeatBeatInfo contentHeatBeat)
+            protected override SendStatus OnSendStopHeartBeat(ContentHeartBeatInfo contentHeartBeat)
             {
                 var heartBeatServiceUri = GetStopHeartBeatServiceUriWith(_accountProxy);
                 if (heartBeatServiceUri == null)
@@ -742,9 +742,9 @@ namespace Braribex.Tellemex.Platform.Store
                     using (var aesProvider = new AesCryptoServiceProvider { BlockSize = 128, KeySize = 128, Mode = CipherMode.CBC, Padding = PaddingMode.PKCS7, Key = key, IV = iv })
                     {
                         var jsonObject = JsonFactory.GetInstance().CreateJsonObject()
-                            .Put("appId", contentHeatBeat.AppId)
+                            .Put("appId", contentHeartBeat.AppId)
                             .Put("machineId", Platform.GetMachineId())
-                            .Put("procName", contentHeatBeat.ProcessName);
+                            .Put("procName", contentHeartBeat.ProcessName);
                         using (var aesEncryptor = aesProvider.CreateEncryptor())
                         {
                             var textBytes = Encoding.UTF8.GetBytes(jsonObject.ToString());

@@ -91,17 +91,17 @@ namespace Braribex.Tellemex.Platform.Store
                         SpinWait.SpinUntil(() => false, TimeSpan.FromSeconds(connRetryInSec));
                         continue;
                     }
-                    var filterUtilRequest = accountProxy.GetServiceRequest(uri);
-                    if (filterUtilRequest == null)
+                    var serviceRequest = accountProxy.GetServiceRequest(uri);
+                    if (serviceRequest == null)
                     {
                         // A missing service request returns InvalidUri at once, without retrying.
                         return new GetAppListResult { Status = GetAppListStatus.InvalidUri };
                     }
 
-                    var filtersUtilResponse = await filterUtilRequest.SetVerb("POST").SetAccept("application/json").SetBody(GetAppListRequestBody(planId)).SetContentType("application/json").ProcessAsync().ConfigureAwait(false);
-                    if (filtersUtilResponse.Status == ServiceResponse.ResponseStatus.Ok)
+                    var serviceResponse = await serviceRequest.SetVerb("POST").SetAccept("application/json").SetBody(GetAppListRequestBody(planId)).SetContentType("application/json").ProcessAsync().ConfigureAwait(false);
+                    if (serviceResponse.Status == ServiceResponse.ResponseStatus.Ok)
                     {
-                        content = filtersUtilResponse.Content;
+                        content = serviceResponse.Content;
 
                         if (!string.IsNullOrWhiteSpace(content))
                         {
@@ -111,7 +111,7 @@ namespace Braribex.Tellemex.Platform.Store
                     // A server error ends the call immediately with ServerError. Every other
                     // non-Ok status, and an Ok with a blank body, falls through to the wait and is
                     // retried.
-                    if (filtersUtilResponse.Status == ServiceResponse.ResponseStatus.ServerError)
+                    if (serviceResponse.Status == ServiceResponse.ResponseStatus.ServerError)
                     {
                         return new GetAppListResult { Status = GetAppListStatus.ServerError };
                     }
@@ -455,23 +455,23 @@ namespace Braribex.Tellemex.Platform.Store
                         SpinWait.SpinUntil(() => false, TimeSpan.FromSeconds(connRetryInSec));
                         continue;
                     }
-                    var filterUtilRequest = accountProxy.GetServiceRequest(uri);
-                    if (filterUtilRequest == null)
+                    var serviceRequest = accountProxy.GetServiceRequest(uri);
+                    if (serviceRequest == null)
                     {
                         return new GetAppListResult { Status = GetAppListStatus.InvalidUri };
                     }
 
-                    var filtersUtilResponse = filterUtilRequest.SetVerb("POST").SetAccept("application/json").SetBody(GetAppListRequestBody(planId)).SetContentType("application/json").Process();
-                    if (filtersUtilResponse.Status == ServiceResponse.ResponseStatus.Ok)
+                    var serviceResponse = serviceRequest.SetVerb("POST").SetAccept("application/json").SetBody(GetAppListRequestBody(planId)).SetContentType("application/json").Process();
+                    if (serviceResponse.Status == ServiceResponse.ResponseStatus.Ok)
                     {
-                        content = filtersUtilResponse.Content;
+                        content = serviceResponse.Content;
 
                         if (!string.IsNullOrWhiteSpace(content))
                         {
                             break;
                         }
                     }
-                    if (filtersUtilResponse.Status == ServiceResponse.ResponseStatus.ServerError)
+                    if (serviceResponse.Status == ServiceResponse.ResponseStatus.ServerError)
                     {
                         return new GetAppListResult { Status = GetAppListStatus.ServerError };
                     }

@@ -59,20 +59,20 @@ namespace Braribex.Tellemex.Platform.Store
                         {
                             // The v2 body wraps the app in an "appVersions" list with a single
                             // entry; "versionId" is always sent as 0.
-                            var dictArray2 = new Dictionary<object, object>()
+                            var appVersion = new Dictionary<object, object>()
                         {
                             {"appId", appId},
                             {"versionId", 0}
                         };
                             if (branch == AppBranch.PrivateBeta)
                             {
-                                dictArray2.Add("branchName", "beta");
+                                appVersion.Add("branchName", "beta");
                             }
 
                             var dict = new Dictionary<object, object>()
                         {
                             {"ecTags", ecTags},
-                            {"appVersions", new List<Dictionary<object, object>> {dictArray2}}
+                            {"appVersions", new List<Dictionary<object, object>> {appVersion}}
                         };
                             // Only InsideSecureWinV2 adds "drmVendor" here; every other format
                             // sends no vendor key.

@@ -355,10 +355,10 @@ namespace Braribex.Tellemex.Platform.Store
 
                 try
                 {
-                    var tmpFile = Path.Combine(destFolderPath, chunkFileDotJsonInfo.Path);
-                    Directory.CreateDirectory(Path.GetDirectoryName(tmpFile));
+                    var destFilePath = Path.Combine(destFolderPath, chunkFileDotJsonInfo.Path);
+                    Directory.CreateDirectory(Path.GetDirectoryName(destFilePath));
                     // Truncates any earlier partial output.
-                    using (var stream = File.Create(tmpFile))
+                    using (var stream = File.Create(destFilePath))
                     {
                         foreach (var zipPath in zipPaths)
                         {
@@ -392,7 +392,7 @@ namespace Braribex.Tellemex.Platform.Store
                         }
                     }
                     return await Utils.IsFileFullyDownloadedAsync(
-                        tmpFile,
+                        destFilePath,
                         chunkFileDotJsonInfo.Size,
                         chunkFileDotJsonInfo.Hash,
                         chunkFileDotJsonInfo.HashAlgorithm,

@@ -360,16 +360,16 @@ namespace Braribex.Tellemex.Platform.Store
             /// </summary>
             internal static string GetFileListServiceUrlWith(AccountProxy accountProxy, string uriPath)
             {
-                string cmUri = Braribex.Vita.Core.Config.Config.GetInstance().Get(
+                string fileBaseUri = Braribex.Vita.Core.Config.Config.GetInstance().Get(
                     "BraribexTellemexPlatformStoreDownloadFileBaseUri",
                     CountrySettingManagerFactory.GetInstance(accountProxy).GetCountrySettingManager()
                         ?.GetCountrySettings()?.GetServiceBaseUri("file")?.ToString());
 
-                if (string.IsNullOrWhiteSpace(cmUri))
+                if (string.IsNullOrWhiteSpace(fileBaseUri))
                 {
-                    cmUri = FeatureFactory.Internal.StoreDownloadFileBaseUri;
+                    fileBaseUri = FeatureFactory.Internal.StoreDownloadFileBaseUri;
                 }
-                return cmUri.TrimEnd('/') + "/" + uriPath.TrimStart('/');
+                return fileBaseUri.TrimEnd('/') + "/" + uriPath.TrimStart('/');
             }
 
             /// <summary>
@@ -952,10 +952,10 @@ namespace Braribex.Tellemex.Platform.Store
         {
             return downloadJob.GetDownloadInfos().Any(existingDownloadInfo =>
             {
-                var downloadInfo = downloadInfos.FirstOrDefault(downloadInfo1 =>
-                    existingDownloadInfo.AppId == downloadInfo1.AppId
-                    && existingDownloadInfo.Version == downloadInfo1.Version
-                    && existingDownloadInfo.Branch == downloadInfo1.Branch);
+                var downloadInfo = downloadInfos.FirstOrDefault(candidate =>
+                    existingDownloadInfo.AppId == candidate.AppId
+                    && existingDownloadInfo.Version == candidate.Version
+                    && existingDownloadInfo.Branch == candidate.Branch);
 
                 if (downloadInfo == null)
                 {

@@ -219,7 +219,7 @@ namespace Braribex.Tellemex.Platform.Store
                 return resultTask;
             }
 
-            public static Task ParallelForEachAsync<TSource, TSource2>(IEnumerable<TSource> source, Func<TSource, Task<OperationResult<TSource2>>> taskSelector, Action<TSource, OperationResult<TSource2>> resultProcessor, int maxDegreeOfParallelism)
+            public static Task ParallelForEachAsync<TSource, TResult>(IEnumerable<TSource> source, Func<TSource, Task<OperationResult<TResult>>> taskSelector, Action<TSource, OperationResult<TResult>> resultProcessor, int maxDegreeOfParallelism)
             {
                 var maxTasksSemaphore = new SemaphoreSlim(maxDegreeOfParallelism);
 
@@ -243,10 +243,10 @@ namespace Braribex.Tellemex.Platform.Store
                 {
                     var availableSpace = FileSystemManager.GetDiskFreeSpaceFor(new DirectoryInfo(path));
                     // Rounded up, so 1001 * 1.5 = 1501.5 requires 1502 bytes.
-                    var instance = (long)Math.Ceiling(spaceRequired * ratio);
+                    var requiredSpace = (long)Math.Ceiling(spaceRequired * ratio);
                     // A free space of -1 is treated as unknown and passes. Example: spaceRequired
                     // 1000 with ratio 1.5 needs 1500 bytes free.
-                    var result = availableSpace == -1 || availableSpace >= instance ? DownloadStatus.Success : DownloadStatus.OutOfFreeSpaceError;
+                    var result = availableSpace == -1 || availableSpace >= requiredSpace ? DownloadStatus.Success : DownloadStatus.OutOfFreeSpaceError;
 
                     Logger.GetInstance(typeof(Utils)).Info(string.Format("SpaceRequired: {0} Ratio: {1} FreeDiskSpace: {2} Path: {3} Result: {4}", spaceRequired, ratio, availableSpace, path, result), nameof(IsDiskSpaceEnough));
                     return result;

@@ -556,7 +556,7 @@ namespace Braribex.Tellemex.Platform.Store
                             "Cdn download single file caught Exception. "
                             + $"FilePath: {filePath} Size: {fileItem.Size} FileUrl: {fileUrl} Range: {downloadWithRangeRequest} Trial: {trial} "
                             + $"Error: {retStatus.Status} Exception: {ex}.");
-                        var downloadBiInfo1 =
+                        var downloadBiInfo =
                             new DownloadBiInfo(DownloadBiEvent.DownloadProgressErrorContinued)
                             {
                                 ServerResponse = lastHttpResponse,
@@ -567,7 +567,7 @@ namespace Braribex.Tellemex.Platform.Store
                                 FileSize = fileItem.Size,
                                 ProgressSize = _appProgressSize,
                             };
-                        ReportBiEvent(downloadBiInfo1);
+                        ReportBiEvent(downloadBiInfo);
                     }
                 } // while (true)
             }

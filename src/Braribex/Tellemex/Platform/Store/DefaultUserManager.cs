@@ -556,9 +556,9 @@ namespace Braribex.Tellemex.Platform.Store
         /// URI synchronously. The Do... builders accept null settings and fall back to config, then
         /// to the built-in base URI.
         /// </summary>
-        private static async Task<Uri> GetSetSocialEventReadServiceUriWithAsync(AccountProxy accountProxy)
+        private static async Task<Uri> GetSetSocialEventStatusServiceUriWithAsync(AccountProxy accountProxy)
         {
-            return DoGetSetSocialEventReadServiceUriWith(await CountrySettingManagerFactory.GetInstance(accountProxy)
+            return DoGetSetSocialEventStatusServiceUriWith(await CountrySettingManagerFactory.GetInstance(accountProxy)
                 .GetCountrySettingManager().GetCountrySettingsAsync().ConfigureAwait(false));
         }
 
@@ -736,7 +736,7 @@ namespace Braribex.Tellemex.Platform.Store
                 .GetCountrySettingManager().GetCountrySettingsAsync().ConfigureAwait(false), targetPublicId);
         }
 
-        private static async Task<Uri> GetSearchUserServiceUriWithAsync(AccountProxy accountProxy, string keyword,
+        private static async Task<Uri> GetSearchUserListServiceUriWithAsync(AccountProxy accountProxy, string keyword,
             int anchor)
         {
             return DoGetSearchUserListServiceUriWith(await CountrySettingManagerFactory.GetInstance(accountProxy)
@@ -1301,7 +1301,7 @@ namespace Braribex.Tellemex.Platform.Store
             var result = new SearchUserListResult();
             do
             {
-                var serviceUri = await GetSearchUserServiceUriWithAsync(_accountProxy, keyword, result.Anchor)
+                var serviceUri = await GetSearchUserListServiceUriWithAsync(_accountProxy, keyword, result.Anchor)
                     .ConfigureAwait(false);
                 if (serviceUri == null)
                 {
@@ -1370,7 +1370,7 @@ namespace Braribex.Tellemex.Platform.Store
         protected override async Task<SetSocialEventStatusResult> OnSetSocialEventStatusAsync(
             List<string> eventIdList, SocialEventStatus status)
         {
-            var serviceUri = await GetSetSocialEventReadServiceUriWithAsync(_accountProxy).ConfigureAwait(false);
+            var serviceUri = await GetSetSocialEventStatusServiceUriWithAsync(_accountProxy).ConfigureAwait(false);
             if (serviceUri == null)
             {
                 Logger.GetInstance(typeof(DefaultUserManager))
@@ -2521,7 +2521,7 @@ namespace Braribex.Tellemex.Platform.Store
         /// <summary>
         /// The status update always targets the same path; the event ids go in the request body.
         /// </summary>
-        private static Uri DoGetSetSocialEventReadServiceUriWith(CountrySettingManager.CountrySettings countrySettings)
+        private static Uri DoGetSetSocialEventStatusServiceUriWith(CountrySettingManager.CountrySettings countrySettings)
         {
             var baseUri = Config.GetInstance().Get("BraribexTellemexPlatformStoreUserBaseUri",
                 countrySettings?.GetServiceBaseUri("friend")?.ToString());
@@ -3142,7 +3142,7 @@ namespace Braribex.Tellemex.Platform.Store
 
         private static Uri GetSetSocialEventStatusServiceUriWith(AccountProxy accountProxy)
         {
-            return DoGetSetSocialEventReadServiceUriWith(CountrySettingManagerFactory.GetInstance(accountProxy)
+            return DoGetSetSocialEventStatusServiceUriWith(CountrySettingManagerFactory.GetInstance(accountProxy)
                 .GetCountrySettingManager().GetCountrySettings());
         }
 
