@@ -126,7 +126,7 @@ namespace Braribex.Tellemex.Platform.Store
             }
 
             // If OnSetAccount throws, this same instance is returned after logging.
-            var result = this as ContentChannelManager;
+            var result = this;
             try
             {
                 result = OnSetAccount(account);
@@ -147,7 +147,7 @@ namespace Braribex.Tellemex.Platform.Store
                 return this;
             }
 
-            var result = this as ContentChannelManager;
+            var result = this;
             try
             {
                 result = OnSetAccount(accountId, accountToken);

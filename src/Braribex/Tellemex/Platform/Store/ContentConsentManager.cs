@@ -455,7 +455,7 @@ namespace Braribex.Tellemex.Platform.Store
             }
 
             // If OnSetAccount throws, this same instance is returned after logging.
-            var result = this as ContentConsentManager;
+            var result = this;
             try
             {
                 result = OnSetAccount(account);
@@ -475,7 +475,7 @@ namespace Braribex.Tellemex.Platform.Store
                 return this;
             }
 
-            var result = this as ContentConsentManager;
+            var result = this;
             try
             {
                 result = OnSetAccount(accountId, accountToken);

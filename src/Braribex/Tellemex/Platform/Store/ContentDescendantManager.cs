@@ -108,7 +108,7 @@ namespace Braribex.Tellemex.Platform.Store
                 return this;
             }
 
-            var result = this as ContentDescendantManager;
+            var result = this;
             try
             {
                 result = OnSetAccount(account);
@@ -128,7 +128,7 @@ namespace Braribex.Tellemex.Platform.Store
                 return this;
             }
 
-            var result = this as ContentDescendantManager;
+            var result = this;
             try
             {
                 result = OnSetAccount(accountId, accountToken);
