@@ -197,7 +197,7 @@ namespace Braribex.Tellemex.Platform.Store {
                 }
 
                 result.SubAppList = cachedSubAppList;
-                // NONE answers from the cache alone and makes no network request.
+                // UseCache answers from the cache alone and makes no network request.
                 if (syncType == SyncType.UseCache) {
                     return result;
                 }
