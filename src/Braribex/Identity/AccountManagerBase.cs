@@ -47,7 +47,7 @@ namespace Braribex.Identity
         protected abstract AuthenticatorClient getAuthenticator(Bundle bundle);
         protected abstract bool doesForceStartService { get; }
         protected abstract ServiceControllerStatus serviceStatus { get; }
-        protected abstract void waittingForServiceStatus(ServiceControllerStatus status, TimeSpan timeout);
+        protected abstract void waitForServiceStatus(ServiceControllerStatus status, TimeSpan timeout);
         protected abstract void startService();
 
         private event eventDelegate _onAccountEvent;
@@ -82,7 +82,7 @@ namespace Braribex.Identity
         /// </summary>
         private void onEventWatchTimer(object sender, System.Timers.ElapsedEventArgs e)
         {
-            Log.Info("Resubscribe waitting timeout.");
+            Log.Info("Resubscribe waiting timeout.");
             eventWatchTimer.Elapsed -= new System.Timers.ElapsedEventHandler(onEventWatchTimer);
             if (_onAccountEvent != null)
             {
@@ -1038,7 +1038,7 @@ namespace Braribex.Identity
                 {
                     case ServiceControllerStatus.StartPending:
                         Log.Info("BRARIBEX Account service is starting");
-                        waittingForServiceStatus(ServiceControllerStatus.Running, TimeSpan.FromMinutes(1));
+                        waitForServiceStatus(ServiceControllerStatus.Running, TimeSpan.FromMinutes(1));
                         recovered = true;
                         break;
                     case ServiceControllerStatus.StopPending:
@@ -1049,9 +1049,9 @@ namespace Braribex.Identity
                             // A stopping service can't be started until it has fully stopped, so
                             // the code waits for Stopped first. Each wait can take up to one
                             // minute.
-                            waittingForServiceStatus(ServiceControllerStatus.Stopped, TimeSpan.FromMinutes(1));
+                            waitForServiceStatus(ServiceControllerStatus.Stopped, TimeSpan.FromMinutes(1));
                             startService();
-                            waittingForServiceStatus(ServiceControllerStatus.Running, TimeSpan.FromMinutes(1));
+                            waitForServiceStatus(ServiceControllerStatus.Running, TimeSpan.FromMinutes(1));
                             recovered = true;
                         }
                         break;
@@ -1061,7 +1061,7 @@ namespace Braribex.Identity
                         {
                             Log.Info("BRARIBEX Account service is going to start");
                             startService();
-                            waittingForServiceStatus(ServiceControllerStatus.Running, TimeSpan.FromMinutes(1));
+                            waitForServiceStatus(ServiceControllerStatus.Running, TimeSpan.FromMinutes(1));
                             recovered = true;
                         }
                         break;
@@ -1196,7 +1196,7 @@ namespace Braribex.Identity
                 try
                 {
                     string keyname = @"Software\BRARIBEX\BRARIBEX Account\";
-                    env = Registry.GetStringValue(Registry.Hive.LocalMachine, keyname, "Environment", "prod").ToString()
+                    env = Registry.GetStringValue(Registry.Hive.LocalMachine, keyname, "Environment", "prod")
                         .ToLower();
                     Log.Info("environment: " + env);
                 }

@@ -70,7 +70,7 @@ namespace Braribex.Identity
 
         protected override ServiceControllerStatus serviceStatus { get { return serviceControl.Status; } }
 
-        protected override void waittingForServiceStatus(ServiceControllerStatus status, TimeSpan timeout)
+        protected override void waitForServiceStatus(ServiceControllerStatus status, TimeSpan timeout)
         {
             serviceControl.WaitForStatus(status, timeout);
         }

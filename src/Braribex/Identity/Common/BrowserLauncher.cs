@@ -245,19 +245,19 @@ namespace Braribex.Identity.Common {
         /// </summary>
         public static bool Launch(String url)
         {
-            List<Browser> executablePathList = null;
+            List<Browser> browsers = null;
 
             try
             {
-                executablePathList = GetInstalledBrowsers(IsApplyWhiteListRestriction());
+                browsers = GetInstalledBrowsers(IsApplyWhiteListRestriction());
             }
             catch (Exception ex)
             {
                 Log.Error("Failed to get installed browsers", ex);
-                executablePathList = new List<Browser>();
+                browsers = new List<Browser>();
             }
 
-            foreach (Browser browser in executablePathList)
+            foreach (Browser browser in browsers)
             {
                 if (browser.Launch(url))
                 {
@@ -420,13 +420,13 @@ namespace Braribex.Identity.Common {
             Dictionary<Scheme, string> schemeNames = GetSchemeNamesFromStartMenuInternet(hive, registeredKeyName);
 
             BrowserBrand brand = ResolveBrowserBrandFromSchemeNames(schemeNames);
-            Dictionary<Scheme, LauncherCommand> launcherCmands = GetLauncherCommandsFromRegistry(schemeNames);
+            Dictionary<Scheme, LauncherCommand> launcherCommands = GetLauncherCommandsFromRegistry(schemeNames);
 
             return new Browser {
                 Brand = brand,
                 Name = registeredKeyName,
                 SchemeNames = schemeNames,
-                LauncherCommands = launcherCmands
+                LauncherCommands = launcherCommands
             };
         }
 

@@ -150,14 +150,14 @@ namespace Braribex.Identity.Common
                 }
 
                 // Duplicate the shell token, so we can pass it to the CreateProcessWithTokenW API.
-                ProcessHelper.TokenRights dupliate_token_access = ProcessHelper.TokenRights.TOKEN_ASSIGN_PRIMARY |
+                ProcessHelper.TokenRights duplicate_token_access = ProcessHelper.TokenRights.TOKEN_ASSIGN_PRIMARY |
                                                     ProcessHelper.TokenRights.TOKEN_DUPLICATE |
                                                     ProcessHelper.TokenRights.TOKEN_QUERY |
                                                     ProcessHelper.TokenRights.TOKEN_ADJUST_DEFAULT |
                                                     ProcessHelper.TokenRights.TOKEN_ADJUST_SESSIONID;
                 // CreateProcessWithTokenW needs a primary token, so the impersonation token is
                 // duplicated as TokenPrimary with assign, query and adjust rights.
-                if (!Braribex.Identity.Common.Interop.Windows.DuplicateTokenEx(shell_token, (uint)dupliate_token_access,
+                if (!Braribex.Identity.Common.Interop.Windows.DuplicateTokenEx(shell_token, (uint)duplicate_token_access,
                         IntPtr.Zero, Braribex.Identity.Common.Interop.Windows.SecurityImpersonationLevel.SecurityImpersonation,
                         Braribex.Identity.Common.Interop.Windows.TokenTypes.TokenPrimary,
                         out token_dup))

@@ -474,8 +474,8 @@ namespace Braribex.Tellemex.Platform.Console
                         }
                     }
                     var serviceManagerFactory = ServiceManagerFactory.GetInstance(account);
-                    var apiLoader = serviceManagerFactory.GetServiceManager<AccountProfileManagerV2>();
-                    var publicAccountIdInfo = apiLoader?.GetPublicId();
+                    var profileManager = serviceManagerFactory.GetServiceManager<AccountProfileManagerV2>();
+                    var publicAccountIdInfo = profileManager?.GetPublicId();
                     var publicAccountIdString = publicAccountIdInfo?.PublicId;
                     // An account whose public id cannot be fetched is left out of this reply and
                     // tried again on the next request.
@@ -530,8 +530,8 @@ namespace Braribex.Tellemex.Platform.Console
                         continue;
                     }
                     var serviceManagerFactory = ServiceManagerFactory.GetInstance(account);
-                    var apiLoader = serviceManagerFactory.GetServiceManager<AccountProfileManagerV2>();
-                    var publicAccountIdInfo = apiLoader?.GetPublicId();
+                    var profileManager = serviceManagerFactory.GetServiceManager<AccountProfileManagerV2>();
+                    var publicAccountIdInfo = profileManager?.GetPublicId();
                     var publicAccountIdString = publicAccountIdInfo?.PublicId;
                     if (!string.IsNullOrWhiteSpace(publicAccountIdString) &&
                         publicAccountIdString.Equals(publicAccountIdParsed))

@@ -171,10 +171,10 @@ namespace Braribex.Tellemex.Platform.Identity
 
             protected override async Task<AccountMetadata> OnGetAccountMetadataAsync()
             {
-                var lastAccountMetadataTimestampInMilli =
+                var cachedEntry =
                     await GetAccountMetadataPairFromPreferencesAsync(_accountProxy).ConfigureAwait(false);
-                var ts = lastAccountMetadataTimestampInMilli.Key;
-                var lastAccountMetadata = lastAccountMetadataTimestampInMilli.Value;
+                var ts = cachedEntry.Key;
+                var lastAccountMetadata = cachedEntry.Value;
                 // A timestamp of 0 or less counts as no cache, so the service is queried before
                 // returning and the result is returned even when it is null.
                 if (ts <= 0 || lastAccountMetadata == null)
@@ -458,9 +458,9 @@ namespace Braribex.Tellemex.Platform.Identity
 
             protected override AccountMetadata OnGetAccountMetadata()
             {
-                var lastAccountMetadataTimestampInMilli = GetAccountMetadataPairFromPreferences(_accountProxy);
-                var ts = lastAccountMetadataTimestampInMilli.Key;
-                var lastAccountMetadata = lastAccountMetadataTimestampInMilli.Value;
+                var cachedEntry = GetAccountMetadataPairFromPreferences(_accountProxy);
+                var ts = cachedEntry.Key;
+                var lastAccountMetadata = cachedEntry.Value;
                 // Same cache rules as OnGetAccountMetadataAsync, using the blocking calls.
                 if (ts <= 0 || lastAccountMetadata == null)
                 {

@@ -394,32 +394,33 @@ namespace Braribex.Tellemex.Platform.Identity
 
             private static int GetAccountProfileConnectionRetryCount()
             {
-                var spec = FeatureFactory.Internal.IdentityAccountProfileConnectionRetryCount;
+                var defaultValue = FeatureFactory.Internal.IdentityAccountProfileConnectionRetryCount;
 
-                var maxValue = Config.GetInstance().GetInt("BraribexTellemexPlatformIdentityAccountProfileConnectionRetryCount", spec);
-                // A config override is accepted only within 0 to spec × 10; anything else reverts
-                // to spec. With spec 3, values 0 to 30 are kept, and 0 means a single attempt.
-                if (maxValue < 0 || maxValue > spec * 10)
+                var configuredValue = Config.GetInstance().GetInt("BraribexTellemexPlatformIdentityAccountProfileConnectionRetryCount", defaultValue);
+                // A config override is accepted only within 0 to the default × 10; anything else
+                // reverts to the default. With a default of 3, values 0 to 30 are kept, and 0 means
+                // a single attempt.
+                if (configuredValue < 0 || configuredValue > defaultValue * 10)
                 {
-                    maxValue = spec;
+                    configuredValue = defaultValue;
                 }
 
-                return maxValue;
+                return configuredValue;
             }
 
             private static int GetAccountProfileConnectionRetryIntervalInSec()
             {
-                var spec = FeatureFactory.Internal.IdentityAccountProfileConnectionRetryIntervalInSec;
+                var defaultValue = FeatureFactory.Internal.IdentityAccountProfileConnectionRetryIntervalInSec;
 
-                var maxValue = Config.GetInstance().GetInt("BraribexTellemexPlatformIdentityAccountProfileConnectionRetryIntervalInSec", spec);
-                // Interval overrides are accepted only within 0 to spec × 1000 seconds. With spec
-                // 2, up to 2000 seconds is kept, and 0 retries without waiting.
-                if (maxValue < 0 || maxValue > spec * 1000)
+                var configuredValue = Config.GetInstance().GetInt("BraribexTellemexPlatformIdentityAccountProfileConnectionRetryIntervalInSec", defaultValue);
+                // Interval overrides are accepted only within 0 to the default × 1000 seconds. With
+                // a default of 2, up to 2000 seconds is kept, and 0 retries without waiting.
+                if (configuredValue < 0 || configuredValue > defaultValue * 1000)
                 {
-                    maxValue = spec;
+                    configuredValue = defaultValue;
                 }
 
-                return maxValue;
+                return configuredValue;
             }
 
             /// <summary>

@@ -1446,10 +1446,8 @@ namespace Braribex.Tellemex.Platform.Identity
         /// <returns>AccountProfileManagerV2.ProviderType.</returns>
         private static ProviderType ParseAccountProfilePictureProviderFromLocalCache(JsonObject jsonObject)
         {
-            // Reads the account provider constant from the nested picture object. Because both
-            // constants hold "ap", this finds the picture provider the setter wrote; changing
-            // either constant alone breaks the match.
-            var data = jsonObject?.ParseString(LocalCacheJsonKeyAccountProfileAccountProvider);
+            // Reads the picture provider the setter wrote into the nested picture object.
+            var data = jsonObject?.ParseString(LocalCacheJsonKeyAccountProfileProfilePictureProvider);
             if (string.IsNullOrWhiteSpace(data))
             {
                 return ProviderType.Unknown;

@@ -45,9 +45,9 @@ namespace Braribex.Tellemex.Platform.Orbit
                 return true;
             }
 
-            private bool DoCommitData(string result)
+            private bool DoCommitData(string data)
             {
-                var resultObject = JsonFactory.GetInstance().GetJsonObject(result);
+                var resultObject = JsonFactory.GetInstance().GetJsonObject(data);
 
                 // A missing session_id passes null to GetEvent.
                 var eventWithSession = EventFactory.GetInstance("com.braribex.tellemex.sdk").GetEvent(resultObject?.ParseString("session_id"));

@@ -278,13 +278,13 @@ namespace Braribex.Tellemex.Platform.Util
 
             #region Net Service Fields
 
-            private const string DefaultNetGetIpUri = "https://catalog.vrplatform.example/api/whoami/v1/ip";
+            private const string DefaultNetGeoIpUri = "https://catalog.vrplatform.example/api/whoami/v1/ip";
 
             private const string DefaultNetGeoLocationUri = "https://catalog.vrplatform.example/api/whichcountry/v1/headeronly";
 
             private const string DefaultNetNetworkTimeUri = "http://catalog.vrplatform.example/api/whattime/v1/json";
 
-            private static string _netGeoIpUri = DefaultNetGetIpUri;
+            private static string _netGeoIpUri = DefaultNetGeoIpUri;
 
             private static string _netGeoLocationUri = DefaultNetGeoLocationUri;
 
@@ -731,21 +731,21 @@ namespace Braribex.Tellemex.Platform.Util
 
             private const int DefaultStoreDownloadPerFileDecompressSleepIntervalMs = 10;
 
-            private static int _defaultStoreDownloadSource = DefaultStoreDownloadSource;
+            private static int _storeDownloadSource = DefaultStoreDownloadSource;
 
-            private static int _defaultStoreDownloadUnzipParallelCount = DefaultStoreDownloadUnzipParallelCount;
+            private static int _storeDownloadUnzipParallelCount = DefaultStoreDownloadUnzipParallelCount;
 
-            private static int _defaultStoreDownloadMergeParallelCount = DefaultStoreDownloadMergeParallelCount;
+            private static int _storeDownloadMergeParallelCount = DefaultStoreDownloadMergeParallelCount;
 
-            private static int _defaultStoreDownloadHashCheckParallelCount = DefaultStoreDownloadHashCheckParallelCount;
+            private static int _storeDownloadHashCheckParallelCount = DefaultStoreDownloadHashCheckParallelCount;
 
-            private static int _defaultStoreDownloadPerBufferDownloadedSleepIntervalMs = DefaultStoreDownloadPerBufferDownloadedSleepIntervalMs;
+            private static int _storeDownloadPerBufferDownloadedSleepIntervalMs = DefaultStoreDownloadPerBufferDownloadedSleepIntervalMs;
 
-            private static int _defaultStoreDownloadPerFileHashCheckSleepIntervalMs = DefaultStoreDownloadPerFileHashCheckSleepIntervalMs;
+            private static int _storeDownloadPerFileHashCheckSleepIntervalMs = DefaultStoreDownloadPerFileHashCheckSleepIntervalMs;
 
-            private static int _defaultStoreDownloadPerBufferDecompressSleepIntervalMs = DefaultStoreDownloadPerBufferDecompressSleepIntervalMs;
+            private static int _storeDownloadPerBufferDecompressSleepIntervalMs = DefaultStoreDownloadPerBufferDecompressSleepIntervalMs;
 
-            private static int _defaultStoreDownloadPerFileDecompressSleepIntervalMs = DefaultStoreDownloadPerFileDecompressSleepIntervalMs;
+            private static int _storeDownloadPerFileDecompressSleepIntervalMs = DefaultStoreDownloadPerFileDecompressSleepIntervalMs;
             #endregion
 
             #region Store Installs Service Fields
@@ -1061,7 +1061,7 @@ namespace Braribex.Tellemex.Platform.Util
 
             private const int DefaultStoreUserConnectionRetryCount = 2;
 
-            private const int DefaultStoreUserconnectionRetryIntervalInSec = 2;
+            private const int DefaultStoreUserConnectionRetryIntervalInSec = 2;
 
             /// <summary>
             /// Default page size 50, which is also the upper limit the setter enforces.
@@ -1072,17 +1072,17 @@ namespace Braribex.Tellemex.Platform.Util
 
             private const int DefaultStoreUserGetSocialEventListPageSize = 50;
 
-            private static string _socialFriendBaseUri = DefaultStoreUserBaseUri;
+            private static string _storeUserBaseUri = DefaultStoreUserBaseUri;
 
-            private static int _defaultStoreUserConnectionRetryCount = DefaultStoreUserConnectionRetryCount;
+            private static int _storeUserConnectionRetryCount = DefaultStoreUserConnectionRetryCount;
 
-            private static int _defaultStoreUserConnectionRetryIntervalInSec = DefaultStoreUserconnectionRetryIntervalInSec;
+            private static int _storeUserConnectionRetryIntervalInSec = DefaultStoreUserConnectionRetryIntervalInSec;
 
-            private static int _defaultStoreUserSearchUserListPageSize = DefaultStoreUserSearchUserListPageSize;
+            private static int _storeUserSearchUserListPageSize = DefaultStoreUserSearchUserListPageSize;
 
-            private static int _defaultStoreUserGetFriendListPageSize = DefaultStoreUserGetFriendListPageSize;
+            private static int _storeUserGetFriendListPageSize = DefaultStoreUserGetFriendListPageSize;
 
-            private static int _defaultStoreUserGetSocialEventListPageSize = DefaultStoreUserGetSocialEventListPageSize;
+            private static int _storeUserGetSocialEventListPageSize = DefaultStoreUserGetSocialEventListPageSize;
             #endregion
 
             #region Store Tellemex VR Service Fields
@@ -1508,9 +1508,8 @@ namespace Braribex.Tellemex.Platform.Util
                 }
                 set
                 {
-                    // Blank resets to DefaultNetGetIpUri, which is the default behind this
-                    // property despite the differing name.
-                    _netGeoIpUri = DefaultNetGetIpUri;
+                    // Blank resets to DefaultNetGeoIpUri.
+                    _netGeoIpUri = DefaultNetGeoIpUri;
                     if (!string.IsNullOrWhiteSpace(value))
                     {
                         _netGeoIpUri = value;
@@ -3199,18 +3198,16 @@ namespace Braribex.Tellemex.Platform.Util
 
             public static string StoreUserBaseUri
             {
-                // The backing field is _socialFriendBaseUri, which is also initialised from
-                // DefaultStoreUserBaseUri.
                 get
                 {
-                    return _socialFriendBaseUri;
+                    return _storeUserBaseUri;
                 }
                 set
                 {
-                    _socialFriendBaseUri = DefaultStoreUserBaseUri;
+                    _storeUserBaseUri = DefaultStoreUserBaseUri;
                     if (!string.IsNullOrWhiteSpace(value))
                     {
-                        _socialFriendBaseUri = value;
+                        _storeUserBaseUri = value;
                     }
                 }
             }
@@ -3219,13 +3216,13 @@ namespace Braribex.Tellemex.Platform.Util
             {
                 get
                 {
-                    return _defaultStoreUserConnectionRetryCount;
+                    return _storeUserConnectionRetryCount;
                 }
                 set
                 {
                     if (value >= 0)
                     {
-                        _defaultStoreUserConnectionRetryCount = value;
+                        _storeUserConnectionRetryCount = value;
                     }
                 }
             }
@@ -3234,13 +3231,13 @@ namespace Braribex.Tellemex.Platform.Util
             {
                 get
                 {
-                    return _defaultStoreUserConnectionRetryIntervalInSec;
+                    return _storeUserConnectionRetryIntervalInSec;
                 }
                 set
                 {
                     if (value >= 0)
                     {
-                        _defaultStoreUserConnectionRetryIntervalInSec = value;
+                        _storeUserConnectionRetryIntervalInSec = value;
                     }
                 }
             }
@@ -3249,7 +3246,7 @@ namespace Braribex.Tellemex.Platform.Util
             {
                 get
                 {
-                    return _defaultStoreUserSearchUserListPageSize;
+                    return _storeUserSearchUserListPageSize;
                 }
                 set
                 {
@@ -3258,7 +3255,7 @@ namespace Braribex.Tellemex.Platform.Util
                     // sizes below use the same range.
                     if (value > 0 && value <= 50)
                     {
-                        _defaultStoreUserSearchUserListPageSize = value;
+                        _storeUserSearchUserListPageSize = value;
                     }
                 }
             }
@@ -3267,13 +3264,13 @@ namespace Braribex.Tellemex.Platform.Util
             {
                 get
                 {
-                    return _defaultStoreUserGetFriendListPageSize;
+                    return _storeUserGetFriendListPageSize;
                 }
                 set
                 {
                     if (value > 0 && value <= 50)
                     {
-                        _defaultStoreUserGetFriendListPageSize = value;
+                        _storeUserGetFriendListPageSize = value;
                     }
                 }
             }
@@ -3282,13 +3279,13 @@ namespace Braribex.Tellemex.Platform.Util
             {
                 get
                 {
-                    return _defaultStoreUserGetSocialEventListPageSize;
+                    return _storeUserGetSocialEventListPageSize;
                 }
                 set
                 {
                     if (value > 0 && value <= 50)
                     {
-                        _defaultStoreUserGetSocialEventListPageSize = value;
+                        _storeUserGetSocialEventListPageSize = value;
                     }
                 }
             }
@@ -3632,15 +3629,15 @@ namespace Braribex.Tellemex.Platform.Util
             {
                 get
                 {
-                    return _defaultStoreDownloadSource;
+                    return _storeDownloadSource;
                 }
                 set
                 {
                     // Zero is the default and is accepted; only a negative value resets to 0.
-                    _defaultStoreDownloadSource = DefaultStoreDownloadSource;
+                    _storeDownloadSource = DefaultStoreDownloadSource;
                     if (value >= 0)
                     {
-                        _defaultStoreDownloadSource = value;
+                        _storeDownloadSource = value;
                     }
                 }
             }
@@ -3649,16 +3646,16 @@ namespace Braribex.Tellemex.Platform.Util
             {
                 get
                 {
-                    return _defaultStoreDownloadUnzipParallelCount;
+                    return _storeDownloadUnzipParallelCount;
                 }
                 set
                 {
                     // Accepted only within [1, 8]; anything else resets to 1 rather than keeping
                     // the previous count. The merge and hash-check counts use the same range.
-                    _defaultStoreDownloadUnzipParallelCount = DefaultStoreDownloadUnzipParallelCount;
+                    _storeDownloadUnzipParallelCount = DefaultStoreDownloadUnzipParallelCount;
                     if (value > 0 && value <= 8)
                     {
-                        _defaultStoreDownloadUnzipParallelCount = value;
+                        _storeDownloadUnzipParallelCount = value;
                     }
                 }
             }
@@ -3667,14 +3664,14 @@ namespace Braribex.Tellemex.Platform.Util
             {
                 get
                 {
-                    return _defaultStoreDownloadMergeParallelCount;
+                    return _storeDownloadMergeParallelCount;
                 }
                 set
                 {
-                    _defaultStoreDownloadMergeParallelCount = DefaultStoreDownloadMergeParallelCount;
+                    _storeDownloadMergeParallelCount = DefaultStoreDownloadMergeParallelCount;
                     if (value > 0 && value <= 8)
                     {
-                        _defaultStoreDownloadMergeParallelCount = value;
+                        _storeDownloadMergeParallelCount = value;
                     }
                 }
             }
@@ -3683,16 +3680,16 @@ namespace Braribex.Tellemex.Platform.Util
             {
                 get
                 {
-                    return _defaultStoreDownloadPerBufferDownloadedSleepIntervalMs;
+                    return _storeDownloadPerBufferDownloadedSleepIntervalMs;
                 }
                 set
                 {
                     // Zero is accepted; a negative value resets to 10. The other three sleep
                     // intervals follow the same rule.
-                    _defaultStoreDownloadPerBufferDownloadedSleepIntervalMs = DefaultStoreDownloadPerBufferDownloadedSleepIntervalMs;
+                    _storeDownloadPerBufferDownloadedSleepIntervalMs = DefaultStoreDownloadPerBufferDownloadedSleepIntervalMs;
                     if (value >= 0)
                     {
-                        _defaultStoreDownloadPerBufferDownloadedSleepIntervalMs = value;
+                        _storeDownloadPerBufferDownloadedSleepIntervalMs = value;
                     }
                 }
             }
@@ -3701,14 +3698,14 @@ namespace Braribex.Tellemex.Platform.Util
             {
                 get
                 {
-                    return _defaultStoreDownloadPerFileHashCheckSleepIntervalMs;
+                    return _storeDownloadPerFileHashCheckSleepIntervalMs;
                 }
                 set
                 {
-                    _defaultStoreDownloadPerFileHashCheckSleepIntervalMs = DefaultStoreDownloadPerFileHashCheckSleepIntervalMs;
+                    _storeDownloadPerFileHashCheckSleepIntervalMs = DefaultStoreDownloadPerFileHashCheckSleepIntervalMs;
                     if (value >= 0)
                     {
-                        _defaultStoreDownloadPerFileHashCheckSleepIntervalMs = value;
+                        _storeDownloadPerFileHashCheckSleepIntervalMs = value;
                     }
                 }
             }
@@ -3717,14 +3714,14 @@ namespace Braribex.Tellemex.Platform.Util
             {
                 get
                 {
-                    return _defaultStoreDownloadPerBufferDecompressSleepIntervalMs;
+                    return _storeDownloadPerBufferDecompressSleepIntervalMs;
                 }
                 set
                 {
-                    _defaultStoreDownloadPerBufferDecompressSleepIntervalMs = DefaultStoreDownloadPerBufferDecompressSleepIntervalMs;
+                    _storeDownloadPerBufferDecompressSleepIntervalMs = DefaultStoreDownloadPerBufferDecompressSleepIntervalMs;
                     if (value >= 0)
                     {
-                        _defaultStoreDownloadPerBufferDecompressSleepIntervalMs = value;
+                        _storeDownloadPerBufferDecompressSleepIntervalMs = value;
                     }
                 }
             }
@@ -3733,14 +3730,14 @@ namespace Braribex.Tellemex.Platform.Util
             {
                 get
                 {
-                    return _defaultStoreDownloadPerFileDecompressSleepIntervalMs;
+                    return _storeDownloadPerFileDecompressSleepIntervalMs;
                 }
                 set
                 {
-                    _defaultStoreDownloadPerFileDecompressSleepIntervalMs = DefaultStoreDownloadPerFileDecompressSleepIntervalMs;
+                    _storeDownloadPerFileDecompressSleepIntervalMs = DefaultStoreDownloadPerFileDecompressSleepIntervalMs;
                     if (value >= 0)
                     {
-                        _defaultStoreDownloadPerFileDecompressSleepIntervalMs = value;
+                        _storeDownloadPerFileDecompressSleepIntervalMs = value;
                     }
                 }
             }
@@ -3749,14 +3746,14 @@ namespace Braribex.Tellemex.Platform.Util
             {
                 get
                 {
-                    return _defaultStoreDownloadHashCheckParallelCount;
+                    return _storeDownloadHashCheckParallelCount;
                 }
                 set
                 {
-                    _defaultStoreDownloadHashCheckParallelCount = DefaultStoreDownloadHashCheckParallelCount;
+                    _storeDownloadHashCheckParallelCount = DefaultStoreDownloadHashCheckParallelCount;
                     if (value > 0 && value <= 8)
                     {
-                        _defaultStoreDownloadHashCheckParallelCount = value;
+                        _storeDownloadHashCheckParallelCount = value;
                     }
                 }
             }

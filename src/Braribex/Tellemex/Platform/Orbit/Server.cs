@@ -23,7 +23,7 @@ namespace Braribex.Tellemex.Platform.Orbit
 
             int _;
             byte[] request;
-            var result = transfer.ReceiveData(out request, out _);
+            transfer.ReceiveData(out request, out _);
 
             return request;
         }
@@ -38,7 +38,7 @@ namespace Braribex.Tellemex.Platform.Orbit
 
             int _;
             byte[] request;
-            var result = transfer.ReceiveData(out request, out _);
+            transfer.ReceiveData(out request, out _);
 
             if (request == null)
             {
@@ -94,7 +94,7 @@ namespace Braribex.Tellemex.Platform.Orbit
             }
 
             int _;
-            var result = transfer.SendData(response, out _);
+            transfer.SendData(response, out _);
         }
 
         public static void SendResponseTo(ITransfer transfer, string response)
@@ -106,7 +106,7 @@ namespace Braribex.Tellemex.Platform.Orbit
             }
 
             int _;
-            var result = transfer.SendData(Encoding.UTF8.GetBytes(response), out _);
+            transfer.SendData(Encoding.UTF8.GetBytes(response), out _);
         }
 
         public class Handle : IDisposable
@@ -383,13 +383,13 @@ namespace Braribex.Tellemex.Platform.Orbit
             {
                 byte[] requestBuffer = null;
 
-                int sent;
+                int headerReceived;
                 var internalBuf = new byte[4];
 
-                NativeReceiveData(ref internalBuf, out sent);
+                NativeReceiveData(ref internalBuf, out headerReceived);
 
                 int sideLen = 0;
-                if (sent > 0)
+                if (headerReceived > 0)
                     sideLen = BitConverter.ToInt32(internalBuf, 0);
                 Int32 sideReceived = -1;
                 int result = 0;
@@ -520,9 +520,7 @@ namespace Braribex.Tellemex.Platform.Orbit
                     MessageProxySetHostId(IntPtr.Zero, 0);
                     return;
                 }
-                var hostIdSafe = hostId;
-
-                var bytes = Encoding.UTF8.GetBytes(hostIdSafe);
+                var bytes = Encoding.UTF8.GetBytes(hostId);
                 var handle = GCHandle.Alloc(bytes, GCHandleType.Pinned);
                 MessageProxySetHostId(handle.AddrOfPinnedObject(), bytes.Length);
                 handle.Free();
