@@ -7,12 +7,12 @@ namespace Braribex.Tellemex.Platform.Console
     {
         protected override OperationResult OnStart(RemoteControlConfig remoteControlConfig)
         {
-            return (OperationResult) RemoteControlStatus.Success;
+            return RemoteControlStatus.Success;
         }
 
         protected override OperationResult OnStop()
         {
-            return (OperationResult) RemoteControlStatus.Success;
+            return RemoteControlStatus.Success;
         }
     }
 }

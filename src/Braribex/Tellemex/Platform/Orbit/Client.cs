@@ -688,8 +688,7 @@ namespace Braribex.Tellemex.Platform.Orbit
                     return;
                 }
 
-                var stringValue = hostId;
-                var bytes = Encoding.UTF8.GetBytes(stringValue);
+                var bytes = Encoding.UTF8.GetBytes(hostId);
                 // The buffer is pinned so the garbage collector cannot move it while native code
                 // reads it. It is freed as soon as the call returns, so the pointer is only good
                 // during the call.

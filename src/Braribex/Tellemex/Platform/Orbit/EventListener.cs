@@ -11,7 +11,7 @@ namespace Braribex.Tellemex.Platform.Orbit
         /// <summary>
         ///     Orbit message ID list.
         /// </summary>
-        public static readonly int[] MessageIds = { 9034 };
+        public static readonly int[] MessageIds = { (int)MessageId.CommitData };
 
         public IEnumerable<int> GetMessageIDs()
         {

@@ -26,11 +26,10 @@ namespace Braribex.Tellemex.Platform.Runtime
 
             // WITHIN 5 makes WMI poll every 5 seconds, so a start or stop can be reported up to 5
             // seconds late.
-            var query = $"SELECT * FROM {WmiInstanceEvents[eventType]}" +
+            return $"SELECT * FROM {WmiInstanceEvents[eventType]}" +
                         " WITHIN 5" +
                         " WHERE TargetInstance ISA 'Win32_Process'" +
                         condition;
-            return query;
         }
     }
 }
