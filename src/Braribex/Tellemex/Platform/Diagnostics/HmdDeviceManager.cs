@@ -173,7 +173,7 @@ namespace Braribex.Tellemex.Platform.Diagnostics
 
             using (var usbKey = Microsoft.Win32.RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default))
             {
-                string subUsbDeviceIdKeyPath = @"SYSTEM\CurrentControlSet\Enum\USB\VID_045E&PID_0659&MI_02";
+                string subUsbDeviceIdKeyPath = SystemUsbKeyPath + "\\" + WmrDeviceIdHid;
                 string containerId = string.Empty;
                 using (var deviceIdKeyHid = usbKey.OpenSubKey(subUsbDeviceIdKeyPath, RegistryKeyPermissionCheck.ReadSubTree))
                 {
@@ -192,14 +192,14 @@ namespace Braribex.Tellemex.Platform.Diagnostics
                             continue;
                         }
 
-                        using (var instanceIdKeyhid = deviceIdKeyHid.OpenSubKey(keyName))
+                        using (var instanceIdKeyHid = deviceIdKeyHid.OpenSubKey(keyName))
                         {
-                            if (instanceIdKeyhid == null)
+                            if (instanceIdKeyHid == null)
                             {
                                 continue;
                             }
 
-                            var parentIdPrefix = instanceIdKeyhid.GetValue(ValueNameParentIdPrefix) as string;
+                            var parentIdPrefix = instanceIdKeyHid.GetValue(ValueNameParentIdPrefix) as string;
                             if (string.IsNullOrWhiteSpace(parentIdPrefix))
                             {
                                 continue;
@@ -210,7 +210,7 @@ namespace Braribex.Tellemex.Platform.Diagnostics
                                 continue;
                             }
 
-                            containerId = instanceIdKeyhid.GetValue(ValueNameContainerId) as string;
+                            containerId = instanceIdKeyHid.GetValue(ValueNameContainerId) as string;
                         }
                     }
                 }
@@ -225,7 +225,7 @@ namespace Braribex.Tellemex.Platform.Diagnostics
                     return new KeyValuePair<string, string>(string.Empty, string.Empty);
                 }
                 
-                subUsbDeviceIdKeyPath = @"SYSTEM\CurrentControlSet\Enum\USB\VID_045E&PID_0659&MI_04";
+                subUsbDeviceIdKeyPath = SystemUsbKeyPath + "\\" + WmrDeviceIdUsb;
                 using (var deviceIdKeyUsb = usbKey.OpenSubKey(subUsbDeviceIdKeyPath, RegistryKeyPermissionCheck.ReadSubTree))
                 {
                     if (deviceIdKeyUsb == null)

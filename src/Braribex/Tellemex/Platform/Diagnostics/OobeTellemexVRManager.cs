@@ -353,7 +353,7 @@ namespace Braribex.Tellemex.Platform.Diagnostics
                 {
                     fileName = fileName.Substring(0, fileName.Length - ".exe".Length);
                 }
-                var flag = true;
+                var isAllKilled = true;
                 Process[] processesByName = Process.GetProcessesByName(fileName);
                 foreach (var process in processesByName)
                 {
@@ -369,7 +369,7 @@ namespace Braribex.Tellemex.Platform.Diagnostics
                     {
                         // A failure on one process marks the result false, but the remaining
                         // processes are still handled.
-                        flag = false;
+                        isAllKilled = false;
                         Logger.GetInstance(typeof(Windows)).Error("Can not kill TellemexVR process: " + ex.Message, "KillRuntimeInPlatform");
                     }
                     finally
@@ -377,7 +377,7 @@ namespace Braribex.Tellemex.Platform.Diagnostics
                         process.Dispose();
                     }
                 }
-                return flag;
+                return isAllKilled;
             }
 
             private static bool RequestPreviewViaIpc(string appId)

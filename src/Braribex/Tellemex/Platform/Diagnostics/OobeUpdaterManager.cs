@@ -367,23 +367,23 @@ namespace Braribex.Tellemex.Platform.Diagnostics
             {
                 // Read through the helper without a registry view, unlike the AutoRegister reads,
                 // which walk both views.
-                var outdatedOobeUpdaterPath = Registry.GetStringValue(Registry.Hive.LocalMachine, RegistryKeyUpdater, "AppPath");
-                if (string.IsNullOrWhiteSpace(outdatedOobeUpdaterPath))
+                var appPath = Registry.GetStringValue(Registry.Hive.LocalMachine, RegistryKeyUpdater, "AppPath");
+                if (string.IsNullOrWhiteSpace(appPath))
                 {
                     return null;
                 }
 
                 // Remove " symbol at the start and end
-                if (outdatedOobeUpdaterPath.StartsWith("\"") && outdatedOobeUpdaterPath.EndsWith("\""))
+                if (appPath.StartsWith("\"") && appPath.EndsWith("\""))
                 {
-                    outdatedOobeUpdaterPath = outdatedOobeUpdaterPath.Substring(1, outdatedOobeUpdaterPath.Length - 2);
+                    appPath = appPath.Substring(1, appPath.Length - 2);
                 }
 
                 // DirectoryInfo throws on a malformed path. The failure is logged with the path
                 // string and treated as not installed.
                 try
                 {
-                    var fetchedRuntimePath = new DirectoryInfo(outdatedOobeUpdaterPath);
+                    var fetchedRuntimePath = new DirectoryInfo(appPath);
                     if (fetchedRuntimePath.Exists)
                     {
                         return fetchedRuntimePath;
@@ -391,7 +391,7 @@ namespace Braribex.Tellemex.Platform.Diagnostics
                 }
                 catch (global::System.Exception)
                 {
-                    Logger.GetInstance(typeof(Windows)).Error("Can not get runtime path. original path string: " + outdatedOobeUpdaterPath, "GetRuntimePath");
+                    Logger.GetInstance(typeof(Windows)).Error("Can not get runtime path. original path string: " + appPath, "GetRuntimePath");
                 }
 
                 return null;

@@ -141,18 +141,18 @@ namespace Braribex.Tellemex.Platform.Diagnostics
         {
             private static FileInfo GetRuntimeExecutablePath()
             {
-                var outdatedOobeVivePairExecutablePath = Registry.GetStringValue(Registry.Hive.LocalMachine, @"SOFTWARE\BraribexVive\VivePair", "LaunchPath");
-                if (string.IsNullOrWhiteSpace(outdatedOobeVivePairExecutablePath))
+                var launchPath = Registry.GetStringValue(Registry.Hive.LocalMachine, @"SOFTWARE\BraribexVive\VivePair", "LaunchPath");
+                if (string.IsNullOrWhiteSpace(launchPath))
                 {
                     return null;
                 }
 
-                if (!File.Exists(outdatedOobeVivePairExecutablePath))
+                if (!File.Exists(launchPath))
                 {
                     return null;
                 }
 
-                var fetchedRuntimeExecutableFile = new FileInfo(outdatedOobeVivePairExecutablePath);
+                var fetchedRuntimeExecutableFile = new FileInfo(launchPath);
 
                 return fetchedRuntimeExecutableFile;
             }
@@ -191,21 +191,21 @@ namespace Braribex.Tellemex.Platform.Diagnostics
 
             private static DirectoryInfo GetRuntimePath()
             {
-                var outdatedOobeVivePairPath = Registry.GetStringValue(Registry.Hive.LocalMachine, @"SOFTWARE\BraribexVive\VivePair", "AppPath");
-                if (string.IsNullOrWhiteSpace(outdatedOobeVivePairPath))
+                var appPath = Registry.GetStringValue(Registry.Hive.LocalMachine, @"SOFTWARE\BraribexVive\VivePair", "AppPath");
+                if (string.IsNullOrWhiteSpace(appPath))
                 {
                     return null;
                 }
 
                 // AppPath value contains " symbol at the start and end
-                if (outdatedOobeVivePairPath.StartsWith("\"") && outdatedOobeVivePairPath.EndsWith("\""))
+                if (appPath.StartsWith("\"") && appPath.EndsWith("\""))
                 {
-                    outdatedOobeVivePairPath = outdatedOobeVivePairPath.Substring(1, outdatedOobeVivePairPath.Length - 2);
+                    appPath = appPath.Substring(1, appPath.Length - 2);
                 }
 
                 try
                 {
-                    var fetchedRuntimePath = new DirectoryInfo(outdatedOobeVivePairPath);
+                    var fetchedRuntimePath = new DirectoryInfo(appPath);
                     if (fetchedRuntimePath.Exists)
                     {
                         return fetchedRuntimePath;
@@ -213,7 +213,7 @@ namespace Braribex.Tellemex.Platform.Diagnostics
                 }
                 catch (global::System.Exception)
                 {
-                    Logger.GetInstance(typeof(Windows)).Error("Can not get runtime path. original path string: " + outdatedOobeVivePairPath, "GetRuntimePath");
+                    Logger.GetInstance(typeof(Windows)).Error("Can not get runtime path. original path string: " + appPath, "GetRuntimePath");
                 }
 
                 return null;

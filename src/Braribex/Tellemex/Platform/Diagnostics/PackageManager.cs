@@ -50,20 +50,20 @@ namespace Braribex.Tellemex.Platform.Diagnostics
             {
                 return false;
             }
-            using (var registryKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view))
+            using (var baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view))
             {
                 {
-                    using (var registryKey2 = registryKey.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall", RegistryKeyPermissionCheck.ReadSubTree))
+                    using (var uninstallKey = baseKey.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall", RegistryKeyPermissionCheck.ReadSubTree))
                     {
-                        if (registryKey2 == null)
+                        if (uninstallKey == null)
                         {
                             return false;
                         }
                         // Subkey names are opaque ids; only their DisplayName is compared.
-                        foreach (string path in registryKey2.GetSubKeyNames())
+                        foreach (string entryName in uninstallKey.GetSubKeyNames())
                         {
-                            string stringValue = GetStringValue(registryKey2, path, "DisplayName");
-                            if (packageName.Equals(stringValue, StringComparison.CurrentCultureIgnoreCase))
+                            string displayName = GetStringValue(uninstallKey, entryName, "DisplayName");
+                            if (packageName.Equals(displayName, StringComparison.CurrentCultureIgnoreCase))
                             {
                                 return true;
                             }
@@ -88,27 +88,27 @@ namespace Braribex.Tellemex.Platform.Diagnostics
         private static List<Package> ListInstalledOnWindows(RegistryView view)
         {
             var list = new List<Package>();
-            using (var registryKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view))
+            using (var baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view))
             {
                 {
-                    using (var registryKey2 = registryKey.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall", RegistryKeyPermissionCheck.ReadSubTree))
+                    using (var uninstallKey = baseKey.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall", RegistryKeyPermissionCheck.ReadSubTree))
                     {
-                        if (registryKey2 == null)
+                        if (uninstallKey == null)
                         {
                             return list;
                         }
-                        foreach (string name in registryKey2.GetSubKeyNames())
+                        foreach (string name in uninstallKey.GetSubKeyNames())
                         {
-                            string stringValue = GetStringValue(registryKey2, name, "DisplayName");
+                            string displayName = GetStringValue(uninstallKey, name, "DisplayName");
                             // Entries without a DisplayName are skipped; Version may be null when
                             // DisplayVersion is absent.
-                            if (!string.IsNullOrWhiteSpace(stringValue))
+                            if (!string.IsNullOrWhiteSpace(displayName))
                             {
-                                string stringValue2 = GetStringValue(registryKey2, name, "DisplayVersion");
+                                string displayVersion = GetStringValue(uninstallKey, name, "DisplayVersion");
                                 var item = new Package
                                 {
-                                    Name = stringValue,
-                                    Version = stringValue2
+                                    Name = displayName,
+                                    Version = displayVersion
                                 };
                                 list.Add(item);
                             }

@@ -35,7 +35,7 @@ namespace Braribex.Tellemex.Platform.Diagnostics
                 var list = new List<SecurityProviderInfo>();
                 // Each class is queried separately, so a failure in one is logged and the others
                 // still run.
-                string[] array =
+                string[] wmiClasses =
                 {
                     "AntivirusProduct",
                     "AntiSpywareProduct",
@@ -43,12 +43,12 @@ namespace Braribex.Tellemex.Platform.Diagnostics
                 };
                 // A product registered in several classes shares one instanceGuid and is listed
                 // once, under the first class that returned it.
-                var hashSet = new HashSet<string>();
-                foreach (string job in array)
+                var listedIds = new HashSet<string>();
+                foreach (string wmiClass in wmiClasses)
                 {
                     try
                     {
-                        using (var managementObjectSearcher = new ManagementObjectSearcher("root\\SecurityCenter2", "SELECT * FROM " + job))
+                        using (var managementObjectSearcher = new ManagementObjectSearcher("root\\SecurityCenter2", "SELECT * FROM " + wmiClass))
                         {
                             using (var managementObjectCollection = managementObjectSearcher.Get())
                             {
@@ -57,20 +57,20 @@ namespace Braribex.Tellemex.Platform.Diagnostics
                                     var managementObject = managementBaseObject as ManagementObject;
                                     if (managementObject != null)
                                     {
-                                        string text = (string)managementObject.GetPropertyValue("instanceGuid");
-                                        string text2 = (string)managementObject.GetPropertyValue("displayName");
+                                        string instanceGuid = (string)managementObject.GetPropertyValue("instanceGuid");
+                                        string displayName = (string)managementObject.GetPropertyValue("displayName");
                                         managementObject.Dispose();
                                         // An entry needs both an id and a display name to be
                                         // listed.
-                                        if (!string.IsNullOrWhiteSpace(text) && !string.IsNullOrWhiteSpace(text2) && !hashSet.Contains(text))
+                                        if (!string.IsNullOrWhiteSpace(instanceGuid) && !string.IsNullOrWhiteSpace(displayName) && !listedIds.Contains(instanceGuid))
                                         {
                                             var item = new SecurityProviderInfo
                                             {
-                                                Id = text,
-                                                Name = text2
+                                                Id = instanceGuid,
+                                                Name = displayName
                                             };
                                             list.Add(item);
-                                            hashSet.Add(text);
+                                            listedIds.Add(instanceGuid);
                                         }
                                     }
                                 }

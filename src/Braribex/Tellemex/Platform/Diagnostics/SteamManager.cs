@@ -490,9 +490,9 @@ namespace Braribex.Tellemex.Platform.Diagnostics
 
             // {"appId":{"data":{"header_image":"url"},"success":true}}
 
-            var uppId = jsonObject.ParseJsonObject(appId);
+            var appEntry = jsonObject.ParseJsonObject(appId);
             // Any missing level gives null, which is logged below as an unparsable header image.
-            var data = uppId?.ParseJsonObject("data");
+            var data = appEntry?.ParseJsonObject("data");
             var headerImage = data?.ParseString("header_image");
             if (string.IsNullOrWhiteSpace(headerImage))
             {
@@ -765,11 +765,11 @@ namespace Braribex.Tellemex.Platform.Diagnostics
             /// Walks one key name per level and takes the first entry with that name, descending
             /// into its section. Comparison is case sensitive. An empty hierarchy returns null.
             /// </summary>
-            public static KeyValues FindKey(IEnumerable<KeyValues> keyValues, IEnumerable<string> keyHierachy)
+            public static KeyValues FindKey(IEnumerable<KeyValues> keyValues, IEnumerable<string> keyHierarchy)
             {
                 KeyValues ret = null;
                 IEnumerable<KeyValues> keyValuesPointer = keyValues;
-                foreach (var key in keyHierachy)
+                foreach (var key in keyHierarchy)
                 {
                     ret = null;
                     if(keyValuesPointer == null)
@@ -945,18 +945,18 @@ namespace Braribex.Tellemex.Platform.Diagnostics
             /// closing quote, so an empty one is an empty string; that quote is left unread, so the
             /// caller reads it next as its own token.
             /// </summary>
-            private string GoToNextToken(StreamReader text, bool isQouted)
+            private string GoToNextToken(StreamReader text, bool isQuoted)
             {
                 StringBuilder token = new StringBuilder();
 
                 // Escapes apply only to quoted tokens, and only when the parser was told to expect
                 // them.
-                bool checkForEscapables = isQouted && UsesEscapeSequences;
+                bool checkForEscapables = isQuoted && UsesEscapeSequences;
 
                 int cur;
                 // Outside quotes, skips whitespace. A slash drops the rest of the line as a
                 // comment, so a lone slash also starts a comment.
-                while ((cur = text.Peek()) != -1 && !isQouted)
+                while ((cur = text.Peek()) != -1 && !isQuoted)
                 {
                     if (WHITESPACE_SET.IndexOf((char)cur) != -1)
                         text.Read();
@@ -968,7 +968,7 @@ namespace Braribex.Tellemex.Platform.Diagnostics
 
                 if (cur == -1)
                     return string.Empty;
-                else if (!isQouted && CONTROL_SET.IndexOf((char)cur) != -1)
+                else if (!isQuoted && CONTROL_SET.IndexOf((char)cur) != -1)
                 {
                     text.Read();
                     return ((char)cur).ToString();
@@ -979,7 +979,7 @@ namespace Braribex.Tellemex.Platform.Diagnostics
                 do
                 {
                     if (TOKEN_END_SET.IndexOf((char)cur) != -1)
-                        if (!isQouted || cur == CONTROL_QUOTE)
+                        if (!isQuoted || cur == CONTROL_QUOTE)
                             break;
 
                     text.Read();
@@ -1147,12 +1147,12 @@ namespace Braribex.Tellemex.Platform.Diagnostics
 
                 var result = new List<DirectoryInfo>();
                 result.Add(runtimePath);
-                var libraryFolderPaths = new FileInfo(
+                var libraryFoldersFile = new FileInfo(
                     Path.Combine(runtimePath.FullName, "steamapps", "libraryfolders.vdf")
                );
-                if (libraryFolderPaths.Exists)
+                if (libraryFoldersFile.Exists)
                 {
-                    var folders = ParseVdfFile(libraryFolderPaths);
+                    var folders = ParseVdfFile(libraryFoldersFile);
                     if (folders != null && folders.Count > 0)
                     {
                         result.AddRange(folders);

@@ -909,9 +909,9 @@ namespace Braribex.Tellemex.Platform.Diagnostics
             {
                 var result = new List<SteamVRInfo>();
                 var steamRuntimeList = await SteamManager.GetRuntimeListAsync().ConfigureAwait(false);
-                foreach (var steamRuntimePath in steamRuntimeList)
+                foreach (var steam in steamRuntimeList)
                 {
-                    var steamVR = await GetRuntimeFromAsync(steamRuntimePath.InstallPath).ConfigureAwait(false);
+                    var steamVR = await GetRuntimeFromAsync(steam.InstallPath).ConfigureAwait(false);
                     if (steamVR != null)
                     {
                         result.Add(steamVR);
@@ -1295,9 +1295,9 @@ namespace Braribex.Tellemex.Platform.Diagnostics
             {
                 var result = new List<SteamVRInfo>();
                 var steamRuntimeList = SteamManager.GetRuntimeList();
-                foreach (var steamRuntimePath in steamRuntimeList)
+                foreach (var steam in steamRuntimeList)
                 {
-                    var steamVR = GetRuntimeFrom(steamRuntimePath.InstallPath);
+                    var steamVR = GetRuntimeFrom(steam.InstallPath);
                     if (steamVR != null)
                     {
                         result.Add(steamVR);
@@ -1368,28 +1368,28 @@ namespace Braribex.Tellemex.Platform.Diagnostics
                 // The 32-bit file name is used first and the 64-bit one only when the 32-bit file
                 // is missing. Both share the same file name, so the searched name is the same
                 // either way.
-                var vrMonitor32ExecutableName = steamVrInfo.VRMonitor32Path?.Name;
-                if (string.IsNullOrWhiteSpace(vrMonitor32ExecutableName))
+                var vrMonitorExecutableName = steamVrInfo.VRMonitor32Path?.Name;
+                if (string.IsNullOrWhiteSpace(vrMonitorExecutableName))
                 {
-                    vrMonitor32ExecutableName = steamVrInfo.VRMonitor64Path?.Name;
+                    vrMonitorExecutableName = steamVrInfo.VRMonitor64Path?.Name;
                 }
 
-                if (string.IsNullOrWhiteSpace(vrMonitor32ExecutableName))
+                if (string.IsNullOrWhiteSpace(vrMonitorExecutableName))
                 {
                     return false;
                 }
 
                 // Process.GetProcessesByName expects a name without extension, so a trailing
                 // ".exe" is cut off. For example, "vrmonitor.exe" becomes "vrmonitor".
-                if (vrMonitor32ExecutableName.EndsWith(".exe"))
+                if (vrMonitorExecutableName.EndsWith(".exe"))
                 {
-                    vrMonitor32ExecutableName = vrMonitor32ExecutableName.Substring(0,
-                        vrMonitor32ExecutableName.Length - ".exe".Length);
+                    vrMonitorExecutableName = vrMonitorExecutableName.Substring(0,
+                        vrMonitorExecutableName.Length - ".exe".Length);
                 }
 
                 // The lookup is by process name only, so a matching process from any install or
                 // folder counts as running.
-                var vrMonitorProcesses = Process.GetProcessesByName(vrMonitor32ExecutableName);
+                var vrMonitorProcesses = Process.GetProcessesByName(vrMonitorExecutableName);
                 return vrMonitorProcesses.Length != 0;
             }
 
@@ -1402,25 +1402,25 @@ namespace Braribex.Tellemex.Platform.Diagnostics
 
                 // The 32-bit file name is used first and the 64-bit one only when the 32-bit file
                 // is missing.
-                var vrServer32ExecutableName = steamVrInfo.VRServer32Path?.Name;
-                if (string.IsNullOrWhiteSpace(vrServer32ExecutableName))
+                var vrServerExecutableName = steamVrInfo.VRServer32Path?.Name;
+                if (string.IsNullOrWhiteSpace(vrServerExecutableName))
                 {
-                    vrServer32ExecutableName = steamVrInfo.VRServer64Path?.Name;
+                    vrServerExecutableName = steamVrInfo.VRServer64Path?.Name;
                 }
 
-                if (string.IsNullOrWhiteSpace(vrServer32ExecutableName))
+                if (string.IsNullOrWhiteSpace(vrServerExecutableName))
                 {
                     return false;
                 }
 
-                if (vrServer32ExecutableName.EndsWith(".exe"))
+                if (vrServerExecutableName.EndsWith(".exe"))
                 {
-                    vrServer32ExecutableName = vrServer32ExecutableName.Substring(0,
-                        vrServer32ExecutableName.Length - ".exe".Length);
+                    vrServerExecutableName = vrServerExecutableName.Substring(0,
+                        vrServerExecutableName.Length - ".exe".Length);
                 }
 
-                var vrMonitorProcesses = Process.GetProcessesByName(vrServer32ExecutableName);
-                return vrMonitorProcesses.Length != 0;
+                var vrServerProcesses = Process.GetProcessesByName(vrServerExecutableName);
+                return vrServerProcesses.Length != 0;
             }
 
             internal static bool KillVRMonitorInPlatform(SteamVRInfo steamVrInfo)
@@ -1432,28 +1432,28 @@ namespace Braribex.Tellemex.Platform.Diagnostics
                     return true;
                 }
 
-                var vrMonitor32ExecutableName = steamVrInfo.VRMonitor32Path?.Name;
-                if (string.IsNullOrWhiteSpace(vrMonitor32ExecutableName))
+                var vrMonitorExecutableName = steamVrInfo.VRMonitor32Path?.Name;
+                if (string.IsNullOrWhiteSpace(vrMonitorExecutableName))
                 {
-                    vrMonitor32ExecutableName = steamVrInfo.VRMonitor64Path?.Name;
+                    vrMonitorExecutableName = steamVrInfo.VRMonitor64Path?.Name;
                 }
 
-                if (string.IsNullOrWhiteSpace(vrMonitor32ExecutableName))
+                if (string.IsNullOrWhiteSpace(vrMonitorExecutableName))
                 {
                     // The same applies when neither vrmonitor file was found: there is no name to
                     // search for, so success is returned.
                     return true;
                 }
 
-                if (vrMonitor32ExecutableName.EndsWith(".exe"))
+                if (vrMonitorExecutableName.EndsWith(".exe"))
                 {
-                    vrMonitor32ExecutableName = vrMonitor32ExecutableName.Substring(0,
-                        vrMonitor32ExecutableName.Length - ".exe".Length);
+                    vrMonitorExecutableName = vrMonitorExecutableName.Substring(0,
+                        vrMonitorExecutableName.Length - ".exe".Length);
                 }
 
                 // Only processes named like vrmonitor are targeted here. The vrserver processes
                 // are never killed by this method.
-                var vrMonitorProcesses = Process.GetProcessesByName(vrMonitor32ExecutableName);
+                var vrMonitorProcesses = Process.GetProcessesByName(vrMonitorExecutableName);
                 var result = true;
                 foreach (var vrMonitorProcess in vrMonitorProcesses)
                 {

@@ -160,7 +160,7 @@ namespace Braribex.Tellemex.Platform.Diagnostics
                 {
                     query = "?" + query;
                 }
-                Uri uri = new Uri("http://localhost:35447/BRARIBEX.VR.Marketplace.StoreServices/StoreManagerWebServer/GetCompactApplicationList" + query);
+                Uri uri = new Uri(BaseUri + "/GetCompactApplicationList" + query);
                 var request = WebRequestFactory.GetInstance().GetHttpWebRequest(uri);
                 if (request == null)
                 {
@@ -202,7 +202,7 @@ namespace Braribex.Tellemex.Platform.Diagnostics
             public static bool IsActive()
             {
                 string machineId = Braribex.Vita.Core.Runtime.Platform.GetMachineId();
-                Uri uri = new Uri("http://localhost:35447/BRARIBEX.VR.Marketplace.StoreServices/StoreManagerWebServer/Echo?message=" + machineId);
+                Uri uri = new Uri(BaseUri + "/Echo?message=" + machineId);
                 var request = WebRequestFactory.GetInstance().GetHttpWebRequest(uri);
                 if (request == null)
                 {
@@ -454,8 +454,8 @@ namespace Braribex.Tellemex.Platform.Diagnostics
             internal static bool KillRuntimeInPlatform(TellemexDesktopInfo tellemexDesktopInfo)
             {
                 bool tellemexLauncherKilled = KillRuntimeProcessFrom(tellemexDesktopInfo?.LaunchPath);
-                bool tellemexDesktopKilled = tellemexLauncherKilled && KillRuntimeProcessFrom(tellemexDesktopInfo?.TellemexDesktopServicePath);
-                return tellemexDesktopKilled && KillRuntimeProcessFrom(tellemexDesktopInfo?.TellemexDesktopHelperPath);
+                bool serviceKilled = tellemexLauncherKilled && KillRuntimeProcessFrom(tellemexDesktopInfo?.TellemexDesktopServicePath);
+                return serviceKilled && KillRuntimeProcessFrom(tellemexDesktopInfo?.TellemexDesktopHelperPath);
             }
 
             private static bool KillRuntimeProcessFrom(FileInfo file)

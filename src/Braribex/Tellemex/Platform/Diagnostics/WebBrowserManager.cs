@@ -146,7 +146,7 @@ namespace Braribex.Tellemex.Platform.Diagnostics
             /// <summary>
             /// Keys are matched exactly and case-sensitively against a ProgID's display name.
             /// </summary>
-            private static readonly Dictionary<string, BrowserType> UniqueIdWithBrowserType = new Dictionary<string, BrowserType>();
+            private static readonly Dictionary<string, BrowserType> DisplayNameWithBrowserType = new Dictionary<string, BrowserType>();
 
             /// <summary>
             /// Cached for the process lifetime once a non-blank version has been read. A blank
@@ -233,15 +233,15 @@ namespace Braribex.Tellemex.Platform.Diagnostics
                 }
 
                 var pathString = stringPath;
-                const string testString = "\"";
-                if (pathString.StartsWith(testString))
+                const string quote = "\"";
+                if (pathString.StartsWith(quote))
                 {
-                    pathString = pathString.Substring(testString.Length);
+                    pathString = pathString.Substring(quote.Length);
                 }
 
-                if (pathString.EndsWith(testString))
+                if (pathString.EndsWith(quote))
                 {
-                    pathString = pathString.Substring(0, pathString.Length - testString.Length);
+                    pathString = pathString.Substring(0, pathString.Length - quote.Length);
                 }
 
                 try
@@ -694,9 +694,9 @@ namespace Braribex.Tellemex.Platform.Diagnostics
             /// </summary>
             private static BrowserType GetSupportedBrowserTypeFrom(string redirectedSchemeDisplayName)
             {
-                if (UniqueIdWithBrowserType.ContainsKey(redirectedSchemeDisplayName))
+                if (DisplayNameWithBrowserType.ContainsKey(redirectedSchemeDisplayName))
                 {
-                    return UniqueIdWithBrowserType[redirectedSchemeDisplayName];
+                    return DisplayNameWithBrowserType[redirectedSchemeDisplayName];
                 }
 
                 return BrowserType.Unknown;
@@ -714,13 +714,13 @@ namespace Braribex.Tellemex.Platform.Diagnostics
                 ExternalBrowserTypeOrder.Add(BrowserType.Qihoo360ExtremeBrowser);
                 ExternalBrowserTypeOrder.Add(BrowserType.Qihoo360SafeBrowser);
 
-                UniqueIdWithBrowserType.Add("Chrome HTML Document", BrowserType.GoogleChrome);
-                UniqueIdWithBrowserType.Add("URL:HyperText Transfer Protocol", BrowserType.MicrosoftInternetExplorer);
-                UniqueIdWithBrowserType.Add("URL:HyperText Transfer Protocol with Privacy", BrowserType.MicrosoftInternetExplorer);
-                UniqueIdWithBrowserType.Add("Firefox URL", BrowserType.MozillaFirefox);
-                UniqueIdWithBrowserType.Add("Opera Web Document", BrowserType.Opera);
-                UniqueIdWithBrowserType.Add("360 Chrome HTML Document", BrowserType.Qihoo360ExtremeBrowser);
-                UniqueIdWithBrowserType.Add("360 se HTML Document", BrowserType.Qihoo360SafeBrowser);
+                DisplayNameWithBrowserType.Add("Chrome HTML Document", BrowserType.GoogleChrome);
+                DisplayNameWithBrowserType.Add("URL:HyperText Transfer Protocol", BrowserType.MicrosoftInternetExplorer);
+                DisplayNameWithBrowserType.Add("URL:HyperText Transfer Protocol with Privacy", BrowserType.MicrosoftInternetExplorer);
+                DisplayNameWithBrowserType.Add("Firefox URL", BrowserType.MozillaFirefox);
+                DisplayNameWithBrowserType.Add("Opera Web Document", BrowserType.Opera);
+                DisplayNameWithBrowserType.Add("360 Chrome HTML Document", BrowserType.Qihoo360ExtremeBrowser);
+                DisplayNameWithBrowserType.Add("360 se HTML Document", BrowserType.Qihoo360SafeBrowser);
             }
         }
 

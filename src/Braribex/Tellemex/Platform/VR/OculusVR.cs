@@ -1212,18 +1212,18 @@ namespace Braribex.Tellemex.Platform.VR
                                     // onto the mount point returned for that volume. When the
                                     // lookup fails, this value is ignored.
                                     var pathRoot = Path.GetPathRoot(path) + @"\";
-                                    var volumeGuidPath = GetOriginalPathFrom(pathRoot);
+                                    var mountPath = GetOriginalPathFrom(pathRoot);
 
-                                    if (string.IsNullOrWhiteSpace(volumeGuidPath))
+                                    if (string.IsNullOrWhiteSpace(mountPath))
                                     {
                                         continue;
                                     }
 
-                                    var value2 = Path.Combine(volumeGuidPath, path.Substring(pathRoot.Length));
+                                    var mountedPath = Path.Combine(mountPath, path.Substring(pathRoot.Length));
 
-                                    if (!LibraryLocations.ContainsKey(guid) && Directory.Exists(value2))
+                                    if (!LibraryLocations.ContainsKey(guid) && Directory.Exists(mountedPath))
                                     {
-                                        LibraryLocations.Add(guid, value2);
+                                        LibraryLocations.Add(guid, mountedPath);
                                     }
                                 }
                             }
@@ -2613,9 +2613,9 @@ namespace Braribex.Tellemex.Platform.VR
                     }
 
                     var result = path.Split(';')
-                        .Select(path0 =>
+                        .Select(directory =>
                         {
-                            return Path.Combine(path0, fileName);
+                            return Path.Combine(directory, fileName);
                         })
                         .Where(fullPath =>
                         {
@@ -2657,8 +2657,8 @@ namespace Braribex.Tellemex.Platform.VR
                     result.OculusServiceRunning = true;
 
                     // Only WAIT_OBJECT_0 counts as connected; a timeout or a failed wait does not.
-                    var wResult = Interop.Windows.WaitForSingleObject(ovrEvent, timeoutMilliseconds);
-                    if (wResult != Interop.Windows.WaitObject0)
+                    var waitResult = Interop.Windows.WaitForSingleObject(ovrEvent, timeoutMilliseconds);
+                    if (waitResult != Interop.Windows.WaitObject0)
                     {
                         return result;
                     }
