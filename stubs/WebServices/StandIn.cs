@@ -81,9 +81,9 @@ namespace Braribex.Stubs.WebServices
             app.MapGet("/api/cntysettings/v1/find/{accountId}", (HttpContext context, string accountId) =>
             {
                 string self = BaseAddress(context);
-                // The country that the account registered (StandIn.StorePart1.cs), else US, with its currency from the seed.
+                // The country that the account registered (StandIn.StoreContent.cs), else US, with its currency from the seed.
                 string country = Kind("store1-country").TryGetValue(accountId, out JsonObject registered) ? (string)registered["c"] : "US";
-                JsonObject settings = new JsonObject { ["c"] = country, ["defaultLocale"] = "en-US", ["currency"] = Store1Seed["countries"]?["currency"]?[country]?.ToJsonString() };
+                JsonObject settings = new JsonObject { ["c"] = country, ["defaultLocale"] = "en-US", ["currency"] = ContentSeed["countries"]?["currency"]?[country]?.ToJsonString() };
                 foreach (string name in CountryServiceNames)
                 {
                     settings[name] = self;
@@ -92,8 +92,8 @@ namespace Braribex.Stubs.WebServices
             });
 
             MapIdentity(app);
-            MapStorePart1(app);
-            MapStorePart2(app);
+            MapStoreContent(app);
+            MapStoreCommerce(app);
             MapPlatform(app);
             MapDiagnostics(app);
 
@@ -120,9 +120,9 @@ namespace Braribex.Stubs.WebServices
 
         static partial void MapIdentity(WebApplication app);
 
-        static partial void MapStorePart1(WebApplication app);
+        static partial void MapStoreContent(WebApplication app);
 
-        static partial void MapStorePart2(WebApplication app);
+        static partial void MapStoreCommerce(WebApplication app);
 
         static partial void MapPlatform(WebApplication app);
 

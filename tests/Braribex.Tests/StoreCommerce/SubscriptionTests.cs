@@ -6,7 +6,7 @@ using Braribex.Tellemex.Platform.Identity;
 using Braribex.Tellemex.Platform.Store;
 using Xunit;
 
-namespace Braribex.Tests.StorePart2
+namespace Braribex.Tests.StoreCommerce
 {
     public class SubscriptionTests
     {
@@ -31,7 +31,7 @@ namespace Braribex.Tests.StorePart2
         [Fact]
         public void Subscription_selection_is_refused_until_the_account_subscribes()
         {
-            var (id, token) = Store2.NewAccount();
+            var (id, token) = CommerceStandIn.NewAccount();
             var manager = SubscriptionManagerFactory.GetInstance(id, token).GetSubscriptionManager();
 
             var none = manager.GetSubscriberList(SubscriptionManager.SyncType.FullSync);
@@ -52,7 +52,7 @@ namespace Braribex.Tests.StorePart2
         [Fact]
         public void Dispatcher_lists_the_chosen_apps_of_the_plan()
         {
-            var (id, token) = Store2.NewAccount();
+            var (id, token) = CommerceStandIn.NewAccount();
             Subscribe(id);
             SubscriptionManagerFactory.GetInstance(id, token).GetSubscriptionManager().SelectAppList(PlanId, new List<string> { "inf-app-2" });
             var dispatcher = SubscriptionDispatcherFactory.GetInstance(id, token).GetSubscriptionDispatcher();
@@ -68,7 +68,7 @@ namespace Braribex.Tests.StorePart2
         [Fact]
         public void Seats_need_a_subscription_and_stop_at_the_limit()
         {
-            var (id, token) = Store2.NewAccount();
+            var (id, token) = CommerceStandIn.NewAccount();
             var seats = SubscriptionSeatManagerFactory.GetInstance(id, token).GetSubscriptionSeatManager();
 
             var unsubscribed = seats.CheckSeatAvailability("inf-app-1");

@@ -9,14 +9,14 @@ using Braribex.Tellemex.Platform.Identity;
 using Braribex.Tellemex.Platform.Store;
 using Xunit;
 
-namespace Braribex.Tests.StorePart2
+namespace Braribex.Tests.StoreCommerce
 {
     public class StoreServiceTests
     {
         [Fact]
         public void Notifications_list_the_messages_that_have_not_ended()
         {
-            var (id, token) = Store2.NewAccount();
+            var (id, token) = CommerceStandIn.NewAccount();
             var manager = NotificationManagerFactory.GetInstance(id, token).GetNotificationManager();
 
             var result = manager.GetNotificationList(NotificationManager.SyncType.FullSync);
@@ -31,7 +31,7 @@ namespace Braribex.Tests.StorePart2
         [Fact]
         public void A_free_product_is_acquired_once_and_a_paid_one_not_at_all()
         {
-            var (id, token) = Store2.NewAccount();
+            var (id, token) = CommerceStandIn.NewAccount();
             var manager = ServiceManagerFactory.GetInstance(id, token).GetServiceManager<OrderManager>();
 
             var first = manager.PurchaseFree("prod-free-demo");
@@ -47,7 +47,7 @@ namespace Braribex.Tests.StorePart2
         [Fact]
         public void Partner_user_and_service_tokens_validate_to_the_user()
         {
-            var (id, token) = Store2.NewAccount();
+            var (id, token) = CommerceStandIn.NewAccount();
             var manager = PartnerManagerFactory.GetInstance(id, token).GetPartnerManager();
 
             var user = manager.GetToken("partner-app-1");
@@ -64,7 +64,7 @@ namespace Braribex.Tests.StorePart2
         [Fact]
         public void Payment_has_no_pin_and_no_balance_until_the_wallet_is_set()
         {
-            var (id, token) = Store2.NewAccount();
+            var (id, token) = CommerceStandIn.NewAccount();
             var manager = PaymentManagerFactory.GetInstance(id, token).GetPaymentManager();
 
             var before = manager.GetWalletBalance();
@@ -85,7 +85,7 @@ namespace Braribex.Tests.StorePart2
         [Fact]
         public void Product_metadata_names_headsets_and_operating_systems()
         {
-            var (id, token) = Store2.NewAccount();
+            var (id, token) = CommerceStandIn.NewAccount();
             var manager = ServiceManagerFactory.GetInstance(id, token).GetServiceManager<ProductMetadataManager>();
 
             var result = manager.GetProductMetadata("app-meta-1");
@@ -98,7 +98,7 @@ namespace Braribex.Tests.StorePart2
         [Fact]
         public void Search_autocomplete_suggests_titles_of_the_media_type()
         {
-            _ = Store2.NewAccount();
+            _ = CommerceStandIn.NewAccount();
             var manager = SearchManagerFactory.GetInstance().GetSearchManager(SearchManagerFactory.TargetPlatform.Windows)
                 .SetCountryCode("US").SetLocale("en-US").SetMediaType(SearchManager.MediaType.Game);
 
@@ -111,7 +111,7 @@ namespace Braribex.Tests.StorePart2
         [Fact]
         public void Session_token_key_opens_with_the_callers_private_key()
         {
-            var (id, token) = Store2.NewAccount();
+            var (id, token) = CommerceStandIn.NewAccount();
             using var rsa = new RSACryptoServiceProvider(2048);
 
             var session = SessionTokenManagerFactory.GetInstance(id, token).GetSessionTokenManager().GetSessionToken(rsa, "app-7");
@@ -124,7 +124,7 @@ namespace Braribex.Tests.StorePart2
         [Fact]
         public void A_headset_is_registered_once_with_the_account_email_and_its_redeem_code_is_preheld()
         {
-            var (id, token) = Store2.NewAccount();
+            var (id, token) = CommerceStandIn.NewAccount();
             PlatformIdentity.IdentityStandIn.Uri("");
             StandIn.Kind("profile")[id] = new JsonObject { ["accountEmail"] = "redeem@example.com" };
             var manager = ServiceManagerFactory.GetInstance(id, token).GetServiceManager<RedeemPromotionManager>();

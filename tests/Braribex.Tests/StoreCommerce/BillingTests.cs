@@ -6,7 +6,7 @@ using Braribex.Tellemex.Platform.Identity;
 using Braribex.Tellemex.Platform.Store;
 using Xunit;
 
-namespace Braribex.Tests.StorePart2
+namespace Braribex.Tests.StoreCommerce
 {
     public class BillingTests
     {
@@ -14,7 +14,7 @@ namespace Braribex.Tests.StorePart2
 
         private static QuickpayManager NewQuickpay(out string accountId)
         {
-            var (id, token) = Store2.NewAccount();
+            var (id, token) = CommerceStandIn.NewAccount();
             accountId = id;
             return ServiceManagerFactory.GetInstance(id, token).GetServiceManager<QuickpayManager>();
         }

@@ -2,12 +2,12 @@ using System;
 using System.Text.Json.Nodes;
 using Braribex.Stubs.WebServices;
 
-namespace Braribex.Tests.StorePart2
+namespace Braribex.Tests.StoreCommerce
 {
     /// <summary>
-    /// Points the store part 2 settings at the web stand-in and signs in fresh accounts there.
+    /// Points the store commerce settings at the web stand-in and signs in fresh accounts there.
     /// </summary>
-    internal static class Store2
+    internal static class CommerceStandIn
     {
         private static readonly Lazy<bool> s_pointed = new Lazy<bool>(() =>
         {

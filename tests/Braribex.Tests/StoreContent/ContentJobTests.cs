@@ -7,15 +7,15 @@ using Braribex.Tellemex.Platform.Store;
 using Braribex.Vita.Core.Json;
 using Xunit;
 
-namespace Braribex.Tests.StorePart1
+namespace Braribex.Tests.StoreContent
 {
     /// <summary>One test per job, through the library's own factories, against the stand-in.</summary>
-    public class Store1JobTests
+    public class ContentJobTests
     {
         [Fact]
         public void CountrySettingsFetchListAndRegister()
         {
-            var (id, token) = Store1.NewAccount();
+            var (id, token) = ContentStandIn.NewAccount();
             var manager = CountrySettingManagerFactory.GetInstance(id, token).GetCountrySettingManager();
 
             var settings = manager.GetCountrySettings();
@@ -29,7 +29,7 @@ namespace Braribex.Tests.StorePart1
         [Fact]
         public void CountrySettingsCarryTheRegisteredCountryAndItsCurrency()
         {
-            var (id, token) = Store1.NewAccount();
+            var (id, token) = ContentStandIn.NewAccount();
             var manager = CountrySettingManagerFactory.GetInstance(id, token).GetCountrySettingManager();
 
             Assert.Equal(CountrySettingManager.RegisterStatus.Ok, manager.Register("DE"));
@@ -42,8 +42,8 @@ namespace Braribex.Tests.StorePart1
         [Fact]
         public void InstallSeatsListAndClear()
         {
-            var (id, token) = Store1.NewAccount();
-            Store1.Post("stand-in/store1/install/inst-" + id, new System.Text.Json.Nodes.JsonObject
+            var (id, token) = ContentStandIn.NewAccount();
+            ContentStandIn.Post("stand-in/store1/install/inst-" + id, new System.Text.Json.Nodes.JsonObject
             {
                 ["accountId"] = id, ["appId"] = "app-orchard", ["hmdId"] = "hmd-1", ["installId"] = "inst-" + id, ["installTime"] = 1700000000000
             });
@@ -58,7 +58,7 @@ namespace Braribex.Tests.StorePart1
         [Fact]
         public void ContentKeyServesPublicKeyButLicenceServerRefuses()
         {
-            var (id, token) = Store1.NewAccount();
+            var (id, token) = ContentStandIn.NewAccount();
             var manager = ContentKeyManagerFactory.GetInstance(id, token).GetContentKeyManager();
 
             Assert.StartsWith("-----BEGIN PUBLIC KEY-----", manager.GetPublicKey("app-orchard"));
@@ -73,8 +73,8 @@ namespace Braribex.Tests.StorePart1
         [Fact]
         public void LicensingV2ListsOwnedAppsAndHidesThem()
         {
-            var (id, token) = Store1.NewAccount();
-            Store1.Own(id, "app-orchard");
+            var (id, token) = ContentStandIn.NewAccount();
+            ContentStandIn.Own(id, "app-orchard");
             var manager = ContentLicensingManagerV2Factory.GetInstance(id, token).GetContentLicensingManager();
 
             Assert.False(Assert.Single(manager.LoadContentLicensingList()).IsHidden);
@@ -87,8 +87,8 @@ namespace Braribex.Tests.StorePart1
         [Fact]
         public void LicensingV2ReadsACachedBetaLicenceAsTheServiceSentIt()
         {
-            var (id, token) = Store1.NewAccount();
-            Store1.Post("stand-in/store1/owned/" + id + "-app-orchard",
+            var (id, token) = ContentStandIn.NewAccount();
+            ContentStandIn.Post("stand-in/store1/owned/" + id + "-app-orchard",
                 new System.Text.Json.Nodes.JsonObject { ["accountId"] = id, ["appId"] = "app-orchard", ["createdDate"] = 1700000000000, ["beta"] = true });
             var manager = ContentLicensingManagerV2Factory.GetInstance(id, token).GetContentLicensingManager();
 
@@ -103,8 +103,8 @@ namespace Braribex.Tests.StorePart1
         [Fact]
         public void LicensingV1ListsOwnedApps()
         {
-            var (id, token) = Store1.NewAccount();
-            Store1.Own(id, "app-skyline");
+            var (id, token) = ContentStandIn.NewAccount();
+            ContentStandIn.Own(id, "app-skyline");
 
             var list = ContentLicensingManagerFactory.GetInstance(id, token).GetContentLicensingManager().LoadContentLicensingList();
 
@@ -115,7 +115,7 @@ namespace Braribex.Tests.StorePart1
         [Fact]
         public void DescendantListsDlcIds()
         {
-            var (id, token) = Store1.NewAccount();
+            var (id, token) = ContentStandIn.NewAccount();
 
             var info = ContentDescendantManagerFactory.GetInstance(id, token).GetContentDescendantManager().LoadContentDescendant("app-orchard");
 
@@ -125,7 +125,7 @@ namespace Braribex.Tests.StorePart1
         [Fact]
         public void MetadataGivesTitleAuthorImageAndHeadsets()
         {
-            var (id, token) = Store1.NewAccount();
+            var (id, token) = ContentStandIn.NewAccount();
 
             var list = ContentMetadataManagerFactory.GetInstance(id, token)
                 .GetContentMetadataManager(new List<string> { "app-orchard", "app-orchard-dlc-harvest" })
@@ -141,8 +141,8 @@ namespace Braribex.Tests.StorePart1
         [Fact]
         public void RevisionV1ReportsNewerVersion()
         {
-            var (id, token) = Store1.NewAccount();
-            Store1.Own(id, "app-orchard");
+            var (id, token) = ContentStandIn.NewAccount();
+            ContentStandIn.Own(id, "app-orchard");
 
             var list = ContentRevisionManagerFactory.GetInstance(id, token)
                 .GetContentRevisionManager(new List<ContentRevisionManager.ContentRevisionInfo>()).LoadContentRevisionList();
@@ -155,10 +155,10 @@ namespace Braribex.Tests.StorePart1
         [Fact]
         public void RevisionV2ReadsEveryPage()
         {
-            var (id, token) = Store1.NewAccount();
+            var (id, token) = ContentStandIn.NewAccount();
             foreach (string app in new[] { "app-orchard", "app-orchard-dlc-harvest", "app-skyline" })
             {
-                Store1.Own(id, app);
+                ContentStandIn.Own(id, app);
             }
 
             var list = ContentRevisionManagerV2Factory.GetInstance(id, token).GetContentRevisionManager().LoadContentRevisionList();
@@ -169,12 +169,12 @@ namespace Braribex.Tests.StorePart1
         [Fact]
         public void RevisionV2KeepsItsCacheWhenTheFirstPageFails()
         {
-            var (id, token) = Store1.NewAccount();
-            Store1.Own(id, "app-orchard");
+            var (id, token) = ContentStandIn.NewAccount();
+            ContentStandIn.Own(id, "app-orchard");
             var manager = ContentRevisionManagerV2Factory.GetInstance(id, token).GetContentRevisionManager();
             Assert.Single(manager.LoadContentRevisionList(ContentRevisionManagerV2.SyncType.FullSync));
 
-            Store1.Fault(id, 500);
+            ContentStandIn.Fault(id, 500);
             manager.LoadContentRevisionList(ContentRevisionManagerV2.SyncType.DiffSync);
 
             Assert.Equal("app-orchard", Assert.Single(manager.LoadContentRevisionList(ContentRevisionManagerV2.SyncType.UseCache)).AppId);
@@ -184,7 +184,7 @@ namespace Braribex.Tests.StorePart1
         [Fact]
         public void PlaytimeV1SendsAndReadsLast()
         {
-            var (id, token) = Store1.NewAccount();
+            var (id, token) = ContentStandIn.NewAccount();
             var updater = ContentPlaytimeUpdaterFactory.GetInstance(id, token).GetContentPlaytimeUpdater();
 
             updater.AddPlaytime(new ContentPlaytimeUpdater.ContentPlaytimeInfo { AppId = "app-orchard", StartTime = 1000, EndTime = 5000, Status = "end" });
@@ -199,7 +199,7 @@ namespace Braribex.Tests.StorePart1
         [Fact]
         public void PlaytimeV2HeartBeatAndPlaytime()
         {
-            var (id, token) = Store1.NewAccount();
+            var (id, token) = ContentStandIn.NewAccount();
             var updater = ContentPlaytimeUpdaterV2Factory.GetInstance(id, token).GetContentPlaytimeUpdater();
             var beat = new ContentPlaytimeUpdaterV2.ContentHeartBeatInfo { AppId = "app-skyline", ProcessName = "skyline.exe" };
 
@@ -218,7 +218,7 @@ namespace Braribex.Tests.StorePart1
         [Fact]
         public void BundledContentReadsManifestAndClaimsOffer()
         {
-            var (id, token) = Store1.NewAccount();
+            var (id, token) = ContentStandIn.NewAccount();
             var manager = BundledContentManagerFactory.GetInstance(id, token).GetBundledContentManager();
             DirectoryInfo folder = Directory.CreateTempSubdirectory("store1-bundle");
             File.WriteAllText(Path.Combine(folder.FullName, "preloaded_contents_v2.json"),
@@ -261,7 +261,7 @@ namespace Braribex.Tests.StorePart1
         [Fact]
         public void ContentChannels()
         {
-            var (id, token) = Store1.NewAccount();
+            var (id, token) = ContentStandIn.NewAccount();
             var manager = ServiceManagerFactory.GetInstance(id, token).GetServiceManager<ContentChannelManager>();
 
             var result = manager.GetContentChannelList(new List<string> { "app-orchard", "app-skyline" });
@@ -274,7 +274,7 @@ namespace Braribex.Tests.StorePart1
         [Fact]
         public void ContentChannelsForAnAppAskedTwice()
         {
-            var (id, token) = Store1.NewAccount();
+            var (id, token) = ContentStandIn.NewAccount();
             var manager = ServiceManagerFactory.GetInstance(id, token).GetServiceManager<ContentChannelManager>();
             var twice = new List<string> { "app-orchard", "app-orchard" };
 
@@ -285,7 +285,7 @@ namespace Braribex.Tests.StorePart1
         [Fact]
         public void SdkConsentFormTitleAndAnswers()
         {
-            var (id, token) = Store1.NewAccount();
+            var (id, token) = ContentStandIn.NewAccount();
             var manager = ServiceManagerFactory.GetInstance(id, token).GetServiceManager<ContentConsentManager>();
 
             var form = manager.GetContentConsentForm(ServiceManagerFactory.SyncType.FullSync);
@@ -302,11 +302,11 @@ namespace Braribex.Tests.StorePart1
         [Fact]
         public void SdkConsentTitleIsServedFromTheCacheOnceFetched()
         {
-            var (id, token) = Store1.NewAccount();
+            var (id, token) = ContentStandIn.NewAccount();
             var manager = ServiceManagerFactory.GetInstance(id, token).GetServiceManager<ContentConsentManager>();
             Assert.Equal(ContentConsentManager.GetContentTitleStatus.Ok, manager.GetContentTitle(ServiceManagerFactory.SyncType.FullSync, "app-orchard", "ck-orchard").Status);
 
-            Store1.Fault(id, 500);
+            ContentStandIn.Fault(id, 500);
             var cached = manager.GetContentTitle(ServiceManagerFactory.SyncType.PrefOnly, "app-orchard", "ck-orchard");
 
             Assert.Equal(ContentConsentManager.GetContentTitleStatus.Ok, cached.Status);
@@ -316,8 +316,8 @@ namespace Braribex.Tests.StorePart1
         [Fact]
         public void FriendsAndSocialEvents()
         {
-            var (aliceId, aliceToken) = Store1.NewAccount();
-            var (bobId, bobToken) = Store1.NewAccount();
+            var (aliceId, aliceToken) = ContentStandIn.NewAccount();
+            var (bobId, bobToken) = ContentStandIn.NewAccount();
             var alice = ServiceManagerFactory.GetInstance(aliceId, aliceToken).GetServiceManager<UserManager>();
             var bob = ServiceManagerFactory.GetInstance(bobId, bobToken).GetServiceManager<UserManager>();
 

@@ -11,7 +11,7 @@ using Braribex.Stubs.WebServices;
 using Braribex.Tellemex.Platform.Store;
 using Xunit;
 
-namespace Braribex.Tests.StorePart2
+namespace Braribex.Tests.StoreCommerce
 {
     public class DownloadTests : IDisposable
     {
@@ -55,7 +55,7 @@ namespace Braribex.Tests.StorePart2
         /// <summary>Publishes a folder of files as APPID, owned by a new account, and downloads it.</summary>
         private (Listener Listener, string Source, string Dest) Download(string appId, Action<string> beforeDownload = null)
         {
-            var (id, token) = Store2.NewAccount();
+            var (id, token) = CommerceStandIn.NewAccount();
             string source = Path.Combine(_root, appId + "-src");
             string dest = Path.Combine(_root, appId + "-dest");
             Directory.CreateDirectory(Path.Combine(source, "data"));
@@ -63,7 +63,7 @@ namespace Braribex.Tests.StorePart2
             File.WriteAllText(Path.Combine(source, "readme.txt"), "hello " + appId);
             File.WriteAllBytes(Path.Combine(source, "data", "level.pak"), Enumerable.Range(0, 20000).Select(i => (byte)(i * 7)).ToArray());
             File.WriteAllBytes(Path.Combine(source, "empty.cfg"), new byte[0]);
-            StandIn.PublishStore2App(appId, source);
+            StandIn.PublishApp(appId, source);
             StandIn.Kind("store2-owned")[id] = new JsonObject { [appId] = true };
             beforeDownload?.Invoke(source);
 
@@ -177,7 +177,7 @@ namespace Braribex.Tests.StorePart2
         [Fact]
         public void A_resumed_job_does_not_fetch_an_app_it_already_finished()
         {
-            var (id, token) = Store2.NewAccount();
+            var (id, token) = CommerceStandIn.NewAccount();
             string tag = Guid.NewGuid().ToString("N").Substring(0, 8);
             string app1 = "dl-one-" + tag, app2 = "dl-two-" + tag;
             var infos = new List<DownloadManager.DownloadInfo>();
@@ -186,7 +186,7 @@ namespace Braribex.Tests.StorePart2
                 string source = Path.Combine(_root, appId + "-src");
                 Directory.CreateDirectory(source);
                 File.WriteAllBytes(Path.Combine(source, "level.pak"), Enumerable.Range(0, 20000).Select(i => (byte)(i * 7)).ToArray());
-                StandIn.PublishStore2App(appId, source);
+                StandIn.PublishApp(appId, source);
                 string dest = Path.Combine(_root, appId + "-dest");
                 Directory.CreateDirectory(dest);
                 infos.Add(new DownloadManager.DownloadInfo(appId, "1.0", DownloadManager.AppBranch.Production, dest, null, 0, true));

@@ -1,4 +1,4 @@
-// Stand-in for the store services of part 1 (country settings, installs, DRM policy and licence,
+// Stand-in for the store content services (country settings, installs, DRM policy and licence,
 // user apps, CMS, updates, playtime, payment, usopp, client profile, SDK consent, friends).
 // The licence server here always refuses (403, not owner): it signs nothing and hands out no
 // wrapped key. Data comes from seed-store1.json and from what callers post.
@@ -17,13 +17,13 @@ namespace Braribex.Stubs.WebServices
 {
     public static partial class StandIn
     {
-        private static readonly Lazy<JsonObject> s_store1Seed = new Lazy<JsonObject>(() => Seed("store1"));
+        private static readonly Lazy<JsonObject> s_contentSeed = new Lazy<JsonObject>(() => Seed("store1"));
 
-        private static JsonObject Store1Seed => s_store1Seed.Value;
+        private static JsonObject ContentSeed => s_contentSeed.Value;
 
         private static JsonObject SeedApp(string appId)
         {
-            return appId == null ? null : Store1Seed["apps"]?[appId] as JsonObject;
+            return appId == null ? null : ContentSeed["apps"]?[appId] as JsonObject;
         }
 
         /// <summary>The account behind the AuthKey header, or the error reply to give.</summary>
@@ -52,7 +52,7 @@ namespace Braribex.Stubs.WebServices
             return new JsonArray(nodes.Select(n => n?.DeepClone()).ToArray());
         }
 
-        /// <summary>Decrypts a playtime body with the AES key behind an ironhide session token (part 2 issues it).</summary>
+        /// <summary>Decrypts a playtime body with the AES key behind an ironhide session token (StandIn.StoreCommerce.cs issues it).</summary>
         private static JsonObject OpenSession(HttpContext context, JsonObject body)
         {
             string token = context.Request.Headers["X-BRARIBEX-OP-Token"].ToString();
@@ -75,7 +75,7 @@ namespace Braribex.Stubs.WebServices
             }
         }
 
-        static partial void MapStorePart1(WebApplication app)
+        static partial void MapStoreContent(WebApplication app)
         {
             app.MapPost("/stand-in/faults", async (HttpContext context) =>
             {
@@ -95,20 +95,20 @@ namespace Braribex.Stubs.WebServices
                 return Results.Ok();
             });
 
-            MapStorePart1Country(app);
-            MapStorePart1Content(app);
-            MapStorePart1Playtime(app);
-            MapStorePart1Consent(app);
-            MapStorePart1Friends(app);
+            MapCountrySettings(app);
+            MapContentAndLicences(app);
+            MapPlaytime(app);
+            MapConsent(app);
+            MapFriends(app);
         }
 
-        private static void MapStorePart1Country(WebApplication app)
+        private static void MapCountrySettings(WebApplication app)
         {
             app.MapGet("/api/cntysettings/v1/cnty/list", () =>
-                Json(new JsonObject { ["cl"] = Store1Seed["countries"]?["cl"]?.DeepClone() ?? new JsonArray() }));
+                Json(new JsonObject { ["cl"] = ContentSeed["countries"]?["cl"]?.DeepClone() ?? new JsonArray() }));
 
             app.MapGet("/api/cntysettings/v1/cntynames/", () =>
-                Json(Store1Seed["countries"]?["names"]?.DeepClone() ?? new JsonObject()));
+                Json(ContentSeed["countries"]?["names"]?.DeepClone() ?? new JsonObject()));
 
             app.MapPost("/api/cntysettings/v1/register", async (HttpContext context) =>
             {
@@ -119,7 +119,7 @@ namespace Braribex.Stubs.WebServices
                 }
                 JsonObject body = await ReadJsonAsync(context.Request);
                 string country = (string)body?["country"];
-                JsonArray supported = Store1Seed["countries"]?["cl"] as JsonArray;
+                JsonArray supported = ContentSeed["countries"]?["cl"] as JsonArray;
                 if (country == null || supported == null || !supported.Any(c => (string)c == country))
                 {
                     return Json(new JsonObject { ["name"] = "not found" }, 400);
@@ -131,7 +131,7 @@ namespace Braribex.Stubs.WebServices
             // Usopp: a package version is end of life when the seed lists it so.
             app.MapGet("/api/usopp/v1/package/{name}/{version}/iseol", (string name, string version) =>
             {
-                if (Store1Seed["packages"]?[name] is not JsonObject package)
+                if (ContentSeed["packages"]?[name] is not JsonObject package)
                 {
                     return Results.NotFound();
                 }
@@ -156,7 +156,7 @@ namespace Braribex.Stubs.WebServices
             });
         }
 
-        private static void MapStorePart1Content(WebApplication app)
+        private static void MapContentAndLicences(WebApplication app)
         {
             // Install seats of the caller.
             app.MapGet("/api/installs/v1/u/installs", (HttpContext context, string appId) =>
@@ -258,7 +258,7 @@ namespace Braribex.Stubs.WebServices
                 {
                     return Results.NotFound();
                 }
-                var ids = Store1Seed["apps"].AsObject().Where(a => (string)a.Value["parent"] == parent).Select(a => (JsonNode)a.Key);
+                var ids = ContentSeed["apps"].AsObject().Where(a => (string)a.Value["parent"] == parent).Select(a => (JsonNode)a.Key);
                 return Json(new JsonObject { ["head"] = new JsonObject { ["ids"] = new JsonArray(ids.ToArray()) } });
             });
 
@@ -365,7 +365,7 @@ namespace Braribex.Stubs.WebServices
                 }
                 JsonObject body = await ReadJsonAsync(context.Request);
                 string offerId = (string)body?["offerId"];
-                JsonObject offer = offerId == null ? null : Store1Seed["offers"]?[offerId] as JsonObject;
+                JsonObject offer = offerId == null ? null : ContentSeed["offers"]?[offerId] as JsonObject;
                 if (offer == null || (string)offer["productId"] != (string)body["productId"])
                 {
                     return Json(new JsonObject { ["code"] = 40000, ["message"] = "invalid offer" }, 400);
@@ -388,7 +388,7 @@ namespace Braribex.Stubs.WebServices
             return new JsonArray(new JsonObject { ["key"] = "stores", ["attributes"] = new JsonArray(attributes.ToArray()) });
         }
 
-        private static void MapStorePart1Playtime(WebApplication app)
+        private static void MapPlaytime(WebApplication app)
         {
             // v1 (optimusprime): snake_case records.
             app.MapGet("/api/optimusprime/v1/lastplaytime", (HttpContext context, string app_id) =>
@@ -460,7 +460,7 @@ namespace Braribex.Stubs.WebServices
                         Kind("store1-heartbeat").TryRemove(key, out _);
                         return Results.Ok();
                     }
-                    int ttl = Store1Seed["heartBeatTtlInSec"]?.GetValue<int>() ?? 60;
+                    int ttl = ContentSeed["heartBeatTtlInSec"]?.GetValue<int>() ?? 60;
                     Kind("store1-heartbeat")[key] = new JsonObject { ["until"] = NowMs() + ttl * 1000L };
                     return Json(new JsonObject { ["ttl"] = ttl });
                 });
@@ -490,11 +490,11 @@ namespace Braribex.Stubs.WebServices
             return Results.Ok();
         }
 
-        private static void MapStorePart1Consent(WebApplication app)
+        private static void MapConsent(WebApplication app)
         {
             app.MapMethods("/api/sdk-consent-elements/v1/elements", new[] { "GET", "HEAD" }, (HttpContext context) =>
             {
-                string form = (Store1Seed["consentForm"] ?? new JsonObject()).ToJsonString();
+                string form = (ContentSeed["consentForm"] ?? new JsonObject()).ToJsonString();
                 context.Response.Headers["x-consent-hash"] = Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(form))).ToLowerInvariant();
                 return Results.Content(form, "application/json");
             });
@@ -566,11 +566,11 @@ namespace Braribex.Stubs.WebServices
 
         private static HashSet<string> ConsentElementIds()
         {
-            return new HashSet<string>((Store1Seed["consentForm"]?["groups"] as JsonArray ?? new JsonArray())
+            return new HashSet<string>((ContentSeed["consentForm"]?["groups"] as JsonArray ?? new JsonArray())
                 .SelectMany(g => g["elements"] as JsonArray ?? new JsonArray()).Select(e => (string)e["id"]));
         }
 
-        private static void MapStorePart1Friends(WebApplication app)
+        private static void MapFriends(WebApplication app)
         {
             const string api = "/api/friend/v1/";
 
@@ -704,7 +704,7 @@ namespace Braribex.Stubs.WebServices
         /// <summary>Known users: the seed's and every account that holds an auth key.</summary>
         private static HashSet<string> Users()
         {
-            var users = new HashSet<string>((Store1Seed["users"] as JsonObject ?? new JsonObject()).Select(u => u.Key));
+            var users = new HashSet<string>((ContentSeed["users"] as JsonObject ?? new JsonObject()).Select(u => u.Key));
             users.UnionWith(Kind("authkey").Values.Select(a => (string)a["accountId"]));
             return users;
         }
@@ -717,7 +717,7 @@ namespace Braribex.Stubs.WebServices
 
         private static JsonObject Profile(string publicId)
         {
-            JsonObject seed = Store1Seed["users"]?[publicId] as JsonObject;
+            JsonObject seed = ContentSeed["users"]?[publicId] as JsonObject;
             return new JsonObject
             {
                 ["publicId"] = publicId,

@@ -1,4 +1,4 @@
-// Stand-in for the store services of part 2 (notifications, free order, partner tokens, payment,
+// Stand-in for the store commerce services (notifications, free order, partner tokens, payment,
 // product metadata, quickpay, redeem promotion, search, session token, subscription dispatcher,
 // subscription, concurrent seats) and for the update / net method / file list / CDN services of
 // the download engine. Billing answers unpaid: no balance, no purchase, no subscription, unless a
@@ -24,7 +24,7 @@ namespace Braribex.Stubs.WebServices
         /// Publishes the files of FOLDER as the content of APPID: the file list carries the MD5 and
         /// size each file has now, and the CDN serves the folder as it is at download time.
         /// </summary>
-        public static void PublishStore2App(string appId, string folder)
+        public static void PublishApp(string appId, string folder)
         {
             JsonArray paths = new JsonArray();
             foreach (string file in Directory.GetFiles(folder, "*", SearchOption.AllDirectories).OrderBy(f => f, StringComparer.Ordinal))
@@ -43,7 +43,7 @@ namespace Braribex.Stubs.WebServices
             Kind("store2-app")[appId] = new JsonObject { ["folder"] = folder, ["paths"] = paths };
         }
 
-        static partial void MapStorePart2(WebApplication app)
+        static partial void MapStoreCommerce(WebApplication app)
         {
             JsonObject seed = Seed("store2");
 
@@ -73,14 +73,14 @@ namespace Braribex.Stubs.WebServices
                 JsonNode product = productId == null ? null : seed["products"]?[productId];
                 if (product == null || (int)product["price"] != 0)
                 {
-                    return Store2ProductError(203);
+                    return ProductError(203);
                 }
                 JsonObject owned = Kind("store2-owned").GetOrAdd(accountId, _ => new JsonObject());
                 lock (owned)
                 {
                     if (owned.ContainsKey(productId))
                     {
-                        return Store2ProductError(201);
+                        return ProductError(201);
                     }
                     owned[productId] = true;
                 }
@@ -135,7 +135,7 @@ namespace Braribex.Stubs.WebServices
             app.MapGet("/api/payment/v1/pin/isset", (HttpContext context) =>
             {
                 string accountId = AuthKeyAccount(context);
-                return accountId == null ? InvalidAuthKey() : Json(new JsonObject { ["isSet"] = Store2Wallet(accountId)["pin"] != null });
+                return accountId == null ? InvalidAuthKey() : Json(new JsonObject { ["isSet"] = Wallet(accountId)["pin"] != null });
             });
             app.MapGet("/api/payment/v1/pin/info", (HttpContext context) =>
             {
@@ -144,7 +144,7 @@ namespace Braribex.Stubs.WebServices
                 {
                     return InvalidAuthKey();
                 }
-                JsonObject wallet = Store2Wallet(accountId);
+                JsonObject wallet = Wallet(accountId);
                 int retryLeft = (int?)wallet["retryLeft"] ?? 5;
                 return Json(new JsonObject { ["isSet"] = wallet["pin"] != null, ["Locked"] = retryLeft <= 0, ["retryLeft"] = retryLeft });
             });
@@ -155,7 +155,7 @@ namespace Braribex.Stubs.WebServices
                 {
                     return InvalidAuthKey();
                 }
-                JsonObject wallet = Store2Wallet(accountId);
+                JsonObject wallet = Wallet(accountId);
                 return Json(new JsonObject { ["balance"] = ((decimal?)wallet["balance"] ?? 0m).ToString(CultureInfo.InvariantCulture), ["currency"] = (string)wallet["currency"] ?? "USD" });
             });
 
@@ -170,8 +170,8 @@ namespace Braribex.Stubs.WebServices
                 return meta == null ? Json(new JsonObject { ["code"] = "404", ["message"] = "no metadata" }, 404) : Json(meta.DeepClone());
             });
 
-            MapStore2Quickpay(app, seed);
-            MapStore2Redeem(app, seed);
+            MapQuickpay(app, seed);
+            MapRedeem(app, seed);
 
             // Search autocomplete (anonymous): catalogue titles that start with the keyword.
             app.MapPost("/api/search/v1/autocomplete", async (HttpContext context) =>
@@ -212,11 +212,11 @@ namespace Braribex.Stubs.WebServices
                 return Json(new JsonObject { ["key"] = Convert.ToBase64String(encrypted), ["token"] = token });
             });
 
-            MapStore2Subscription(app, seed);
-            MapStore2Download(app);
+            MapSubscriptions(app, seed);
+            MapDownload(app);
         }
 
-        private static void MapStore2Quickpay(WebApplication app, JsonObject seed)
+        private static void MapQuickpay(WebApplication app, JsonObject seed)
         {
             const string Base = "/api/quickpay/v1";
 
@@ -233,7 +233,7 @@ namespace Braribex.Stubs.WebServices
                 return Json(new JsonObject { ["apiKey"] = (string)Kind("store2-apikey").GetOrAdd(appId, _ => new JsonObject { ["apiKey"] = NewToken() })["apiKey"] });
             });
 
-            app.MapPost(Base + "/request", async (HttpContext context) => { return await Store2Quickpay(context, (accountId, body) =>
+            app.MapPost(Base + "/request", async (HttpContext context) => { return await SignedQuickpayCall(context, (accountId, body) =>
             {
                 string purchaseId = NewToken();
                 JsonObject order = new JsonObject
@@ -246,13 +246,13 @@ namespace Braribex.Stubs.WebServices
                 return Json(new JsonObject { ["order_id"] = (string)order["order_id"], ["purchase_id"] = purchaseId });
             }); });
 
-            app.MapPost(Base + "/purchase", async (HttpContext context) => { return await Store2Quickpay(context, (accountId, body) =>
-                Store2Pay(accountId, body, "store2-purchase", "purchase_id", "paid_timestamp")); });
+            app.MapPost(Base + "/purchase", async (HttpContext context) => { return await SignedQuickpayCall(context, (accountId, body) =>
+                PayOrder(accountId, body, "store2-purchase", "purchase_id", "paid_timestamp")); });
 
-            app.MapPost(Base + "/query", async (HttpContext context) => { return await Store2Quickpay(context, (accountId, body) =>
+            app.MapPost(Base + "/query", async (HttpContext context) => { return await SignedQuickpayCall(context, (accountId, body) =>
             {
-                JsonObject order = Store2Own("store2-purchase", (string)body["purchase_id"], accountId);
-                return order == null ? Json(new JsonObject { ["code"] = "404.002", ["message"] = "purchase not found" }, 404) : Json(Store2Public(order));
+                JsonObject order = OwnOrder("store2-purchase", (string)body["purchase_id"], accountId);
+                return order == null ? Json(new JsonObject { ["code"] = "404.002", ["message"] = "purchase not found" }, 404) : Json(PublicCopy(order));
             }); });
 
             app.MapGet(Base + "/purchase/list", (HttpContext context, string app_id, string status, int from, int size) =>
@@ -268,12 +268,12 @@ namespace Braribex.Stubs.WebServices
                 List<JsonObject> page = all.Skip(from).Take(size).ToList();
                 return Json(new JsonObject
                 {
-                    ["purchases"] = new JsonArray(page.Select(o => (JsonNode)Store2Public(o)).ToArray()),
+                    ["purchases"] = new JsonArray(page.Select(o => (JsonNode)PublicCopy(o)).ToArray()),
                     ["from"] = from, ["to"] = from + page.Count - 1, ["total"] = all.Count
                 });
             });
 
-            app.MapPost(Base + "/requestsubscription", async (HttpContext context) => { return await Store2Quickpay(context, (accountId, body) =>
+            app.MapPost(Base + "/requestsubscription", async (HttpContext context) => { return await SignedQuickpayCall(context, (accountId, body) =>
             {
                 // A plan's price comes from the seed; without a plan the order names its price.
                 string planPrice = (string)seed["quickpayPlans"]?[(string)body["plan_id"] ?? ""];
@@ -296,20 +296,20 @@ namespace Braribex.Stubs.WebServices
                 return Json(new JsonObject { ["order_id"] = (string)order["order_id"], ["subscription_id"] = subscriptionId });
             }); });
 
-            app.MapPost(Base + "/subscribe", async (HttpContext context) => { return await Store2Quickpay(context, (accountId, body) =>
-                Store2Pay(accountId, body, "store2-qp-subscription", "subscription_id", "subscribed_timestamp")); });
+            app.MapPost(Base + "/subscribe", async (HttpContext context) => { return await SignedQuickpayCall(context, (accountId, body) =>
+                PayOrder(accountId, body, "store2-qp-subscription", "subscription_id", "subscribed_timestamp")); });
 
-            app.MapPost(Base + "/querysubscription", async (HttpContext context) => { return await Store2Quickpay(context, (accountId, body) =>
+            app.MapPost(Base + "/querysubscription", async (HttpContext context) => { return await SignedQuickpayCall(context, (accountId, body) =>
             {
                 string subscriptionId = (string)body["subscription_id"];
                 IEnumerable<JsonObject> orders = Kind("store2-qp-subscription").Values
                     .Where(o => (string)o["account"] == accountId && (string)o["app_id"] == (string)body["app_id"] && (subscriptionId == null || (string)o["subscription_id"] == subscriptionId));
-                return Json(new JsonArray(orders.Select(o => (JsonNode)Store2Public(o)).ToArray()));
+                return Json(new JsonArray(orders.Select(o => (JsonNode)PublicCopy(o)).ToArray()));
             }); });
 
-            app.MapPost(Base + "/cancelsubscription", async (HttpContext context) => { return await Store2Quickpay(context, (accountId, body) =>
+            app.MapPost(Base + "/cancelsubscription", async (HttpContext context) => { return await SignedQuickpayCall(context, (accountId, body) =>
             {
-                JsonObject order = Store2Own("store2-qp-subscription", (string)body["subscription_id"], accountId);
+                JsonObject order = OwnOrder("store2-qp-subscription", (string)body["subscription_id"], accountId);
                 if (order == null)
                 {
                     return Json(new JsonObject { ["code"] = "404.003", ["message"] = "subscription not found" }, 404);
@@ -322,7 +322,7 @@ namespace Braribex.Stubs.WebServices
             }); });
         }
 
-        private static void MapStore2Redeem(WebApplication app, JsonObject seed)
+        private static void MapRedeem(WebApplication app, JsonObject seed)
         {
             const string Base = "/api/oculusredeem/v1/registration";
 
@@ -343,7 +343,7 @@ namespace Braribex.Stubs.WebServices
                 {
                     return InvalidAuthKey();
                 }
-                string status = Store2Register(seed, accountId, body, out string code);
+                string status = RegisterHeadset(seed, accountId, body, out string code);
                 // An already registered headset gets an empty answer.
                 return status == "ISSUED" ? Json(new JsonObject { ["redeemCode"] = code })
                     : status == "CREATED" ? Results.Content("", "application/json")
@@ -365,7 +365,7 @@ namespace Braribex.Stubs.WebServices
                     JsonObject one = device.DeepClone().AsObject();
                     one["email"] = (string)info["email"];
                     one["country"] = (string)info["country"];
-                    string status = Store2Register(seed, accountId, one, out string code);
+                    string status = RegisterHeadset(seed, accountId, one, out string code);
                     registrations.Add(new JsonObject { ["redeem"] = code ?? "", ["hmdSN"] = (string)device["hmdSN"], ["deviceType"] = (string)device["deviceType"], ["status"] = status });
                 }
                 return Json(new JsonObject { ["registrations"] = registrations });
@@ -383,7 +383,7 @@ namespace Braribex.Stubs.WebServices
             });
         }
 
-        private static void MapStore2Subscription(WebApplication app, JsonObject seed)
+        private static void MapSubscriptions(WebApplication app, JsonObject seed)
         {
             const string Dispatch = "/api/subscription-dispatch/v1";
 
@@ -414,11 +414,11 @@ namespace Braribex.Stubs.WebServices
                 JsonArray result = new JsonArray();
                 foreach (JsonNode plan in body?["planIds"]?.AsArray() ?? new JsonArray())
                 {
-                    JsonObject subscriber = Store2ActiveSubscriber(accountId, s => (string)s["planId"] == (string)plan);
+                    JsonObject subscriber = ActiveSubscriber(accountId, s => (string)s["planId"] == (string)plan);
                     result.Add(new JsonObject
                     {
                         ["planId"] = (string)plan,
-                        ["chosenApps"] = new JsonArray(Store2Chosen(accountId).Where(c => subscriber != null && (string)c["planId"] == (string)plan)
+                        ["chosenApps"] = new JsonArray(ChosenApps(accountId).Where(c => subscriber != null && (string)c["planId"] == (string)plan)
                             .Select(c => (JsonNode)new JsonObject { ["appId"] = (string)c["appId"] }).ToArray())
                     });
                 }
@@ -434,7 +434,7 @@ namespace Braribex.Stubs.WebServices
                 {
                     return InvalidAuthKey();
                 }
-                return Json(new JsonObject { ["subscribers"] = Store2Subscribers(accountId).DeepClone() });
+                return Json(new JsonObject { ["subscribers"] = Subscribers(accountId).DeepClone() });
             });
 
             app.MapGet(Dispatch + "/infinity/user/selection", (HttpContext context, string appIds, string groupId) =>
@@ -445,7 +445,7 @@ namespace Braribex.Stubs.WebServices
                     return InvalidAuthKey();
                 }
                 HashSet<string> wanted = new HashSet<string>((appIds ?? "").Split(','));
-                return Json(new JsonObject { ["apps"] = new JsonArray(Store2Chosen(accountId).Where(c => wanted.Contains((string)c["appId"]) && (string)c["groupId"] == groupId).Select(c => c.DeepClone()).ToArray()) });
+                return Json(new JsonObject { ["apps"] = new JsonArray(ChosenApps(accountId).Where(c => wanted.Contains((string)c["appId"]) && (string)c["groupId"] == groupId).Select(c => c.DeepClone()).ToArray()) });
             });
 
             app.MapGet(Dispatch + "/infinity/user/groupapp/search", (HttpContext context, string groupId, int from, int size) =>
@@ -471,14 +471,14 @@ namespace Braribex.Stubs.WebServices
                     return InvalidAuthKey();
                 }
                 string planId = (string)body?["planId"];
-                JsonObject subscriber = Store2ActiveSubscriber(accountId, s => (string)s["planId"] == planId);
+                JsonObject subscriber = ActiveSubscriber(accountId, s => (string)s["planId"] == planId);
                 if (subscriber == null)
                 {
                     return Json(new JsonObject { ["errors"] = new JsonArray(new JsonObject { ["code"] = "400.201", ["message"] = "no active subscription" }) }, 403);
                 }
                 string groupId = (string)subscriber["groupId"];
                 JsonArray groupApps = seed["groupApps"]?[groupId ?? ""]?.AsArray() ?? new JsonArray();
-                JsonArray chosen = Store2Chosen(accountId);
+                JsonArray chosen = ChosenApps(accountId);
                 JsonObject answer = new JsonObject { ["success"] = new JsonArray(), ["fail"] = new JsonArray(), ["duplicate"] = new JsonArray(), ["appNotInPlan"] = new JsonArray() };
                 lock (chosen)
                 {
@@ -504,7 +504,7 @@ namespace Braribex.Stubs.WebServices
                 {
                     return InvalidAuthKey();
                 }
-                if (Store2ActiveSubscriber(accountId, s => true) == null)
+                if (ActiveSubscriber(accountId, s => true) == null)
                 {
                     return Json(new JsonObject { ["code"] = "400.201", ["message"] = "no active subscription" }, 403);
                 }
@@ -525,7 +525,7 @@ namespace Braribex.Stubs.WebServices
             });
         }
 
-        private static void MapStore2Download(WebApplication app)
+        private static void MapDownload(WebApplication app)
         {
             // Update v3: the published app, for an account that owns it (Kind("store2-owned")).
             app.MapPost("/api/update/v3/download", async (HttpContext context) =>
@@ -598,12 +598,12 @@ namespace Braribex.Stubs.WebServices
             });
         }
 
-        private static IResult Store2ProductError(int status)
+        private static IResult ProductError(int status)
         {
             return Json(new JsonObject { ["errors"] = new JsonArray(new JsonObject { ["extraInfo"] = new JsonObject { ["productErrorInfos"] = new JsonArray(new JsonObject { ["status"] = status }) } }) }, 403);
         }
 
-        private static JsonObject Store2Wallet(string accountId)
+        private static JsonObject Wallet(string accountId)
         {
             return Kind("store2-wallet").TryGetValue(accountId, out JsonObject wallet) ? wallet : new JsonObject();
         }
@@ -612,9 +612,9 @@ namespace Braribex.Stubs.WebServices
         /// Pays a created order (purchase or subscription) from the wallet: success or failure,
         /// stamped with the time on success. A settled order is answered as it stands.
         /// </summary>
-        private static IResult Store2Pay(string accountId, JsonObject body, string kind, string idKey, string stampKey)
+        private static IResult PayOrder(string accountId, JsonObject body, string kind, string idKey, string stampKey)
         {
-            JsonObject order = Store2Own(kind, (string)body[idKey], accountId);
+            JsonObject order = OwnOrder(kind, (string)body[idKey], accountId);
             if (order == null)
             {
                 return Json(new JsonObject { ["code"] = "404.002", ["message"] = "order not found" }, 404);
@@ -623,10 +623,10 @@ namespace Braribex.Stubs.WebServices
             {
                 if ((string)order["status"] == "created")
                 {
-                    order["status"] = Store2Charge(accountId, (string)order["price"], (string)body["pincode"]) ? "success" : "failure";
+                    order["status"] = ChargeWallet(accountId, (string)order["price"], (string)body["pincode"]) ? "success" : "failure";
                     order[stampKey] = (string)order["status"] == "success" ? NowMs() : 0;
                 }
-                return Json(Store2Public(order));
+                return Json(PublicCopy(order));
             }
         }
 
@@ -634,7 +634,7 @@ namespace Braribex.Stubs.WebServices
         /// Takes PRICE from the account's wallet. False without a wallet, with too small a balance,
         /// or with a wrong PIN when one is set (each wrong PIN uses up a retry).
         /// </summary>
-        private static bool Store2Charge(string accountId, string price, string pinCode)
+        private static bool ChargeWallet(string accountId, string price, string pinCode)
         {
             if (!Kind("store2-wallet").TryGetValue(accountId, out JsonObject wallet))
             {
@@ -667,7 +667,7 @@ namespace Braribex.Stubs.WebServices
         /// Runs a signed quickpay call: checks the AuthKey and the X-BRARIBEX-Hash of the body
         /// (salt + SHA1(apiKey + body + salt), Base64) against the app's key.
         /// </summary>
-        private static async Task<IResult> Store2Quickpay(HttpContext context, Func<string, JsonObject, IResult> handle)
+        private static async Task<IResult> SignedQuickpayCall(HttpContext context, Func<string, JsonObject, IResult> handle)
         {
             string body = await new StreamReader(context.Request.Body).ReadToEndAsync();
             string accountId = AuthKeyAccount(context);
@@ -685,14 +685,14 @@ namespace Braribex.Stubs.WebServices
                 json = null;
             }
             string appId = (string)json?["app_id"];
-            if (appId == null || !Kind("store2-apikey").TryGetValue(appId, out JsonObject key) || !Store2SignatureMatches((string)key["apiKey"], body, context.Request.Headers["X-BRARIBEX-Hash"]))
+            if (appId == null || !Kind("store2-apikey").TryGetValue(appId, out JsonObject key) || !QuickpaySignatureMatches((string)key["apiKey"], body, context.Request.Headers["X-BRARIBEX-Hash"]))
             {
                 return Json(new JsonObject { ["code"] = "400.100", ["message"] = "invalid signature" }, 403);
             }
             return handle(accountId, json);
         }
 
-        private static bool Store2SignatureMatches(string apiKey, string body, string header)
+        private static bool QuickpaySignatureMatches(string apiKey, string body, string header)
         {
             try
             {
@@ -711,12 +711,12 @@ namespace Braribex.Stubs.WebServices
             }
         }
 
-        private static JsonObject Store2Own(string kind, string id, string accountId)
+        private static JsonObject OwnOrder(string kind, string id, string accountId)
         {
             return id != null && Kind(kind).TryGetValue(id, out JsonObject entry) && (string)entry["account"] == accountId ? entry : null;
         }
 
-        private static JsonObject Store2Public(JsonObject order)
+        private static JsonObject PublicCopy(JsonObject order)
         {
             JsonObject copy = order.DeepClone().AsObject();
             copy.Remove("account");
@@ -727,7 +727,7 @@ namespace Braribex.Stubs.WebServices
         /// Registers one headset: ISSUED with a new code, CREATED when already registered, or
         /// UNKNOWN-DEVICE for a type the promotion does not cover.
         /// </summary>
-        private static string Store2Register(JsonObject seed, string accountId, JsonObject device, out string code)
+        private static string RegisterHeadset(JsonObject seed, string accountId, JsonObject device, out string code)
         {
             code = null;
             string type = (string)device?["deviceType"];
@@ -746,20 +746,20 @@ namespace Braribex.Stubs.WebServices
             return "ISSUED";
         }
 
-        private static JsonArray Store2Subscribers(string accountId)
+        private static JsonArray Subscribers(string accountId)
         {
             return Kind("store2-subscriber").TryGetValue(accountId, out JsonObject entry) ? entry["subscribers"]?.AsArray() ?? new JsonArray() : new JsonArray();
         }
 
         /// <summary>An ACTIVE subscriber entry of the account that has not expired, or null.</summary>
-        private static JsonObject Store2ActiveSubscriber(string accountId, Func<JsonObject, bool> match)
+        private static JsonObject ActiveSubscriber(string accountId, Func<JsonObject, bool> match)
         {
             long now = NowMs();
-            return Store2Subscribers(accountId).Select(s => s.AsObject())
+            return Subscribers(accountId).Select(s => s.AsObject())
                 .FirstOrDefault(s => (string)s["userStatusV2"] == "ACTIVE" && ((long?)s["dateExpiration"] ?? 0) > now && match(s));
         }
 
-        private static JsonArray Store2Chosen(string accountId)
+        private static JsonArray ChosenApps(string accountId)
         {
             return Kind("store2-chosen").GetOrAdd(accountId, _ => new JsonObject { ["apps"] = new JsonArray() })["apps"].AsArray();
         }

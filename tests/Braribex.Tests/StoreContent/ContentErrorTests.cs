@@ -2,15 +2,15 @@ using Braribex.Tellemex.Platform.Identity;
 using Braribex.Tellemex.Platform.Store;
 using Xunit;
 
-namespace Braribex.Tests.StorePart1
+namespace Braribex.Tests.StoreContent
 {
     /// <summary>The error paths the store managers check, grouped by rule.</summary>
-    public class Store1ErrorTests
+    public class ContentErrorTests
     {
         [Fact]
         public void TokenTheServiceRejectsOrBlankTokenGivesInvalidToken()
         {
-            var (id, _) = Store1.NewAccount();
+            var (id, _) = ContentStandIn.NewAccount();
             var content = new BundledContentManager.BundledContentInfo { AppId = "app-skyline", OfferId = "offer-skyline-bundle", ProductId = "app-skyline" };
 
             Assert.Equal(BundledContentManager.RegisterStatus.InvalidToken,
@@ -22,8 +22,8 @@ namespace Braribex.Tests.StorePart1
         [Fact]
         public void NotFoundIsReportedAsNotAvailable()
         {
-            var (id, token) = Store1.NewAccount();
-            Store1.Fault(id, 404);
+            var (id, token) = ContentStandIn.NewAccount();
+            ContentStandIn.Fault(id, 404);
 
             Assert.Equal(UserManager.GetFriendListStatus.ServerNotAvailable,
                 ServiceManagerFactory.GetInstance(id, token).GetServiceManager<UserManager>().GetFriendList(ServiceManagerFactory.SyncType.FullSync).Status);
@@ -32,8 +32,8 @@ namespace Braribex.Tests.StorePart1
         [Fact]
         public void ServerErrorIsReportedAsServerError()
         {
-            var (id, token) = Store1.NewAccount();
-            Store1.Fault(id, 500);
+            var (id, token) = ContentStandIn.NewAccount();
+            ContentStandIn.Fault(id, 500);
 
             Assert.Equal(UserManager.GetFriendListStatus.ServerError,
                 ServiceManagerFactory.GetInstance(id, token).GetServiceManager<UserManager>().GetFriendList(ServiceManagerFactory.SyncType.FullSync).Status);
@@ -44,8 +44,8 @@ namespace Braribex.Tests.StorePart1
         [Fact]
         public void BlankAccountGivesInvalidDataAndNoLicences()
         {
-            var (id, token) = Store1.NewAccount();
-            Store1.Own(id, "app-orchard");
+            var (id, token) = ContentStandIn.NewAccount();
+            ContentStandIn.Own(id, "app-orchard");
 
             Assert.Equal(ContentKeyManager.LicenseStatus.InvalidData, ContentKeyManagerFactory.GetInstance(" ", token).GetContentKeyManager().GetLicense("app-orchard").Status);
             Assert.Empty(ContentLicensingManagerV2Factory.GetInstance(" ", token).GetContentLicensingManager().LoadContentLicensingList());

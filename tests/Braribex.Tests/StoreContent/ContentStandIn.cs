@@ -3,14 +3,14 @@ using System.Net.Http;
 using System.Text;
 using System.Text.Json.Nodes;
 
-namespace Braribex.Tests.StorePart1
+namespace Braribex.Tests.StoreContent
 {
     /// <summary>Points the store settings at the stand-in and makes accounts there.</summary>
-    internal static class Store1
+    internal static class ContentStandIn
     {
         private static readonly HttpClient Http = new HttpClient();
 
-        static Store1()
+        static ContentStandIn()
         {
             WebStandIn.Point("BraribexTellemexPlatformStoreCountrySettingsSupportedListUri", "api/cntysettings/v1/cnty/list");
             WebStandIn.Point("BraribexTellemexPlatformStoreCountrySettingsCountryNameListUri", "api/cntysettings/v1/cntynames/");
