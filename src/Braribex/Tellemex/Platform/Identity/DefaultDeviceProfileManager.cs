@@ -660,9 +660,9 @@ namespace Braribex.Tellemex.Platform.Identity
 
                 var appJsonArray = profileJsonObject.ParseJsonArray("apps");
                 var appJsonArraySize = appJsonArray.Size();
-                for (var index1 = 0; index1 < appJsonArraySize; index1++)
+                for (var subIndex = 0; subIndex < appJsonArraySize; subIndex++)
                 {
-                    var appInfoJsonObject = appJsonArray.ParseJsonObject(index1);
+                    var appInfoJsonObject = appJsonArray.ParseJsonObject(subIndex);
                     if (appInfoJsonObject == null)
                     {
                         continue;
@@ -686,9 +686,9 @@ namespace Braribex.Tellemex.Platform.Identity
 
                 var runtimeJsonArray = profileJsonObject.ParseJsonArray("runtimes");
                 var runtimeJsonArraySize = runtimeJsonArray.Size();
-                for (var index1 = 0; index1 < runtimeJsonArraySize; index1++)
+                for (var subIndex = 0; subIndex < runtimeJsonArraySize; subIndex++)
                 {
-                    var runtimeInfoJsonObject = runtimeJsonArray.ParseJsonObject(index1);
+                    var runtimeInfoJsonObject = runtimeJsonArray.ParseJsonObject(subIndex);
                     if (runtimeInfoJsonObject == null)
                     {
                         continue;
@@ -709,9 +709,9 @@ namespace Braribex.Tellemex.Platform.Identity
 
                 var hmdJsonArray = profileJsonObject.ParseJsonArray("hmds");
                 var hmdJsonArraySize = hmdJsonArray.Size();
-                for (var index1 = 0; index1 < hmdJsonArraySize; index1++)
+                for (var subIndex = 0; subIndex < hmdJsonArraySize; subIndex++)
                 {
-                    var hmdInfoJsonObject = hmdJsonArray.ParseJsonObject(index1);
+                    var hmdInfoJsonObject = hmdJsonArray.ParseJsonObject(subIndex);
                     if (hmdInfoJsonObject == null)
                     {
                         continue;
