@@ -111,20 +111,20 @@ namespace ObveRio.Model.IssuesTask.Download
         {
             List<string> confirmlists = new List<string>();
 
-            string function1 = Resources.vivediag_issuepage_initial_msg_antivirus;
-            string function2 = Resources.vivediag_issuepage_initial_msg_internet;
-            string function3 = Resources.vivediag_issuepage_initial_msg_vpn;
-            string function4 = Resources.vivediag_issuepage_initial_msg_diskspace;
-            string function5 = Resources.vivediag_issuepage_initial_msg_network;
-            string function6 = Resources.vivediag_issuepage_initial_msg_switch_wifi;
+            string antivirus = Resources.vivediag_issuepage_initial_msg_antivirus;
+            string internet = Resources.vivediag_issuepage_initial_msg_internet;
+            string vpn = Resources.vivediag_issuepage_initial_msg_vpn;
+            string diskSpace = Resources.vivediag_issuepage_initial_msg_diskspace;
+            string network = Resources.vivediag_issuepage_initial_msg_network;
+            string switchWifi = Resources.vivediag_issuepage_initial_msg_switch_wifi;
 
             // The order added here is the order in which the list is numbered.
-            confirmlists.Add(function1);
-            confirmlists.Add(function2);
-            confirmlists.Add(function3);
-            confirmlists.Add(function4);
-            confirmlists.Add(function5);
-            confirmlists.Add(function6);
+            confirmlists.Add(antivirus);
+            confirmlists.Add(internet);
+            confirmlists.Add(vpn);
+            confirmlists.Add(diskSpace);
+            confirmlists.Add(network);
+            confirmlists.Add(switchWifi);
 
             return ReFormatConfirmLists(confirmlists);
         }
