@@ -48,8 +48,6 @@ namespace Braribex.Tellemex.Platform.Identity
         private readonly Dictionary<string, long> _accountRefreshTimeMap = new Dictionary<string, long>();
         private readonly Dictionary<string, long> _accountVerificationTimeMap = new Dictionary<string, long>();
         private readonly string _environment = @"unknown_environment";
-        private readonly AutoResetEvent _httpListenerCloseEvent = new AutoResetEvent(false);
-        private readonly AutoResetEvent _httpListenerPingStoppedEvent = new AutoResetEvent(false);
         /// <summary>
         /// Field initializers run before the constructor body, so both intervals are set before the
         /// background loop starts.
@@ -110,9 +108,6 @@ namespace Braribex.Tellemex.Platform.Identity
             // Closing is handed to a pool task so the caller does not wait for the delay below.
             Task.Run(() =>
             {
-                _httpListenerCloseEvent.Set();
-                _httpListenerPingStoppedEvent.WaitOne();
-
                 Thread.Sleep(2000);
 
                 httpListener.Close();
@@ -879,7 +874,6 @@ namespace Braribex.Tellemex.Platform.Identity
             {
                 // Runs on every path once the listener has started, including a missing URL or a
                 // failed browser launch.
-                _httpListenerPingStoppedEvent.Set();
                 CloseHttpListener(httpListener);
             }
 
