@@ -326,15 +326,8 @@ namespace Braribex.Identity
                     switch (r.Result.result)
                     {
                         case RpcError.RPC_S_OK:
-                            AddAccountResponse response;
-                            try
+                            if (!AuthenticatorClientBase.TryDecodeReply(r.Result.response, Log, "AccountManager.addAccount", callback, out AddAccountResponse response))
                             {
-                                response = ProtoBuf.Serializer.Deserialize<AddAccountResponse>(new MemoryStream(r.Result.response));
-                            }
-                            catch (Exception e)
-                            {
-                                Log.Error("AccountManager.addAccount failed, unexpected error: {0}", e);
-                                callback.callback(ResponseCode.INVALID_RESPONSE, new BundleImpl());
                                 break;
                             }
 
@@ -442,15 +435,8 @@ namespace Braribex.Identity
                     switch (r.Result.result)
                     {
                         case RpcError.RPC_S_OK:
-                            ChooseAccountResponse response;
-                            try
+                            if (!AuthenticatorClientBase.TryDecodeReply(r.Result.response, Log, "AccountManager.chooseAccount", callback, out ChooseAccountResponse response))
                             {
-                                response = ProtoBuf.Serializer.Deserialize<ChooseAccountResponse>(new MemoryStream(r.Result.response));
-                            }
-                            catch (Exception e)
-                            {
-                                Log.Error("AccountManager.chooseAccount failed, unexpected error: {0}", e);
-                                callback.callback(ResponseCode.INVALID_RESPONSE, new BundleImpl());
                                 break;
                             }
 
@@ -521,15 +507,8 @@ namespace Braribex.Identity
                     switch (r.Result.result)
                     {
                         case RpcError.RPC_S_OK:
-                            RemoveAccountResponse response;
-                            try
+                            if (!AuthenticatorClientBase.TryDecodeReply(r.Result.response, Log, "AccountManager.removeAccount", callback, out RemoveAccountResponse response))
                             {
-                                response = ProtoBuf.Serializer.Deserialize<RemoveAccountResponse>(new MemoryStream(r.Result.response));
-                            }
-                            catch (Exception e)
-                            {
-                                Log.Error("AccountManager.removeAccount failed, unexpected error: {0}", e);
-                                callback.callback(ResponseCode.INVALID_RESPONSE, new BundleImpl());
                                 break;
                             }
 
@@ -622,15 +601,8 @@ namespace Braribex.Identity
                     switch (r.Result.result)
                     {
                         case RpcError.RPC_S_OK:
-                            GetAuthTokenResponse response;
-                            try
+                            if (!AuthenticatorClientBase.TryDecodeReply(r.Result.response, Log, "AccountManager.getAuthToken", callback, out GetAuthTokenResponse response))
                             {
-                                response = ProtoBuf.Serializer.Deserialize<GetAuthTokenResponse>(new MemoryStream(r.Result.response));
-                            }
-                            catch (Exception e)
-                            {
-                                Log.Error("AccountManager.getAuthToken failed, unexpected error: {0}", e);
-                                callback.callback(ResponseCode.INVALID_RESPONSE, new BundleImpl());
                                 break;
                             }
 

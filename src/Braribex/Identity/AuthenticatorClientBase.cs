@@ -23,6 +23,26 @@ namespace Braribex.Identity
         protected abstract RpcClientApi clientApi { get; }
 
         /// <summary>
+        /// Decodes a reply. One that does not decode is logged and answered INVALID_RESPONSE, so the
+        /// callback is still called once.
+        /// </summary>
+        internal static bool TryDecodeReply<T>(byte[] reply, Logger log, string call, AccountManagerCallback callback, out T response)
+        {
+            try
+            {
+                response = Serializer.Deserialize<T>(new MemoryStream(reply));
+                return true;
+            }
+            catch (Exception e)
+            {
+                log.Error(call + " failed, unexpected error: {0}", e);
+                callback.callback(ResponseCode.INVALID_RESPONSE, new BundleImpl());
+                response = default(T);
+                return false;
+            }
+        }
+
+        /// <summary>
         /// The bundle must not be null, because its keys are read before the request goes out.
         /// </summary>
         public void addAccount(string accountType, string authTokenType, Bundle bundle, AccountManagerCallback callback)
@@ -69,15 +89,8 @@ namespace Braribex.Identity
                 case RpcError.RPC_S_OK:
                     // The transport code only says the call went through. The service's own result
                     // comes from the decoded reply.
-                    Protocol.AddAccountResponse response;
-                    try
+                    if (!TryDecodeReply(r.Result.response, Log, "Authenticator.addAccount", callback, out Protocol.AddAccountResponse response))
                     {
-                        response = Serializer.Deserialize<Protocol.AddAccountResponse>(new MemoryStream(r.Result.response));
-                    }
-                    catch (Exception e)
-                    {
-                        Log.Error("Authenticator.addAccount failed, unexpected error: {0}", e);
-                        callback.callback(ResponseCode.INVALID_RESPONSE, new BundleImpl());
                         break;
                     }
                     BundleImpl opt = new BundleImpl();
@@ -159,15 +172,8 @@ namespace Braribex.Identity
                 switch (r.Result.result)
                 {
                 case RpcError.RPC_S_OK:
-                    Protocol.ChooseAccountResponse response;
-                    try
+                    if (!TryDecodeReply(r.Result.response, Log, "Authenticator.chooseAccount", callback, out Protocol.ChooseAccountResponse response))
                     {
-                        response = Serializer.Deserialize<Protocol.ChooseAccountResponse>(new MemoryStream(r.Result.response));
-                    }
-                    catch (Exception e)
-                    {
-                        Log.Error("Authenticator.chooseAccount failed, unexpected error: {0}", e);
-                        callback.callback(ResponseCode.INVALID_RESPONSE, new BundleImpl());
                         break;
                     }
                     BundleImpl opt = new BundleImpl();
@@ -212,15 +218,8 @@ namespace Braribex.Identity
                 switch (r.Result.result)
                 {
                 case RpcError.RPC_S_OK:
-                    Protocol.RemoveAccountResponse response;
-                    try
+                    if (!TryDecodeReply(r.Result.response, Log, "Authenticator.removeAccount", callback, out Protocol.RemoveAccountResponse response))
                     {
-                        response = Serializer.Deserialize<Protocol.RemoveAccountResponse>(new MemoryStream(r.Result.response));
-                    }
-                    catch (Exception e)
-                    {
-                        Log.Error("Authenticator.removeAccount failed, unexpected error: {0}", e);
-                        callback.callback(ResponseCode.INVALID_RESPONSE, new BundleImpl());
                         break;
                     }
                     BundleImpl opt = new BundleImpl();
@@ -295,15 +294,8 @@ namespace Braribex.Identity
                 switch (r.Result.result)
                 {
                 case RpcError.RPC_S_OK:
-                    Protocol.GetAuthTokenResponse response;
-                    try
+                    if (!TryDecodeReply(r.Result.response, Log, "Authenticator.getAuthToken", callback, out Protocol.GetAuthTokenResponse response))
                     {
-                        response = Serializer.Deserialize<Protocol.GetAuthTokenResponse>(new MemoryStream(r.Result.response));
-                    }
-                    catch (Exception e)
-                    {
-                        Log.Error("Authenticator.getAuthToken failed, unexpected error: {0}", e);
-                        callback.callback(ResponseCode.INVALID_RESPONSE, new BundleImpl());
                         break;
                     }
                     BundleImpl opt = new BundleImpl();
