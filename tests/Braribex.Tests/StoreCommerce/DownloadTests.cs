@@ -77,6 +77,17 @@ namespace Braribex.Tests.StoreCommerce
             return (listener, source, dest);
         }
 
+        /// <summary>Holds the third range of APPID's level.pak at the CDN and stops the download once it is asked for.</summary>
+        private static void StopAtHeldRange(string appId)
+        {
+            StandIn.Kind("store2-cdn-hold")[appId] = new JsonObject { ["range"] = "bytes=8194-12290" };
+            Task.Run(() =>
+            {
+                SpinWait.SpinUntil(() => StandIn.Kind("store2-cdn-log").Values.Any(e => (string)e["appId"] == appId && (string)e["range"] == "bytes=8194-12290"), 30000);
+                DownloadManager.GetInstance().StopDownload();
+            });
+        }
+
         [Fact]
         public void Files_land_in_the_folder_with_their_contents_and_progress()
         {
@@ -100,15 +111,7 @@ namespace Braribex.Tests.StoreCommerce
             Func<IEnumerable<string>> ranges = () => StandIn.Kind("store2-cdn-log").Where(e => !asked.Contains(e.Key) && (string)e.Value["appId"] == appId && (string)e.Value["path"] == "data/level.pak")
                 .Select(e => (string)e.Value["range"]).OrderBy(r => r, StringComparer.Ordinal).ToList();
             // The third range of level.pak is held at the CDN; once asked for, the download is stopped.
-            var (stopped, _, dest) = Download(appId, source =>
-            {
-                StandIn.Kind("store2-cdn-hold")[appId] = new JsonObject { ["range"] = "bytes=8194-12290" };
-                Task.Run(() =>
-                {
-                    SpinWait.SpinUntil(() => ranges().Contains("bytes=8194-12290"), 30000);
-                    DownloadManager.GetInstance().StopDownload();
-                });
-            });
+            var (stopped, _, dest) = Download(appId, _ => StopAtHeldRange(appId));
             Assert.Equal(DownloadManager.DownloadEvent.DownloadCancelled, stopped.End.Task.Result.DownloadEvent);
             Assert.Equal(8194, new FileInfo(Path.Combine(dest, "data", "level.pak")).Length);
 
@@ -154,16 +157,7 @@ namespace Braribex.Tests.StoreCommerce
         public void A_resumed_download_replaces_a_file_left_longer_than_listed()
         {
             string appId = "dl-long-" + Guid.NewGuid().ToString("N").Substring(0, 8);
-            Func<bool> asked = () => StandIn.Kind("store2-cdn-log").Values.Any(e => (string)e["appId"] == appId && (string)e["range"] == "bytes=8194-12290");
-            var (stopped, _, dest) = Download(appId, source =>
-            {
-                StandIn.Kind("store2-cdn-hold")[appId] = new JsonObject { ["range"] = "bytes=8194-12290" };
-                Task.Run(() =>
-                {
-                    SpinWait.SpinUntil(asked, 30000);
-                    DownloadManager.GetInstance().StopDownload();
-                });
-            });
+            var (stopped, _, dest) = Download(appId, _ => StopAtHeldRange(appId));
             Assert.Equal(DownloadManager.DownloadEvent.DownloadCancelled, stopped.End.Task.Result.DownloadEvent);
             StandIn.Kind("store2-cdn-hold").TryRemove(appId, out _);
             File.WriteAllText(Path.Combine(dest, "readme.txt"), "hello " + appId + " and a stale tail");
@@ -192,15 +186,10 @@ namespace Braribex.Tests.StoreCommerce
                 infos.Add(new DownloadManager.DownloadInfo(appId, "1.0", DownloadManager.AppBranch.Production, dest, null, 0, true));
             }
             StandIn.Kind("store2-owned")[id] = new JsonObject { [app1] = true, [app2] = true };
-            StandIn.Kind("store2-cdn-hold")[app2] = new JsonObject { ["range"] = "bytes=8194-12290" };
             var manager = DownloadManager.GetInstance();
             var first = new Listener { DownloadId = DownloadManager.Utils.CreateDownloadId(infos).RetValue };
             manager.AddEventListener(first);
-            Task.Run(() =>
-            {
-                SpinWait.SpinUntil(() => StandIn.Kind("store2-cdn-log").Values.Any(e => (string)e["appId"] == app2 && (string)e["range"] == "bytes=8194-12290"), 30000);
-                manager.StopDownload();
-            });
+            StopAtHeldRange(app2);
             manager.StartDownload(id, token, infos);
             Assert.True(first.End.Task.Wait(TimeSpan.FromSeconds(60)));
             Assert.Equal(DownloadManager.DownloadEvent.DownloadCancelled, first.End.Task.Result.DownloadEvent);
