@@ -948,7 +948,7 @@ namespace Braribex.Identity
             clientApi.ExecuteAsync(message).ContinueWith(
                 (Task<RpcClientApi.ExecuteAsyncResponse> r) =>
                 {
-                    if (r.IsCompleted)
+                    if (r.IsCompletedSuccessfully)
                     {
                         // Recovery blocks this continuation thread for as long as
                         // tryRecoverService waits. That can be up to two minutes when the service
